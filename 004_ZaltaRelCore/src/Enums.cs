@@ -1,0 +1,79 @@
+using System;
+
+namespace ZaltaRel.Core
+{
+    /// <summary>Surface sous la voiture.</summary>
+    public enum TrackSurface { Road, Shoulder, OutOfBounds, Ice, Lava }
+
+    public enum ParticipantKind { LocalHuman, RemoteHuman, Bot }
+
+    /// <summary>
+    /// Stored as a byte, so existing member values must not be renumbered once serialized.
+    /// </summary>
+    public enum ModKind : byte
+    {
+        Armor, Riposte, BoxMagnet, Dodge, Scavenger,
+        Rebound,
+    }
+
+    public enum PartKind { Engine, Wheels }
+
+    public enum RoadObjectKind : byte { BoostPad, Ramp, Puddle, Island, Obstacles, Cow, DataLane, Impact, Ball, Marbles, Dominoes, Bumper, Flipper }
+
+    public enum PuddleEffect : byte
+    {
+        Slippery,
+        Slow,
+    }
+
+    public enum RacePhase { Lobby, Loading, Countdown, Racing, Finishing, Results }
+
+    /// <summary>
+    /// Auto sits apart at 255 so new fixed levels can be added after Expert without colliding with
+    /// it.
+    /// </summary>
+    public enum DifficultyLevel : byte { Facile, Normal, Difficile, Expert, Auto = 255 }
+
+    public enum CupMilestone { None, LastEventFinished, Full }
+    public enum CupTrophy { None, Bronze, Silver, Gold }
+
+    public enum ReplayEventKind : byte { Hit, KnockOut, Overtake, Jump, Drift, Finish }
+
+    public enum TrackFeatureKind : byte { Overpass, RiverBridge, Tunnel }
+
+    /// <summary>
+    /// Values are distinct bits, so a kit may combine several parts, e.g. Spoiler | Stripes = 5.
+    /// </summary>
+    [Flags]
+    public enum BossKit : byte
+    {
+        None = 0,
+        Spoiler = 1,
+        LightBar = 2,
+        Stripes = 4,
+        Underglow = 8,
+    }
+
+    public enum BotTrait { Steady, Speedster, Drifter, Brawler, Careful, Prankster }
+
+    public enum EventKind { Race, TimeTrial, Duel, ImposedCar, NoWeapons }
+
+    public enum ItemType
+    {
+        /// <summary>
+        /// None is 0, so a default ItemType means no item held.
+        /// </summary>
+        None,
+        Missile,
+        Rockets,
+        Mine,
+        Shockwave,
+        Shield,
+        Nitro,
+        LeaderBolt,
+        Repair,
+        Smoke,
+        StickyBomb,
+        Magnet,
+    }
+}

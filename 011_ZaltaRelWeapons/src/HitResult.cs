@@ -1,0 +1,17 @@
+namespace ZaltaRel.Weapons
+{
+    /// <summary>Issue d'une touche sur une voiture.</summary>
+    public enum HitResult
+    {
+        /// <summary>
+        /// Zero, so a default HitResult means the hit had no effect.
+        /// </summary>
+        Ignored = 0,
+        Blocked = 1,
+        Damaged = 2,
+        /// <summary>
+        /// Ordered by how severe the outcome is; code that compares them relies on this order.
+        /// </summary>
+        KnockedOut = 3,
+    }
+}
