@@ -165,6 +165,13 @@ namespace Unity.Mathematics
         public static int abs(int x) => Math.Abs(x);
         public static float3 abs(float3 v) => new float3(MathF.Abs(v.x), MathF.Abs(v.y), MathF.Abs(v.z));
         public static float sign(float x) => x > 0f ? 1f : x < 0f ? -1f : 0f;
+        public static float2 sign(float2 v) => new float2(sign(v.x), sign(v.y));
+        public static float smoothstep(float a, float b, float x)
+        {
+            float t = saturate((x - a) / (b - a));
+            return t * t * (3f - 2f * t);
+        }
+        public static float2 float2(float x, float y) => new float2(x, y);
         public static float floor(float x) => MathF.Floor(x);
         public static float ceil(float x) => MathF.Ceiling(x);
         public static float round(float x) => MathF.Round(x, MidpointRounding.ToEven);
@@ -241,6 +248,7 @@ namespace Unity.Mathematics
             return v + q.value.w * t + cross(u, t);
         }
 
+        public static float3 forward() => new float3(0f, 0f, 1f);
         public static float3 forward(quaternion q) => rotate(q, new float3(0f, 0f, 1f));
 
         public static quaternion slerp(quaternion a, quaternion b, float t)
