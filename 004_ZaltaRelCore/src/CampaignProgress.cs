@@ -49,14 +49,14 @@ namespace ZaltaRel.Core
             bool learning = index < LearningCups;
             bool finale = Bosses.IsFinale(campaignEvent);
             return new BossPlan(
-                liveryIndex: Bosses.LiveryOf(index),
-                aceCarId: Bosses.CarIdOf(cup),
+                livery: Bosses.LiveryOf(index),
+                carId: Bosses.CarIdOf(cup),
                 finale: finale,
-                bonus: finale ? BossBonus(campaignEvent) : 0f,
-                clear: !finale || learning,
-                levelGain: finale ? (learning ? 1 : 3) : (learning ? 0 : 1),
-                levelLoss: finale ? (learning ? 0 : 3) : (learning ? 0 : 1),
-                unlockNow: finale && learning && FinalesLost(cup) > 0);
+                levelBonus: finale ? BossBonus(campaignEvent) : 0f,
+                letsWin: !finale || learning,
+                engine: finale ? (learning ? 1 : 3) : (learning ? 0 : 1),
+                wheels: finale ? (learning ? 0 : 3) : (learning ? 0 : 1),
+                patient: finale && learning && FinalesLost(cup) > 0);
         }
 
         public void RecordFinale(CampaignEvent campaignEvent, bool beaten)

@@ -88,7 +88,7 @@ public sealed class FirePressCounter
 /// </summary>
 public static class FriendCodes
 {
-    public const string Alphabet = "ABCDEFGHJKMNPQRTUVWXYZ2346789";
+    public const string Alphabet = "ABCDEFGHJKMNPQRTUVWXYZ0123456789";
 
     /// <summary>
     /// Accepts a pasted link holding a code token, a 4-4 code inside some text,

@@ -241,6 +241,7 @@ namespace Unity.Mathematics
             return v + q.value.w * t + cross(u, t);
         }
 
+        public static float3 forward() => new float3(0f, 0f, 1f);
         public static float3 forward(quaternion q) => rotate(q, new float3(0f, 0f, 1f));
 
         public static quaternion slerp(quaternion a, quaternion b, float t)
