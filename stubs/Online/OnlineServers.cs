@@ -2,7 +2,6 @@
 // account API under /amis and the salon worker under /salons, plus the UDP relay on the same port
 // number. Everything is kept in memory. Tests host it in-process with Start(port) / Stop().
 using System;
-using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
@@ -113,7 +112,8 @@ namespace ZaltaRel.Online
                 using var memory = new MemoryStream();
                 http.InputStream.CopyTo(memory);
                 request.Body = memory.ToArray();
-                if ((http.ContentType ?? "").StartsWith("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase))
+                // Forms come url-encoded (UnityWebRequest.Post); a ghost comes as octet-stream.
+                if (!(http.ContentType ?? "").StartsWith("application/octet-stream", StringComparison.OrdinalIgnoreCase))
                     request.Form = HttpUtility.ParseQueryString(Encoding.UTF8.GetString(request.Body));
             }
             string path = http.Url.AbsolutePath.TrimEnd('/');
