@@ -43,7 +43,7 @@ namespace ZaltaRel.Track
                     stripe.transform.SetParent(transform, false);
                     stripe.AddComponent<MeshFilter>().sharedMesh =
                         TrackMeshBuilder.RibbonRange(layout, flow.Start, flow.End, lo, hi,
-                            0.05f + 0.01f * k, subdivide: 6f);
+                            0.05f + 0.01f * k, vLength: 6f);
 
                     var renderer = stripe.AddComponent<MeshRenderer>();
                     renderer.sharedMaterial = lava;

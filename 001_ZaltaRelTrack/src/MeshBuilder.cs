@@ -43,6 +43,12 @@ namespace ZaltaRel.Track
                 topUv ?? new float2(0f, 0f), topUv ?? new float2(size.x / uvScale.x, 0f), topUv ?? new float2(size.x / uvScale.x, size.z / uvScale.y), topUv ?? new float2(0f, size.z / uvScale.y));
         }
 
+        /// <summary>Same box with no yaw given, UV scale 1 and no UV offset.</summary>
+        public void AddBox(float3 baseCenter, float3 size, float yaw = 0f) => AddBox(baseCenter, size, yaw, new float2(1f, 1f));
+
+        /// <summary>Same box with no UV offset.</summary>
+        public void AddBox(float3 baseCenter, float3 size, float yaw, float2 uvScale) => AddBox(baseCenter, size, yaw, uvScale, float2.zero);
+
         /// <summary>Gable roof whose eaves sit at baseCenter (two sloped faces + gable end triangles).</summary>
         public void AddRoof(float3 baseCenter, float3 size, float yaw, float2 uvScale)
         {

@@ -32,8 +32,8 @@ public enum RoadSpecial
 }
 
 /// <summary>
-/// Without a None member, a default TunnelStyle is Hill.
+/// Without a None member, a default TunnelStyle is Hill. Arch is the same round shell.
 /// </summary>
-public enum TunnelStyle { Hill, Block, Tent, Gates }
+public enum TunnelStyle { Hill, Block, Tent, Gates, Arch = Hill }
 
 public enum Weather { None, Snow, Rain, Petals, Embers, Leaves }

@@ -18,12 +18,25 @@ namespace ZaltaRel.Core
 
     public enum PartKind { Engine, Wheels }
 
-    public enum RoadObjectKind : byte { BoostPad, Ramp, Puddle, Island, Obstacles, Cow, DataLane, Impact, Ball, Marbles, Dominoes, Bumper, Flipper }
+    /// <summary>
+    /// SteelBall comes after the first values so none of them is renumbered; the other names
+    /// after it are the same values under the names the planner and builders use.
+    /// </summary>
+    public enum RoadObjectKind : byte
+    {
+        BoostPad, Ramp, Puddle, Island, Obstacles, Cow, DataLane, Impact, Ball, Marbles, Dominoes, Bumper, Flipper,
+        SteelBall,
+        SpeedPad = BoostPad, Boost = BoostPad, Obstacle = Obstacles, Creature = Cow, Flippers = Flipper,
+    }
 
     public enum PuddleEffect : byte
     {
         Slippery,
         Slow,
+        // Added after the first two so they keep their values; None is therefore not zero.
+        Splash,
+        Vertical,
+        None,
     }
 
     public enum RacePhase { Lobby, Loading, Countdown, Racing, Finishing, Results }
@@ -39,7 +52,16 @@ namespace ZaltaRel.Core
 
     public enum ReplayEventKind : byte { Hit, KnockOut, Overtake, Jump, Drift, Finish }
 
-    public enum TrackFeatureKind : byte { Overpass, RiverBridge, Tunnel }
+    /// <summary>
+    /// River and Water are the river bridge (the feature that carries the river's path);
+    /// Structure is the overpass.
+    /// </summary>
+    public enum TrackFeatureKind : byte
+    {
+        Overpass, RiverBridge, Tunnel,
+        Chicane, Turn,
+        River = RiverBridge, Water = RiverBridge, Structure = Overpass,
+    }
 
     /// <summary>
     /// Values are distinct bits, so a kit may combine several parts, e.g. Spoiler | Stripes = 5.
