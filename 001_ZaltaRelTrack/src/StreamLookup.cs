@@ -36,4 +36,5 @@ public enum RoadSpecial
 /// </summary>
 public enum TunnelStyle { Hill, Block, Tent, Gates }
 
-public enum Weather { None, Snow, Rain, Petals, Embers, Leaves }
+/// <summary>Dry, Cherries, Volcano and Autumn are the race's names for None, Petals, Embers and Leaves.</summary>
+public enum Weather { None, Snow, Rain, Petals, Embers, Leaves, Dry = None, Cherries = Petals, Volcano = Embers, Autumn = Leaves }

@@ -5,7 +5,7 @@ namespace ZaltaRel.Core
     /// <summary>Surface sous la voiture.</summary>
     public enum TrackSurface { Road, Shoulder, OutOfBounds, Ice, Lava }
 
-    public enum ParticipantKind { LocalHuman, RemoteHuman, Bot }
+    public enum ParticipantKind { LocalHuman, RemoteHuman, Bot, Distant = RemoteHuman }
 
     /// <summary>
     /// Stored as a byte, so existing member values must not be renumbered once serialized.
@@ -26,7 +26,8 @@ namespace ZaltaRel.Core
         Slow,
     }
 
-    public enum RacePhase { Lobby, Loading, Countdown, Racing, Finishing, Results }
+    /// <summary>Finished is the race over, results known (the presentation and the recorder's name).</summary>
+    public enum RacePhase { Lobby, Loading, Countdown, Racing, Finishing, Results, Finished = Results }
 
     /// <summary>
     /// Auto sits apart at 255 so new fixed levels can be added after Expert without colliding with
@@ -75,5 +76,9 @@ namespace ZaltaRel.Core
         Smoke,
         StickyBomb,
         Magnet,
+        // The presentation's names: the boost is the nitro, the bazooka the rockets, the grappling
+        // hook the magnet that draws the car to the one ahead. The homing missile and the rear mine
+        // sit beside Missile and Mine in a switch, so they need values of their own (never drawn).
+        Boost = Nitro, BazookaRocket = Rockets, GrapplingHook = Magnet, HomingMissile = 12, RearMine = 13,
     }
 }

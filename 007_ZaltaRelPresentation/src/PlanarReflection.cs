@@ -101,7 +101,7 @@ namespace ZaltaRel.Presentation
 
             if (_camera == null)
             {
-                _camera = CameraFactory.CreateBase("Reflet", transform, depth: -200f, audioListener: false);
+                _camera = CameraFactory.CreateBase("Reflet", transform, depth: -200f);
                 // Disabled so that it renders only when requested below, never on its own.
                 _camera.enabled = false;
                 _camera.clearFlags = CameraClearFlags.Skybox;

@@ -18,7 +18,7 @@ namespace ZaltaRel.Presentation
 
         public static RearMirror Create(Transform parent, Transform target, int width = 384, int height = 176)
         {
-            Camera camera = CameraFactory.CreateBase("Rétroviseur", parent, depth: -50f, audioListener: false);
+            Camera camera = CameraFactory.CreateBase("Rétroviseur", parent, depth: -50f);
             camera.GetUniversalAdditionalCameraData().renderShadows = false;
             camera.clearFlags = CameraClearFlags.Skybox;
             camera.fieldOfView = 46f;

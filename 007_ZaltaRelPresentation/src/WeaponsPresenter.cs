@@ -113,7 +113,7 @@ namespace ZaltaRel.Presentation
                     // Each box gets its own phase offset from its index, so the boxes do not spin
                     // and bob in step.
                     box.rotation = Quaternion.Euler(25f, time * 90f + i * 40f, 15f);
-                    box.position = _items.Boxes.Positions[i] + Vector3.up * (Mathf.Sin(time * 2.5f + i) * 0.2f);
+                    box.position = (Vector3)_items.Boxes.Positions[i] + Vector3.up * (Mathf.Sin(time * 2.5f + i) * 0.2f);
                 }
             }
 
@@ -274,6 +274,7 @@ namespace ZaltaRel.Presentation
             Transform view;
             switch (type)
             {
+                case ItemType.Missile:
                 case ItemType.HomingMissile:
                     view = Shape(PrimitiveType.Capsule, "Missile", _visuals.Missile,
                         new Vector3(0.35f, 0.45f, 0.35f));

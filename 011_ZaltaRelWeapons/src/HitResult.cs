@@ -13,5 +13,8 @@ namespace ZaltaRel.Weapons
         /// Ordered by how severe the outcome is; code that compares them relies on this order.
         /// </summary>
         KnockedOut = 3,
+        /// <summary>The presentation's names: blown is damaged, shielded is blocked.</summary>
+        Blown = Damaged,
+        Shielded = Blocked,
     }
 }
