@@ -17,7 +17,7 @@ float3 cpu,gpu;
 // A spot is free only when it clears the centerline by clearance plus its own radius and overlaps
 // no blocker already registered.
 bool FreeAt(float3 pos,float r)=>layout.DistanceToCenterline(pos)>clearance+r&&!Blocked(pos,r);
-float x0=ctr.x-half.x,x1=ctr.x+half.x,z0=ctr.y-half.y,z1=ctr.y+half.y;
+float x0=ctr.x-half.x,x1=ctr.x+half.x,z0=ctr.z-half.y,z1=ctr.z+half.y;
 // Case ceiling faces down and each wall faces inward, so the panels are seen from inside the
 // course; vertex order matches those normals.
 casing.AddPanel(new float3(x0,CaseCeiling,z0),new float3(x1,CaseCeiling,z0),new float3(x1,CaseCeiling,z1),new float3(x0,CaseCeiling,z1),-nv,half/4);
@@ -31,7 +31,7 @@ for(float fx=x0+40;fx<x1-20;fx+=70)led.AddPanel(new float3(fx-TrackWallHeight,77
    new float3(fx+TrackWallHeight,77.7f,z1-25),new float3(fx-TrackWallHeight,77.7f,z1-25),-nv,new float2(1,1));
 for(int s=-1;s<=1;s+=2){float bz=ctr.x+s*half.x*.45f;fans.AddPanel(new float3(bz+25,14,z1-.4f),new float3(bz-25,14,z1-.4f),new float3(bz-25,CityPeriod,z1-.4f),new float3(bz+25,CityPeriod,z1-.4f),
   new float3(0,0,-1),new float2(1,1));}
-fans.AddPanel(new float3(x0+.4f,14,ctr.y+25),new float3(x0+.4f,14,ctr.y-25),new float3(x0+.4f,CityPeriod,ctr.y-25),new float3(x0+.4f,CityPeriod,ctr.y+25),new float3(1,0,0),new float2(1,1));
+fans.AddPanel(new float3(x0+.4f,14,ctr.z+25),new float3(x0+.4f,14,ctr.z-25),new float3(x0+.4f,CityPeriod,ctr.z-25),new float3(x0+.4f,CityPeriod,ctr.z+25),new float3(1,0,0),new float2(1,1));
 var spot=NearestFreeSpot(layout,rng,clearance,30);
 // The CPU footprint is registered as a blocker before any later scatter, so capacitors, chips and
 // slots test against it.

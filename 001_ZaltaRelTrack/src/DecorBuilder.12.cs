@@ -409,10 +409,10 @@ namespace ZaltaRel.Track
                     Slot(theme.DecorSecondary, 4), Vector3.zero);
 
                 Piece(group, "Museaux", Combine(muzzle, all),
-                    Slot(theme.DecorSecondary, 5), Vector3.zero, cast: false);
+                    Slot(theme.DecorSecondary, 5), Vector3.zero, shadows: false);
 
                 Piece(group, "Crinières", Combine(stripes, all),
-                    Slot(theme.DecorSecondary, 1), Vector3.zero, cast: false);
+                    Slot(theme.DecorSecondary, 1), Vector3.zero, shadows: false);
 
                 // The blocker of 10 covers the group's scatter of ±8 on each axis around its
                 // centre.
@@ -511,7 +511,7 @@ namespace ZaltaRel.Track
                         new float3(0f, 0f, -0.5f), true);
 
                     var flap = Piece(glider, "Aile", wing.ToMesh("Aile"),
-                        Slot(theme.DecorSecondary, 14), Vector3.zero, cast: false);
+                        Slot(theme.DecorSecondary, 14), Vector3.zero, shadows: false);
 
                     // The sign of i mirrors the two wings. A phase of bird × 0.13 keeps the seven
                     // birds from flapping in step.
@@ -523,7 +523,7 @@ namespace ZaltaRel.Track
                     quaternion.identity, 8, 5);
 
                 Piece(glider, "Corps", body.ToMesh("Oiseau"),
-                    Slot(theme.DecorSecondary, 14), Vector3.zero, cast: false);
+                    Slot(theme.DecorSecondary, 14), Vector3.zero, shadows: false);
 
                 // The circling centre is the middle of the layout's bounding box. Each bird is
                 // offset from it by up to ±80.

@@ -246,7 +246,7 @@ namespace ZaltaRel.Track
             flesh.AddSphere(new float3(1.9f, 0.6f, 9f), new float3(0.25f), 6, 4);
             flesh.AddSphere(new float3(-1.9f, 0.6f, 9f), new float3(0.25f), 6, 4);
             Transform bulk = DecorBuilder.Piece(whale, "Corps", flesh.ToMesh("Baleine"), body, Vector3.zero,
-                glow: true);
+                shadows: true);
             // The body is squashed vertically after the mesh is built. The eye spheres are part of
             // the same mesh and are squashed with it.
             bulk.localScale = new Vector3(1f, 0.85f, 1f);

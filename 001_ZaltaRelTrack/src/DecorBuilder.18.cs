@@ -201,7 +201,7 @@ namespace ZaltaRel.Track
                     var spot = new float3(head.x, c.y + 0.03f, head.z);
                     var across = normal * 3.5f; var along = tan * 3.5f;
                     flareLights.AddPanel(spot - across + along, spot + across + along,
-                                              spot + across - along, spot - across - along, new float3(0, 1, 0));
+                                              spot + across - along, spot - across - along, new float3(0, 1, 0), new float2(1, 1));
                 }
                 if (lit)
                 {
@@ -397,8 +397,8 @@ namespace ZaltaRel.Track
                     foreach (var dir in new[] { new float3(0f, 0f, 1f), new float3(math.cos(math.radians(28f)), -math.sin(math.radians(28f)), 0f) })
                     {
                         var halfw = dir * 2f; var halfh = dir * 10f; // 4 m de large, 20 m de haut
-                        beam.AddPanel(-halfw, halfw, aim + halfh, aim - halfh, new float3(0, 0, 1));
-                        beam.AddPanel(halfw, -halfw, aim - halfh, aim + halfh, new float3(0, 0, -1));
+                        beam.AddPanel(-halfw, halfw, aim + halfh, aim - halfh, new float3(0, 0, 1), new float2(1, 1));
+                        beam.AddPanel(halfw, -halfw, aim - halfh, aim + halfh, new float3(0, 0, -1), new float2(1, 1));
                     }
                     var pole = new GameObject("Projecteur");
                     pole.transform.SetParent(root, false);

@@ -330,7 +330,7 @@ namespace ZaltaRel.Track
             Emit(root, "Nuages", puffs, theme.DecorLight, ShadowCastingMode.Off);
         }
 
-        private static GameObject Emit(Transform root, string name, MeshBuilder builder, Material material, ShadowCastingMode shadows)
+        private static GameObject Emit(Transform root, string name, MeshBuilder builder, Material material, ShadowCastingMode shadows = ShadowCastingMode.On)
         {
             // Returns null when there is nothing to draw or no material. Callers may pass either
             // without checking.
@@ -613,5 +613,14 @@ namespace ZaltaRel.Track
                 ctx.accents[1].AddCone(p + ctx.up * (height * (0.25f + layer * 0.17f)), (3.4f - layer * 0.7f) * scale, 4.2f * scale, 8);
             }
         }
+
+        // What the helpers above read from the method that calls them, passed by ref.
+        private struct CityGroundContext { public int side; public float quay; public float2 lo, hi; }
+        private struct CitySignContext { public TrackLayout layout; public float3 up; public float wallLine; public System.Collections.Generic.List<(float From, float To)> runs; }
+        private struct CanalContext { public TrackLayout layout; public CastlePlan plan; public float gap; public float2 stoneUv; public MeshBuilder stone, wood, water, banks; public Func<MeshBuilder> banner; }
+        private struct ShoreContext { public int side; public float shore, far; public float2 min, max; public Rng rng; public MeshBuilder trunks, fronds; }
+        private struct ToyContext { public TrackLayout layout; public float clearance; public Rng rng; public MeshBuilder[] colors; }
+        private struct KitchenContext { public TrackLayout layout; public float clearance; }
+        private struct ToolsContext { public TrackLayout layout; public float clearance; public Rng rng; public float3 up; public MeshBuilder bark; public MeshBuilder[] accents; }
     }
 }

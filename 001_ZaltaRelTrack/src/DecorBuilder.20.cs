@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using ZaltaRel.Core;
 using Unity.Mathematics;
 using UnityEngine;
-using Wildlife;
+using static ZaltaRel.Track.Wildlife;
 
 namespace ZaltaRel.Track
 {
@@ -19,7 +19,7 @@ namespace ZaltaRel.Track
             trunks.AddTube(
                 new List<float3> { position, position + up * (height * 0.5f) + lean * 0.1f, top },
                 new List<float> { 0.7f * scale, 0.5f * scale, 0.35f * scale },
-                sides: 7, length: 4f);
+                segments: 7, uvLength: 4f);
 
             // A branch that follows the lean.
             if (math.lengthsq(lean) > 1f)
@@ -31,7 +31,7 @@ namespace ZaltaRel.Track
                         top + lean * 0.9f + up * 0.8f
                     },
                     new List<float> { 0.3f * scale, 0.15f * scale },
-                    sides: 6, length: 2f);
+                    segments: 6, uvLength: 2f);
             }
 
             // Three in four crowns go to the first crown builder and the rest to the third; the
@@ -46,7 +46,7 @@ namespace ZaltaRel.Track
             target2.AddSphere(
                 top + up * (crown * 0.5f),
                 new float3(crown, crown * 0.75f, crown),
-                longitudeSegments: 10, latitudeSegments: 7);
+                segments: 10, rings: 7);
 
             // Three smaller spheres ring the main crown at 0.7 of its size out, each raised
             // between -0.5 and 1.5 units, for a clustered outline.
@@ -57,7 +57,7 @@ namespace ZaltaRel.Track
                     top + new float3(math.cos(angle), 0f, math.sin(angle)) * (crown * 0.7f)
                         + up * rng.Range(-0.5f, 1.5f),
                     new float3(crown * 0.6f, crown * 0.5f, crown * 0.6f),
-                    longitudeSegments: 8, latitudeSegments: 6);
+                    segments: 8, rings: 6);
             }
         }
 

@@ -33,6 +33,8 @@ namespace ZaltaRel.Track
             var banks = new MeshBuilder();
 
             var castle = layout.CastlePlan;
+            bool Clear(float3 p, float r) => IsClear(layout, clearance, p, r);
+            MeshBuilder Banner() => RandomBanner(banners, rng);
 
             // Extent of the circuit: its middle, its outer half-size, and the line
             // the walls keep beside the road.
@@ -281,7 +283,7 @@ namespace ZaltaRel.Track
             for (int i = 0; i < CitySkyline; i++)
             {
                 float a = rng.Range(0f, 2 * Mathf.PI), r = rng.Range(60f, city);
-                Puffs(clouds, rng, centre + new float3(Mathf.Cos(a) * r, rng.Range(75f, 110f), Mathf.Sin(a) * r), rng.Range(8f, 14f), rng.NextInt(3, 6));
+                Puffs(clouds, rng, centre + new float3(Mathf.Cos(a) * r, rng.Range(75f, 110f), Mathf.Sin(a) * r), rng.Range(8f, 14f), rng.NextInt(3, 6), 0f);
             }
 
             // Torches along the road, alternating sides, kept off structures.

@@ -18,6 +18,14 @@ namespace ZaltaRel.Track
             MeshBuilder foliage, MeshBuilder water, MeshBuilder banks, MeshBuilder flames)
         {
             var stoneUv = new float2(4f, 4f);
+            // The inner ring's gates open wall + 1.5m either side of their middle.
+            var ctx = new CanalContext { layout = layout, plan = plan, gap = wall + 1.5f, stoneUv = stoneUv,
+                stone = stone, wood = wood, water = water, banks = banks, banner = banner };
+            bool OnTrack(float3 p) => Reserved(p, ref ctx);
+            float3 Raise(float y) => Height(y);
+            void InnerWall(float2 from, float2 to, float2? gateAt) => WharfEdge(from, to, gateAt, ref ctx);
+            void Gatehouse(float2 at, float2 outward) => WharfGate(at, outward, ref ctx);
+            void MoatRun(float2 from, float2 to, float2 outward, float2? gateAt) => WharfShore(from, to, outward, gateAt, ref ctx);
             // Outer walls stand 1.3m above the plan height; the corner blocks over the track use
             // the plan height itself.
             var height = plan.Height + 1.3f;
@@ -90,7 +98,6 @@ namespace ZaltaRel.Track
             wood.AddBox(plan.World(southGate + new float2(0f, -0.4f)), new float3(11f, 7f, 0.4f), angle, new float2(2f, 2f));
 
             // The inner ring: walls, corner towers, gates and moat.
-            var gap = wall + 1.5f;
             var innerX = plan.InnerX;
             var innerZ = plan.InnerZ;
             InnerWall(new float2(-innerX, -innerZ), new float2(innerX, -innerZ), plan.SouthGate);
@@ -413,7 +420,7 @@ namespace ZaltaRel.Track
                 {
                     var at = Floor(layout, d, sign * (run.HalfOn(sign) - 1.3f - 0.8f));
                     wood.AddCylinder(at + Up * FloorHeight, 0.12f, TrackWallHeight, 6);
-                    flames.AddSphere(at + Up * (FloorHeight + TrackWallHeight + 0.25f), new float3(0.3f, 0.5f, 0.3f), sides: 8, rings: 6);
+                    flames.AddSphere(at + Up * (FloorHeight + TrackWallHeight + 0.25f), new float3(0.3f, 0.5f, 0.3f), segments: 8, rings: 6);
                 }
 
             return (keepAnchor, keepAnchor + Up * 21f, centrepiece + Up * 28f);

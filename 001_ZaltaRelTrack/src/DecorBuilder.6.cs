@@ -285,12 +285,13 @@ namespace ZaltaRel.Track
                 _ => min.x - 45
             };
             float far = 330;
+            var ctx = new ShoreContext { side = side, shore = shore, far = far, min = min, max = max, rng = rng, trunks = trunks, fronds = fronds };
 
             // Plan d'eau
-            float3 corner0 = At(0f, 0f, min, max, side, shore, far);
-            float3 corner1 = At(1f, 1f, min, max, side, shore, far);
-            // The water box is centered between the two opposite corners returned by At, and its
-            // top sits at 0.025 (-0.2 + 0.45/2), just above ground level.
+            float3 corner0 = ShorePoint(0f, 0f, ref ctx);
+            float3 corner1 = ShorePoint(1f, 1f, ref ctx);
+            // The water box is centered between the two opposite corners returned by ShorePoint, and
+            // its top sits at 0.025 (-0.2 + 0.45/2), just above ground level.
             water.AddBox(new float3((corner0.x + corner1.x) * 0.5f, -0.2f, (corner0.z + corner1.z) * 0.5f), new float3(corner1.x - corner0.x, 0.45f, corner1.z - corner0.z), 0, new float2(30, 30), float2.zero);
 
             // Direction vers le large
@@ -310,24 +311,24 @@ namespace ZaltaRel.Track
                 // The chance of keeping a palm falls from 0.85 at the clearance edge toward
                 // LakeChance once AlwaysLakeRoom past it, since saturate clamps the ratio to 0–1.
                 if (d < clearance
-                    || Elevation(spot, min, max, side, shore, far) > -4 // On ne plante pas dans le sable
+                    || ShoreLine(spot, ref ctx) > -4 // On ne plante pas dans le sable
                     || Blocked(spot, 3)
                     || rng.NextFloat() > lerp(0.85f, LakeChance, saturate((d - clearance) / AlwaysLakeRoom))
                     )
                 {
                     continue;
                 }
-                Palm(spot, rng.Range(0.85f, 1.35f), rng, trunks, fronds);
+                Palm(spot, rng.Range(0.85f, 1.35f), ref ctx);
             }
 
             // Décor côtier : paillotes ou parasols
             for (int i = 0; i < 60 * theme.DecorDensity; i++)
             {
                 float3 decor = Anywhere(layout, rng, 102);
-                // Elevation is called again on the second test; together the tests keep spots
+                // ShoreLine is called again on the second test; together the tests keep spots
                 // below -6, and 70% of those deeper than -90 are dropped.
-                if (Elevation(decor, min, max, side, shore, far) > -6
-                    || (Elevation(decor, min, max, side, shore, far) < -90 && rng.Chance(0.7f))
+                if (ShoreLine(decor, ref ctx) > -6
+                    || (ShoreLine(decor, ref ctx) < -90 && rng.Chance(0.7f))
                     )
                     continue;
 
@@ -367,11 +368,11 @@ namespace ZaltaRel.Track
             // Collines lointaines avec palmiers
             for (int p = 0; p < 7; p++)
             {
-                float3 city = At(rng.Range(0.1f, 0.9f), rng.Range(0.25f, 0.85f), min, max, side, shore, far);
+                float3 city = ShorePoint(rng.Range(0.1f, 0.9f), rng.Range(0.25f, 0.85f), ref ctx);
                 float r = rng.Range(18f, 45f);
                 islands.AddSphere(city + new float3(0, -r * 0.55f, 0), new float3(r, r * 0.7f, r * rng.Range(0.7f, 1.2f)), CitySkyline, 8);
                 for (int t = 0; t < rng.NextInt(1, 4); t++)
-                    Palm(city + new float3(rng.Range(-r, r) * 0.4f, r * 0.1f, rng.Range(-r, r) * 0.4f), rng.Range(1f, 1.5f), rng, trunks, fronds);
+                    Palm(city + new float3(rng.Range(-r, r) * 0.4f, r * 0.1f, rng.Range(-r, r) * 0.4f), rng.Range(1f, 1.5f), ref ctx);
             }
 
             // Bouées au large

@@ -385,7 +385,7 @@ namespace ZaltaRel.Track
                     // one blade to the next.
                     float3 along = new float3(math.cos(k * 1.7f), 0f, math.sin(k * 1.7f)) * 0.07f;
                     corals[9].AddTriangle(foot - along, foot + along,
-                        foot + up * height + away, doubleSided: true);
+                        foot + up * height + away, twoSided: true);
                 }
             }
 
@@ -430,7 +430,7 @@ namespace ZaltaRel.Track
                         float3 away = new float3(math.cos(l * 2.1f + phase), 0f,
                             math.sin(l * 2.1f + phase));
                         stems.AddTriangle(joint, joint + away * 1.6f + up * 1.2f,
-                            joint + up * 1.4f, doubleSided: true);
+                            joint + up * 1.4f, twoSided: true);
                     }
                 }
 
@@ -454,7 +454,7 @@ namespace ZaltaRel.Track
                 float3 along = Towards(layout, spotWreck);
                 // The hull is turned to the direction given by Towards, plus up to 30 degrees
                 // either way; the 22 degree roll tips it onto its side.
-                float turn = math.degrees(math.atan2(along.z, along.x)) + rng.Range(-30f, 30f);
+                float turn = math.degrees(math.atan2(along.x, along.z)) + rng.Range(-30f, 30f);
                 Transform wrecked = new GameObject("Épave").transform;
                 wrecked.SetParent(root, false);
                 wrecked.SetPositionAndRotation(spotWreck - up * 1.2f,
@@ -697,7 +697,7 @@ namespace ZaltaRel.Track
 
         /// <summary>A child transform carrying one mesh and one shared material.</summary>
         private static Transform Piece(
-            Transform parent, string name, Mesh mesh, Material material, Vector3 at,
+            Transform parent, string name, Mesh mesh, Material material, Vector3 at = default,
             bool shadows = false)
         {
             GameObject host = new GameObject(name);

@@ -91,7 +91,7 @@ namespace ZaltaRel.Track
                         at + up * height,
                     };
                     arches.AddTube(leg, new List<float> { bigness, bigness * 0.75f, bigness * 0.4f, 0.5f },
-                        sides: 6, twist: 8f, loop: new float3(rng.Range(-1f, 1f), 0f, 1f));
+                        segments: 6, uvLength: 8f, up: new float3(rng.Range(-1f, 1f), 0f, 1f));
                 }
                 else
                 {
@@ -131,7 +131,7 @@ namespace ZaltaRel.Track
                 float3 at = flower < 40 ? Near(0f, 50f) : Anywhere(layout, rng, 136f);
                 float big = rng.Range(2f, 6f);
                 if (!Free(at, big)) continue;
-                fog.AddSphere(at, new float3(big * 1.6f, big * 0.45f, big), sides: 10, rings: 6, angle: rng.Range(0f, 360f));
+                fog.AddSphere(at, new float3(big * 1.6f, big * 0.45f, big), segments: 10, rings: 6, yaw: rng.Range(0f, 360f));
             }
 
             // ---- Grandes flèches de glace coiffées d'une boule ----
@@ -141,8 +141,8 @@ namespace ZaltaRel.Track
                 if (layout.DistanceToCenterline(at) < clearance + 70f || Blocked(at, 20f)) continue;
                 float long_ = rng.Range(18f, 40f);
                 bergs.AddTube(new List<float3> { at - up * 2f, at + up * (long_ * 0.5f), at + up * long_ },
-                    new List<float> { 16f, 9f, 1f }, sides: 5, twist: 10f, loop: new float3(1f, 0f, 0.3f));
-                glass.AddSphere(at + up * (long_ * 0.82f), new float3(3f, 2f, 3f), sides: 6, rings: 4, angle: 0f);
+                    new List<float> { 16f, 9f, 1f }, segments: 5, uvLength: 10f, up: new float3(1f, 0f, 0.3f));
+                glass.AddSphere(at + up * (long_ * 0.82f), new float3(3f, 2f, 3f), segments: 6, rings: 4, yaw: 0f);
                 _blockers.Add((at.xz, 18f));
             }
 
@@ -190,7 +190,7 @@ namespace ZaltaRel.Track
                 {
                     for (int peg = -1; peg <= 1; peg += 2)
                     {
-                        metal.AddCylinder(base_ + across * (side * 3.5f) + facing * (peg * 2.5f), 0.25f, 3f, sides: 6);
+                        metal.AddCylinder(base_ + across * (side * 3.5f) + facing * (peg * 2.5f), 0.25f, 3f, segments: 6);
                     }
                 }
                 fabric.AddBox(base_ + up * 3f, new float3(9f, 4f, 6f), yaw, new float2(4f, 4f));
@@ -198,20 +198,20 @@ namespace ZaltaRel.Track
             }
 
             // Dôme posé sur son socle au bout de la rangée.
-            roofs.AddSphere(field + across * 22f + up * 6f, new float3(4.5f), sides: 14, rings: 9, angle: 0f);
-            metal.AddCylinder(field + across * 22f, 1f, 3.5f, sides: 10);
+            roofs.AddSphere(field + across * 22f + up * 6f, new float3(4.5f), segments: 14, rings: 9, yaw: 0f);
+            metal.AddCylinder(field + across * 22f, 1f, 3.5f, segments: 10);
             // Grand mât de l'autre côté.
-            metal.AddCylinder(field - across * 20f, 0.3f, 22f, sides: 6);
+            metal.AddCylinder(field - across * 20f, 0.3f, 22f, segments: 6);
             // Plots alignés en retrait.
             for (int plank = 0; plank < 3; plank++)
             {
-                metal.AddCylinder(field - across * (8f + plank * 4f) - facing * 9f, 1.6f, 3.2f, sides: 12);
+                metal.AddCylinder(field - across * (8f + plank * 4f) - facing * 9f, 1.6f, 3.2f, segments: 12);
             }
             // Rangée de lampes.
             for (int lamp = 0; lamp < 5; lamp++)
             {
                 float3 at = field + facing * 8f + across * (lamp * 3f - 6f);
-                metal.AddCylinder(at, 0.06f, 3f, sides: 4);
+                metal.AddCylinder(at, 0.06f, 3f, segments: 4);
                 fabric.AddBox(at + up * 2.4f + across * 0.45f, new float3(0.9f, 0.55f, 0.04f), yaw + 90f, new float2(1f, 1f));
             }
 
@@ -268,7 +268,7 @@ namespace ZaltaRel.Track
             stack.AddCylinder(new float3(0f, 15f, -14f), 1.8f, 7f);
             Piece(hull.transform, "Cheminée", stack.ToMesh("Cheminée"), Slot(theme.DecorSecondary, 13));
             var mast = new MeshBuilder();
-            mast.AddCylinder(new float3(0f, 18.5f, -3f), 0.25f, 8f, sides: 6);
+            mast.AddCylinder(new float3(0f, 18.5f, -3f), 0.25f, 8f, segments: 6);
             mast.AddCylinder(new float3(0f, 22f, -14f), 1.85f, 0.8f);
             Piece(hull.transform, "Mât", mast.ToMesh("Mât"), Slot(theme.DecorSecondary, 14), shadows: false);
 
@@ -286,12 +286,12 @@ namespace ZaltaRel.Track
                 float3 at = AnimalSpot(layout, rng, clearance, 4f, 30f);
                 if (layout.DistanceToCenterline(at) < clearance + 4f || Blocked(at, 5f)) continue;
                 float big = rng.Range(2.4f, 3.2f);
-                domes.AddSphere(at, new float3(big, big * 0.95f, big), sides: 14, rings: 8, angle: 0f);
+                domes.AddSphere(at, new float3(big, big * 0.95f, big), segments: 14, rings: 8, yaw: 0f);
                 float3 face = Towards(layout, at);
                 // The entrance sits just past the dome wall, along the direction Towards returns,
                 // and is turned to match it.
-                domes.AddSphere(at + face * (big + 0.4f), new float3(0.9f, 0.9f, 1.4f), sides: 10, rings: 6,
-                    angle: degrees(atan2(face.x, face.z)));
+                domes.AddSphere(at + face * (big + 0.4f), new float3(0.9f, 0.9f, 1.4f), segments: 10, rings: 6,
+                    yaw: degrees(atan2(face.x, face.z)));
                 _blockers.Add((at.xz, big + 3f));
                 placed++;
             }
@@ -376,8 +376,8 @@ namespace ZaltaRel.Track
                     if (rng.Chance(0.18f))
                     {
                         float3 chick = spot + new float3(rng.Range(-0.6f, 0.6f), 0f, rng.Range(-0.6f, 0.6f));
-                        chicks.AddSphere(chick + up * 0.32f, new float3(0.22f, 0.3f, 0.22f), sides: 8, rings: 6, angle: 0f);
-                        chicks.AddSphere(chick + up * 0.68f, new float3(0.14f), sides: 8, rings: 5, angle: 0f);
+                        chicks.AddSphere(chick + up * 0.32f, new float3(0.22f, 0.3f, 0.22f), segments: 8, rings: 6, yaw: 0f);
+                        chicks.AddSphere(chick + up * 0.68f, new float3(0.14f), segments: 8, rings: 5, yaw: 0f);
                     }
                 }
                 var colony = new GameObject("Colonie de manchots").transform;
@@ -407,7 +407,7 @@ namespace ZaltaRel.Track
                     // a file.
                     own.Phase += walker * 0.07f;    // ils ne marchent pas au même pas
                     life.AddMover(part, own);
-                    life.AddFlap(part.GetChild(0), Vector3.forward, amplitude: 9f, speed: 1.6f, phase: walker * 0.31f);
+                    life.AddFlap(part.GetChild(0), Vector3.forward, degrees: 9f, hertz: 1.6f, phase: walker * 0.31f);
                 }
             }
             // Glissades sur le ventre : des manchots couchés qui filent vite sur leur boucle.
@@ -421,7 +421,7 @@ namespace ZaltaRel.Track
                 flop.localRotation = Quaternion.Euler(80f, 0f, 0f);
                 flop.localPosition = new Vector3(0f, 0.3f, 0.5f);
                 life.AddMover(belly, speedway.Value);
-                life.AddFlap(flop, Vector3.up, amplitude: 6f, speed: 0.8f, phase: rng.Range(0f, 1f));
+                life.AddFlap(flop, Vector3.up, degrees: 6f, hertz: 0.8f, phase: rng.Range(0f, 1f));
             }
 
             // Phoques couchés sur la glace, la tête se dresse de temps en temps.
@@ -444,7 +444,7 @@ namespace ZaltaRel.Track
                     new Vector3(0f, 0.4f, 0.85f));
                 // The negative amplitude turns the head the other way, so it rises instead of
                 // dipping.
-                life.AddFlap(skull, Vector3.right, amplitude: -14f, speed: 0.15f, phase: rng.Range(0f, 1f));
+                life.AddFlap(skull, Vector3.right, degrees: -14f, hertz: 0.15f, phase: rng.Range(0f, 1f));
                 _blockers.Add((at.xz, 3f));
             }
 
@@ -459,7 +459,7 @@ namespace ZaltaRel.Track
                     shape.SetParent(life.transform, false);
                     var body = new MeshBuilder();
                     body.AddEllipsoid(float3.zero, new float3(0.9f, 0.9f, 3.2f), quaternion.identity, 12, 7);
-                    body.AddTriangle(new float3(0f, 0.7f, 0.2f), new float3(0f, 2.6f, -0.6f), new float3(0f, 0.7f, -1f), doubleSided: true);
+                    body.AddTriangle(new float3(0f, 0.7f, 0.2f), new float3(0f, 2.6f, -0.6f), new float3(0f, 0.7f, -1f), twoSided: true);
                     Piece(shape.transform, "Corps", body.ToMesh("Orque"), Slot(theme.DecorSecondary, 5), shadows: false);
                     var spots = new MeshBuilder();
                     spots.AddEllipsoid(new float3(0.55f, 0.35f, 1.6f), new float3(0.38f, 0.22f, 0.5f), quaternion.identity, 8, 5);
@@ -490,8 +490,8 @@ namespace ZaltaRel.Track
                 var snout = new MeshBuilder();
                 snout.AddSphere(new float3(0f, 1.2f, 2f), new float3(0.08f), 6, 4, 0f);
                 Piece(walk.transform, "Truffe", snout.ToMesh("Truffe"), Slot(theme.DecorSecondary, 14), shadows: false);
-                Legs(life, walk.transform, coat, null, hip: 0.42f, knee: 0.8f, foot: -0.8f,
-                    forwards: 0.85f, backwards: 0.85f, span: 0.2f, speed: 1.1f, cycles: 1f);
+                Legs(life, walk.transform, coat, null, halfWidth: 0.42f, front: 0.8f, rear: -0.8f,
+                    hipHeight: 0.85f, length: 0.85f, radius: 0.2f, speed: 1.1f, stride: 1f);
                 life.AddMover(walk.transform, bear.Value);
             }
         }
