@@ -4,6 +4,7 @@ using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
 using static Unity.Mathematics.math;
+using float2 = Unity.Mathematics.float2;
 
 namespace ZaltaRel.Track
 {
