@@ -2,6 +2,7 @@
 // fields (not properties, not [NonSerialized]): numbers, bools, strings, enums (as numbers; names
 // are read too), arrays and List<T>, nested [Serializable] classes and structs, Unity's value
 // types. Missing JSON keys leave fields as they are; null nested objects are written as empty ones.
+// An engine object given by name reads as its blank placeholder (see Placeholders.cs).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -104,7 +105,7 @@ namespace UnityEngine
                     foreach (JsonElement item in v.EnumerateArray()) list.Add(ReadValue(item, et, null, depth + 1));
                 return list;
             }
-            if (typeof(Object).IsAssignableFrom(type)) return current;
+            if (typeof(Object).IsAssignableFrom(type)) return v.ValueKind == JsonValueKind.String ? Resources.Placeholder(v.GetString(), type) : current;
             object obj = current ?? Activator.CreateInstance(type, true);
             return ReadObject(v, obj, depth);
         }
