@@ -351,11 +351,11 @@ namespace ZaltaRel.Track
             var inland = 290f;
             var lo = new float2(min.x - inland, min.y - inland);
             var hi = new float2(max.x + inland, max.y + inland);
+            var ground = new CityGroundContext { side = side, quay = quay, lo = lo, hi = hi };
 
             // Water over the whole coastal band
             var basin = new MeshBuilder();
-            // Opposite corners of the coastal band; coast folds the cross coordinate around the
-            // quay, so both land on the water side.
+            // Opposite corners of the water beyond the quay, out to the band's edge.
             var a = coast(0, 0); var b = coast(1, 1);
             basin.AddBox(new float3((a.x + b.x) * 0.5f, -0.2f, (a.z + b.z) * 0.5f), new float3(b.x - a.x, 0.45f, b.z - a.z), 0, new float2(20, 20));
             var water2 = theme.Water;
@@ -431,21 +431,11 @@ namespace ZaltaRel.Track
             Emit(root, "Lampes", lamps, theme.DecorLight, ShadowCastingMode.Off);
             Emit(root, "Feux d'obstacle", beacons, Slot(theme.DecorSecondary, 3), ShadowCastingMode.Off);
 
-            // Signed distance to the edge of the band nearest along its shorter axis; negative
-            // means inland, the more so the deeper.
-            float coastal(float3 v)
-                => math.min(v.x - lo.x, hi.x - v.x) < math.min(v.z - lo.y, hi.y - v.z)
-                    ? math.max(math.max(abs(v.x - lo.x), abs(v.x - hi.x)) - (hi.x - lo.x) * 0.5f,
-                          math.max(lo.y - v.z, v.z - hi.y))
-                    : math.max(math.max(abs(v.z - lo.y), abs(v.z - hi.y)) - (hi.y - lo.y) * 0.5f,
-                          math.max(lo.x - v.x, v.x - hi.x));
+            // Signed distance past the quay line; negative means inland, the more so the deeper.
+            float coastal(float3 v) => CityGroundZ(v, ref ground);
 
-            // t runs along the quay and s across it; the cross coordinate is mirrored about the
-            // quay so the result always lies on the sea side.
-            float3 coast(float t, float s)
-                => side < 2
-                    ? new float3(lerp(lo.x, hi.x, t), 0, quay - abs(lerp(lo.y, hi.y, s) - quay))
-                    : new float3(quay - abs(lerp(lo.x, hi.x, t) - quay), 0, lerp(lo.y, hi.y, s));
+            // t runs along the quay and s across the water, from the quay out to the band's edge.
+            float3 coast(float t, float s) => CityGroundAt(t, s, ref ground);
         }
     }
 }
