@@ -32,9 +32,9 @@ public enum RoadSpecial
 }
 
 /// <summary>
-/// Without a None member, a default TunnelStyle is Hill.
+/// Without a None member, a default TunnelStyle is Hill. Arch is the same round shell.
 /// </summary>
-public enum TunnelStyle { Hill, Block, Tent, Gates }
+public enum TunnelStyle { Hill, Block, Tent, Gates, Arch = Hill }
 
 /// <summary>Dry, Cherries, Volcano and Autumn are the race's names for None, Petals, Embers and Leaves.</summary>
 public enum Weather { None, Snow, Rain, Petals, Embers, Leaves, Dry = None, Cherries = Petals, Volcano = Embers, Autumn = Leaves }
