@@ -23,8 +23,6 @@ namespace ZaltaRel.Race
         private const float Health = 100f;
         /// <summary>A placed car starts this far above the road and settles on its wheels.</summary>
         private const float SpawnLift = 0.6f;
-        /// <summary>The pole sits this far behind the line, and each later slot this much further.</summary>
-        private const float GridLead = 6f, GridGap = 4f;
         private const float BoostPadSeconds = 1.2f;
         /// <summary>Must stay equal to RoadObjectPlanner.BumperRadius.</summary>
         private const float BumperRadius = 3.6f;
@@ -340,14 +338,13 @@ namespace ZaltaRel.Race
             return BotItemPolicy.Decide(Items, me, _combatants, reaction, trait);
         }
 
-        /// <summary>Two staggered columns behind the start line, facing the way of the race.</summary>
+        /// <summary>The layout's grid slot, facing the way of the race.</summary>
         private void GridPose(int slot, out float3 position, out quaternion rotation)
         {
-            float d = -GridLead - slot * GridGap;
-            float lateral = (slot % 2 == 0 ? -1f : 1f) * Layout.Width * 0.22f;
-            float3 tangent = Layout.TangentAt(d);
-            position = Layout.PositionAt(d) + math.normalizesafe(math.cross(Up, tangent)) * lateral + Up * SpawnLift;
-            rotation = quaternion.LookRotation(tangent, Up);
+            int hint = -1;
+            float3 spot = Layout.Grid[slot % Layout.Grid.Count];
+            position = spot + Up * SpawnLift;
+            rotation = quaternion.LookRotation(Layout.TangentAt(Layout.Project(spot, ref hint)), Up);
         }
 
         // --- Race ----------------------------------------------------------------
@@ -493,9 +490,12 @@ namespace ZaltaRel.Race
             {
                 var o = objects[i];
                 if (o.Kind != RoadObjectKind.Impact) continue;
-                var (epoch, _) = o.ImpactAt(now);
-                if (epoch < 0 || (_impacts.TryGetValue(i, out int last) && last == epoch)) continue;
+                var (epoch, since) = o.ImpactAt(now);
+                bool seen = _impacts.TryGetValue(i, out int last);
+                if (epoch < 0 || (seen && last == epoch)) continue;
                 _impacts[i] = epoch;
+                // A landing already old when first seen has landed before the race: it throws nobody.
+                if (!seen && since > 0.5f) continue;
                 float3 at = Layout.PositionAt(o.Middle) + math.normalizesafe(math.cross(Up, Layout.TangentAt(o.Middle))) * o.Center;
                 ImpactLanded?.Invoke(at);
                 foreach (var binding in _bindings)
