@@ -397,6 +397,8 @@ namespace ZaltaRel.Race
             binding.Vehicle.SetSurface(surface);
             if (!driving || progress.Finished) return;
             Specials(binding, state, d, lateral, right, tangent, now);
+            // A bot goes round an island by the lane beside it.
+            if (binding.Bot != null) binding.PassingLane = BesideIsland(d, lateral, 40f);
 
             var id = binding.Participant.Id;
             float speed = math.length(state.Velocity);
@@ -434,6 +436,16 @@ namespace ZaltaRel.Race
                 if (d >= patch.Start && d <= patch.End && lateral >= patch.From && lateral <= patch.To)
                     return TrackSurface.Ice;
             return TrackSurface.Road;
+        }
+
+        /// <summary>The middle of the lane beside an island at d or this far ahead, on the car's side; null without one.</summary>
+        private float? BesideIsland(float d, float lateral, float ahead)
+        {
+            float half = Layout.Width * 0.5f;
+            foreach (var o in Layout.RoadObjects)
+                if (o.Kind == RoadObjectKind.Island && d >= o.Start - ahead && d <= o.End + 5f)
+                    return lateral >= o.Center ? (o.To + half) * 0.5f : (o.From - half) * 0.5f;
+            return null;
         }
 
         /// <summary>Boost pads, bumpers and flippers under or beside a car.</summary>
@@ -508,12 +520,19 @@ namespace ZaltaRel.Race
             }
         }
 
-        /// <summary>Puts a car back on the middle of the road, where it left it or at a given distance.</summary>
+        /// <summary>
+        /// Puts a car back on the middle of the road (beside an island, on its side), where it left
+        /// it or at a given distance.
+        /// </summary>
         private void Respawn(ParticipantBinding binding, RespawnReason reason, float? at = null)
         {
             int hint = -1;
-            float d = at ?? Layout.Project(binding.Vehicle.State.Position, ref hint);
-            binding.Vehicle.Teleport(Layout.PositionAt(d) + Up * SpawnLift, quaternion.LookRotation(Layout.TangentAt(d), Up));
+            float3 position = binding.Vehicle.State.Position;
+            float d = at ?? Layout.Project(position, ref hint);
+            float3 tangent = Layout.TangentAt(d);
+            float3 right = math.normalizesafe(math.cross(Up, tangent));
+            float lateral = BesideIsland(d, math.dot(position - Layout.PositionAt(d), right), 10f) ?? 0f;
+            binding.Vehicle.Teleport(Layout.PositionAt(d) + right * lateral + Up * SpawnLift, quaternion.LookRotation(tangent, Up));
             binding.OutOfBoundsTime = binding.MissedTime = binding.WrongWayTime = binding.SlowTime = 0f;
             binding.Stall.Reset();
             binding.HumanStall.Reset();
