@@ -3,9 +3,13 @@ using System;
 namespace ZaltaRel.Core
 {
     /// <summary>Surface sous la voiture.</summary>
-    public enum TrackSurface { Road, Shoulder, OutOfBounds, Ice, Lava }
+    /// <summary>
+    /// Asphalt is the road; OffRoad and DirtRoad are the ground off the track; GripMark is the
+    /// marked shoulder.
+    /// </summary>
+    public enum TrackSurface { Road, Shoulder, OutOfBounds, Ice, Lava, Asphalt = Road, OffRoad = OutOfBounds, DirtRoad = OutOfBounds, GripMark = Shoulder }
 
-    public enum ParticipantKind { LocalHuman, RemoteHuman, Bot }
+    public enum ParticipantKind { LocalHuman, RemoteHuman, Bot, Local = LocalHuman }
 
     /// <summary>
     /// Stored as a byte, so existing member values must not be renumbered once serialized.
@@ -14,11 +18,16 @@ namespace ZaltaRel.Core
     {
         Armor, Riposte, BoxMagnet, Dodge, Scavenger,
         Rebound,
+        // Other names of the same mods, so the mask keeps its six bits.
+        Armour = Armor, Revenge = Riposte, XRay = BoxMagnet, Evasion = Dodge, BlitzRecover = Rebound,
     }
 
     public enum PartKind { Engine, Wheels }
 
-    public enum RoadObjectKind : byte { BoostPad, Ramp, Puddle, Island, Obstacles, Cow, DataLane, Impact, Ball, Marbles, Dominoes, Bumper, Flipper }
+    /// <summary>
+    /// Structure is the island splitting the road; Shoulder is the boost pad in the lane beside it.
+    /// </summary>
+    public enum RoadObjectKind : byte { BoostPad, Ramp, Puddle, Island, Obstacles, Cow, DataLane, Impact, Ball, Marbles, Dominoes, Bumper, Flipper, Structure = Island, Shoulder = BoostPad }
 
     public enum PuddleEffect : byte
     {
@@ -52,9 +61,11 @@ namespace ZaltaRel.Core
         LightBar = 2,
         Stripes = 4,
         Underglow = 8,
+        Rails = LightBar,
+        GlowUnder = Underglow,
     }
 
-    public enum BotTrait { Steady, Speedster, Drifter, Brawler, Careful, Prankster }
+    public enum BotTrait { Steady, Speedster, Drifter, Brawler, Careful, Prankster, Balanced = Steady, Fast = Speedster, Rough = Brawler, Caution = Careful }
 
     public enum EventKind { Race, TimeTrial, Duel, ImposedCar, NoWeapons }
 
@@ -75,5 +86,11 @@ namespace ZaltaRel.Core
         Smoke,
         StickyBomb,
         Magnet,
+        // Short names of the same items (values 1..8 are the Loadout's level bits).
+        Rocket = Rockets, Bolt = LeaderBolt, Sticky = StickyBomb,
+        // The bots' item rules name the items by what they do: Tackle throws the sticky bomb at
+        // the car ahead, Rifle shoots rockets down a near-straight line, Tesla is the shockwave,
+        // Shell the shield, Wrench the repair, Oil the smoke left behind.
+        Tackle = StickyBomb, Rifle = Rockets, Tesla = Shockwave, Shell = Shield, Wrench = Repair, Oil = Smoke,
     }
 }

@@ -1,6 +1,7 @@
 using ZaltaRel.Core;
 using Unity.Mathematics;
 using UnityEngine;
+using SurfaceType = ZaltaRel.Core.TrackSurface;
 
 namespace ZaltaRel.Presentation
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using ZaltaRel.Core;
+using KitFeature = ZaltaRel.Core.BossKit;
 
 namespace ZaltaRel.Vehicles
 {

@@ -13,5 +13,8 @@ namespace ZaltaRel.Weapons
         /// Ordered by how severe the outcome is; code that compares them relies on this order.
         /// </summary>
         KnockedOut = 3,
+        /// <summary>Same outcomes under the names the weapons and the recorder use.</summary>
+        None = Ignored,
+        Deflected = Blocked,
     }
 }
