@@ -3,10 +3,8 @@ using System;
 namespace ZaltaRel.Core
 {
     /// <summary>Surface sous la voiture.</summary>
-    /// <summary>
-    /// Asphalt is the road; OffRoad and DirtRoad are the ground off the track; GripMark is the
-    /// marked shoulder.
-    /// </summary>
+    // Asphalt is the road; OffRoad and DirtRoad are the ground off the track; GripMark is the
+    // marked shoulder.
     public enum TrackSurface { Road, Shoulder, OutOfBounds, Ice, Lava, Asphalt = Road, OffRoad = OutOfBounds, DirtRoad = OutOfBounds, GripMark = Shoulder }
 
     public enum ParticipantKind { LocalHuman, RemoteHuman, Bot, Local = LocalHuman }
@@ -25,14 +23,26 @@ namespace ZaltaRel.Core
     public enum PartKind { Engine, Wheels }
 
     /// <summary>
-    /// Structure is the island splitting the road; Shoulder is the boost pad in the lane beside it.
+    /// SteelBall comes after the first values so none of them is renumbered; the other names
+    /// after it are the same values under the names the planner and builders use. Structure is
+    /// the island splitting the road; Shoulder is the boost pad in the lane beside it.
     /// </summary>
-    public enum RoadObjectKind : byte { BoostPad, Ramp, Puddle, Island, Obstacles, Cow, DataLane, Impact, Ball, Marbles, Dominoes, Bumper, Flipper, Structure = Island, Shoulder = BoostPad }
+    public enum RoadObjectKind : byte
+    {
+        BoostPad, Ramp, Puddle, Island, Obstacles, Cow, DataLane, Impact, Ball, Marbles, Dominoes, Bumper, Flipper,
+        SteelBall,
+        SpeedPad = BoostPad, Boost = BoostPad, Obstacle = Obstacles, Creature = Cow, Flippers = Flipper,
+        Structure = Island, Shoulder = BoostPad,
+    }
 
     public enum PuddleEffect : byte
     {
         Slippery,
         Slow,
+        // Added after the first two so they keep their values; None is therefore not zero.
+        Splash,
+        Vertical,
+        None,
     }
 
     public enum RacePhase { Lobby, Loading, Countdown, Racing, Finishing, Results }
@@ -48,7 +58,16 @@ namespace ZaltaRel.Core
 
     public enum ReplayEventKind : byte { Hit, KnockOut, Overtake, Jump, Drift, Finish }
 
-    public enum TrackFeatureKind : byte { Overpass, RiverBridge, Tunnel }
+    /// <summary>
+    /// River and Water are the river bridge (the feature that carries the river's path);
+    /// Structure is the overpass.
+    /// </summary>
+    public enum TrackFeatureKind : byte
+    {
+        Overpass, RiverBridge, Tunnel,
+        Chicane, Turn,
+        River = RiverBridge, Water = RiverBridge, Structure = Overpass,
+    }
 
     /// <summary>
     /// Values are distinct bits, so a kit may combine several parts, e.g. Spoiler | Stripes = 5.
