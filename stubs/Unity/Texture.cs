@@ -67,7 +67,7 @@ namespace UnityEngine
         public Color32[] GetPixels32() => Array.ConvertAll(m_Pixels, c => (Color32)c);
 
         public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false)
+        public void Apply(bool generateMipMaps, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) isReadable = false;
         }
