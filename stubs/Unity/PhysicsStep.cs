@@ -16,7 +16,11 @@ namespace UnityEngine
     public static partial class EngineLoop
     {
         static partial void StepPhysics(float dt) => PhysicsWorld.Step(dt);
-        static partial void ResetPhysics() => Physics.gravity = new Vector3(0f, -9.81f, 0f);
+        static partial void ResetPhysics()
+        {
+            Physics.gravity = new Vector3(0f, -9.81f, 0f);
+            PhysicsWorld.s_Touching.Clear();
+        }
     }
 
     public partial class Rigidbody
@@ -127,7 +131,7 @@ namespace UnityEngine
         }
 
         // The pairs in contact at the last step, to tell OnCollisionEnter from OnCollisionStay.
-        static HashSet<(Collider, Collider)> s_Touching = new(), s_TouchingNow = new();
+        internal static HashSet<(Collider, Collider)> s_Touching = new(), s_TouchingNow = new();
         // Closer than this, two colliders count as touching though not overlapping.
         const float ContactMargin = 0.02f;
         // Seconds at rest before a body sleeps.
