@@ -118,7 +118,7 @@ namespace ZaltaRel.UI
             {
                 // A standing with no binding still gets a line, with a blank name and white text.
                 var participant = _director.BindingOf(p.Id)?.Participant;
-                var color = participant != null && participant.Kind == ParticipantKind.LocalPlayer
+                var color = participant != null && participant.Kind == ParticipantKind.LocalHuman
                     ? "#FF52A0"
                     : "#FFFFFF";
                 return $"<color={color}>{p.Rank}. {participant?.DisplayName}</color>";

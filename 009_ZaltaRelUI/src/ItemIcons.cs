@@ -38,15 +38,15 @@ namespace ZaltaRel.UI
             switch (item)
             {
                 // The missile mark is a rocket: body, nose, fins and a flame at the tail.
-                case ItemType.SingleMissile: Missile(p, 0.50f, 0.50f, 1.00f, new Color(1.00f, 0.30f, 0.35f)); break;
+                case ItemType.Missile: Missile(p, 0.50f, 0.50f, 1.00f, new Color(1.00f, 0.30f, 0.35f)); break;
                 // Three rockets at 0.55 scale in a staggered row, the middle one raised, all
                 // sharing one colour.
-                case ItemType.TripleMissile:
+                case ItemType.Rockets:
                     Missile(p, 0.27f, 0.42f, 0.55f, new Color(1.00f, 0.55f, 0.20f));
                     Missile(p, 0.50f, 0.58f, 0.55f, new Color(1.00f, 0.55f, 0.20f));
                     Missile(p, 0.73f, 0.42f, 0.55f, new Color(1.00f, 0.55f, 0.20f));
                     break;
-                case ItemType.Bomb:
+                case ItemType.Mine:
                     // Eight spikes 45° apart, each a triangle reaching 0.36 from the centre with
                     // base corners ±0.35 rad off the axis at 0.22.
                     for (int i = 0; i < 8; i++)
@@ -64,36 +64,36 @@ namespace ZaltaRel.UI
                     // Half-transparent white, so it reads as a highlight over the body.
                     p.Circle(0.38f, 0.57f, 0.05f, new Color(1, 1, 1, 0.45f));
                     break;
-                case ItemType.ElectricMine:
+                case ItemType.Shockwave:
                     // Rings get more opaque and thicker towards the centre.
                     p.Ring(0.5f, 0.5f, 0.42f, 0.05f, new Color(0.30f, 0.90f, 1.00f, 0.55f));
                     p.Ring(0.5f, 0.5f, 0.30f, 0.06f, new Color(0.30f, 0.90f, 1.00f, 0.8f));
                     p.Ring(0.5f, 0.5f, 0.17f, 0.07f, new Color(0.45f, 0.95f, 1.00f));
                     p.Circle(0.5f, 0.5f, 0.07f, Color.white);
                     break;
-                case ItemType.EnergyShield:
+                case ItemType.Shield:
                     p.Circle(0.5f, 0.5f, 0.40f, new Color(0.30f, 0.75f, 1.00f, 0.35f));
                     p.Ring(0.5f, 0.5f, 0.40f, 0.06f, new Color(0.45f, 0.85f, 1.00f));
                     p.Ring(0.5f, 0.5f, 0.28f, 0.03f, new Color(0.70f, 0.95f, 1.00f, 0.6f));
                     p.Circle(0.38f, 0.63f, 0.08f, new Color(1, 1, 1, 0.8f));
                     break;
-                case ItemType.Teleport:
+                case ItemType.Nitro:
                     p.Polygon(new Color(1.00f, 0.45f, 0.10f), P(0.50f, 0.95f), P(0.75f, 0.45f), P(0.68f, 0.22f), P(0.50f, 0.10f), P(0.32f, 0.22f), P(0.25f, 0.45f));
                     p.Circle(0.5f, 0.32f, 0.22f, new Color(1.00f, 0.45f, 0.10f));
                     p.Polygon(new Color(1.00f, 0.85f, 0.25f), P(0.5f, 0.68f), P(0.63f, 0.35f), P(0.5f, 0.17f), P(0.37f, 0.35f));
                     p.Circle(0.5f, 0.30f, 0.12f, new Color(1.00f, 0.95f, 0.60f));
                     break;
-                case ItemType.BlazingFinale:
+                case ItemType.LeaderBolt:
                     p.Polygon(new Color(1.00f, 0.85f, 0.15f), P(0.6f, 0.95f), P(0.25f, 0.45f), P(0.48f, 0.45f), P(0.38f, 0.05f), P(0.78f, 0.58f), P(0.54f, 0.58f));
                     p.Polygon(new Color(1, 1, 0.75f), P(0.57f, 0.83f), P(0.37f, 0.52f), P(0.50f, 0.52f));
                     break;
-                case ItemType.Shower:
+                case ItemType.Smoke:
                     p.Circle(0.36f, 0.58f, 0.20f, new Color(0.62f, 0.60f, 0.70f));
                     p.Circle(0.60f, 0.66f, 0.24f, new Color(0.75f, 0.72f, 0.82f));
                     p.Circle(0.66f, 0.42f, 0.18f, new Color(0.55f, 0.52f, 0.62f));
                     p.Capsule(P(0.2f, 0.2f), P(0.42f, 0.32f), 0.09f, new Color(0.35f, 0.75f, 0.40f));
                     break;
-                case ItemType.OilSlick:
+                case ItemType.StickyBomb:
                     p.Circle(0.48f, 0.44f, 0.30f, new Color(0.18f, 0.16f, 0.22f));
                     p.Capsule(P(0.66f, 0.68f), P(0.78f, 0.84f), 0.05f, new Color(0.75f, 0.60f, 0.40f));
                     p.Circle(0.8f, 0.87f, 0.07f, new Color(1.00f, 0.75f, 0.20f));
@@ -101,7 +101,7 @@ namespace ZaltaRel.UI
                     p.Circle(0.52f, 0.18f, 0.08f, new Color(1.00f, 0.32f, 0.62f));
                     p.Circle(0.38f, 0.56f, 0.06f, new Color(1, 1, 1, 0.5f));
                     break;
-                case ItemType.HeartBeats:
+                case ItemType.Magnet:
                     // Angles 180° to 360° give the lower half of a ring, which joins the two
                     // upright capsules at y 0.55.
                     p.Arc(0.50f, 0.55f, 0.24f, 0.13f, 180f, 360f, new Color(0.95f, 0.22f, 0.25f));
@@ -111,7 +111,7 @@ namespace ZaltaRel.UI
                     p.Box(0.26f, 0.84f, 0.13f, 0.08f, 0.01f, Color.white);
                     p.Box(0.74f, 0.84f, 0.13f, 0.08f, 0.01f, Color.white);
                     break;
-                case ItemType.NicelyDone:
+                case ItemType.Repair:
                     p.Circle(0.5f, 0.5f, 0.42f, Color.white);
                     // A plus sign on the white disc.
                     p.Polygon(new Color(0.25f, 0.85f, 0.40f),

@@ -125,13 +125,13 @@ namespace ZaltaRel.UI
                     glyph.preserveAspect = true;
                 }
 
-                UiFactory.Text("Libellé", panel.transform, options[index].label, 40f,
+                var label = UiFactory.Text("Libellé", panel.transform, options[index].label, 40f,
                     TextAlignmentOptions.Center,
                     new Vector2(icon != UiIcon.None ? 0.15f : 0f, 0f), new Vector2(icon != UiIcon.None ? 0.85f : 1f, 1f));
 
-                // This finds the first text under the panel, which is the label because the icon
-                // is an image, not text.
-                _options.Add((panel, panel.GetComponentInChildren<TextMeshProUGUI>(), options[index].action));
+                // The label made here is kept: on touch the button already holds its own empty
+                // label, which a search under the panel would find first.
+                _options.Add((panel, label, options[index].action));
             }
 
             _subtitle.text = subtitle ?? "";

@@ -457,7 +457,7 @@ namespace ZaltaRel.UI
             int countdown = flow.CountdownRemainingTicks(_director.Tick);
             if (flow.Phase == RacePhase.Countdown)
                 _center.text = Mathf.CeilToInt(_director.TicksToSeconds(countdown)).ToString();
-            else if (flow.Phase == RacePhase.Running && _director.Tick - flow.StartTick < RaceDirector.SecondsToTicks(1f) && laps > 0)
+            else if (flow.Phase == RacePhase.Racing && _director.Tick - flow.StartTick < RaceDirector.SecondsToTicks(1f) && laps > 0)
                 _center.text = "Partez !";
             else
                 _center.text = "";
@@ -482,7 +482,7 @@ namespace ZaltaRel.UI
                     + (flow.Phase == RacePhase.Finishing ? "\n<size=60%>Les autres arrivent… " + FinishCountdown(flow) + "</size>" : "");
             else if (local != null && _players.LeaveProgress(local) > 0f)
                 _message.text = "Maintiens pour quitter…";
-            else if ((flow.Phase == RacePhase.Countdown || (flow.Phase == RacePhase.Running && _director.Tick - flow.StartTick < RaceDirector.SecondsToTicks(BossMessageSeconds))) && _director.Boss is { } boss && _director.NemesisOf(participant.Id) is { } nemesis)
+            else if ((flow.Phase == RacePhase.Countdown || (flow.Phase == RacePhase.Racing && _director.Tick - flow.StartTick < RaceDirector.SecondsToTicks(BossMessageSeconds))) && _director.Boss is { } boss && _director.NemesisOf(participant.Id) is { } nemesis)
             {
                 // The boss introduces itself on the start grid and at the green
                 // flag: name, then its taunt on a second line. In the final it
@@ -543,7 +543,7 @@ namespace ZaltaRel.UI
             }
 
             var standings = _director.Progress.Standings;
-            if (mine == null || mine.Finished || laps <= 0 || _director.Flow.Phase != RacePhase.Running
+            if (mine == null || mine.Finished || laps <= 0 || _director.Flow.Phase != RacePhase.Racing
                 || standings.Count < 2)
             {
                 _standings.text = "";

@@ -397,7 +397,7 @@ namespace ZaltaRel.UI
                 if (earned)
                 {
                     StarsRevealed++;
-                    _audio?.Play(UiSound.Nav);
+                    _audio?.Play(UiSound.Star);
                     yield return Pop(_stars[i].rectTransform, from: 2.2f, seconds: 0.25f);
                     yield return Wait(0.15f);
                 }
@@ -406,7 +406,7 @@ namespace ZaltaRel.UI
             if (reward.Unlocks.Count == 0) yield break;
             yield return Wait(0.3f);
             _unlockCard.gameObject.SetActive(true);
-            _audio?.Play(UiSound.Nitro);
+            _audio?.Play(UiSound.Unlock);
             yield return Pop(_unlockCard, 0.6f, 0.3f);
         }
 
@@ -446,7 +446,7 @@ namespace ZaltaRel.UI
             {
                 var participant = director.BindingOf(progress.Id)?.Participant;
                 float? time = director.FinishTime(progress.Id);
-                string color = participant != null && participant.Kind == ZaltaRel.Core.ParticipantKind.Player
+                string color = participant != null && participant.Kind == ZaltaRel.Core.ParticipantKind.LocalHuman
                     ? "#FF52A0" : "#FFFFFF";
 
                 string status = director.IsBoss(progress.Id) ? " <size=70%><color=#FFD040>BOSS</color></size>" : "";

@@ -196,7 +196,7 @@ namespace ZaltaRel.UI
         }
 
         /// <summary>Arrondit les coins d'une image selon le rayon voulu.</summary>
-        public static Image Round(Image image, float radius = 22f)
+        public static Image Round(this Image image, float radius = 22f)
         {
             image.sprite = RoundedSprite;
             image.type = Image.Type.Sliced;

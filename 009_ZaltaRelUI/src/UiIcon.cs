@@ -36,5 +36,15 @@ namespace ZaltaRel.UI
         Star = 28,
         Workshop = 29,
         Bug = 30,
+        Trophy = 31,
+        PlayQuiet = 32,
+        Nitro = 33,
+        Copy = 34,
+        Search = 35,
+        Refresh = 36,
+        Find = 37,
+        Key = 38,
+        Trash = 39,
+        Next = 40,
     }
 }

@@ -281,6 +281,77 @@ namespace ZaltaRel.UI
                     c.Circle(0.40f, 0.31f, 0.050f, Dark);
                     c.Circle(0.60f, 0.31f, 0.050f, Dark);
                     break;
+
+                case UiIcon.Trophy:
+                    // White, so the cup card tints it gold, silver or bronze.
+                    Trophy(c, White);
+                    break;
+
+                case UiIcon.PlayQuiet:
+                    // The play triangle, dimmed, in a thin ring: a step back rather than a start.
+                    c.Ring(0.5f, 0.5f, 0.40f, 0.05f, new Color(1, 1, 1, 0.5f));
+                    c.Polygon(new Color(1, 1, 1, 0.7f), P(0.38f, 0.30f), P(0.38f, 0.70f), P(0.72f, 0.50f));
+                    break;
+
+                case UiIcon.Nitro:
+                    // A flame: orange tongue, gold heart, pale core.
+                    c.Polygon(Orange, P(0.50f, 0.95f), P(0.75f, 0.45f), P(0.68f, 0.22f), P(0.50f, 0.10f), P(0.32f, 0.22f), P(0.25f, 0.45f));
+                    c.Circle(0.5f, 0.32f, 0.22f, Orange);
+                    c.Polygon(Gold, P(0.5f, 0.68f), P(0.63f, 0.35f), P(0.5f, 0.17f), P(0.37f, 0.35f));
+                    c.Circle(0.5f, 0.30f, 0.12f, new Color(1.00f, 0.95f, 0.60f));
+                    break;
+
+                case UiIcon.Copy:
+                    // Two sheets, the copy in front and lower right.
+                    c.Box(0.40f, 0.60f, 0.20f, 0.25f, 0.04f, new Color(1, 1, 1, 0.55f));
+                    c.Box(0.60f, 0.40f, 0.20f, 0.25f, 0.04f, White);
+                    c.Box(0.60f, 0.46f, 0.11f, 0.025f, 0.01f, Cyan);
+                    c.Box(0.60f, 0.34f, 0.11f, 0.025f, 0.01f, Cyan);
+                    break;
+
+                case UiIcon.Search:
+                    c.Capsule(P(0.60f, 0.40f), P(0.84f, 0.16f), 0.12f, White);
+                    c.Ring(0.42f, 0.58f, 0.22f, 0.08f, White);
+                    c.Circle(0.42f, 0.58f, 0.18f, new Color(0.30f, 0.88f, 1f, 0.35f));
+                    break;
+
+                case UiIcon.Refresh:
+                    // Two half turns, each ending on an arrowhead.
+                    c.Arc(0.5f, 0.5f, 0.30f, 0.100f, 30f, 150f, White);
+                    c.Arc(0.5f, 0.5f, 0.30f, 0.100f, 210f, 330f, White);
+                    c.Polygon(Cyan, P(0.10f, 0.62f), P(0.38f, 0.62f), P(0.24f, 0.40f));
+                    c.Polygon(Cyan, P(0.90f, 0.38f), P(0.62f, 0.38f), P(0.76f, 0.60f));
+                    break;
+
+                case UiIcon.Find:
+                    // Someone to add: a figure and a plus.
+                    c.Circle(0.40f, 0.62f, 0.15f, White);
+                    c.Arc(0.40f, 0.10f, 0.27f, 0.11f, 20f, 160f, White);
+                    c.Box(0.40f, 0.18f, 0.24f, 0.09f, 0.05f, White);
+                    c.Capsule(P(0.78f, 0.58f), P(0.78f, 0.86f), 0.08f, Cyan);
+                    c.Capsule(P(0.64f, 0.72f), P(0.92f, 0.72f), 0.08f, Cyan);
+                    break;
+
+                case UiIcon.Key:
+                    c.Ring(0.30f, 0.62f, 0.15f, 0.09f, Gold);
+                    c.Capsule(P(0.42f, 0.52f), P(0.84f, 0.20f), 0.09f, Gold);
+                    Rotated(c, 0.70f, 0.24f, 0.07f, 0.16f, -37f, Gold);
+                    Rotated(c, 0.80f, 0.16f, 0.07f, 0.14f, -37f, Gold);
+                    break;
+
+                case UiIcon.Trash:
+                    c.Capsule(P(0.22f, 0.78f), P(0.78f, 0.78f), 0.07f, White);
+                    c.Box(0.5f, 0.85f, 0.09f, 0.05f, 0.02f, White);
+                    c.Polygon(White, P(0.27f, 0.70f), P(0.73f, 0.70f), P(0.67f, 0.12f), P(0.33f, 0.12f));
+                    for (int i = -1; i <= 1; i++)
+                        c.Capsule(P(0.5f + i * 0.11f, 0.60f), P(0.5f + i * 0.09f, 0.22f), 0.035f, Dark);
+                    break;
+
+                case UiIcon.Next:
+                    // Two arrowheads: further along the list.
+                    c.Polygon(White, P(0.16f, 0.22f), P(0.16f, 0.78f), P(0.50f, 0.50f));
+                    c.Polygon(Cyan, P(0.50f, 0.22f), P(0.50f, 0.78f), P(0.84f, 0.50f));
+                    break;
             }
             return c;
         }
