@@ -19,8 +19,6 @@ namespace ZaltaRel.Race
     /// </summary>
     public sealed class RaceDirector : MonoBehaviour, ICombatEffects
     {
-        /// <summary>Points de vie d'une voiture au départ.</summary>
-        private const float Health = 100f;
         /// <summary>A placed car starts this far above the road and settles on its wheels.</summary>
         private const float SpawnLift = 0.6f;
         private const float BoostPadSeconds = 1.2f;
@@ -306,7 +304,7 @@ namespace ZaltaRel.Race
             }
 
             Progress.Register(id, position);
-            Items?.Register(id, Health, participant.Loadout);
+            Items?.Register(id, car.Toughness, participant.Loadout);
             _bindings.Add(binding);
             BindingAdded?.Invoke(binding);
             return binding;
