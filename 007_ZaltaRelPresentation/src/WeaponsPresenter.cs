@@ -274,7 +274,6 @@ namespace ZaltaRel.Presentation
             Transform view;
             switch (type)
             {
-                case ItemType.Missile:
                 case ItemType.HomingMissile:
                     view = Shape(PrimitiveType.Capsule, "Missile", _visuals.Missile,
                         new Vector3(0.35f, 0.45f, 0.35f));
