@@ -112,9 +112,8 @@ namespace ZaltaRel.Core
         // the car ahead, Rifle shoots rockets down a near-straight line, Tesla is the shockwave,
         // Shell the shield, Wrench the repair, Oil the smoke left behind.
         Tackle = StickyBomb, Rifle = Rockets, Tesla = Shockwave, Shell = Shield, Wrench = Repair, Oil = Smoke,
-        // The presentation's names: the missile homes in, the mine drops behind, the boost is the
-        // nitro, the bazooka the rockets, the grappling hook the magnet that draws the car to the
-        // one ahead.
-        HomingMissile = Missile, RearMine = Mine, Boost = Nitro, BazookaRocket = Rockets, GrapplingHook = Magnet,
+        // The presentation's names: the missile homes in, the boost is the nitro, the bazooka the
+        // rockets, the grappling hook the magnet that draws the car to the one ahead.
+        HomingMissile = Missile, Boost = Nitro, BazookaRocket = Rockets, GrapplingHook = Magnet,
     }
 }

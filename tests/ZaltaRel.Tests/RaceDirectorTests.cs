@@ -2,7 +2,9 @@ using System.Linq;
 using Unity.Mathematics;
 using UnityEngine;
 using Xunit;
+using ZaltaRel.AI;
 using ZaltaRel.Core;
+using ZaltaRel.Players;
 using ZaltaRel.Race;
 using ZaltaRel.Track;
 using ZaltaRel.Vehicles;
@@ -13,22 +15,37 @@ namespace ZaltaRel.Tests
     public class RaceDirectorTests
     {
         // Une course de bots sur un circuit construit, comme RaceWorld la monte : la grille se
-        // remplit de bots, le départ est lancé.
-        static RaceDirector Race(int laps, bool items, out TrackLayout layout)
+        // remplit de bots, le départ est lancé. Les joueurs locaux demandés (places 0, 1, ...)
+        // sont conduits chacun par un pilote de bot, une fois leur voiture posée.
+        internal static RaceDirector Race(int laps, bool items, out TrackLayout layout, int locals = 0)
         {
             EngineLoop.Reset();
             var seed = new TrackSeed(7027u, new TrackParams(60, 120, 0));
             layout = new GameObject("Piste").AddComponent<TrackBuilder>().Build(8, null, seed);
             var rules = new RaceRules { Laps = laps, CountdownSeconds = 1f, FinishTimeoutSeconds = 600f, Items = items };
+            var registry = new ParticipantRegistry();
+            var players = new GameObject("Joueurs").AddComponent<LocalPlayerManager>();
+            players.Initialize(registry, null, _ => "citadine");
+            var pilots = Enumerable.Range(0, locals).Select(_ => new Pilot()).ToList();
+            foreach (var pilot in pilots) players.Join(pilot, "Test");
             var director = new GameObject("Race Director").AddComponent<RaceDirector>();
-            director.Initialize(new RaceSetup(seed, rules), layout, new ParticipantRegistry(), null,
+            director.Initialize(new RaceSetup(seed, rules), layout, registry, players,
                 new LocalVehicleFactory(VehicleTests.CarPrefab(), null), id => Resources.Load<CarDefinition>("Cars/" + id),
                 ScriptableObject.CreateInstance<WeaponSettings>());
             director.StartRace();
+            var track = layout;
+            foreach (var binding in director.Bindings.Where(b => b.IsLocal))
+                pilots[binding.Participant.LocalSlot].Driver = new BotDriver(track, () => binding.Vehicle.State, 0f, 0.9f, 165f);
             return director;
         }
 
-        static void Run(RaceDirector director, float seconds, System.Func<bool> until)
+        sealed class Pilot : IDriverInputSource
+        {
+            public BotDriver Driver;
+            public DriverInputFrame Read() => Driver?.Read() ?? DriverInputFrame.Idle;
+        }
+
+        internal static void Run(RaceDirector director, float seconds, System.Func<bool> until)
         {
             for (int i = 0; i < RaceDirector.SecondsToTicks(seconds) && !until(); i++)
                 EngineLoop.Frame(Time.fixedDeltaTime);
