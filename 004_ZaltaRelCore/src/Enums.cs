@@ -7,7 +7,7 @@ namespace ZaltaRel.Core
     // marked shoulder.
     public enum TrackSurface { Road, Shoulder, OutOfBounds, Ice, Lava, Asphalt = Road, OffRoad = OutOfBounds, DirtRoad = OutOfBounds, GripMark = Shoulder }
 
-    public enum ParticipantKind { LocalHuman, RemoteHuman, Bot, Local = LocalHuman }
+    public enum ParticipantKind { LocalHuman, RemoteHuman, Bot, Local = LocalHuman, Distant = RemoteHuman }
 
     /// <summary>
     /// Stored as a byte, so existing member values must not be renumbered once serialized.
@@ -45,7 +45,8 @@ namespace ZaltaRel.Core
         None,
     }
 
-    public enum RacePhase { Lobby, Loading, Countdown, Racing, Finishing, Results }
+    /// <summary>Finished is the race over, results known (the presentation and the recorder's name).</summary>
+    public enum RacePhase { Lobby, Loading, Countdown, Racing, Finishing, Results, Finished = Results }
 
     /// <summary>
     /// Auto sits apart at 255 so new fixed levels can be added after Expert without colliding with
@@ -111,5 +112,8 @@ namespace ZaltaRel.Core
         // the car ahead, Rifle shoots rockets down a near-straight line, Tesla is the shockwave,
         // Shell the shield, Wrench the repair, Oil the smoke left behind.
         Tackle = StickyBomb, Rifle = Rockets, Tesla = Shockwave, Shell = Shield, Wrench = Repair, Oil = Smoke,
+        // The presentation's names: the missile homes in, the boost is the nitro, the bazooka the
+        // rockets, the grappling hook the magnet that draws the car to the one ahead.
+        HomingMissile = Missile, Boost = Nitro, BazookaRocket = Rockets, GrapplingHook = Magnet,
     }
 }
