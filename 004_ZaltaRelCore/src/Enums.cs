@@ -16,8 +16,6 @@ namespace ZaltaRel.Core
     {
         Armor, Riposte, BoxMagnet, Dodge, Scavenger,
         Rebound,
-        // Other names of the same mods, so the mask keeps its six bits.
-        Armour = Armor, Revenge = Riposte, XRay = BoxMagnet, Evasion = Dodge, BlitzRecover = Rebound,
     }
 
     public enum PartKind { Engine, Wheels }
@@ -85,7 +83,7 @@ namespace ZaltaRel.Core
         GlowUnder = Underglow,
     }
 
-    public enum BotTrait { Steady, Speedster, Drifter, Brawler, Careful, Prankster, Balanced = Steady, Fast = Speedster, Rough = Brawler, Caution = Careful }
+    public enum BotTrait { Steady, Speedster, Drifter, Brawler, Careful, Prankster }
 
     public enum EventKind { Race, TimeTrial, Duel, ImposedCar, NoWeapons }
 
@@ -106,14 +104,5 @@ namespace ZaltaRel.Core
         Smoke,
         StickyBomb,
         Magnet,
-        // Short names of the same items (values 1..8 are the Loadout's level bits).
-        Rocket = Rockets, Bolt = LeaderBolt, Sticky = StickyBomb,
-        // The bots' item rules name the items by what they do: Tackle throws the sticky bomb at
-        // the car ahead, Rifle shoots rockets down a near-straight line, Tesla is the shockwave,
-        // Shell the shield, Wrench the repair, Oil the smoke left behind.
-        Tackle = StickyBomb, Rifle = Rockets, Tesla = Shockwave, Shell = Shield, Wrench = Repair, Oil = Smoke,
-        // The presentation's names: the missile homes in, the boost is the nitro, the bazooka the
-        // rockets, the grappling hook the magnet that draws the car to the one ahead.
-        HomingMissile = Missile, Boost = Nitro, BazookaRocket = Rockets, GrapplingHook = Magnet,
     }
 }

@@ -73,13 +73,13 @@ namespace ZaltaRel.Presentation
                 items.ItemUsed += (id, item) =>
                 {
                     // Items with no mapped clip return null, and At then ignores them.
-                    At(id, UseSound(item), item == ItemType.Boost ? 0.7f : 0.8f);
+                    At(id, UseSound(item), item == ItemType.Nitro ? 0.7f : 0.8f);
                 };
                 items.ProjectileRemoved += (projectile, exploded) =>
                 {
                     // Projectiles that are removed without exploding make no sound.
                     if (!exploded) return;
-                    bool rocket = projectile.Type == ItemType.Rocket;
+                    bool rocket = projectile.Type == ItemType.Rockets;
                     At(projectile.Position, _sounds.Explosion,
                        rocket ? 0.6f : 0.9f, rocket ? 1.25f : 1f);
                 };
@@ -109,14 +109,14 @@ namespace ZaltaRel.Presentation
             switch (item)
             {
                 case ItemType.Missile: return _sounds.MissileLaunch;
-                case ItemType.Rocket: return _sounds.RocketShot;
+                case ItemType.Rockets: return _sounds.RocketShot;
                 case ItemType.Mine: return _sounds.MineDrop;
                 case ItemType.Shockwave: return _sounds.Shockwave;
                 case ItemType.Shield: return _sounds.ShieldUp;
-                case ItemType.Boost: return _sounds.Boost;
-                case ItemType.Bolt: return _sounds.BoltZap;
+                case ItemType.Nitro: return _sounds.Boost;
+                case ItemType.LeaderBolt: return _sounds.BoltZap;
                 case ItemType.Repair: return _sounds.Repair;
-                case ItemType.GrapplingHook: return _sounds.Boost;
+                case ItemType.Magnet: return _sounds.Boost;
                 default: return null;
             }
         }

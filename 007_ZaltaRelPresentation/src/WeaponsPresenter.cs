@@ -274,7 +274,7 @@ namespace ZaltaRel.Presentation
             Transform view;
             switch (type)
             {
-                case ItemType.HomingMissile:
+                case ItemType.Missile:
                     view = Shape(PrimitiveType.Capsule, "Missile", _visuals.Missile,
                         new Vector3(0.35f, 0.45f, 0.35f));
                     // The capsule's long axis is Y. Turning the child by 90° lines it up with the
@@ -282,7 +282,7 @@ namespace ZaltaRel.Presentation
                     view.GetChild(0).localRotation = Quaternion.Euler(90f, 0f, 0f);
                     Trail(view, new Color(1f, 0.55f, 0.2f) * 2f, 0.5f, 0.35f);
                     break;
-                case ItemType.BazookaRocket:
+                case ItemType.Rockets:
                     view = Shape(PrimitiveType.Sphere, "Roquette", _visuals.Rocket, Vector3.one * 0.45f);
                     Trail(view, new Color(0.4f, 0.8f, 1f) * 2f, 0.25f, 0.3f);
                     break;
@@ -337,7 +337,7 @@ namespace ZaltaRel.Presentation
             {
                 // A rocket explosion is drawn at size 0.6, which gives 8 puff particles and 14
                 // sparks. Other projectiles use size 1, which gives 14 puffs and 24 sparks.
-                Explosion(projectile.Position, projectile.Type == ItemType.BazookaRocket ? 0.6f : 1f);
+                Explosion(projectile.Position, projectile.Type == ItemType.Rockets ? 0.6f : 1f);
             }
         }
 

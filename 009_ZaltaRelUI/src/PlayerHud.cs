@@ -61,7 +61,7 @@ namespace ZaltaRel.UI
         TouchDriveControls _touchControls;
         RearMirror _mirror;
         const float RouletteSeconds = 0.6f;
-        static readonly int RouletteItems = System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(System.Enum.GetValues<ItemType>())) - 1;
+        static readonly int RouletteItems = System.Enum.GetValues(typeof(ItemType)).Length - 1;
         static readonly Color BotMarker = new Color(1f, 0.75f, 0.15f);
         static readonly Color BossMarker = new Color(1f, 0.2f, 0.25f);
 
@@ -250,7 +250,7 @@ namespace ZaltaRel.UI
             {
                 // Cycles through every item type except index 0, changing every 0.07 s: at t = 1.0
                 // s, (int)(1.0 / 0.07) = 14, so the icon is item 1 + 14 % RouletteItems.
-                // RouletteItems is the count of distinct item values (the aliases left out) minus one, which keeps the result in 1..count-1.
+                // RouletteItems is the enum count minus one, which keeps the result in 1..count-1.
                 var rolled = (ItemType)(1 + ((int)(Time.time / 0.07f) % RouletteItems));
                 _itemIcon.sprite = ItemIcons.For(rolled);
                 _itemIcon.enabled = true;

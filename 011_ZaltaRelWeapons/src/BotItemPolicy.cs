@@ -10,33 +10,33 @@ namespace ZaltaRel.Weapons
     public static class BotItemPolicy
     {
         public static (bool Use, bool Reverse) Decide(ItemSystem items, Combatant me,
-            IReadOnlyList<Combatant> racers, float reaction = 0.6f, BotTrait trait = BotTrait.Balanced)
+            IReadOnlyList<Combatant> racers, float reaction = 0.6f, BotTrait trait = BotTrait.Steady)
         {
             var state = items.Get(me.Id);
             // Cautious bots react in half the time, so the default 0.6 s wait becomes 0.3 s before
             // any use.
-            if (trait == BotTrait.Caution) reaction *= 0.5f;
+            if (trait == BotTrait.Careful) reaction *= 0.5f;
             if (state == null || state.Item == ItemType.None || state.IsKnockedOut || state.ItemHeldTime < reaction) return (false, false);
             // Heading is flattened to the ground plane so slopes do not tilt the aim cones.
             var f = math.normalizesafe(new float3(me.Forward.x, 0f, me.Forward.z));
 
             switch (trait)
             {
-                case BotTrait.Caution:
-                    if ((state.Item == ItemType.Tackle || state.Item == ItemType.Tesla)
+                case BotTrait.Careful:
+                    if ((state.Item == ItemType.StickyBomb || state.Item == ItemType.Shockwave)
                         && Nearest(me, racers, f, 90f, 0.75f) < 90f) return (true, false);
                     // Backward Tackle only when someone sits within 40 units behind, inside a cone
                     // of about 53 degrees either side.
-                    if (state.Item == ItemType.Tackle && Nearest(me, racers, -f, 40f, 0.6f) < 40f) return (true, true); // reverse shot if pinned
+                    if (state.Item == ItemType.StickyBomb && Nearest(me, racers, -f, 40f, 0.6f) < 40f) return (true, true); // reverse shot if pinned
                     break;
-                case BotTrait.Rough:
+                case BotTrait.Brawler:
                     // Rough bots hold a Magnet until targeted and use a Wrench at 80% health
                     // instead of the usual 60%.
                     if (state.Item == ItemType.Magnet) return (items.IsTargeted(me.Id), false);
-                    if (state.Item == ItemType.Wrench) return (state.HealthFraction < 0.8f, false);
+                    if (state.Item == ItemType.Repair) return (state.HealthFraction < 0.8f, false);
                     break;
-                case BotTrait.Fast:
-                    if ((state.Item == ItemType.Shell || state.Item == ItemType.Missile)
+                case BotTrait.Speedster:
+                    if ((state.Item == ItemType.Shield || state.Item == ItemType.Missile)
                         && Nearest(me, racers, -f, 45f, 0.5f) < 45f) return (true, false);
                     break;
             }
@@ -48,7 +48,7 @@ namespace ZaltaRel.Weapons
             float trouble = Nearest(me, racers, float3.zero, 10f, -2f);
             switch (state.Item)
             {
-                case ItemType.Tackle:
+                case ItemType.StickyBomb:
                     if (foe < 70f) return (true, false);
                     // A Tackle held over 4 s is fired backwards at a chaser within 30 units rather
                     // than kept waiting for a target ahead.
@@ -56,14 +56,14 @@ namespace ZaltaRel.Weapons
                     return (false, false);
                 // Rifle needs a near-straight line: cosine 0.97 is about 14 degrees off the
                 // heading.
-                case ItemType.Rifle: return (Nearest(me, racers, fwd, 45f, .97f) < 45f, false);
-                case ItemType.Shell: return (chaser < 30f || items.IsTargeted(me.Id) || state.ItemHeldTime > 12f, false);
-                case ItemType.Bolt: return (trouble < 9f || Catching(me, racers, fwd, 24f, 1f) < 9f, false);
+                case ItemType.Rockets: return (Nearest(me, racers, fwd, 45f, .97f) < 45f, false);
+                case ItemType.Shield: return (chaser < 30f || items.IsTargeted(me.Id) || state.ItemHeldTime > 12f, false);
+                case ItemType.LeaderBolt: return (trouble < 9f || Catching(me, racers, fwd, 24f, 1f) < 9f, false);
                 case ItemType.Magnet: return (items.IsTargeted(me.Id) || state.ItemHeldTime > 10f, false);
-                case ItemType.Wrench: return (state.HealthFraction < 0.6f, false);
+                case ItemType.Repair: return (state.HealthFraction < 0.6f, false);
                 case ItemType.Missile: return (chaser < 25f || state.ItemHeldTime > 10f, false);
-                case ItemType.Tesla: return (foe < 60f, false);
-                case ItemType.Oil:
+                case ItemType.Shockwave: return (foe < 60f, false);
+                case ItemType.Smoke:
                     float behind = Nearest(me, racers, fwd, 55f, .82f);
                     // Oil uses the forward cone despite the name; racers closer than 10 units are
                     // excluded.

@@ -307,7 +307,7 @@ namespace ZaltaRel.Weapons
                         state.Revive(_settings.InvulnerableSeconds);
                         _effects.Revive(state.Id);
                         // First aid's other half: the revival comes with a surge of speed.
-                        if (state.Loadout.Has(ModKind.BlitzRecover)) _effects.Boost(state.Id, 1.5f);
+                        if (state.Loadout.Has(ModKind.Rebound)) _effects.Boost(state.Id, 1.5f);
                         Revived?.Invoke(state.Id);
                     }
                 }
@@ -328,7 +328,7 @@ namespace ZaltaRel.Weapons
 
                 // X-ray vision widens the reach around the car.
                 float radius = _settings.PickupRadius *
-                               (state.Loadout.Has(ModKind.XRay) ? 1.6f : 1f);
+                               (state.Loadout.Has(ModKind.BoxMagnet) ? 1.6f : 1f);
                 // Distances are compared squared, and measured from one unit above the car's
                 // position.
                 float r2 = radius * radius;
@@ -377,7 +377,7 @@ namespace ZaltaRel.Weapons
                           FindTarget(racer, forward, racers, _settings.MissileRange, _settings.MissileCone));
                     break;
 
-                case ItemType.Rocket:
+                case ItemType.Rockets:
                     float3 muzzle = racer.Position + forward * 3f + new float3(0f, 0.7f, 0f);
                     Spawn(item, racer.Id, muzzle,
                           RocketAim(racer, forward, muzzle, racers) * _settings.RocketSpeed,
@@ -408,7 +408,7 @@ namespace ZaltaRel.Weapons
                         WeaponUpgrades.Duration(ItemType.Nitro, state.Loadout.Level(ItemType.Nitro)));
                     break;
 
-                case ItemType.Bolt:
+                case ItemType.LeaderBolt:
                     var leader = Leader(racer, racers);
                     Spawn(item, racer.Id, racer.Position + new float3(0f, _settings.BoltHeight, 0f),
                           forward * _settings.BoltSpeed, lifetime: 15f, target: leader);
@@ -425,7 +425,7 @@ namespace ZaltaRel.Weapons
                           float3.zero, _settings.SmokeSeconds, null);
                     break;
 
-                case ItemType.Sticky:
+                case ItemType.StickyBomb:
                     Spawn(item, racer.Id, racer.Position + forward * 3f + new float3(0f, 1f, 0f),
                           forward * _settings.StickySpeed, lifetime: 4f,
                           target: FindTarget(racer, forward, racers, _settings.MissileRange, 40f));
@@ -711,7 +711,7 @@ namespace ZaltaRel.Weapons
             // has just left the race list.
             var bearer = Find(p.Target, racers) ?? carrier.Value;
             float side = Side(math.normalizesafe(bearer.Velocity, bearer.Forward), bearer.Forward);
-            Damage(p.Owner, bearer.Id, ItemType.Sticky, _settings.StickyDamage,
+            Damage(p.Owner, bearer.Id, ItemType.StickyBomb, _settings.StickyDamage,
                    Up * 6f * _settings.ReferenceMass, Up * 7f * side);
             Remove(p, exploded: true);
         }
@@ -735,7 +735,7 @@ namespace ZaltaRel.Weapons
                 if (_removed.Contains(projectile)) continue;
                 projectile.Age += dt;
 
-                if (projectile.Type == ItemType.Sticky) { StepSticky(projectile, racers, dt); continue; }
+                if (projectile.Type == ItemType.StickyBomb) { StepSticky(projectile, racers, dt); continue; }
 
                 if (projectile.Type == ItemType.Smoke)
                 {
@@ -744,7 +744,7 @@ namespace ZaltaRel.Weapons
                 }
 
                 if (projectile.Type == ItemType.Missile) SteerMissile(projectile, racers, dt);
-                else if (projectile.Type == ItemType.Bolt) SteerBolt(projectile, racers, dt);
+                else if (projectile.Type == ItemType.LeaderBolt) SteerBolt(projectile, racers, dt);
 
                 projectile.Position += projectile.Velocity * dt;
 
@@ -770,7 +770,7 @@ namespace ZaltaRel.Weapons
                 if (victim.HasValue && projectile.Type == ItemType.Missile)
                 {
                     var defender = Get(victim.Value.Id);
-                    if (defender != null && defender.Loadout.Has(ModKind.Evasion) && defender.DodgeCooldown <= 0f)
+                    if (defender != null && defender.Loadout.Has(ModKind.Dodge) && defender.DodgeCooldown <= 0f)
                     {
                         // The dodge goes on a 30-second cooldown. Once it has triggered, the next
                         // missile that reaches this racer within that window hits as usual.
@@ -846,7 +846,7 @@ namespace ZaltaRel.Weapons
                            (new float3(0f, 5f, 0f) + push * 6f) * mass,
                            new float3(0f, 9f, 0f) * side);
                     break;
-                case ItemType.Rocket:
+                case ItemType.Rockets:
                     Damage(p.Owner, victim.Id, p.Type, _settings.RocketDamage,
                            (new float3(0f, 2.5f, 0f) + push * 4f) * mass,
                            new float3(0f, 5f, 0f) * side);
@@ -856,7 +856,7 @@ namespace ZaltaRel.Weapons
                            new float3(0f, 7f, 0f) * mass,
                            (new float3(0f, 6f, 0f) + victim.Forward * 2f) * side);
                     break;
-                case ItemType.Bolt:
+                case ItemType.LeaderBolt:
                     Damage(p.Owner, victim.Id, p.Type, _settings.BoltDamage,
                            new float3(0f, 8f, 0f) * mass,
                            new float3(0f, 10f, 0f) * side);
@@ -885,11 +885,11 @@ namespace ZaltaRel.Weapons
             {
                 amount *= WeaponUpgrades.Damage(source, attackerState.Loadout.Level(source));
                 // Vendetta: a comeback for being on the wrong end is worth milking.
-                if (attackerState.Loadout.Has(ModKind.Revenge) && attackerState.LastHitBy.HasValue &&
+                if (attackerState.Loadout.Has(ModKind.Riposte) && attackerState.LastHitBy.HasValue &&
                     attackerState.LastHitBy.Value == victim) amount *= 1.2f;
             }
             // Padded Frame: the armoured car simply takes less of every hit.
-            if (state.Loadout.Has(ModKind.Armour)) amount *= 0.85f;
+            if (state.Loadout.Has(ModKind.Armor)) amount *= 0.85f;
 
             float before = state.Health;
             var result = state.TakeDamage(amount);
