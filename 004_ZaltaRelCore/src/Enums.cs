@@ -3,9 +3,11 @@ using System;
 namespace ZaltaRel.Core
 {
     /// <summary>Surface sous la voiture.</summary>
-    public enum TrackSurface { Road, Shoulder, OutOfBounds, Ice, Lava }
+    // Asphalt is the road; OffRoad and DirtRoad are the ground off the track; GripMark is the
+    // marked shoulder.
+    public enum TrackSurface { Road, Shoulder, OutOfBounds, Ice, Lava, Asphalt = Road, OffRoad = OutOfBounds, DirtRoad = OutOfBounds, GripMark = Shoulder }
 
-    public enum ParticipantKind { LocalHuman, RemoteHuman, Bot }
+    public enum ParticipantKind { LocalHuman, RemoteHuman, Bot, Local = LocalHuman, Distant = RemoteHuman }
 
     /// <summary>
     /// Stored as a byte, so existing member values must not be renumbered once serialized.
@@ -20,13 +22,15 @@ namespace ZaltaRel.Core
 
     /// <summary>
     /// SteelBall comes after the first values so none of them is renumbered; the other names
-    /// after it are the same values under the names the planner and builders use.
+    /// after it are the same values under the names the planner and builders use. Structure is
+    /// the island splitting the road; Shoulder is the boost pad in the lane beside it.
     /// </summary>
     public enum RoadObjectKind : byte
     {
         BoostPad, Ramp, Puddle, Island, Obstacles, Cow, DataLane, Impact, Ball, Marbles, Dominoes, Bumper, Flipper,
         SteelBall,
         SpeedPad = BoostPad, Boost = BoostPad, Obstacle = Obstacles, Creature = Cow, Flippers = Flipper,
+        Structure = Island, Shoulder = BoostPad,
     }
 
     public enum PuddleEffect : byte
@@ -39,7 +43,8 @@ namespace ZaltaRel.Core
         None,
     }
 
-    public enum RacePhase { Lobby, Loading, Countdown, Racing, Finishing, Results }
+    /// <summary>Finished is the race over, results known (the presentation and the recorder's name).</summary>
+    public enum RacePhase { Lobby, Loading, Countdown, Racing, Finishing, Results, Finished = Results }
 
     /// <summary>
     /// Auto sits apart at 255 so new fixed levels can be added after Expert without colliding with
@@ -74,6 +79,8 @@ namespace ZaltaRel.Core
         LightBar = 2,
         Stripes = 4,
         Underglow = 8,
+        Rails = LightBar,
+        GlowUnder = Underglow,
     }
 
     public enum BotTrait { Steady, Speedster, Drifter, Brawler, Careful, Prankster }
