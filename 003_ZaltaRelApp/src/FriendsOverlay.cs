@@ -123,7 +123,7 @@ namespace ZaltaRel.App
         private void Build()
         {
             // Sort order 61 sets which canvases this page draws over and under.
-            _page = UiFactory.Canvas("Page Amis", 61, transform, recreate: true);
+            _page = UiFactory.Canvas("Page Amis", 61, transform, raycast: true);
             Transform root = _page.transform;
             UiFactory.Panel("Fond", root, Vector2.zero, Vector2.one, new Color(0.04f, 0.03f, 0.08f, 1f));
             UiFactory.Text("Titre", root, "Amis", 70f, TextAlignmentOptions.Center,
