@@ -116,8 +116,6 @@ namespace ZaltaRel.Presentation
                 case ItemType.Boost: return _sounds.Boost;
                 case ItemType.Bolt: return _sounds.BoltZap;
                 case ItemType.Repair: return _sounds.Repair;
-                case ItemType.RearMine: return _sounds.MineDrop;
-                case ItemType.HomingMissile: return _sounds.MissileLaunch;
                 case ItemType.GrapplingHook: return _sounds.Boost;
                 default: return null;
             }

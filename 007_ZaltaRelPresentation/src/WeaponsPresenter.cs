@@ -113,7 +113,7 @@ namespace ZaltaRel.Presentation
                     // Each box gets its own phase offset from its index, so the boxes do not spin
                     // and bob in step.
                     box.rotation = Quaternion.Euler(25f, time * 90f + i * 40f, 15f);
-                    box.position = _items.Boxes.Positions[i] + Vector3.up * (Mathf.Sin(time * 2.5f + i) * 0.2f);
+                    box.position = (Vector3)_items.Boxes.Positions[i] + Vector3.up * (Mathf.Sin(time * 2.5f + i) * 0.2f);
                 }
             }
 
