@@ -1,9 +1,11 @@
 using System.Linq;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using ZaltaRel.Core;
+using ZaltaRel.Input;
 using ZaltaRel.Players;
 using ZaltaRel.Presentation;
 using ZaltaRel.Race;
@@ -70,6 +72,22 @@ namespace ZaltaRel.Tests
             var shown = UiProbe.Drawn().Select(e => e.graphic).OfType<TMP_Text>().Select(t => t.text).ToList();
             Assert.Contains("Son : non", shown);
             Assert.DoesNotContain("Son : oui", shown);
+        }
+
+        [Fact]
+        public void TheTouchBrakeHeldBrakesTheTouchPlayerAndLetGoTheCarDrivesOn()
+        {
+            EngineLoop.Reset();
+            new GameObject("EventSystem").AddComponent<EventSystem>();
+            var input = new TouchInputSource();
+            var controls = TouchDriveControls.Create(null, input);
+            var brake = UiProbe.ScreenRect((RectTransform)controls.GetComponentsInChildren<TouchButton>().Single(b => b.name == "Bouton Frein").transform).center;
+            EventSystem.SendPointer(brake, true, 1);
+            EngineLoop.Frame(0.02f);
+            Assert.Equal((0f, 1f), (input.Read().Throttle, input.Read().Brake));
+            EventSystem.SendPointer(brake, false, 1);
+            EngineLoop.Frame(0.02f);
+            Assert.Equal((1f, 0f), (input.Read().Throttle, input.Read().Brake));
         }
     }
 }
