@@ -87,7 +87,11 @@ namespace ZaltaRel.Players
 
         void Update()
         {
-            if (!AcceptJoins) return;
+            if (!AcceptJoins)
+            {
+                _held.Clear();
+                return;
+            }
             foreach (var pad in Gamepad.all)
             {
                 var source = new GamepadInputSource(pad);
