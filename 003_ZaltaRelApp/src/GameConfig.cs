@@ -65,19 +65,42 @@ namespace ZaltaRel.App
             }
         }
 
-        /// <summary>Une voiture nue : son contrôleur et son corps, sur la couche des véhicules.</summary>
+        /// <summary>
+        /// Une voiture, sur la couche des véhicules : son contrôleur, sa boîte de collision et une
+        /// silhouette provisoire (caisse et quatre roues) que <see cref="CarVisual"/> habille.
+        /// </summary>
         public GameObject CarPrefab
         {
             get
             {
-                if (_carPrefab == null)
+                if (_carPrefab != null)
                 {
-                    _carPrefab = new GameObject("Voiture") { layer = LayerMask.NameToLayer("Vehicle") };
-                    _carPrefab.transform.SetParent(Prefabs, false);
-                    _carPrefab.AddComponent<RaycastCarController>();
+                    return _carPrefab;
+                }
+                _carPrefab = new GameObject("Voiture") { layer = LayerMask.NameToLayer("Vehicle") };
+                _carPrefab.transform.SetParent(Prefabs, false);
+                _carPrefab.AddComponent<BoxCollider>();
+                _carPrefab.AddComponent<RaycastCarController>();
+                Part("Caisse", PrimitiveType.Cube, new Vector3(0f, 0.75f, 0f), new Vector3(1.8f, 0.7f, 4.2f), Quaternion.identity);
+                foreach (var (x, z) in new[] { (-0.85f, 1.35f), (0.85f, 1.35f), (-0.85f, -1.35f), (0.85f, -1.35f) })
+                {
+                    Part("Wheel", PrimitiveType.Cylinder, new Vector3(x, 0.35f, z), new Vector3(0.7f, 0.15f, 0.7f), Quaternion.Euler(0f, 0f, 90f));
                 }
                 return _carPrefab;
             }
+        }
+
+        /// <summary>Une pièce de la silhouette, sans collision : seule la boîte de la voiture heurte.</summary>
+        void Part(string name, PrimitiveType shape, Vector3 at, Vector3 scale, Quaternion turn)
+        {
+            var part = GameObject.CreatePrimitive(shape);
+            DestroyImmediate(part.GetComponent<Collider>());
+            part.name = name;
+            part.layer = _carPrefab.layer;
+            part.transform.SetParent(_carPrefab.transform, false);
+            part.transform.localPosition = at;
+            part.transform.localRotation = turn;
+            part.transform.localScale = scale;
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -9,7 +8,7 @@ namespace ZaltaRel.Tests
     public class AppTests
     {
         [Fact]
-        public void PlaygroundFromItsBootstrapAcceptsAJoinAndTheJoinedCarMoves()
+        public void PlaygroundFromItsBootstrapAcceptsAJoinAndTheJoinedCarDrivesAlongTheTrack()
         {
             EngineLoop.Reset();
             var playground = new GameObject("Playground").AddComponent<PlaygroundBootstrap>();
@@ -19,11 +18,12 @@ namespace ZaltaRel.Tests
             // W, la moitié gauche du clavier : le joueur prend sa place et accélère.
             InputFeed.Press(Key.W);
             EngineLoop.Frame(1f / 60f);
-            var car = Assert.Single(playground.World.Director.Bindings).Vehicle;
-            float3 start = car.State.Position;
+            var joined = Assert.Single(playground.World.Director.Bindings);
             for (int i = 0; i < 180; i++) EngineLoop.Frame(1f / 60f);
             InputFeed.Release(Key.W);
-            Assert.True(math.distance(start, car.State.Position) > 5f);
+            // En 3 s sur la route, la voiture a fait plus de 20 m du tour (environ 37 m), sans tomber.
+            Assert.InRange(playground.World.Director.Progress.Get(joined.Participant.Id).Progress, 20f, 60f);
+            Assert.True(joined.Vehicle.State.Position.y > -10f);
         }
     }
 }
