@@ -11,32 +11,8 @@ namespace ZaltaRel.Tests
 {
     public class VehicleTests
     {
-        // Le préfabriqué de voiture comme une scène le tiendrait, rangé sous un parent éteint : le
-        // contrôleur, sa boîte de collision et une silhouette provisoire (caisse et quatre roues).
-        internal static GameObject CarPrefab()
-        {
-            var shelf = new GameObject("Préfabriqués");
-            shelf.SetActive(false);
-            var car = new GameObject("Voiture") { layer = LayerMask.NameToLayer("Vehicle") };
-            car.transform.SetParent(shelf.transform, false);
-            car.AddComponent<BoxCollider>();
-            car.AddComponent<RaycastCarController>();
-            void Part(string name, PrimitiveType shape, Vector3 at, Vector3 scale, Quaternion turn)
-            {
-                var part = GameObject.CreatePrimitive(shape);
-                Object.DestroyImmediate(part.GetComponent<Collider>());
-                part.name = name;
-                part.layer = car.layer;
-                part.transform.SetParent(car.transform, false);
-                part.transform.localPosition = at;
-                part.transform.localRotation = turn;
-                part.transform.localScale = scale;
-            }
-            Part("Caisse", PrimitiveType.Cube, new Vector3(0f, 0.75f, 0f), new Vector3(1.8f, 0.7f, 4.2f), Quaternion.identity);
-            foreach (var (x, z) in new[] { (-0.85f, 1.35f), (0.85f, 1.35f), (-0.85f, -1.35f), (0.85f, -1.35f) })
-                Part("Wheel", PrimitiveType.Cylinder, new Vector3(x, 0.35f, z), new Vector3(0.7f, 0.15f, 0.7f), Quaternion.Euler(0f, 0f, 90f));
-            return car;
-        }
+        // Le préfabriqué de voiture du jeu, tel que sa configuration le construit.
+        internal static GameObject CarPrefab() => Resources.Load<ZaltaRel.App.GameConfig>("GameConfig").CarPrefab;
 
         [Fact]
         public void ABotDrivesALapOfABuiltTrackFasterThanRealTime()
