@@ -3,6 +3,7 @@ using ZaltaRel.Core;
 using ZaltaRel.Input;
 using ZaltaRel.Players;
 using ZaltaRel.Presentation;
+using ZaltaRel.Race;
 using ZaltaRel.Vehicles;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -32,6 +33,8 @@ namespace ZaltaRel.App
         public CampaignEvent CurrentEvent { get; set; }
         /// <summary>Le fantôme contre lequel on court ; nul sans fantôme.</summary>
         public RaceReplay Ghost { get; set; }
+        /// <summary>La course rapide choisie au lobby, que la scène de course monte ; nulle avant la première.</summary>
+        public RaceSetup Race { get; set; }
         /// <summary>Synthétisés au premier besoin.</summary>
         public SoundBank Sounds => _sounds ??= new SoundBank(Config.Sounds);
 
@@ -62,6 +65,14 @@ namespace ZaltaRel.App
 
         /// <summary>La voiture choisie pour une place, la première de la flotte de départ sinon.</summary>
         static string CarOf(int slot) => PlayerPrefs.GetString(CarPref + slot, Campaign.StartingCars[0]);
+
+        /// <summary>Garde le nom et la voiture d'une place locale pour les prochaines parties.</summary>
+        public void Remember(Participant participant)
+        {
+            PlayerPrefs.SetString(NamePref + participant.LocalSlot, participant.DisplayName);
+            PlayerPrefs.SetString(CarPref + participant.LocalSlot, participant.CarId);
+            PlayerPrefs.Save();
+        }
 
         public static void Load(string sceneName) => SceneManager.LoadScene(sceneName);
 

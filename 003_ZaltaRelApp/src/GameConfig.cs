@@ -42,6 +42,9 @@ namespace ZaltaRel.App
         public WeaponVisuals WeaponVisuals => Resources.Load<WeaponVisuals>(_weaponVisuals);
         public SoundSettings Sounds => Resources.Load<SoundSettings>(_sounds);
 
+        /// <summary>Le nombre de thèmes : les indices de 0 à ThemeCount - 1.</summary>
+        public int ThemeCount => _themes.Length;
+
         /// <summary>L'ambiance du thème de ce circuit ; nulle pour un thème inconnu.</summary>
         public TrackTheme ThemeFor(TrackSeed seed) =>
             seed.Params.Theme < _themes.Length ? Resources.Load<TrackTheme>(_themes[seed.Params.Theme]) : null;

@@ -598,6 +598,7 @@ namespace ZaltaRel.App
         void Start()
         {
             _context = AppContext.EnsureExists();
+            new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem)).transform.SetParent(transform, false);
             // Terrain : les joueurs peuvent rejoindre et quitter la course en cours
             _context.LocalPlayers.AcceptJoins = true;
             _context.EnsureTouchPlayer();

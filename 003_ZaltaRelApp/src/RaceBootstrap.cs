@@ -37,7 +37,7 @@ namespace ZaltaRel.App
             _context = AppContext.EnsureExists();
             new GameObject("EventSystem", typeof(EventSystem)).transform.SetParent(transform, false);
             _context.LocalPlayers.AcceptJoins = false;
-            _setup = _context.Race ?? new RaceSetup(_context.NewSeed(), new RaceRules());
+            _setup = _context.Race ??= new RaceSetup(_context.NewSeed(), new RaceRules());
             _world = RaceWorld.Build(_context, _setup, transform);
             _recorder = RaceRecorder.Attach(_world.Director, new RaceRecorderInfo
             {

@@ -180,6 +180,15 @@ namespace ZaltaRel.Race
             BindingRemoved?.Invoke(binding);
         }
 
+        /// <summary>Le joueur demande à être remis sur la route (le bouton tactile), une fois par seconde au plus.</summary>
+        public void RequestRespawn(ParticipantId id)
+        {
+            var binding = BindingOf(id);
+            if (binding == null || Flow == null || !Flow.AllowsDriving || Tick - binding.LastRequestedRespawn < SecondsToTicks(1f)) return;
+            binding.LastRequestedRespawn = Tick;
+            Respawn(binding, RespawnReason.Requested);
+        }
+
         /// <summary>
         /// Les résultats de l'hôte : chacun avec ses ticks depuis le départ et sa
         /// progression. La course passe alors aux résultats.
