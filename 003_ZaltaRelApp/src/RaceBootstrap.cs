@@ -85,6 +85,11 @@ namespace ZaltaRel.App
             {
                 OpenPause();
             }
+            foreach (var player in _context.LocalPlayers.Players)
+            {
+                // R, Entrée ou Y, comme le HUD l'indique : remis sur la piste.
+                if (player.Input is ZaltaRel.Input.PlayerInputSource { RespawnPressed: true }) _world.Director.RequestRespawn(player.Participant.Id);
+            }
             if (_world.TouchControls != null)
             {
                 _world.TouchControls.ShowRespawn(_world.Director.BindingOf(TouchParticipant().Id)?.NeedsRespawn == true);

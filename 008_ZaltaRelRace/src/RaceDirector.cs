@@ -180,7 +180,7 @@ namespace ZaltaRel.Race
             BindingRemoved?.Invoke(binding);
         }
 
-        /// <summary>Le joueur demande à être remis sur la route (le bouton tactile), une fois par seconde au plus.</summary>
+        /// <summary>Le joueur demande à être remis sur la route (le bouton tactile, R, Entrée ou Y), une fois par seconde au plus.</summary>
         public void RequestRespawn(ParticipantId id)
         {
             var binding = BindingOf(id);

@@ -32,6 +32,8 @@ namespace ZaltaRel.Input
 
         public override bool CancelHeld => Device != null && Device.added && Device.buttonEast.isPressed;
 
+        public override bool RespawnPressed => Device != null && Device.added && Device.buttonNorth.wasPressedThisFrame;
+
         public override DriverInputFrame Read()
         {
             var pad = Device;

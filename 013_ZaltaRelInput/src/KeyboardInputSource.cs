@@ -15,7 +15,7 @@ namespace ZaltaRel.Input
     {
         readonly string _scheme;
         readonly Key[] _up, _down, _left, _right;
-        readonly Key _drift, _fire, _lookBack, _cancel;
+        readonly Key _drift, _fire, _lookBack, _cancel, _respawn;
 
         public KeyboardInputSource(string scheme)
         {
@@ -30,6 +30,7 @@ namespace ZaltaRel.Input
                 _fire = Key.RightCtrl;
                 _lookBack = Key.Slash;
                 _cancel = Key.Backspace;
+                _respawn = Key.Enter;
             }
             else
             {
@@ -43,6 +44,7 @@ namespace ZaltaRel.Input
                 _fire = Key.E;
                 _lookBack = Key.LeftShift;
                 _cancel = Key.Escape;
+                _respawn = Key.R;
             }
         }
 
@@ -61,6 +63,8 @@ namespace ZaltaRel.Input
         }
 
         public override bool CancelHeld => Keyboard.current is { } keyboard && keyboard[_cancel].isPressed;
+
+        public override bool RespawnPressed => Keyboard.current is { } keyboard && keyboard[_respawn].wasPressedThisFrame;
 
         public override DriverInputFrame Read()
         {

@@ -16,6 +16,9 @@ namespace ZaltaRel.Input
         /// <summary>Annuler est tenu.</summary>
         public abstract bool CancelHeld { get; }
 
+        /// <summary>La touche que le HUD indique pour être remis sur la piste vient d'être enfoncée.</summary>
+        public abstract bool RespawnPressed { get; }
+
         public abstract DriverInputFrame Read();
     }
 }

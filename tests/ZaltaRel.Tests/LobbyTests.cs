@@ -55,6 +55,25 @@ namespace ZaltaRel.Tests
         }
 
         [Fact]
+        public void TheRespawnKeyTheHudNamesPutsThePlayerBackOnTheTrack()
+        {
+            var lobby = LobbyWithAPlayer();
+            lobby.View.GetComponentsInChildren<TouchButton>(true).Single(b => b.Label.text == "DÉMARRER").Tap();
+            RaceBootstrap race = null;
+            for (int i = 0; i < 60 * 20 && race?.World.Director.Phase != RacePhase.Racing; i++)
+            {
+                Frames(1);
+                race ??= Object.FindObjectsByType<RaceBootstrap>(FindObjectsSortMode.None).SingleOrDefault();
+            }
+            RespawnReason? reason = null;
+            race.World.Director.Respawned += (binding, why) => reason = why;
+            Frames(90);
+            InputFeed.Tap(Key.Enter);       // la moitié droite du clavier : Entrée
+            Frames(2);
+            Assert.Equal(RespawnReason.Requested, reason);
+        }
+
+        [Fact]
         public void AnEmptyNameGivesTheSlotItsOwnNameBackAndABadTrackCodeIsRefused()
         {
             var lobby = LobbyWithAPlayer();
