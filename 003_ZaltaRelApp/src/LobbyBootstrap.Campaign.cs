@@ -183,7 +183,7 @@ namespace ZaltaRel.App
             var config = _context.Config;
             var theme = config.ThemeFor(ev.Seed);
             var lines = new List<string> { $"<b>{ev.Title}</b>" + (ev.KindLabel != "" ? " · " + ev.KindLabel : "") };
-            lines.Add($"{ev.Laps} tour{(ev.Laps > 1 ? "s" : "")}" + (theme != null ? " · " + theme.DisplayName : ""));
+            lines.Add($"{ev.Laps} tour{(ev.Laps > 1 ? "s" : "")}" + (theme != null ? " · ambiance " + theme.DisplayName : ""));
             if (ev.Car != null) lines.Add("Voiture imposée : " + _context.CarFor(ev.Car).DisplayName);
             if (ev.HasBots) lines.Add((Bosses.IsFinale(ev) ? "Boss : " : "Rival : ") + BotRoster.NemesisFor(_cup.Title).Name
                 + (Bosses.IsFinale(ev) && progress.BossBeaten(_cup) ? " (battu)" : ""));

@@ -19,7 +19,7 @@ namespace ZaltaRel.App
     /// de ce poste prennent place et choisissent voiture, peinture et nom, puis les options de la
     /// course rapide. L'écran montre et signale ; c'est ici qu'on décide.
     /// </summary>
-    public sealed class LobbyBootstrap : MonoBehaviour
+    public sealed partial class LobbyBootstrap : MonoBehaviour
     {
         /// <summary>Les tours proposés pour une course rapide.</summary>
         const int MinLaps = 1, MaxLaps = 9;
@@ -88,11 +88,14 @@ namespace ZaltaRel.App
             }
             ShowTrack();
             Show(LobbyStage.Home);
+            StartCampaign();
         }
 
         void FillHome(MenuList home)
         {
             home.Add("Course rapide", validate: () => Show(LobbyStage.Garage), icon: UiIcon.QuickRace);
+            home.Add("Campagne", validate: ShowCups, icon: UiIcon.Campaign);
+            home.Add("Atelier", validate: ShowWorkshop, icon: UiIcon.Workshop);
             home.Add("Effets sonores", () => Percent(SoundSettings.PlayerEffects), step => { SoundSettings.PlayerEffects += step * 0.1f; PlayerPrefs.Save(); });
             home.Add("Musique", () => Percent(SoundSettings.PlayerMusic), step => { SoundSettings.PlayerMusic += step * 0.1f; PlayerPrefs.Save(); });
             home.Add("Graphismes", () => GraphicsQuality.Label, GraphicsQuality.Step);
@@ -171,7 +174,7 @@ namespace ZaltaRel.App
             {
                 var gestures = Gestures(null);
                 if (gestures.back) Back();
-                else Drive(_stage == LobbyStage.Home ? _screen.Home : _screen.Options, gestures);
+                else if (!DriveCampaign(gestures)) Drive(_stage == LobbyStage.Home ? _screen.Home : _screen.Options, gestures);
             }
             _screen.Refresh();
         }
@@ -221,7 +224,8 @@ namespace ZaltaRel.App
         void Show(LobbyStage stage)
         {
             _stage = stage;
-            _screen.ShowStage(stage, stage == LobbyStage.Garage ? "Garage" : stage == LobbyStage.Options ? "Course rapide" : "");
+            _screen.ShowStage(stage, stage == LobbyStage.Garage ? "Garage" : stage == LobbyStage.Options ? "Course rapide"
+                : stage == LobbyStage.Cups ? "Campagne" : stage == LobbyStage.Workshop ? "Atelier" : "");
             _screen.ShowHint(stage == LobbyStage.Garage
                 ? "Chacun ses commandes : haut/bas, gauche/droite, Espace, Entrée ou A pour valider · Maintenir Échap, Retour arrière ou B : quitter sa place"
                 : "Haut/bas : choisir · Gauche/droite : changer · Entrée : valider" + (stage == LobbyStage.Home ? "" : " · Échap : retour"));
@@ -229,6 +233,7 @@ namespace ZaltaRel.App
 
         void Back()
         {
+            if (BackFromCampaign()) return;
             if (_stage == LobbyStage.Options)
             {
                 Array.Clear(_ready, 0, _ready.Length);
@@ -268,7 +273,9 @@ namespace ZaltaRel.App
             var players = _context.LocalPlayers.Players;
             if (players.Count > 0 && players.All(p => _ready[p.Slot]))
             {
-                Show(LobbyStage.Options);
+                // Une épreuve de campagne attendait les joueurs : elle part.
+                if (_pendingEvent != null) StartEvent(_pendingEvent);
+                else Show(LobbyStage.Options);
             }
         }
 
@@ -299,6 +306,7 @@ namespace ZaltaRel.App
         {
             // « Démarrer » se montre aussi sans joueur : il ne part alors pas.
             if (_context.LocalPlayers.Players.Count == 0) return;
+            _context.CurrentEvent = null;
             _context.Race = new RaceSetup(_seed, _rules) { Tuning = _tuning };
             AppContext.Load(RaceBootstrap.Scene);
         }

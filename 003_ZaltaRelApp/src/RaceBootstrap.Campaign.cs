@@ -38,7 +38,7 @@ namespace ZaltaRel.App
         /// débloquent, la forme du joueur, la finale contre le boss, et la prime de la nemesis et
         /// de la finale ajoutée à la ferraille.
         /// </summary>
-        RaceReward RecordEvent(Participant me, ParticipantProgress mine, ref ScrapSummary scrap)
+        RaceReward RecordEvent(Participant me, ParticipantProgress mine, ref ScrapSummary? scrap)
         {
             var director = _world.Director;
             var ev = _context.CurrentEvent;
@@ -60,9 +60,13 @@ namespace ZaltaRel.App
             float? lead = time != null && second != null ? (director.FinishTime(second.Id) ?? director.RaceTime) - time : null;
             campaign.UpdateForm(ev, CampaignProgress.FormStep(mine.Rank, director.Bindings.Count, lead, false));
 
-            scrap.Nemesis = beaten ? ScrapRules.NemesisBeaten : 0;
-            scrap.Finale = beaten && Bosses.IsFinale(ev) ? Bosses.FinaleScrap : 0;
-            scrap.Total += scrap.Nemesis + scrap.Finale;
+            if (scrap is { } summary)
+            {
+                summary.Nemesis = beaten ? ScrapRules.NemesisBeaten : 0;
+                summary.Finale = beaten && Bosses.IsFinale(ev) ? Bosses.FinaleScrap : 0;
+                summary.Total += summary.Nemesis + summary.Finale;
+                scrap = summary;
+            }
 
             string bossLine = null;
             if (director.Boss is { Finale: true } && nemesis != null)
@@ -103,6 +107,14 @@ namespace ZaltaRel.App
             if (next == null || !_context.Progress.IsOpen(next.Cup)) return;
             _context.ChooseEvent(next);
             Leave(Scene);
+        }
+
+        /// <summary>Valider aux résultats : l'épreuve suivante si sa coupe est ouverte, sinon la même.</summary>
+        void ContinueCampaign()
+        {
+            var next = Campaign.Next(_context.CurrentEvent);
+            if (next != null && _context.Progress.IsOpen(next.Cup)) NextEvent();
+            else RetryEvent();
         }
 
         /// <summary>La même épreuve, au niveau que donne la forme du moment.</summary>

@@ -17,7 +17,7 @@ namespace ZaltaRel.App
     /// le bouton tactile), et à l'arrivée les résultats, d'où l'on repart sur un nouveau circuit ou
     /// au lobby. Le relevé de la course est écrit dans un fichier.
     /// </summary>
-    public sealed class RaceBootstrap : MonoBehaviour
+    public sealed partial class RaceBootstrap : MonoBehaviour
     {
         /// <summary>Le nom de la scène de course.</summary>
         public const string Scene = "Race";
@@ -39,12 +39,18 @@ namespace ZaltaRel.App
             _context.LocalPlayers.AcceptJoins = false;
             _setup = _context.Race ??= new RaceSetup(_context.NewSeed(), new RaceRules());
             _world = RaceWorld.Build(_context, _setup, transform);
+            var campaignEvent = _context.CurrentEvent;
             _recorder = RaceRecorder.Attach(_world.Director, new RaceRecorderInfo
             {
                 GameVersion = Application.version,
                 Platform = Application.platform.ToString(),
-                Mode = "rapide",
+                Mode = campaignEvent != null ? "campagne" : "rapide",
                 Theme = _world.Theme != null ? _world.Theme.DisplayName : null,
+                Event = campaignEvent?.Id,
+                EventKind = campaignEvent?.Kind.ToString(),
+                EventLevel = campaignEvent != null ? _setup.Tuning.BotLevel : null,
+                Form = campaignEvent != null ? _context.Progress.Form : null,
+                Easing = campaignEvent != null ? CampaignProgress.EasingStep * _context.Progress.MissesOf(campaignEvent.Id) : null,
                 InputOf = p => _context.LocalPlayers.Players.FirstOrDefault(l => l.Participant == p)?.Scheme,
             });
             _recorder.Completed += Save;
@@ -53,7 +59,10 @@ namespace ZaltaRel.App
             _pause = PauseMenu.Create(transform, touch);
             _results = new GameObject("Résultats").AddComponent<ResultsScreen>();
             _results.transform.SetParent(transform, false);
-            _results.Initialize(touch, Rematch, () => Leave("Lobby"), audio: UiAudio.Create(transform, _context.Sounds));
+            // Une épreuve de campagne se rejoue telle quelle, mène à la suivante ou revient à sa coupe.
+            if (campaignEvent != null) _results.Initialize(touch, RetryEvent, () => Leave("Lobby"), "Campagne", touch ? null : CampaignHelp, "Rejouer",
+                UiAudio.Create(transform, _context.Sounds), next: NextEvent);
+            else _results.Initialize(touch, Rematch, () => Leave("Lobby"), audio: UiAudio.Create(transform, _context.Sounds));
             if (_world.TouchControls != null)
             {
                 _world.TouchControls.PausePressed += OpenPause;
@@ -61,6 +70,7 @@ namespace ZaltaRel.App
             }
             _world.Director.PhaseChanged += OnPhase;
             _world.Director.StartRace();
+            if (campaignEvent != null) WatchNemesis();
         }
 
         void Update()
@@ -68,8 +78,9 @@ namespace ZaltaRel.App
             var gestures = LobbyBootstrap.Gestures(null);
             if (_results.IsShown)
             {
-                // Valider : revanche sur un nouveau circuit · Annuler : retour au lobby.
-                if (gestures.validate) Rematch();
+                // Valider : revanche sur un nouveau circuit, ou en campagne l'épreuve suivante · Annuler : retour au lobby.
+                if (gestures.validate && _context.CurrentEvent != null) ContinueCampaign();
+                else if (gestures.validate) Rematch();
                 else if (gestures.back) Leave("Lobby");
                 return;
             }
@@ -118,19 +129,19 @@ namespace ZaltaRel.App
             var me = _context.LocalPlayers.Players.OrderBy(p => p.Slot).FirstOrDefault()?.Participant;
             var progress = me != null ? director.Progress.Get(me.Id) : null;
             if (progress == null) return;
+            var scrap = director.Scrap?.Summary(me.Id, progress.Rank, progress.Finished);
             int stars = CampaignStars.ForRank(progress.Rank, progress.Finished);
-            _results.ShowReward(new RaceReward
+            _results.ShowReward(_context.CurrentEvent != null ? RecordEvent(me, progress, ref scrap) : new RaceReward
             {
                 Stars = stars,
                 Time = director.FinishTime(me.Id),
                 Rank = progress.Rank,
                 NextStarRank = stars < 3 ? CampaignStars.RankFor(stars + 1) : null,
             });
-            if (director.Scrap != null)
+            if (scrap is { } summary)
             {
-                var scrap = director.Scrap.Summary(me.Id, progress.Rank, progress.Finished);
-                _context.Arsenal.Earn(scrap.Total);
-                _results.ShowScrap(scrap.Describe());
+                _context.Arsenal.Earn(summary.Total);
+                _results.ShowScrap(summary.Describe());
             }
             // « Auto » suit la place du joueur pour la course suivante.
             if (_setup.Tuning.Level == DifficultyLevel.Auto)
