@@ -19,7 +19,7 @@ namespace ZaltaRel.App
     /// de ce poste prennent place et choisissent voiture, peinture et nom, puis les options de la
     /// course rapide. L'écran montre et signale ; c'est ici qu'on décide.
     /// </summary>
-    public sealed class LobbyBootstrap : MonoBehaviour
+    public sealed partial class LobbyBootstrap : MonoBehaviour
     {
         /// <summary>Les tours proposés pour une course rapide.</summary>
         const int MinLaps = 1, MaxLaps = 9;
@@ -80,6 +80,7 @@ namespace ZaltaRel.App
             _screen.EntrySubmitPressed += SubmitEntry;
             _screen.EntryCancelPressed += CloseEntry;
             _screen.EntryTextPressed += ShowKeyboard;
+            _screen.VideosPressed += ShowVideos;
             _context.LocalPlayers.PlayerJoined += OnJoined;
             _context.LocalPlayers.PlayerLeft += OnLeft;
             if (Keyboard.current != null)
@@ -99,6 +100,7 @@ namespace ZaltaRel.App
             home.Add("Vibrations", () => Haptics.Label, _ => Haptics.Toggle(), visible: () => Haptics.Supported);
             home.Add("Aide au pilotage", () => DrivingAid.Label, DrivingAid.Step);
             home.Add("Volant tactile", () => SteeringSensitivity.Label, SteeringSensitivity.Step, visible: () => _touch);
+            home.Add("Bug ou demande", validate: OpenFeedback, icon: UiIcon.Bug);
             home.Add("Quitter", validate: Application.Quit, icon: UiIcon.Quit);
         }
 
@@ -142,6 +144,11 @@ namespace ZaltaRel.App
 
         void Update()
         {
+            if (FeedbackOpen)
+            {
+                DriveFeedback();
+                return;
+            }
             var players = _context.LocalPlayers;
             bool typing = _name != null || _code != null;
             // On prend ou quitte une place au garage seulement, et pas en tapant un nom.

@@ -17,7 +17,7 @@ namespace ZaltaRel.App
     /// le bouton tactile), et à l'arrivée les résultats, d'où l'on repart sur un nouveau circuit ou
     /// au lobby. Le relevé de la course est écrit dans un fichier.
     /// </summary>
-    public sealed class RaceBootstrap : MonoBehaviour
+    public sealed partial class RaceBootstrap : MonoBehaviour
     {
         /// <summary>Le nom de la scène de course.</summary>
         public const string Scene = "Race";
@@ -37,6 +37,11 @@ namespace ZaltaRel.App
             _context = AppContext.EnsureExists();
             new GameObject("EventSystem", typeof(EventSystem)).transform.SetParent(transform, false);
             _context.LocalPlayers.AcceptJoins = false;
+            if (_context.Reel != null)
+            {
+                WatchReel();
+                return;
+            }
             _setup = _context.Race ??= new RaceSetup(_context.NewSeed(), new RaceRules());
             _world = RaceWorld.Build(_context, _setup, transform);
             _recorder = RaceRecorder.Attach(_world.Director, new RaceRecorderInfo
@@ -48,12 +53,14 @@ namespace ZaltaRel.App
                 InputOf = p => _context.LocalPlayers.Players.FirstOrDefault(l => l.Participant == p)?.Scheme,
             });
             _recorder.Completed += Save;
+            RecordReplay();
 
             bool touch = _context.TouchInput != null;
             _pause = PauseMenu.Create(transform, touch);
             _results = new GameObject("Résultats").AddComponent<ResultsScreen>();
             _results.transform.SetParent(transform, false);
-            _results.Initialize(touch, Rematch, () => Leave("Lobby"), audio: UiAudio.Create(transform, _context.Sounds));
+            _results.Initialize(touch, Rematch, () => Leave("Lobby"), audio: UiAudio.Create(transform, _context.Sounds),
+                replay: WatchReplay);
             if (_world.TouchControls != null)
             {
                 _world.TouchControls.PausePressed += OpenPause;
@@ -68,6 +75,7 @@ namespace ZaltaRel.App
             var gestures = LobbyBootstrap.Gestures(null);
             if (_results.IsShown)
             {
+                ShowReplayStatus();
                 // Valider : revanche sur un nouveau circuit · Annuler : retour au lobby.
                 if (gestures.validate) Rematch();
                 else if (gestures.back) Leave("Lobby");

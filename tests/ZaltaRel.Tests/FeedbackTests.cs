@@ -1,0 +1,46 @@
+using System.IO;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using ZaltaRel.App;
+using ZaltaRel.UI;
+
+namespace ZaltaRel.Tests
+{
+    public class FeedbackTests
+    {
+        static void Frame() => EngineLoop.Frame(1f / 60f);
+
+        [Fact]
+        public void ASentMessageIsKeptWholeInAFileOnThisDevice()
+        {
+            EngineLoop.Reset();
+            var form = FeedbackForm.Create(null, false);
+            string path = null;
+            form.Sent += (text, email, key) => path = AppContext.KeepFeedback(text, email, key);
+            form.Open("manu@exemple.fr", "");
+            string first = "La voiture traverse le mur du pont « 3 », côté lave.", second = new string('é', 1900);
+            InputFeed.Type(first);
+            Frame();
+            // Maj+Entrée : à la ligne ; Entrée : le texte est pris ; Entrée encore : « Envoyer ».
+            InputFeed.Press(Key.LeftShift);
+            InputFeed.Tap(Key.Enter);
+            Frame();
+            Frame();
+            InputFeed.Release(Key.LeftShift);
+            InputFeed.Type(second);
+            Frame();
+            InputFeed.Tap(Key.Enter);
+            Frame();
+            Frame();
+            InputFeed.Tap(Key.Enter);
+            Frame();
+
+            Assert.NotNull(path);
+            string kept = File.ReadAllText(path);
+            Assert.Contains(first + "\n" + second + "\n", kept);
+            Assert.Contains("manu@exemple.fr", kept);
+            Assert.Equal("manu@exemple.fr", AppContext.FeedbackEmail);
+        }
+    }
+}
