@@ -80,6 +80,7 @@ namespace ZaltaRel.App
             _screen.EntrySubmitPressed += SubmitEntry;
             _screen.EntryCancelPressed += CloseEntry;
             _screen.EntryTextPressed += ShowKeyboard;
+            _screen.VideosPressed += ShowVideos;
             _context.LocalPlayers.PlayerJoined += OnJoined;
             _context.LocalPlayers.PlayerLeft += OnLeft;
             if (Keyboard.current != null)
@@ -102,6 +103,7 @@ namespace ZaltaRel.App
             home.Add("Vibrations", () => Haptics.Label, _ => Haptics.Toggle(), visible: () => Haptics.Supported);
             home.Add("Aide au pilotage", () => DrivingAid.Label, DrivingAid.Step);
             home.Add("Volant tactile", () => SteeringSensitivity.Label, SteeringSensitivity.Step, visible: () => _touch);
+            home.Add("Bug ou demande", validate: OpenFeedback, icon: UiIcon.Bug);
             home.Add("Quitter", validate: Application.Quit, icon: UiIcon.Quit);
         }
 
@@ -145,6 +147,11 @@ namespace ZaltaRel.App
 
         void Update()
         {
+            if (FeedbackOpen)
+            {
+                DriveFeedback();
+                return;
+            }
             var players = _context.LocalPlayers;
             bool typing = _name != null || _code != null;
             // On prend ou quitte une place au garage seulement, et pas en tapant un nom.

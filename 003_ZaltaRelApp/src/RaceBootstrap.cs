@@ -37,6 +37,11 @@ namespace ZaltaRel.App
             _context = AppContext.EnsureExists();
             new GameObject("EventSystem", typeof(EventSystem)).transform.SetParent(transform, false);
             _context.LocalPlayers.AcceptJoins = false;
+            if (_context.Reel != null)
+            {
+                WatchReel();
+                return;
+            }
             _setup = _context.Race ??= new RaceSetup(_context.NewSeed(), new RaceRules());
             _world = RaceWorld.Build(_context, _setup, transform);
             var campaignEvent = _context.CurrentEvent;
@@ -54,6 +59,7 @@ namespace ZaltaRel.App
                 InputOf = p => _context.LocalPlayers.Players.FirstOrDefault(l => l.Participant == p)?.Scheme,
             });
             _recorder.Completed += Save;
+            RecordReplay();
 
             bool touch = _context.TouchInput != null;
             _pause = PauseMenu.Create(transform, touch);
@@ -61,8 +67,9 @@ namespace ZaltaRel.App
             _results.transform.SetParent(transform, false);
             // Une épreuve de campagne se rejoue telle quelle, mène à la suivante ou revient à sa coupe.
             if (campaignEvent != null) _results.Initialize(touch, RetryEvent, () => Leave("Lobby"), "Campagne", touch ? null : CampaignHelp, "Rejouer",
-                UiAudio.Create(transform, _context.Sounds), next: NextEvent);
-            else _results.Initialize(touch, Rematch, () => Leave("Lobby"), audio: UiAudio.Create(transform, _context.Sounds));
+                UiAudio.Create(transform, _context.Sounds), replay: WatchReplay, next: NextEvent);
+            else _results.Initialize(touch, Rematch, () => Leave("Lobby"), audio: UiAudio.Create(transform, _context.Sounds),
+                replay: WatchReplay);
             if (_world.TouchControls != null)
             {
                 _world.TouchControls.PausePressed += OpenPause;
@@ -78,6 +85,7 @@ namespace ZaltaRel.App
             var gestures = LobbyBootstrap.Gestures(null);
             if (_results.IsShown)
             {
+                ShowReplayStatus();
                 // Valider : revanche sur un nouveau circuit, ou en campagne l'épreuve suivante · Annuler : retour au lobby.
                 if (gestures.validate && _context.CurrentEvent != null) ContinueCampaign();
                 else if (gestures.validate) Rematch();
@@ -95,6 +103,11 @@ namespace ZaltaRel.App
             else if (pause)
             {
                 OpenPause();
+            }
+            foreach (var player in _context.LocalPlayers.Players)
+            {
+                // R, Entrée ou Y, comme le HUD l'indique : remis sur la piste.
+                if (player.Input is ZaltaRel.Input.PlayerInputSource { RespawnPressed: true }) _world.Director.RequestRespawn(player.Participant.Id);
             }
             if (_world.TouchControls != null)
             {
