@@ -6,6 +6,9 @@ namespace ZaltaRel.App
 {
     public sealed partial class AppContext
     {
+        /// <summary>Le lobby s'ouvre sur l'atelier (le bouton des résultats y mène).</summary>
+        public bool OpenWorkshop { get; set; }
+
         /// <summary>
         /// L'épreuve de campagne que la scène de course va lancer : son circuit, ses tours, sa
         /// grille, ses objets et le niveau de ses bots, selon la forme du joueur. La voiture

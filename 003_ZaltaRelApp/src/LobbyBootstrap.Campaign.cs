@@ -42,6 +42,11 @@ namespace ZaltaRel.App
             _screen.WorkshopPressed += ShowWorkshop;
             _screen.BlueprintPressed += FillWorkshop;
             if (_context.CurrentEvent?.Cup != null) OpenCup(_context.CurrentEvent.Cup, _context.CurrentEvent);
+            if (_context.OpenWorkshop)
+            {
+                _context.OpenWorkshop = false;
+                ShowWorkshop();
+            }
         }
 
         /// <summary>Les gestes des étapes de la campagne et de l'atelier ; faux sur les autres étapes.</summary>

@@ -156,6 +156,9 @@ namespace ZaltaRel.App
                 _context.Arsenal.Earn(summary.Total);
                 _results.ShowScrap(summary.Describe());
             }
+            int affordable = _context.Arsenal.AffordableCount();
+            _results.ShowWorkshop(affordable > 0 ? "Atelier : " + affordable + (affordable > 1 ? " achats possibles" : " achat possible") : "Atelier",
+                affordable > 0, () => { _context.OpenWorkshop = true; Leave("Lobby"); });
             // « Auto » suit la place du joueur pour la course suivante.
             if (_setup.Tuning.Level == DifficultyLevel.Auto)
             {

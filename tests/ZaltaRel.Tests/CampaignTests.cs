@@ -65,6 +65,13 @@ namespace ZaltaRel.Tests
             Assert.True(race.Results.UnlocksShown);
             Assert.Equal("Néon tranquille", race.Results.NextText);
 
+            // Le bouton de l'atelier, sous la ferraille gagnée, rouvre le lobby sur l'atelier.
+            UnityEngine.SceneManagement.SceneManager.Register("Lobby", () => new GameObject("Lobby").AddComponent<LobbyBootstrap>());
+            race.Results.GetComponentsInChildren<TouchButton>(true).Single(b => b.Label.text.StartsWith("Atelier")).Tap();
+            Frames(3);
+            Assert.Contains(Object.FindObjectsByType<TMPro.TMP_Text>(FindObjectsSortMode.None),
+                text => text.isActiveAndEnabled && text.text.StartsWith("Ferraille : "));
+
             var progress = Restart().Progress;
             Assert.Equal(3, progress.StarsOf("d1"));
             Assert.Equal(time, progress.BestTime("d1"));
