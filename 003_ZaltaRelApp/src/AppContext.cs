@@ -58,6 +58,7 @@ namespace ZaltaRel.App
             _seeds = new Rng((ulong)System.DateTime.UtcNow.Ticks);
             LocalPlayers = gameObject.AddComponent<LocalPlayerManager>();
             LocalPlayers.Initialize(Registry, NameOf, CarOf);
+            StartOnline();
         }
 
         /// <summary>Le nom d'une place locale, celui saisi ou « Joueur n ».</summary>

@@ -83,9 +83,10 @@ namespace ZaltaRel.App
                     if (_workshopFrom == LobbyStage.Cups) ShowCups(); else Show(LobbyStage.Home);
                     return true;
                 case LobbyStage.Garage when _pendingEvent != null:
-                    // On renonce à l'épreuve : retour à sa coupe.
+                    // On renonce à l'épreuve : retour à sa coupe (le circuit de la semaine n'en a pas).
                     _pendingEvent = null;
-                    OpenCup(_cup, null);
+                    if (_cup != null) OpenCup(_cup, null);
+                    else Show(LobbyStage.Home);
                     return true;
             }
             return false;

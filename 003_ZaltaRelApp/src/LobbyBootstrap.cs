@@ -90,6 +90,7 @@ namespace ZaltaRel.App
             ShowTrack();
             Show(LobbyStage.Home);
             StartCampaign();
+            StartAccount();
         }
 
         void FillHome(MenuList home)
@@ -103,6 +104,7 @@ namespace ZaltaRel.App
             home.Add("Vibrations", () => Haptics.Label, _ => Haptics.Toggle(), visible: () => Haptics.Supported);
             home.Add("Aide au pilotage", () => DrivingAid.Label, DrivingAid.Step);
             home.Add("Volant tactile", () => SteeringSensitivity.Label, SteeringSensitivity.Step, visible: () => _touch);
+            FillAccount(home);
             home.Add("Bug ou demande", validate: OpenFeedback, icon: UiIcon.Bug);
             home.Add("Quitter", validate: Application.Quit, icon: UiIcon.Quit);
         }

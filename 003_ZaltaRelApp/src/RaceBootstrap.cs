@@ -60,6 +60,7 @@ namespace ZaltaRel.App
             });
             _recorder.Completed += Save;
             RecordReplay();
+            RaceLeaderboard();
 
             bool touch = _context.TouchInput != null;
             _pause = PauseMenu.Create(transform, touch);
