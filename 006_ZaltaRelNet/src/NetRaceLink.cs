@@ -166,7 +166,7 @@ namespace ZaltaRel.Net
                 if (_buffers.TryGetValue(b.Participant.Id, out var buffer) && buffer.TrySample(now, ref state))
                 {
                     var vehicleState = state.ToState();
-                    remote.ApplyRemoteState(ref vehicleState);
+                    remote.ApplyRemoteState(in vehicleState);
                 }
             }
 
@@ -475,14 +475,15 @@ namespace ZaltaRel.Net
                 writer.WriteValueSafe((byte)bindings.Count);
                 foreach (var b in bindings)
                 {
+                    var combat = items.Get(b.Participant.Id);
                     writer.WriteValueSafe((short)b.Participant.Id.Value);
-                    writer.WriteValueSafe(b.Vehicle.State.Speed);
-                    writer.WriteValueSafe((byte)items.Portfolio(b.Participant.Id).Item);
-                    writer.WriteValueSafe((byte)items.Portfolio(b.Participant.Id).Units);
-                    writer.WriteValueSafe(items.ShieldRemaining(b.Participant.Id));
-                    writer.WriteValueSafe(items.SpinRemaining(b.Participant.Id));
-                    writer.WriteValueSafe(items.Power(b.Participant.Id).Active);
-                    writer.WriteValueSafe((byte)items.Power(b.Participant.Id).Power);
+                    writer.WriteValueSafe(combat.Health);
+                    writer.WriteValueSafe((byte)combat.Item);
+                    writer.WriteValueSafe((byte)combat.Ammo);
+                    writer.WriteValueSafe(combat.ShieldTime);
+                    writer.WriteValueSafe(combat.InvulnerableTime);
+                    writer.WriteValueSafe(combat.IsKnockedOut);
+                    writer.WriteValueSafe((byte)combat.Reserve);
                 }
                 // Les projectiles bougent chaque tick : seules leur position et leur vitesse voyagent.
                 writer.WriteValueSafe((byte)items.Projectiles.Count);
@@ -506,14 +507,14 @@ namespace ZaltaRel.Net
             for (int i = 0; i < count; i++)
             {
                 reader.ReadValueSafe(out short participant);
-                reader.ReadValueSafe(out float speed);
+                reader.ReadValueSafe(out float health);
                 reader.ReadValueSafe(out byte item);
-                reader.ReadValueSafe(out byte units);
+                reader.ReadValueSafe(out byte ammo);
                 reader.ReadValueSafe(out float shield);
-                reader.ReadValueSafe(out float spin);
-                reader.ReadValueSafe(out bool boosting);
-                reader.ReadValueSafe(out byte power);
-                items.ApplyCombatState(new ParticipantId(participant), speed, (ItemType)item, units, shield, spin, boosting, (ItemType)power);
+                reader.ReadValueSafe(out float invulnerable);
+                reader.ReadValueSafe(out bool knockedOut);
+                reader.ReadValueSafe(out byte reserve);
+                items.ApplyCombatState(new ParticipantId(participant), health, (ItemType)item, ammo, shield, invulnerable, knockedOut, (ItemType)reserve);
             }
             reader.ReadValueSafe(out byte shells);
             for (int i = 0; i < shells; i++)

@@ -18,7 +18,7 @@ namespace ZaltaRel.Net
     /// </summary>
     public sealed class RelayTunnel : IDisposable
     {
-        public enum State { Connecting, Ready, Refused, Lost }
+        public enum State { Connecting, Ready, Refused, Lost, Opening = Connecting }
 
         /// <summary>
         /// The first byte of every datagram is one of these; Data is followed by the channel byte
