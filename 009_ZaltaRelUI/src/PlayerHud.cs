@@ -61,7 +61,7 @@ namespace ZaltaRel.UI
         TouchDriveControls _touchControls;
         RearMirror _mirror;
         const float RouletteSeconds = 0.6f;
-        static readonly int RouletteItems = System.Enum.GetValues(typeof(ItemType)).Length - 1;
+        static readonly int RouletteItems = System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(System.Enum.GetValues<ItemType>())) - 1;
         static readonly Color BotMarker = new Color(1f, 0.75f, 0.15f);
         static readonly Color BossMarker = new Color(1f, 0.2f, 0.25f);
 
@@ -250,7 +250,7 @@ namespace ZaltaRel.UI
             {
                 // Cycles through every item type except index 0, changing every 0.07 s: at t = 1.0
                 // s, (int)(1.0 / 0.07) = 14, so the icon is item 1 + 14 % RouletteItems.
-                // RouletteItems is the enum count minus one, which keeps the result in 1..count-1.
+                // RouletteItems is the count of distinct item values (the aliases left out) minus one, which keeps the result in 1..count-1.
                 var rolled = (ItemType)(1 + ((int)(Time.time / 0.07f) % RouletteItems));
                 _itemIcon.sprite = ItemIcons.For(rolled);
                 _itemIcon.enabled = true;
@@ -457,7 +457,7 @@ namespace ZaltaRel.UI
             int countdown = flow.CountdownRemainingTicks(_director.Tick);
             if (flow.Phase == RacePhase.Countdown)
                 _center.text = Mathf.CeilToInt(_director.TicksToSeconds(countdown)).ToString();
-            else if (flow.Phase == RacePhase.Running && _director.Tick - flow.StartTick < RaceDirector.SecondsToTicks(1f) && laps > 0)
+            else if (flow.Phase == RacePhase.Racing && _director.Tick - flow.StartTick < RaceDirector.SecondsToTicks(1f) && laps > 0)
                 _center.text = "Partez !";
             else
                 _center.text = "";
@@ -482,7 +482,7 @@ namespace ZaltaRel.UI
                     + (flow.Phase == RacePhase.Finishing ? "\n<size=60%>Les autres arrivent… " + FinishCountdown(flow) + "</size>" : "");
             else if (local != null && _players.LeaveProgress(local) > 0f)
                 _message.text = "Maintiens pour quitter…";
-            else if ((flow.Phase == RacePhase.Countdown || (flow.Phase == RacePhase.Running && _director.Tick - flow.StartTick < RaceDirector.SecondsToTicks(BossMessageSeconds))) && _director.Boss is { } boss && _director.NemesisOf(participant.Id) is { } nemesis)
+            else if ((flow.Phase == RacePhase.Countdown || (flow.Phase == RacePhase.Racing && _director.Tick - flow.StartTick < RaceDirector.SecondsToTicks(BossMessageSeconds))) && _director.Boss is { } boss && _director.NemesisOf(participant.Id) is { } nemesis)
             {
                 // The boss introduces itself on the start grid and at the green
                 // flag: name, then its taunt on a second line. In the final it
@@ -543,7 +543,7 @@ namespace ZaltaRel.UI
             }
 
             var standings = _director.Progress.Standings;
-            if (mine == null || mine.Finished || laps <= 0 || _director.Flow.Phase != RacePhase.Running
+            if (mine == null || mine.Finished || laps <= 0 || _director.Flow.Phase != RacePhase.Racing
                 || standings.Count < 2)
             {
                 _standings.text = "";
