@@ -7,7 +7,7 @@ namespace ZaltaRel.Core
     // marked shoulder.
     public enum TrackSurface { Road, Shoulder, OutOfBounds, Ice, Lava, Asphalt = Road, OffRoad = OutOfBounds, DirtRoad = OutOfBounds, GripMark = Shoulder }
 
-    public enum ParticipantKind { LocalHuman, RemoteHuman, Bot, Local = LocalHuman }
+    public enum ParticipantKind { LocalHuman, RemoteHuman, Bot, Local = LocalHuman, Distant = RemoteHuman, Client = RemoteHuman }
 
     /// <summary>
     /// Stored as a byte, so existing member values must not be renumbered once serialized.
@@ -45,7 +45,8 @@ namespace ZaltaRel.Core
         None,
     }
 
-    public enum RacePhase { Lobby, Loading, Countdown, Racing, Finishing, Results }
+    /// <summary>Finished is the race over, results known (the presentation and the recorder's name).</summary>
+    public enum RacePhase { Lobby, Loading, Countdown, Racing, Finishing, Results, Finished = Results }
 
     /// <summary>
     /// Auto sits apart at 255 so new fixed levels can be added after Expert without colliding with
