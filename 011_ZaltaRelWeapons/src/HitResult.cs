@@ -16,5 +16,8 @@ namespace ZaltaRel.Weapons
         /// <summary>Same outcomes under the names the weapons and the recorder use.</summary>
         None = Ignored,
         Deflected = Blocked,
+        /// <summary>The presentation's names: blown is damaged, shielded is blocked.</summary>
+        Blown = Damaged,
+        Shielded = Blocked,
     }
 }
