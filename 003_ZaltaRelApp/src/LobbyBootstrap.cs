@@ -19,7 +19,7 @@ namespace ZaltaRel.App
     /// de ce poste prennent place et choisissent voiture, peinture et nom, puis les options de la
     /// course rapide. L'écran montre et signale ; c'est ici qu'on décide.
     /// </summary>
-    public sealed class LobbyBootstrap : MonoBehaviour
+    public sealed partial class LobbyBootstrap : MonoBehaviour
     {
         /// <summary>Les tours proposés pour une course rapide.</summary>
         const int MinLaps = 1, MaxLaps = 9;
@@ -82,6 +82,7 @@ namespace ZaltaRel.App
             _screen.EntryTextPressed += ShowKeyboard;
             _context.LocalPlayers.PlayerJoined += OnJoined;
             _context.LocalPlayers.PlayerLeft += OnLeft;
+            JoinOnline();
             if (Keyboard.current != null)
             {
                 Keyboard.current.onTextInput += OnText;
@@ -93,6 +94,7 @@ namespace ZaltaRel.App
         void FillHome(MenuList home)
         {
             home.Add("Course rapide", validate: () => Show(LobbyStage.Garage), icon: UiIcon.QuickRace);
+            FillOnline(home);
             home.Add("Effets sonores", () => Percent(SoundSettings.PlayerEffects), step => { SoundSettings.PlayerEffects += step * 0.1f; PlayerPrefs.Save(); });
             home.Add("Musique", () => Percent(SoundSettings.PlayerMusic), step => { SoundSettings.PlayerMusic += step * 0.1f; PlayerPrefs.Save(); });
             home.Add("Graphismes", () => GraphicsQuality.Label, GraphicsQuality.Step);
@@ -144,6 +146,7 @@ namespace ZaltaRel.App
         {
             var players = _context.LocalPlayers;
             bool typing = _name != null || _code != null;
+            UpdateOnline();
             // On prend ou quitte une place au garage seulement, et pas en tapant un nom.
             players.AcceptJoins = _stage == LobbyStage.Garage && !typing;
             if (typing)
@@ -259,12 +262,14 @@ namespace ZaltaRel.App
             if (player == null) return;
             change(player.Participant);
             _context.Remember(player.Participant);
+            _context.Net.LocalPlayersChanged();
         }
 
         /// <summary>Quand tous les joueurs sont prêts, on passe aux options de la course.</summary>
         void SetReady(int slot, bool ready)
         {
             _ready[slot] = ready;
+            _context.Net.LocalPlayersChanged();
             var players = _context.LocalPlayers.Players;
             if (players.Count > 0 && players.All(p => _ready[p.Slot]))
             {
@@ -299,6 +304,7 @@ namespace ZaltaRel.App
         {
             // « Démarrer » se montre aussi sans joueur : il ne part alors pas.
             if (_context.LocalPlayers.Players.Count == 0) return;
+            if (StartNetRace()) return;
             _context.Race = new RaceSetup(_seed, _rules) { Tuning = _tuning };
             AppContext.Load(RaceBootstrap.Scene);
         }
@@ -359,12 +365,13 @@ namespace ZaltaRel.App
             if (keyboard != null && (keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame)) SubmitEntry();
             else if (keyboard != null && keyboard.escapeKey.wasPressedThisFrame) CloseEntry();
             if (_name == null && _code == null) return;
-            _screen.ShowEntry(_name != null ? "Ton nom" : "Code du circuit", _name?.Text ?? _code.Text, _entryError,
+            _screen.ShowEntry(_name != null ? "Ton nom" : _joining ? "Adresse de l'hôte ou code de la partie" : "Code du circuit", _name?.Text ?? _code.Text, _entryError,
                 _touch ? "" : "Entrée : valider · Échap : annuler");
         }
 
         void SubmitEntry()
         {
+            if (SubmitJoin()) return;
             if (_code != null)
             {
                 if (!TrackSeed.TryParse(_code.Text, out var seed))
@@ -385,6 +392,7 @@ namespace ZaltaRel.App
         {
             _name = null;
             _code = null;
+            _joining = false;
             _system = null;
             _screen.ShowEntry(null, null, null, null);
             _screen.ShowGameKeyboard(null);
@@ -397,6 +405,7 @@ namespace ZaltaRel.App
             _context.LocalPlayers.AcceptJoins = false;
             _context.LocalPlayers.PlayerJoined -= OnJoined;
             _context.LocalPlayers.PlayerLeft -= OnLeft;
+            _context.Net.RaceStartReceived -= StartOnline;
             if (Keyboard.current != null) Keyboard.current.onTextInput -= OnText;
         }
     }

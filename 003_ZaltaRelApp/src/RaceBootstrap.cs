@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using ZaltaRel.Core;
 using ZaltaRel.Metrics;
+using ZaltaRel.Net;
 using ZaltaRel.Presentation;
 using ZaltaRel.Race;
 using ZaltaRel.UI;
@@ -38,7 +39,10 @@ namespace ZaltaRel.App
             new GameObject("EventSystem", typeof(EventSystem)).transform.SetParent(transform, false);
             _context.LocalPlayers.AcceptJoins = false;
             _setup = _context.Race ??= new RaceSetup(_context.NewSeed(), new RaceRules());
-            _world = RaceWorld.Build(_context, _setup, transform);
+            // Une course en réseau passe par son raccord : la grille et le départ viennent de l'hôte.
+            var net = _context.Net;
+            _world = RaceWorld.Build(_context, _setup, transform, link: net.InRace ? NetRaceLink.Create(transform, net) : null);
+            net.LobbyRequested += ToLobby;
             _recorder = RaceRecorder.Attach(_world.Director, new RaceRecorderInfo
             {
                 GameVersion = Application.version,
@@ -153,8 +157,16 @@ namespace ZaltaRel.App
         {
             Time.timeScale = 1f;
             if (!_recorder.IsFinished) _recorder.Finish("abandon");
+            // En réseau, on ne quitte la course que pour le salon ; l'hôte y ramène tout le monde.
+            if (_context.Net.InRace)
+            {
+                scene = "Lobby";
+                if (_context.Net.IsHost) _context.Net.ReturnToLobby();
+            }
             AppContext.Load(scene);
         }
+
+        void ToLobby() => Leave("Lobby");
 
         static void Save(RaceRecord record)
         {
@@ -169,6 +181,7 @@ namespace ZaltaRel.App
         {
             // La pause ne survit pas à la scène.
             Time.timeScale = 1f;
+            if (_context != null) _context.Net.LobbyRequested -= ToLobby;
         }
     }
 }
