@@ -80,6 +80,7 @@ namespace ZaltaRel.App
             _screen.EntrySubmitPressed += SubmitEntry;
             _screen.EntryCancelPressed += CloseEntry;
             _screen.EntryTextPressed += ShowKeyboard;
+            _screen.VideosPressed += ShowVideos;
             _context.LocalPlayers.PlayerJoined += OnJoined;
             _context.LocalPlayers.PlayerLeft += OnLeft;
             JoinOnline();
@@ -101,6 +102,7 @@ namespace ZaltaRel.App
             home.Add("Vibrations", () => Haptics.Label, _ => Haptics.Toggle(), visible: () => Haptics.Supported);
             home.Add("Aide au pilotage", () => DrivingAid.Label, DrivingAid.Step);
             home.Add("Volant tactile", () => SteeringSensitivity.Label, SteeringSensitivity.Step, visible: () => _touch);
+            home.Add("Bug ou demande", validate: OpenFeedback, icon: UiIcon.Bug);
             home.Add("Quitter", validate: Application.Quit, icon: UiIcon.Quit);
         }
 
@@ -144,6 +146,11 @@ namespace ZaltaRel.App
 
         void Update()
         {
+            if (FeedbackOpen)
+            {
+                DriveFeedback();
+                return;
+            }
             var players = _context.LocalPlayers;
             bool typing = _name != null || _code != null;
             UpdateOnline();

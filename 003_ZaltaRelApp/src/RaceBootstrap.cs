@@ -18,7 +18,7 @@ namespace ZaltaRel.App
     /// le bouton tactile), et à l'arrivée les résultats, d'où l'on repart sur un nouveau circuit ou
     /// au lobby. Le relevé de la course est écrit dans un fichier.
     /// </summary>
-    public sealed class RaceBootstrap : MonoBehaviour
+    public sealed partial class RaceBootstrap : MonoBehaviour
     {
         /// <summary>Le nom de la scène de course.</summary>
         public const string Scene = "Race";
@@ -38,6 +38,11 @@ namespace ZaltaRel.App
             _context = AppContext.EnsureExists();
             new GameObject("EventSystem", typeof(EventSystem)).transform.SetParent(transform, false);
             _context.LocalPlayers.AcceptJoins = false;
+            if (_context.Reel != null)
+            {
+                WatchReel();
+                return;
+            }
             _setup = _context.Race ??= new RaceSetup(_context.NewSeed(), new RaceRules());
             // Une course en réseau passe par son raccord : la grille et le départ viennent de l'hôte.
             var net = _context.Net;
@@ -52,12 +57,14 @@ namespace ZaltaRel.App
                 InputOf = p => _context.LocalPlayers.Players.FirstOrDefault(l => l.Participant == p)?.Scheme,
             });
             _recorder.Completed += Save;
+            RecordReplay();
 
             bool touch = _context.TouchInput != null;
             _pause = PauseMenu.Create(transform, touch);
             _results = new GameObject("Résultats").AddComponent<ResultsScreen>();
             _results.transform.SetParent(transform, false);
-            _results.Initialize(touch, Rematch, () => Leave("Lobby"), audio: UiAudio.Create(transform, _context.Sounds));
+            _results.Initialize(touch, Rematch, () => Leave("Lobby"), audio: UiAudio.Create(transform, _context.Sounds),
+                replay: WatchReplay);
             if (_world.TouchControls != null)
             {
                 _world.TouchControls.PausePressed += OpenPause;
@@ -72,6 +79,7 @@ namespace ZaltaRel.App
             var gestures = LobbyBootstrap.Gestures(null);
             if (_results.IsShown)
             {
+                ShowReplayStatus();
                 // Valider : revanche sur un nouveau circuit · Annuler : retour au lobby.
                 if (gestures.validate) Rematch();
                 else if (gestures.back) Leave("Lobby");
@@ -88,6 +96,11 @@ namespace ZaltaRel.App
             else if (pause)
             {
                 OpenPause();
+            }
+            foreach (var player in _context.LocalPlayers.Players)
+            {
+                // R, Entrée ou Y, comme le HUD l'indique : remis sur la piste.
+                if (player.Input is ZaltaRel.Input.PlayerInputSource { RespawnPressed: true }) _world.Director.RequestRespawn(player.Participant.Id);
             }
             if (_world.TouchControls != null)
             {
