@@ -113,6 +113,7 @@ namespace ZaltaRel.App
                 GridSize = info.GridSize,
                 Items = info.Items,
             };
+            _context.CurrentEvent = null;
             _context.Race = new RaceSetup(seed, rules) { Tuning = info.Tuning };
             AppContext.Load(RaceBootstrap.Scene);
         }
