@@ -83,6 +83,7 @@ namespace ZaltaRel.App
             _screen.VideosPressed += ShowVideos;
             _context.LocalPlayers.PlayerJoined += OnJoined;
             _context.LocalPlayers.PlayerLeft += OnLeft;
+            JoinOnline();
             if (Keyboard.current != null)
             {
                 Keyboard.current.onTextInput += OnText;
@@ -96,6 +97,7 @@ namespace ZaltaRel.App
         void FillHome(MenuList home)
         {
             home.Add("Course rapide", validate: () => Show(LobbyStage.Garage), icon: UiIcon.QuickRace);
+            FillOnline(home);
             home.Add("Campagne", validate: ShowCups, icon: UiIcon.Campaign);
             home.Add("Atelier", validate: ShowWorkshop, icon: UiIcon.Workshop);
             home.Add("Effets sonores", () => Percent(SoundSettings.PlayerEffects), step => { SoundSettings.PlayerEffects += step * 0.1f; PlayerPrefs.Save(); });
@@ -156,6 +158,7 @@ namespace ZaltaRel.App
             }
             var players = _context.LocalPlayers;
             bool typing = _name != null || _code != null;
+            UpdateOnline();
             // On prend ou quitte une place au garage seulement, et pas en tapant un nom.
             players.AcceptJoins = _stage == LobbyStage.Garage && !typing;
             if (typing)
@@ -273,12 +276,14 @@ namespace ZaltaRel.App
             if (player == null) return;
             change(player.Participant);
             _context.Remember(player.Participant);
+            _context.Net.LocalPlayersChanged();
         }
 
         /// <summary>Quand tous les joueurs sont prêts, on passe aux options de la course.</summary>
         void SetReady(int slot, bool ready)
         {
             _ready[slot] = ready;
+            _context.Net.LocalPlayersChanged();
             var players = _context.LocalPlayers.Players;
             if (players.Count > 0 && players.All(p => _ready[p.Slot]))
             {
@@ -316,6 +321,7 @@ namespace ZaltaRel.App
             // « Démarrer » se montre aussi sans joueur : il ne part alors pas.
             if (_context.LocalPlayers.Players.Count == 0) return;
             _context.CurrentEvent = null;
+            if (StartNetRace()) return;
             _context.Race = new RaceSetup(_seed, _rules) { Tuning = _tuning };
             AppContext.Load(RaceBootstrap.Scene);
         }
@@ -376,12 +382,13 @@ namespace ZaltaRel.App
             if (keyboard != null && (keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame)) SubmitEntry();
             else if (keyboard != null && keyboard.escapeKey.wasPressedThisFrame) CloseEntry();
             if (_name == null && _code == null) return;
-            _screen.ShowEntry(_name != null ? "Ton nom" : "Code du circuit", _name?.Text ?? _code.Text, _entryError,
+            _screen.ShowEntry(_name != null ? "Ton nom" : _joining ? "Adresse de l'hôte ou code de la partie" : "Code du circuit", _name?.Text ?? _code.Text, _entryError,
                 _touch ? "" : "Entrée : valider · Échap : annuler");
         }
 
         void SubmitEntry()
         {
+            if (SubmitJoin()) return;
             if (_code != null)
             {
                 if (!TrackSeed.TryParse(_code.Text, out var seed))
@@ -402,6 +409,7 @@ namespace ZaltaRel.App
         {
             _name = null;
             _code = null;
+            _joining = false;
             _system = null;
             _screen.ShowEntry(null, null, null, null);
             _screen.ShowGameKeyboard(null);
@@ -414,6 +422,7 @@ namespace ZaltaRel.App
             _context.LocalPlayers.AcceptJoins = false;
             _context.LocalPlayers.PlayerJoined -= OnJoined;
             _context.LocalPlayers.PlayerLeft -= OnLeft;
+            _context.Net.RaceStartReceived -= StartOnline;
             if (Keyboard.current != null) Keyboard.current.onTextInput -= OnText;
         }
     }

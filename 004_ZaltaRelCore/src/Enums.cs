@@ -7,7 +7,7 @@ namespace ZaltaRel.Core
     // marked shoulder.
     public enum TrackSurface { Road, Shoulder, OutOfBounds, Ice, Lava, Asphalt = Road, OffRoad = OutOfBounds, DirtRoad = OutOfBounds, GripMark = Shoulder }
 
-    public enum ParticipantKind { LocalHuman, RemoteHuman, Bot, Local = LocalHuman, Distant = RemoteHuman }
+    public enum ParticipantKind { LocalHuman, RemoteHuman, Bot, Local = LocalHuman, Distant = RemoteHuman, Client = RemoteHuman }
 
     /// <summary>
     /// Stored as a byte, so existing member values must not be renumbered once serialized.
