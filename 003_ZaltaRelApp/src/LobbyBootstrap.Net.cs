@@ -84,7 +84,8 @@ namespace ZaltaRel.App
                 _rules.FillWithBots = net.Options.FillWithBots;
             }
             var names = net.IsOnline ? net.RosterNames() : null;
-            _screen.ShowOnline(net.Status, names != null ? string.Join("\n", names) : null, names != null ? string.Join(" · ", names) : null);
+            // Hors partie, les nouvelles du compte en ligne tiennent la ligne de l'état.
+            _screen.ShowOnline(string.IsNullOrEmpty(net.Status) ? _news : net.Status, names != null ? string.Join("\n", names) : null, names != null ? string.Join(" · ", names) : null);
         }
 
         /// <summary>En réseau, seul l'hôte lance la course, pour tous ; un client attend son départ.</summary>

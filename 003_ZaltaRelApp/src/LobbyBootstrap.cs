@@ -156,6 +156,8 @@ namespace ZaltaRel.App
                 DriveFeedback();
                 return;
             }
+            // La page Amis, par-dessus, prend les touches.
+            if (FriendsOverlay.IsOpen) return;
             var players = _context.LocalPlayers;
             bool typing = _name != null || _code != null;
             UpdateOnline();

@@ -9,7 +9,10 @@ using UnityEngine;
 using Xunit;
 using ZaltaRel.App;
 using ZaltaRel.Core;
+using ZaltaRel.Input;
+using ZaltaRel.Net;
 using ZaltaRel.Online;
+using ZaltaRel.Players;
 
 namespace ZaltaRel.Tests
 {
@@ -30,10 +33,15 @@ namespace ZaltaRel.Tests
             // (-rdAmis) : le test le pose à sa place.
             typeof(OnlineAccount).GetField("_endpoint", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, _servers.AccountEndpoint);
             typeof(OnlineAccount).GetField("_endpointResolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+            // Ce que le démarrage pose d'après -rdSalons.
+            SalonService.Endpoint = _servers.SalonEndpoint;
+            SalonService.AccountKey = () => OnlineAccount.CurrentKey;
         }
 
         public void Dispose()
         {
+            typeof(OnlineAccount).GetField("_endpointResolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            SalonService.Endpoint = null;
             PlayerPrefs.Save();
             Application.persistentDataPath = null;
             _servers.Stop();
@@ -146,6 +154,39 @@ namespace ZaltaRel.Tests
             Assert.Equal(("Alice", "citadine", 40), (received.Tracks[0].Name, received.Tracks[0].CarId, received.Tracks[0].Poses.Count));
             Assert.Equal(track.Poses.Select(p => p.Position), received.Tracks[0].Poses.Select(p => p.Position));
             Assert.Equal("fantôme introuvable", Wait<(RaceReplay, string)>(done => bob.FetchGhost("s-200", line.id + 1, (r, e) => done((r, e)))).Item2);
+        }
+
+        [Fact]
+        public void AnOnlineGameIsListedAndJoinedThroughTheRelay()
+        {
+            NetSession Machine(string name)
+            {
+                var players = new GameObject("Joueurs de " + name).AddComponent<LocalPlayerManager>();
+                players.Initialize(new ParticipantRegistry(), _ => name, _ => "citadine");
+                players.Join(null, ControlSchemes.KeyboardLeft);
+                return NetSession.Create(players);
+            }
+            var host = Machine("Alice");
+            var client = Machine("Bruno");
+            host.Host();
+            Until(() => host.HostsSalon);
+            Assert.Matches("^[A-Z0-9]{6}$", host.JoinCode);
+
+            var salons = SalonService.Instance;
+            Wait<bool>(done => salons.Refresh(() => done(true)));
+            var salon = salons.Games.Single();
+            Assert.Equal(("Partie de Alice", 1, true), (salon.nom, salon.joueurs, salon.Joinable));
+            client.JoinSalon(salon.id, salon.nom);
+            Until(() => client.Roster.Count == 2 && host.Roster.Count == 2);
+            Assert.Equal(NetMode.Client, client.Mode);
+            Assert.Equal(new[] { "Alice", "Bruno" }, host.RosterNames());
+            Assert.Equal(new[] { "Alice", "Bruno" }, client.RosterNames());
+            Assert.Equal("Impossible de rejoindre : partie introuvable", Wait<string>(done =>
+            {
+                var late = Machine("Chloé");
+                late.Disconnected += done;
+                late.Join("ZZZZZZ");
+            }));
         }
     }
 }
