@@ -91,6 +91,7 @@ namespace ZaltaRel.App
             ShowTrack();
             Show(LobbyStage.Home);
             StartCampaign();
+            StartAccount();
         }
 
         void FillHome(MenuList home)
@@ -105,6 +106,7 @@ namespace ZaltaRel.App
             home.Add("Vibrations", () => Haptics.Label, _ => Haptics.Toggle(), visible: () => Haptics.Supported);
             home.Add("Aide au pilotage", () => DrivingAid.Label, DrivingAid.Step);
             home.Add("Volant tactile", () => SteeringSensitivity.Label, SteeringSensitivity.Step, visible: () => _touch);
+            FillAccount(home);
             home.Add("Bug ou demande", validate: OpenFeedback, icon: UiIcon.Bug);
             home.Add("Quitter", validate: Application.Quit, icon: UiIcon.Quit);
         }
@@ -154,6 +156,8 @@ namespace ZaltaRel.App
                 DriveFeedback();
                 return;
             }
+            // La page Amis, par-dessus, prend les touches.
+            if (FriendsOverlay.IsOpen) return;
             var players = _context.LocalPlayers;
             bool typing = _name != null || _code != null;
             UpdateOnline();
