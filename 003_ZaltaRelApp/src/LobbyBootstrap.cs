@@ -97,9 +97,9 @@ namespace ZaltaRel.App
         void FillHome(MenuList home)
         {
             home.Add("Course rapide", validate: () => Show(LobbyStage.Garage), icon: UiIcon.QuickRace);
-            FillOnline(home);
             home.Add("Campagne", validate: ShowCups, icon: UiIcon.Campaign);
             home.Add("Atelier", validate: ShowWorkshop, icon: UiIcon.Workshop);
+            FillOnline(home);
             home.Add("Effets sonores", () => Percent(SoundSettings.PlayerEffects), step => { SoundSettings.PlayerEffects += step * 0.1f; PlayerPrefs.Save(); });
             home.Add("Musique", () => Percent(SoundSettings.PlayerMusic), step => { SoundSettings.PlayerMusic += step * 0.1f; PlayerPrefs.Save(); });
             home.Add("Graphismes", () => GraphicsQuality.Label, GraphicsQuality.Step);
