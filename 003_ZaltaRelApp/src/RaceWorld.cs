@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using ZaltaRel.AI;
 using ZaltaRel.Core;
 using ZaltaRel.Presentation;
 using ZaltaRel.Race;
@@ -79,6 +80,17 @@ namespace ZaltaRel.App
             world.Director.Initialize(setup, layout, context.Registry, context.LocalPlayers,
                 new LocalVehicleFactory(config.CarPrefab, vehicles), context.CarFor, config.Weapons,
                 link);
+            // The driving aid steers the touch player's car along the road as a bot would; only
+            // its steering counts (no top speed: it never asks for the throttle, so never reverses).
+            if (context.TouchInput != null)
+            {
+                context.TouchInput.Aid = null;
+                world.Director.BindingAdded += binding =>
+                {
+                    if (TouchAssist.Help && binding.InputProvider() == context.TouchInput)
+                        context.TouchInput.Aid = new BotDriver(layout, () => binding.Vehicle.State, 0f, 1f, 0f);
+                };
+            }
             // Loadouts, class, start place, event car and rival bots are only chosen for a local
             // race. With a link, these settings come through the link instead.
             if (link == null)

@@ -384,11 +384,46 @@ namespace ZaltaRel.Race
             Progress.Rank();
             if (driving)
             {
+                Escort(now);
                 Impacts(now);
                 if (Items != null && Items.IsMirror) Items.TickMirror(dt);
                 else Items?.Tick(dt, _combatants);
             }
             Flow.Tick(Tick, Progress.FinishedCount, _bindings.Count);
+        }
+
+        /// <summary>
+        /// L'escorte des bots : l'allure de chacun suit son écart en secondes au joueur de tête, dans
+        /// les bornes que donne la difficulté. Devant, ou juste derrière, il lève le pied (le coup de
+        /// pouce au joueur) ; loin derrière, il revient. La fin de la course reste aux pilotes.
+        /// </summary>
+        private void Escort(float now)
+        {
+            ParticipantProgress lead = null;
+            foreach (var binding in _bindings)
+            {
+                var progress = Progress.Get(binding.Participant.Id);
+                if (binding.Participant.IsHuman && !progress.Finished && (lead == null || progress.Progress > lead.Progress))
+                    lead = progress;
+            }
+            float length = Layout.Length * Rules.Laps;
+            foreach (var binding in _bindings)
+            {
+                if (binding.Bot == null) continue;
+                var progress = Progress.Get(binding.Participant.Id);
+                // A player still behind the line counts from the line.
+                float? gap = lead == null ? null : Gaps.Gap(lead.Id, math.max(0f, lead.Progress), progress.Id, progress.Progress, now);
+                float remaining = length - progress.Progress;
+                binding.PaceScale = binding.StraightScale = 1f;
+                if (gap == null || BotEscort.IsFinal(remaining, length)) continue;
+                var skill = SkillOf(binding.Participant.Id);
+                // Without the coup de pouce, nobody is held back for the player: only the catch-up is left.
+                float scale = Setup.Tuning.HumanCatchUp
+                    ? BotEscort.PaceScale(gap.Value, remaining, length, binding.NominalPace)
+                    : BotEscort.Boost(gap.Value, binding.NominalPace);
+                binding.PaceScale = math.clamp(scale, 1f - skill.CatchUpBrake, 1f + skill.CatchUpBoost);
+                binding.StraightScale = math.min(BotEscort.Straight(gap.Value), 1f + skill.CatchUpTopSpeed);
+            }
         }
 
         /// <summary>Ground under a car simulated here, the road's specials, and the respawns.</summary>

@@ -14,9 +14,11 @@ namespace ZaltaRel.Input
         public bool Drift { get; set; }
         public bool Brake { get; set; }
         public bool LookBack { get; set; }
+        /// <summary>L'aide au pilotage, posée au départ quand elle est active : son braquage s'ajoute au doigt.</summary>
+        public IDriverInputSource Aid { get; set; }
 
         public DriverInputFrame Read()
-            => new DriverInputFrame(Steer, Brake ? 0f : 1f, Brake ? 1f : 0f, Drift, Fire, LookBack);
+            => new DriverInputFrame(Steer + (Aid?.Read().Steer ?? 0f), Brake ? 0f : 1f, Brake ? 1f : 0f, Drift, Fire, LookBack);
 
         /// <summary>Les commandes disparaissent : tout est relâché.</summary>
         public void Release()

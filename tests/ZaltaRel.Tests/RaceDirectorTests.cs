@@ -1,12 +1,15 @@
 using System.Linq;
 using Unity.Mathematics;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 using ZaltaRel.AI;
+using ZaltaRel.App;
 using ZaltaRel.Core;
 using ZaltaRel.Players;
 using ZaltaRel.Race;
 using ZaltaRel.Track;
+using ZaltaRel.UI;
 using ZaltaRel.Vehicles;
 using ZaltaRel.Weapons;
 
@@ -49,6 +52,55 @@ namespace ZaltaRel.Tests
         {
             for (int i = 0; i < RaceDirector.SecondsToTicks(seconds) && !until(); i++)
                 EngineLoop.Frame(Time.fixedDeltaTime);
+        }
+
+        // Une course montée par RaceWorld, sans objets, pour un joueur qui ne touche à rien : au
+        // doigt (l'écran tactile lui donne sa place), sinon au clavier.
+        static RaceDirector World(bool catchUp, bool touch)
+        {
+            EngineLoop.Reset();
+            var context = AppContext.EnsureExists();
+            if (touch) _ = InputFeed.Touch;
+            context.EnsureTouchPlayer();
+            // L'écran tactile s'en va aussitôt : les tests suivants n'en ont pas.
+            if (touch) InputSystem.RemoveDevice(Touchscreen.current);
+            else context.LocalPlayers.Join(new ScriptedInputSource(), "Test");
+            var setup = new RaceSetup(new TrackSeed(7027u, new TrackParams(60, 120, 0)), new RaceRules { CountdownSeconds = 1f, Items = false })
+                { Tuning = new RaceTuning(DifficultyLevel.Normal, 1f, catchUp) };
+            var director = RaceWorld.Build(context, setup, new GameObject("Course").transform).Director;
+            director.StartRace();
+            return director;
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void WithTheCatchUpABotWellAheadOfAPlayerStandingStillIsSlowedAndWithoutItIsNot(bool catchUp)
+        {
+            var director = World(catchUp, touch: false);
+            Run(director, 25f, () => director.RaceTime > 20f);
+            var leader = director.BindingOf(director.Progress.Standings[0].Id);
+
+            Assert.NotNull(leader.Bot);
+            Assert.Equal(catchUp ? 1f - BotSkill.For(1f).CatchUpBrake : 1f, leader.PaceScale, 3);
+        }
+
+        [Theory]
+        [InlineData(1)]     // oui
+        [InlineData(2)]     // non
+        public void WithTheDrivingAidATouchPlayerWhoDoesNotSteerIsKeptOnTheRoadThroughTheBends(int mode)
+        {
+            DrivingAid.Mode = mode;
+            var director = World(catchUp: true, touch: true);
+            DrivingAid.Mode = 0;
+            var player = director.Bindings.Single(b => b.IsLocal);
+            bool putBack = false;
+            director.Respawned += (binding, reason) => putBack |= binding == player;
+            Run(director, 25f, () => false);
+
+            // Sans l'aide, la voiture file tout droit dans le mur du premier virage, et y reste.
+            Assert.Equal(mode == 2, putBack);
+            Assert.Equal(mode == 1, director.Progress.Get(player.Participant.Id).Progress > 500f);
         }
 
         [Fact]
