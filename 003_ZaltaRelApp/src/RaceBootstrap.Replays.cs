@@ -41,12 +41,14 @@ namespace ZaltaRel.App
             var cars = replay.Tracks.Select(t => CarOf(_world.Director.BindingOf(new ParticipantId(t.Id)))).ToList();
             var me = replay.Tracks.FirstOrDefault(t => t.Human)?.Id ?? -1;
             _results.SetBackdropAlpha(0f);
+            _world.Hud.gameObject.SetActive(false);
             _viewer = ReplayViewer.Play(transform, replay, new[] { new ReplaySegment(replay.Start, replay.End, me, ReplayEventKind.Finish, replay.End) },
                 cars, Weapons);
             Debug.Log($"Revoir ma course : {replay.Tracks.Count} voitures, {UiFactory.FormatTime(replay.Duration)}");
             _viewer.Finished += () =>
             {
                 _results.SetBackdropAlpha(0.95f);
+                _world.Hud.gameObject.SetActive(true);
                 _results.ShowVideoStatus("Revoir ma course : fin");
                 Debug.Log("Revoir ma course : fin");
             };
