@@ -244,7 +244,8 @@ namespace ZaltaRel.Online
                     : new object[0],
                 battus = _beaten.Where(b => b.Victim == me.Id && b.At > since)
                     .Where(b => me.Friends.Contains(b.By) ? friends : others)
-                    .Select(b => new { tableau = b.Board, titre = b.Board, par = ById(b.By)?.Name, ami = me.Friends.Contains(b.By), premier = b.First, ecart = b.Gap })
+                    // The game sends only a board's id; the weekly boards ("s-<week>") are the one title known here.
+                    .Select(b => new { tableau = b.Board, titre = b.Board.StartsWith("s-") ? "Circuit de la semaine" : b.Board, par = ById(b.By)?.Name, ami = me.Friends.Contains(b.By), premier = b.First, ecart = b.Gap })
                     .ToArray(),
             });
         }
