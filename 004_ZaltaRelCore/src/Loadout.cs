@@ -241,7 +241,7 @@ namespace ZaltaRel.Core
         public int Level(ItemType item) => (int)item >= 0 && (int)item < _levels.Length ? _levels[(int)item] : 0;
 
         public int NextCost(ItemType item) =>
-            Array.IndexOf(WeaponUpgrades.Weapons, item) < 0 || Level(item) >= WeaponUpgrades.MaxLevel ? -1 : WeaponUpgrades.Cost(Level(item) + 1);
+            Level(item) >= WeaponUpgrades.MaxLevel ? -1 : WeaponUpgrades.Cost(Level(item) + 1);
 
         public bool Upgrade(ItemType item)
         {

@@ -59,8 +59,6 @@ namespace ZaltaRel.Tests
             arsenal.Earn(500);
             Assert.True(arsenal.Upgrade(ItemType.Missile));
             Assert.True(arsenal.BuyWeapon(ItemType.Smoke));
-            // Une arme en plus s'achète une fois et ne s'améliore pas.
-            Assert.False(arsenal.Upgrade(ItemType.Smoke));
             Assert.True(arsenal.Buy(ModKind.Armor));
             Assert.Equal(500 - 30 - 120 - Mods.Price(ModKind.Armor), arsenal.Scrap);
 
