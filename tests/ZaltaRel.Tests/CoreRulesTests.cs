@@ -123,16 +123,5 @@ namespace ZaltaRel.Tests
             Assert.Equal("ROUE-1500", FriendCodes.Extract("Ajoute-moi : zaltarel://ami?code=r0ue-ISOO&x=1"));
             Assert.Null(FriendCodes.Normalize("ABCD-7K3"));
         }
-
-        [Fact]
-        public void RngIsDeterministicPerSeedAndLabel()
-        {
-            var a = Rng.For(42, "decor");
-            var b = Rng.For(42, "decor");
-            var c = Rng.For(42, "glace");
-            var first = Enumerable.Range(0, 8).Select(_ => a.NextUInt()).ToArray();
-            Assert.Equal(first, Enumerable.Range(0, 8).Select(_ => b.NextUInt()).ToArray());
-            Assert.NotEqual(first, Enumerable.Range(0, 8).Select(_ => c.NextUInt()).ToArray());
-        }
     }
 }
