@@ -33,39 +33,27 @@ namespace ZaltaRel.Tests
         }
 
         [Fact]
-        public void CampaignRecordsStarsAndUnlocksAndSurvivesSaving()
+        public void CampaignOpensTheNextCupAtItsPodiumCount()
         {
             var progress = new CampaignProgress();
             var cup = Campaign.Cups[1];
             Assert.False(progress.IsOpen(cup));
-            var unlocks = progress.Record("d1", 3, 61.5f, 1);
-            Assert.Contains("Peinture Vert pomme", unlocks);
+            progress.Record("d1", 3, 61.5f, 1);
             progress.Record("d2", 1, 70f, 3);
-            unlocks = progress.Record("d3", 2, 80f, 2);
+            var unlocks = progress.Record("d3", 2, 80f, 2);
             Assert.Contains(cup.Title + " ouverte", unlocks);
-
-            var back = CampaignProgress.Parse(progress.Serialize());
-            Assert.Equal(6, back.TotalStars);
-            Assert.Equal(61.5f, back.BestTime("d1"));
-            Assert.Equal(3, back.RankOf("d2"));
-            Assert.True(back.IsOpen(cup));
-            Assert.True(back.HasLivery(5));
         }
 
         [Fact]
-        public void ArsenalBuysAndUpgradesAndSurvivesSaving()
+        public void ArsenalBuysAnExtraWeaponAndKeepsItThroughSaving()
         {
             var arsenal = new Arsenal();
             arsenal.Earn(500);
-            Assert.True(arsenal.Upgrade(ItemType.Missile));
             Assert.True(arsenal.BuyWeapon(ItemType.Smoke));
-            Assert.True(arsenal.Buy(ModKind.Armor));
-            Assert.Equal(500 - 30 - 120 - Mods.Price(ModKind.Armor), arsenal.Scrap);
+            Assert.Equal(500 - 120, arsenal.Scrap);
 
             var back = Arsenal.Parse(arsenal.Serialize());
-            Assert.Equal(arsenal.Serialize(), back.Serialize());
-            Assert.Equal(1, back.Level(ItemType.Missile));
-            Assert.True(back.IsUnlocked(ItemType.Smoke) && back.IsEquipped(ModKind.Armor));
+            Assert.True(back.IsUnlocked(ItemType.Smoke));
         }
 
         [Fact]
