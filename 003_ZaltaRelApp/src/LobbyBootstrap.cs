@@ -55,6 +55,8 @@ namespace ZaltaRel.App
         {
             _context = AppContext.EnsureExists();
             new GameObject("EventSystem", typeof(EventSystem)).transform.SetParent(transform, false);
+            // Les bots de la dernière course laissent leurs places aux joueurs ; la grille d'une partie en réseau reste.
+            if (!_context.Net.IsOnline) _context.Registry.RemoveAll(ParticipantKind.Bot);
             _context.EnsureTouchPlayer();
             _touch = _context.TouchInput != null;
             // Le lobby rouvre sur les options de la dernière course.

@@ -55,6 +55,22 @@ namespace ZaltaRel.Tests
         }
 
         [Fact]
+        public void AfterARaceWithBotsANewPlayerJoinsTheGarage()
+        {
+            var lobby = LobbyWithAPlayer();
+            SceneManager.Register("Lobby", () => new GameObject("Lobby").AddComponent<LobbyBootstrap>());
+            lobby.View.GetComponentsInChildren<TouchButton>(true).Single(b => b.Label.text == "DÉMARRER").Tap();
+            Frames(10);
+            // La pause, « Retour au lobby », puis Course rapide : le garage ; la moitié gauche du clavier rejoint.
+            foreach (var key in new[] { Key.Escape, Key.DownArrow, Key.DownArrow, Key.Enter, Key.Enter, Key.W })
+            {
+                InputFeed.Tap(key);
+                Frames(2);
+            }
+            Assert.Equal(2, AppContext.EnsureExists().LocalPlayers.Players.Count);
+        }
+
+        [Fact]
         public void TheRespawnKeyTheHudNamesPutsThePlayerBackOnTheTrack()
         {
             var lobby = LobbyWithAPlayer();
