@@ -26,6 +26,8 @@ namespace ZaltaRel.UI
         bool _touch, _subscribed;
         string _text = "", _email = "", _key = "", _draft = "";
         float _closeAt = -1f;
+        // The frame the form opened in: the press that opened it is not read again by the form.
+        int _openedAt = -1;
 
         // Where the player is writing, or nothing when they are choosing a row.
         Field _field;
@@ -102,6 +104,7 @@ namespace ZaltaRel.UI
             _email = email ?? "";
             _key = key ?? "";
             _closeAt = -1f;
+            _openedAt = Time.frameCount;
             _canvas.enabled = true;
             // The flag keeps the handler from being added twice when Open is called again while
             // the form is already open.
@@ -299,7 +302,7 @@ namespace ZaltaRel.UI
 
         void Update()
         {
-            if (!IsOpen) return;
+            if (!IsOpen || Time.frameCount == _openedAt) return;
             // During the countdown nothing else runs, so keys cannot trigger rows that have
             // already been cleared.
             if (_closeAt >= 0f) { if (Time.unscaledTime >= _closeAt) Close(); return; }

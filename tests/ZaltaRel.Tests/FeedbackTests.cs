@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -41,6 +43,25 @@ namespace ZaltaRel.Tests
             Assert.Contains(first + "\n" + second + "\n", kept);
             Assert.Contains("manu@exemple.fr", kept);
             Assert.Equal("manu@exemple.fr", AppContext.FeedbackEmail);
+        }
+
+        [Fact]
+        public void TheEnterThatOpensTheFormFromItsRowLeavesItOnTheTextTypedNext()
+        {
+            EngineLoop.Reset();
+            var lobby = new GameObject("Lobby").AddComponent<LobbyBootstrap>();
+            Frame();
+            lobby.View.Home.SetFocus(lobby.View.Home.IndexOf("Bug ou demande"));
+            // Entrée ouvre le formulaire, Échap le referme, Entrée le rouvre.
+            foreach (var key in new[] { Key.Enter, Key.Escape, Key.Enter })
+            {
+                InputFeed.Tap(key);
+                Frame();
+                Frame();
+            }
+            InputFeed.Type("Le pont");
+            Frame();
+            Assert.Contains("Le pont", lobby.GetComponentsInChildren<TMP_Text>().Single(t => t.name == "Saisie").text);
         }
     }
 }
