@@ -58,6 +58,8 @@ namespace ZaltaRel.App
             _seeds = new Rng((ulong)System.DateTime.UtcNow.Ticks);
             LocalPlayers = gameObject.AddComponent<LocalPlayerManager>();
             LocalPlayers.Initialize(Registry, NameOf, CarOf);
+            // Le niveau de graphismes gardé dans les réglages vaut dès le démarrage.
+            GraphicsQuality.Apply();
             StartOnline();
         }
 
