@@ -107,7 +107,8 @@ namespace UnityEngine.EventSystems
             {
                 ExtendedPointerEventData data = Pointer(MouseId, UIPointerType.MouseOrPen, mouse);
                 Vector2 at = mouse.position.ReadValue();
-                if (at != data.position || data.pointerEnter == null) Move(data, at);
+                // Raycast every frame: the screen under a still mouse may have changed.
+                Move(data, at);
                 for (int b = 0; b < 3; b++)
                 {
                     var control = mouse.Button(b);
