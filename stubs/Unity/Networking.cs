@@ -2,6 +2,7 @@
 // HttpClient. SendWebRequest returns an AsyncOperation a coroutine yields on; it is done once the
 // answer (or the failure) is in: responseCode, result and the download handler's data and text.
 // A form (Post with fields) goes as application/x-www-form-urlencoded, as in Unity.
+// Only 127.0.0.1 is reached: another host fails at once, as on a machine without network.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -78,6 +79,8 @@ namespace UnityEngine.Networking
         {
             try
             {
+                // Runs and tests talk to nothing but 127.0.0.1.
+                if (!new Uri(url).IsLoopback) throw new HttpRequestException("Cannot resolve destination host");
                 using var request = new HttpRequestMessage(new HttpMethod(method), url);
                 if (uploadHandler != null || method == "POST" || method == "PUT")
                 {
