@@ -24,17 +24,17 @@ namespace ZaltaRel.App
         CampaignEvent Weekly => Leaderboards.WeeklyEvent(DateTime.UtcNow, _context.Config.ThemeCount);
 
         /// <summary>
-        /// Les liens d'invitation ; le fantôme de la dernière course est oublié ; un joueur qui a un
-        /// compte reçoit ses nouvelles et le classement de la semaine.
+        /// Les liens d'invitation ; le fantôme de la dernière course est oublié ; le classement de
+        /// la semaine se lit sans compte ; un joueur qui a un compte reçoit ses nouvelles.
         /// </summary>
         void StartAccount()
         {
             FriendsOverlay.ListenInvitations();
             _context.Ghost = null;
+            FetchBoard();
             var online = OnlineAccount.Instance;
             if (!online.HasAccount) return;
             online.FetchNews(PlayerPrefs.GetString(NewsPref, ""), true, true, true, ShowNews);
-            FetchBoard();
         }
 
         void FillAccount(MenuList home)
