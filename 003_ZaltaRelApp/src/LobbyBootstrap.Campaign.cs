@@ -28,7 +28,6 @@ namespace ZaltaRel.App
         readonly List<(Func<string> detail, Sprite icon)> _workshopRows = new();
         string _workshopMessage;
         int _workshopFocus = -1;
-        bool _workshopPlan;
 
         /// <summary>Les signaux des coupes et de l'atelier ; au retour d'une épreuve, le lobby rouvre sur sa coupe.</summary>
         void StartCampaign()
@@ -67,9 +66,8 @@ namespace ZaltaRel.App
                     return true;
                 case LobbyStage.Workshop:
                     // Haut/bas, au clavier ou à la manette, quittent le plan pour toute la liste.
-                    if (_workshopPlan && gestures.move != 0)
+                    if (_screen.WorkshopPlan && gestures.move != 0)
                     {
-                        _workshopPlan = false;
                         _screen.LayoutWorkshop(false);
                         FillWorkshop(-1);
                     }
@@ -228,7 +226,7 @@ namespace ZaltaRel.App
         void ShowWorkshop()
         {
             _workshopFrom = _stage;
-            bool plan = _workshopPlan = _touch || PointerTarget.Enabled;
+            bool plan = _touch || PointerTarget.Enabled;
             _screen.LayoutWorkshop(plan);
             _screen.ShowBlueprint(_previews != null ? _previews.Texture(0) : null);
             FillWorkshop(plan ? Engine : -1);

@@ -863,6 +863,8 @@ namespace ZaltaRel.UI
 
         private bool _rosterColumn;
         private bool? _workshopPlan;
+        /// <summary>L'atelier montre son plan (et non toute la liste).</summary>
+        public bool WorkshopPlan => _workshopPlan == true;
 
         private void OnTurned()
         {
