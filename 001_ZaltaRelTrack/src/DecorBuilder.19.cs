@@ -119,7 +119,7 @@ namespace ZaltaRel.Track
                 {
                     for (int x = 0; x < 64; x++)
                     {
-                        float d = math.length(new float2((x + 0.5f) / CityPeriod - 0.5f, (y + 0.5f) / CityPeriod - 0.5f)) * 2f;
+                        float d = math.length(new float2((x + 0.5f) / 64f - 0.5f, (y + 0.5f) / 64f - 0.5f)) * 2f;
                         float a = math.saturate(1f - d);
                         // Squaring the falloff softens the edge. At d=0.5, a=0.5 and the alpha is
                         // 0.25.
