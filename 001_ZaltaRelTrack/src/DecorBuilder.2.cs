@@ -75,10 +75,10 @@ namespace ZaltaRel.Track
                 && Clear(distance, wallLine + TrackWallHeight, 0.4f) && Clear(distance, -(wallLine + TrackWallHeight), 0.4f);
 
             // Tronçons de chaussée d'en face, hors ouvrages et virages serrés
-            float runStart = -1;
+            float runStart = -1, prev = 0;
             // Sampling runs up to and including Length, where `run` is forced false, so a run
             // still open at the end is always closed and recorded.
-            for (float d = 0; d <= layout.Length; d += 4f)
+            for (float d = 0; d <= layout.Length; d = d < layout.Length ? math.min(d + 4f, layout.Length) : d + 4f)
             {
                 bool run = d < layout.Length && !OnStructure(layout, d)
                     && Bend(d, 20f) < 0.35f
@@ -87,15 +87,16 @@ namespace ZaltaRel.Track
                 if (run && runStart < 0) runStart = d;
                 else if (!run && runStart >= 0)
                 {
-                    // A run ends at the last passing sample (d - 4). It is kept only if it spans
+                    // A run ends at the last passing sample (prev). It is kept only if it spans
                     // at least 60 m. For example, a run starting at 100 whose first failure is at
                     // 164 covers 100..160 and is kept.
-                    if (d - 4f - runStart >= 60f)
+                    if (prev - runStart >= 60f)
                     {
-                        runs.Add((runStart, d - 4f));
+                        runs.Add((runStart, prev));
                     }
                     runStart = -1;
                 }
+                prev = d;
             }
             // This hands out the same list instance rather than a copy.
             LastOppositeRuns = runs;
