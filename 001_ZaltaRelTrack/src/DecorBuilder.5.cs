@@ -141,9 +141,9 @@ namespace ZaltaRel.Track
             var hallLength = keepMax.x - hallStart - 2f;
             if (hallLength > 10f)
             {
-                // The hall keeps 2m clear on each side of the keep area and is no more than 18m
-                // wide.
-                var hallWidth = math.min(18f, keepMax.y - keepMin.y - 4f);
+                // The hall keeps 5m clear on each side of the keep area, so the well in the
+                // corner stays outside it, and is no more than 18m wide.
+                var hallWidth = math.min(18f, keepMax.y - keepMin.y - 10f);
                 var hall = plan.World(new float2(hallStart + hallLength * 0.5f, keepAt.y));
                 // The hall is turned 90 degrees so that its length runs east to west.
                 stone.AddBox(hall, new float3(hallWidth, 11f, hallLength), angle + 90f, stoneUv);
