@@ -35,11 +35,11 @@ namespace ZaltaRel.Track
             {
                 float3 at = leads.Count < 2 ? Near(25f, 60f) : Anywhere(layout, rng, 102.00001f);
                 float size = rng.Range(14f, 30f);
-                // A lake needs its whole radius plus clearance free of the centreline and no
-                // blocker overlap, otherwise the try is wasted.
-                if (!Free(at, size)) continue;
-                float3[] ring = new float3[20];
                 float flat = rng.Range(1.2f, 2f);
+                // A lake needs its whole stretched radius, rim blocks included, plus clearance free
+                // of the centreline and no blocker overlap, otherwise the try is wasted.
+                if (!Free(at, size * flat * 1.1f + 1.7f)) continue;
+                float3[] ring = new float3[20];
                 float twist = rng.Range(0f, 6.3f);
                 for (int k = 0; k < ring.Length; k++)
                 {
