@@ -211,9 +211,7 @@ namespace ZaltaRel.Track
             // The width ramps linearly from 0 to 1.5 m over 4 m at each end; islands shorter than
             // 8 m never reach full width.
             float Width(float r) =>
-                r < o.Start + 4f ? half * math.saturate((r - o.Start) / 4f) :
-                r > o.End - 4f ? half * math.saturate((o.End - r) / 4f) :
-                half;
+                half * math.saturate(math.min(r - o.Start, o.End - r) / 4f);
             for (float d = o.Start; d < o.End - 0.01f; d += 1f)
             {
                 float next = math.min(d + 1f, o.End);
