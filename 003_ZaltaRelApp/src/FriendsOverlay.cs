@@ -367,7 +367,9 @@ namespace ZaltaRel.App
                 // Clearing Friend is what makes RowPressed ignore taps on a hidden row, so it must
                 // be cleared here and not only hidden.
                 if (index >= entries.Count) { r.Friend = null; continue; }
+                OnlineAccount.Friend before = r.Friend;
                 (r.Kind, r.Friend) = entries[index];
+                if (before == null || before.id != r.Friend.id) r.ArmedUntil = 0f;
                 string pseudo = r.Friend.pseudo;
                 switch (r.Kind)
                 {

@@ -13,6 +13,7 @@ using ZaltaRel.Input;
 using ZaltaRel.Net;
 using ZaltaRel.Online;
 using ZaltaRel.Players;
+using ZaltaRel.UI;
 
 namespace ZaltaRel.Tests
 {
@@ -116,6 +117,34 @@ namespace ZaltaRel.Tests
             Until(() => !alice.Busy);
             Assert.Equal("Bob", alice.Current.amis.Single().pseudo);
             Assert.Empty(alice.Current.demandes);
+        }
+
+        // Retirer attend une seconde touche sur le même ami : après un changement de page, la
+        // ligne redemande pour l'ami qui y est venu au lieu de le retirer.
+        [Fact]
+        public void ARemovalAskedOnOnePageIsNotConfirmedOnTheNext()
+        {
+            string code = Refresh(Player("Alice")).code;
+            for (int i = 1; i <= 7; i++)
+            {
+                var friend = Player("Ami " + i);
+                Wait<string>(done => friend.AddFriend(code, done));
+            }
+            var alice = Player("Alice");
+            foreach (var request in Refresh(alice).demandes)
+            {
+                Wait<string>(done => alice.Respond(request.id, true, done));
+                Until(() => !alice.Busy);
+            }
+            FriendsOverlay.Open();
+            Until(() => !alice.Busy);
+            var buttons = UnityEngine.Object.FindObjectsByType<FriendsOverlay>(FindObjectsSortMode.None).Single().GetComponentsInChildren<TouchButton>(true);
+            TouchButton Button(string label) => buttons.First(b => b.Label.text == label);
+            Button("Retirer").Tap();
+            Button("Suivants").Tap();
+            Button("Retirer").Tap();
+            Until(() => !alice.Busy);
+            Assert.Equal(7, Refresh(alice).amis.Length);
         }
 
         [Fact]
