@@ -17,7 +17,6 @@ namespace ZaltaRel.Core
             }
             _ranks.Clear();
             _misses.Clear();
-            _opened.Clear();
             _bossesBeaten.Clear();
             _finalesLost.Clear();
             KeptStars = 0;
