@@ -93,10 +93,13 @@ namespace ZaltaRel.Presentation
         {
             if (_texture == null)
             {
-                // The texture is created lazily on the first visible frame and bound once to the
-                // shared reflective material.
+                // The texture is created lazily on the first visible frame and bound once to this
+                // renderer through a property block, so each water keeps its own reflection.
                 _texture = new RenderTexture(Width, Height, 24, RenderTextureFormat.DefaultHDR) { name = "Reflet planaire" };
-                _reflective.SetTexture(ReflectionTex, _texture);
+                var block = new MaterialPropertyBlock();
+                _renderer.GetPropertyBlock(block);
+                block.SetTexture(ReflectionTex, _texture);
+                _renderer.SetPropertyBlock(block);
             }
 
             if (_camera == null)

@@ -229,6 +229,7 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
         public void SetVector(string name, Vector4 value) => m_Props[name] = value;
         public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdToName(nameID), value);
+        public void SetTexture(int nameID, Texture value) => m_Props[Shader.IdToName(nameID)] = value;
 
         internal MaterialPropertyBlock Copy()
         {
