@@ -75,6 +75,7 @@ namespace ZaltaRel.Presentation
             // LateUpdate and OnDestroy then do nothing if _items is null.
             if (_items == null || visuals == null)
             {
+                _items = null;
                 return;
             }
 
@@ -128,7 +129,7 @@ namespace ZaltaRel.Presentation
                     {
                         // A mine does not rotate. Instead its whole root pulses between 0.75 and
                         // 1.05 times its base size.
-                        view.localScale = new Vector3(1f, 0.4f, 1f) * (0.9f + 0.15f * Mathf.Sin(time * 12f));
+                        view.localScale = Vector3.one * (0.9f + 0.15f * Mathf.Sin(time * 12f));
                     }
                     else if (((Vector3)projectile.Velocity).sqrMagnitude > 0.01f)
                     {
