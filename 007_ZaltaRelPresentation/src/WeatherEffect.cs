@@ -253,12 +253,16 @@ namespace ZaltaRel.Presentation
         }
 
         /// <summary>
-        /// Destroying this component also removes the single-camera system and unsubscribes from
-        /// the split controller, so no later ViewsChanged calls Refresh on a destroyed object.
+        /// Destroying this component also removes the systems it put under the cameras and
+        /// unsubscribes from the split controller, so no later ViewsChanged calls Refresh on a
+        /// destroyed object.
         /// </summary>
         private void OnDestroy()
         {
             if (_single != null) Destroy(_single.gameObject);
+            foreach (ParticleSystem system in _systems.Values)
+                if (system != null) Destroy(system.gameObject);
+            _systems.Clear();
             if (_split != null) _split.ViewsChanged -= Refresh;
         }
     }
