@@ -184,8 +184,11 @@ namespace ZaltaRel.UI
                 row.Previous = less.gameObject;
                 row.Next = more.gameObject;
                 // The value narrows to fit between the two arrows at 0.45-0.56 and 0.85-0.96.
-                row.Value.rectTransform.anchorMin = new Vector2(0.56f, 0f);
-                row.Value.rectTransform.anchorMax = new Vector2(0.85f, 1f);
+                if (row.Value != null)
+                {
+                    row.Value.rectTransform.anchorMin = new Vector2(0.56f, 0f);
+                    row.Value.rectTransform.anchorMax = new Vector2(0.85f, 1f);
+                }
             }
 
             // A target with no frame to rest on, so the mouse works anywhere
