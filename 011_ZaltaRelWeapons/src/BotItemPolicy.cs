@@ -64,9 +64,8 @@ namespace ZaltaRel.Weapons
                 case ItemType.Missile: return (chaser < 25f || state.ItemHeldTime > 10f, false);
                 case ItemType.Shockwave: return (foe < 60f, false);
                 case ItemType.Smoke:
-                    float behind = Nearest(me, racers, fwd, 55f, .82f);
-                    // Oil uses the forward cone despite the name; racers closer than 10 units are
-                    // excluded.
+                    float behind = Nearest(me, racers, -fwd, 55f, .82f);
+                    // Oil uses the rear cone; racers closer than 10 units are excluded.
                     return (behind < 55f && behind > 10f, false);
                 // Items with no rule are used as soon as the reaction delay has passed.
                 default: return (true, false);

@@ -84,5 +84,20 @@ namespace ZaltaRel.Tests
             Assert.True(Uses(50f, BotTrait.Steady));
             Assert.True(Uses(70f, BotTrait.Brawler));
         }
+
+        // Le fumigène se pose derrière : un bot le lâche sur qui le suit, pas sur qui le précède.
+        [Fact]
+        public void BotsDropSmokeOnARacerBehindNotAhead()
+        {
+            var items = new ItemSystem(Layout(), ScriptableObject.CreateInstance<WeaponSettings>(), 42, new Effects());
+            items.Register(Shooter, 100f);
+            items.ApplyCombatState(Shooter, 100f, ItemType.Smoke, 1, 0f, 0f, false);
+            var me = new Combatant(Shooter, new float3(0f, -50f, 0f), new float3(0f, 0f, 1f), float3.zero, 1, false, false);
+            items.Tick(1f, new[] { me });
+            bool Uses(float gap) =>
+                BotItemPolicy.Decide(items, me, new[] { me, new Combatant(Target, new float3(0f, -50f, gap), new float3(0f, 0f, 1f), float3.zero, 2, false, false) }).Use;
+            Assert.True(Uses(-20f));
+            Assert.False(Uses(20f));
+        }
     }
 }
