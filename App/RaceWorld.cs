@@ -73,7 +73,7 @@ namespace ZaltaRel.App
 
             world.Director = new GameObject("Race Director").AddComponent<RaceDirector>();
             world.Director.transform.SetParent(root, false);
-            var raceClass = VehicleClasses.OfTheme((int)setup.Seed.Params.Theme);
+            var raceClass = VehicleClasses.OfTheme(setup.Seed.Params.Theme);
             world.Director.BotCar = id => context.BotCar(id, raceClass);
             // The director must be initialised before loadouts, ground, lava and traffic are
             // assigned below.
@@ -100,7 +100,7 @@ namespace ZaltaRel.App
                     player.Participant.Loadout = context.Arsenal.CurrentLoadout();
                 }
                 world.Director.BotLoadout = context.BotLoadout();
-                context.ApplyClass(VehicleClasses.OfTheme((int)setup.Seed.Params.Theme));
+                context.ApplyClass(VehicleClasses.OfTheme(setup.Seed.Params.Theme));
                 world.Director.LocalStartPlace = context.StartPlace();
                 var eventCar = context.CurrentEvent?.Car;
                 // The event car is only forced when the config knows it, so an unknown id leaves
