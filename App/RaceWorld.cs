@@ -128,7 +128,7 @@ namespace ZaltaRel.App
             }
             // Physics.gravity is global and outlives this scene, so it is set on every build. The
             // theme's value is used when there is one, otherwise 9.81.
-            Physics.gravity = new Vector3(0f, -(theme != null ? theme.Gravity : 9.81f), 0f);
+            Physics.gravity = new Vector3(0f, -(theme != null ? theme.Gravity : TrackTheme.EarthGravity), 0f);
             if (theme != null)
             {
                 world.Director.SetGround(world.Track.IcePatches, theme.ShoulderSlowdown, theme.ShoulderGrip);
