@@ -59,7 +59,7 @@ namespace ZaltaRel.Net
         public event Action LobbyRequested;
         public event Action<string> Disconnected;
 
-        /// <summary>Handler de la race (<see cref="RaceSync"/>), attaché quand la course démarre.</summary>
+        /// <summary>Handler de la race (<see cref="NetRaceLink"/>), attaché quand la course démarre.</summary>
         public IRaceMessages Race { get; set; }
 
         /// <summary>
@@ -809,7 +809,7 @@ namespace ZaltaRel.Net
             BroadcastRoster();
         }
 
-        // ---------- Envoi (utilisé par RaceSync) ----------
+        // ---------- Envoi (utilisé par NetRaceLink) ----------
 
         internal void Send(string name, ulong clientId, FastBufferWriter writer, NetworkDelivery delivery)
         {
