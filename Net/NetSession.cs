@@ -645,10 +645,10 @@ namespace ZaltaRel.Net
         public Func<int, bool> LocalReady { get => _localReady; set => _localReady = value; }
 
         private NetPlayer Local(LocalPlayer player) => new NetPlayer(0, player.Slot, player.Participant.CarId,
-            AppName(player), player.Participant.LiveryIndex, LocalLoadout?.Invoke() ?? player.Participant.Loadout,
+            DisplayName(player), player.Participant.LiveryIndex, LocalLoadout?.Invoke() ?? player.Participant.Loadout,
             LocalReady?.Invoke(player.Slot) ?? false);
 
-        private static string AppName(LocalPlayer player) => player.Participant.DisplayName;
+        private static string DisplayName(LocalPlayer player) => player.Participant.DisplayName;
 
         private void RebuildRoster()
         {
