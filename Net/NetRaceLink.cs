@@ -79,7 +79,7 @@ namespace ZaltaRel.Net
             {
                 // The ready signal is sent to client id 0 with an empty body. Only its name
                 // matters to the host.
-                Send("rd.ready", 0, _ => { }, NetworkDelivery.ReliableSequenced);
+                Send("rd.ready", NetworkManager.ServerClientId, _ => { }, NetworkDelivery.ReliableSequenced);
                 director.Respawned += OnRespawned;
             }
         }
@@ -89,7 +89,7 @@ namespace ZaltaRel.Net
             // Only respawns of cars simulated on this client are reported to the host.
             // Presentation respawns are not.
             if (reason == RespawnReason.Presentation || !binding.SimulatedHere) return;
-            Send("rd.respawn", 0, writer =>
+            Send("rd.respawn", NetworkManager.ServerClientId, writer =>
             {
                 short id = (short)binding.Participant.Id.Value;
                 writer.WriteValueSafe(id);
@@ -257,7 +257,7 @@ namespace ZaltaRel.Net
             }
             else
             {
-                _session.Send("rd.cars", 0, writer, NetworkDelivery.UnreliableSequenced);
+                _session.Send("rd.cars", NetworkManager.ServerClientId, writer, NetworkDelivery.UnreliableSequenced);
             }
         }
 
@@ -320,7 +320,7 @@ namespace ZaltaRel.Net
                 if (IsHost && binding.Participant.NetClientId != sender) continue;
 
                 if (!_buffers.TryGetValue(id, out var buffer))
-                    _buffers[id] = buffer = new SnapshotBuffer(2f * Time.fixedDeltaTime);
+                    _buffers[id] = buffer = new SnapshotBuffer(SendEveryTicks * Time.fixedDeltaTime);
                 buffer.Add(ref s, now);
 
                 if (IsHost)

@@ -435,7 +435,7 @@ namespace ZaltaRel.Net
             }
             // Client id 0 is the host's own connection, so the in-race and full-game checks never
             // refuse the host itself.
-            if (request.ClientNetworkId != 0 && InRace)
+            if (request.ClientNetworkId != NetworkManager.ServerClientId && InRace)
             {
                 response.Approved = false;
                 response.Reason = "Une course est en cours : réessaie à la fin de la course.";
@@ -443,7 +443,7 @@ namespace ZaltaRel.Net
             }
             // This counts roster entries, not connections, so one client bringing several local
             // players fills seats faster.
-            if (request.ClientNetworkId != 0 && _roster.Count >= 8)
+            if (request.ClientNetworkId != NetworkManager.ServerClientId && _roster.Count >= 8)
             {
                 response.Approved = false;
                 response.Reason = "La partie est complète (8 joueurs).";
