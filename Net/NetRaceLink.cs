@@ -91,8 +91,7 @@ namespace ZaltaRel.Net
             if (reason == RespawnReason.Presentation || !binding.SimulatedHere) return;
             Send("rd.respawn", NetworkManager.ServerClientId, writer =>
             {
-                short id = (short)binding.Participant.Id.Value;
-                writer.WriteValueSafe(id);
+                writer.WriteValueSafe((short)binding.Participant.Id.Value);
             }, NetworkDelivery.ReliableSequenced);
         }
 
@@ -268,8 +267,7 @@ namespace ZaltaRel.Net
         private static void WriteCar(FastBufferWriter writer, ParticipantId id, in CarSnapshot s, byte firePresses, bool lookBack)
         {
             // Les drapeaux et le niveau de dérapage (0..3) sont pliés dans un seul octet.
-            short participant = (short)id.Value;
-            writer.WriteValueSafe(participant);
+            writer.WriteValueSafe((short)id.Value);
             writer.WriteValueSafe(s.Time);
             writer.Write(s.Position);
             writer.Write(s.Rotation);

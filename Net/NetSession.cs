@@ -597,8 +597,7 @@ namespace ZaltaRel.Net
         {
             using var writer = new FastBufferWriter(256, Allocator.Temp, 4096);
             var players = _localPlayers.Players;
-            byte count = (byte)players.Count;
-            writer.WriteValueSafe(count);
+            writer.WriteValueSafe((byte)players.Count);
             foreach (var player in players)
                 Local(player).Write(writer);
             _manager.CustomMessagingManager.SendNamedMessage("rd.hello", NetworkManager.ServerClientId, writer,
@@ -674,11 +673,9 @@ namespace ZaltaRel.Net
             // A missing circuit is written as an empty string, and OnRoster turns the empty string
             // back into null.
             writer.WriteValueSafe(LobbySeedCode ?? "");
-            bool race = InRace;
-            writer.WriteValueSafe(race);
+            writer.WriteValueSafe(InRace);
             Options.Write(writer);
-            byte count = (byte)_roster.Count;
-            writer.WriteValueSafe(count);
+            writer.WriteValueSafe((byte)_roster.Count);
             foreach (var player in _roster)
             {
                 var copy = player;
