@@ -25,12 +25,12 @@ namespace ZaltaRel.Weapons
                 case BotTrait.Careful:
                     if ((state.Item == ItemType.StickyBomb || state.Item == ItemType.Shockwave)
                         && Nearest(me, racers, f, 90f, 0.75f) < 90f) return (true, false);
-                    // Backward Tackle only when someone sits within 40 units behind, inside a cone
+                    // Backward sticky bomb only when someone sits within 40 units behind, inside a cone
                     // of about 53 degrees either side.
                     if (state.Item == ItemType.StickyBomb && Nearest(me, racers, -f, 40f, 0.6f) < 40f) return (true, true); // reverse shot if pinned
                     break;
                 case BotTrait.Brawler:
-                    // Rough bots hold a Magnet until targeted and use a Wrench at 80% health
+                    // Rough bots hold a Magnet until targeted and use a Repair at 80% health
                     // instead of the usual 60%.
                     if (state.Item == ItemType.Magnet) return (items.IsTargeted(me.Id), false);
                     if (state.Item == ItemType.Repair) return (state.HealthFraction < 0.8f, false);
@@ -50,11 +50,11 @@ namespace ZaltaRel.Weapons
             {
                 case ItemType.StickyBomb:
                     if (foe < 70f) return (true, false);
-                    // A Tackle held over 4 s is fired backwards at a chaser within 30 units rather
+                    // A sticky bomb held over 4 s is fired backwards at a chaser within 30 units rather
                     // than kept waiting for a target ahead.
                     if (chaser < 30f && state.ItemHeldTime > 4f) return (true, true);
                     return (false, false);
-                // Rifle needs a near-straight line: cosine 0.97 is about 14 degrees off the
+                // Rockets need a near-straight line: cosine 0.97 is about 14 degrees off the
                 // heading.
                 case ItemType.Rockets: return (Nearest(me, racers, fwd, 45f, .97f) < 45f, false);
                 case ItemType.Shield: return (chaser < 30f || items.IsTargeted(me.Id) || state.ItemHeldTime > 12f, false);
@@ -65,7 +65,7 @@ namespace ZaltaRel.Weapons
                 case ItemType.Shockwave: return (foe < 60f, false);
                 case ItemType.Smoke:
                     float behind = Nearest(me, racers, -fwd, 55f, .82f);
-                    // Oil uses the rear cone; racers closer than 10 units are excluded.
+                    // Smoke uses the rear cone; racers closer than 10 units are excluded.
                     return (behind < 55f && behind > 10f, false);
                 // Items with no rule are used as soon as the reaction delay has passed.
                 default: return (true, false);

@@ -306,7 +306,7 @@ namespace ZaltaRel.Weapons
                     {
                         state.Revive(_settings.InvulnerableSeconds);
                         _effects.Revive(state.Id);
-                        // First aid's other half: the revival comes with a surge of speed.
+                        // Rebound: the revival comes with a surge of speed.
                         if (state.Loadout.Has(ModKind.Rebound)) _effects.Boost(state.Id, 1.5f);
                         Revived?.Invoke(state.Id);
                     }
@@ -326,7 +326,7 @@ namespace ZaltaRel.Weapons
                 var state = Get(racer.Id);
                 if (state == null || state.IsKnockedOut) continue;
 
-                // X-ray vision widens the reach around the car.
+                // The box magnet widens the reach around the car.
                 float radius = _settings.PickupRadius *
                                (state.Loadout.Has(ModKind.BoxMagnet) ? 1.6f : 1f);
                 // Distances are compared squared, and measured from one unit above the car's
@@ -766,7 +766,7 @@ namespace ZaltaRel.Weapons
                 }
 
                 var victim = FindHit(projectile, racers);
-                // Evasive Maneuvers: the first missile each half-minute is waved off.
+                // Dodge: the first missile each half-minute is waved off.
                 if (victim.HasValue && projectile.Type == ItemType.Missile)
                 {
                     var defender = Get(victim.Value.Id);
@@ -884,11 +884,11 @@ namespace ZaltaRel.Weapons
             if (attackerState != null && attacker != victim)
             {
                 amount *= WeaponUpgrades.Damage(source, attackerState.Loadout.Level(source));
-                // Vendetta: a comeback for being on the wrong end is worth milking.
+                // Riposte: a comeback for being on the wrong end is worth milking.
                 if (attackerState.Loadout.Has(ModKind.Riposte) && attackerState.LastHitBy.HasValue &&
                     attackerState.LastHitBy.Value == victim) amount *= 1.2f;
             }
-            // Padded Frame: the armoured car simply takes less of every hit.
+            // Armor: the armoured car simply takes less of every hit.
             if (state.Loadout.Has(ModKind.Armor)) amount *= 0.85f;
 
             float before = state.Health;
