@@ -24,7 +24,7 @@ namespace ZaltaRel.Weapons
                 for (int attempt = 0; attempt < 4; attempt++)
                 {
                     bool blocked = false;
-                    foreach (var structure in layout.RoadObjects) if (station > structure.Start - 12f && station < structure.End + 12f) { station = structure.End + 14f; blocked = true; }
+                    foreach (var o in layout.RoadObjects) if (station > o.Start - 12f && station < o.End + 12f) { station = o.End + 14f; blocked = true; }
                     if (!blocked) break;
                 }
                 var tangent = layout.TangentAt(station);
