@@ -59,7 +59,7 @@ namespace ZaltaRel.Net
         public event Action LobbyRequested;
         public event Action<string> Disconnected;
 
-        /// <summary>Handler de la race (<see cref="RaceSync"/>), attaché quand la course démarre.</summary>
+        /// <summary>Handler de la race (<see cref="NetRaceLink"/>), attaché quand la course démarre.</summary>
         public IRaceMessages Race { get; set; }
 
         /// <summary>
@@ -435,7 +435,7 @@ namespace ZaltaRel.Net
             }
             // Client id 0 is the host's own connection, so the in-race and full-game checks never
             // refuse the host itself.
-            if (request.ClientNetworkId != 0 && InRace)
+            if (request.ClientNetworkId != NetworkManager.ServerClientId && InRace)
             {
                 response.Approved = false;
                 response.Reason = "Une course est en cours : réessaie à la fin de la course.";
@@ -443,7 +443,7 @@ namespace ZaltaRel.Net
             }
             // This counts roster entries, not connections, so one client bringing several local
             // players fills seats faster.
-            if (request.ClientNetworkId != 0 && _roster.Count >= 8)
+            if (request.ClientNetworkId != NetworkManager.ServerClientId && _roster.Count >= 8)
             {
                 response.Approved = false;
                 response.Reason = "La partie est complète (8 joueurs).";
@@ -597,8 +597,7 @@ namespace ZaltaRel.Net
         {
             using var writer = new FastBufferWriter(256, Allocator.Temp, 4096);
             var players = _localPlayers.Players;
-            byte count = (byte)players.Count;
-            writer.WriteValueSafe(count);
+            writer.WriteValueSafe((byte)players.Count);
             foreach (var player in players)
                 Local(player).Write(writer);
             _manager.CustomMessagingManager.SendNamedMessage("rd.hello", NetworkManager.ServerClientId, writer,
@@ -645,10 +644,10 @@ namespace ZaltaRel.Net
         public Func<int, bool> LocalReady { get => _localReady; set => _localReady = value; }
 
         private NetPlayer Local(LocalPlayer player) => new NetPlayer(0, player.Slot, player.Participant.CarId,
-            AppName(player), player.Participant.LiveryIndex, LocalLoadout?.Invoke() ?? player.Participant.Loadout,
+            DisplayName(player), player.Participant.LiveryIndex, LocalLoadout?.Invoke() ?? player.Participant.Loadout,
             LocalReady?.Invoke(player.Slot) ?? false);
 
-        private static string AppName(LocalPlayer player) => player.Participant.DisplayName;
+        private static string DisplayName(LocalPlayer player) => player.Participant.DisplayName;
 
         private void RebuildRoster()
         {
@@ -674,11 +673,9 @@ namespace ZaltaRel.Net
             // A missing circuit is written as an empty string, and OnRoster turns the empty string
             // back into null.
             writer.WriteValueSafe(LobbySeedCode ?? "");
-            bool race = InRace;
-            writer.WriteValueSafe(race);
+            writer.WriteValueSafe(InRace);
             Options.Write(writer);
-            byte count = (byte)_roster.Count;
-            writer.WriteValueSafe(count);
+            writer.WriteValueSafe((byte)_roster.Count);
             foreach (var player in _roster)
             {
                 var copy = player;
@@ -809,7 +806,7 @@ namespace ZaltaRel.Net
             BroadcastRoster();
         }
 
-        // ---------- Envoi (utilisé par RaceSync) ----------
+        // ---------- Envoi (utilisé par NetRaceLink) ----------
 
         internal void Send(string name, ulong clientId, FastBufferWriter writer, NetworkDelivery delivery)
         {
