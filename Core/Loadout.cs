@@ -124,7 +124,7 @@ namespace ZaltaRel.Core
             // Items outside 1..8 have no pair of bits, so the request is ignored rather than
             // wrapping into another weapon's bits.
             if (shift < 0 || shift >= 8) return this;
-            int clamped = Math.Clamp((int)level, 0, WeaponUpgrades.MaxLevel);
+            int clamped = Math.Clamp(level, 0, WeaponUpgrades.MaxLevel);
             // Example: item value 3 at level 2 clears bits 4-5 and sets them to 0b10, adding 0x20.
             ushort levels = (ushort)((_levels & ~(0b11 << shift * 2)) | (clamped << shift * 2));
             return new Loadout(levels, _mods, _extra, _tune);
