@@ -59,15 +59,15 @@ namespace ZaltaRel.Core
                 v.Blocks++;
                 // A block pays the victim 5 and leaves LastAttacker unchanged, so a blocked hit
                 // never sets up a riposte.
-                Add(victim, v, 5f);
+                Add(victim, v, ScrapRules.Block);
                 return;
             }
 
             var a = Of(attacker);
-            float gain = damage * 0.1f + (knockedOut ? 15f : 0f);
+            float gain = damage * ScrapRules.PerDamage + (knockedOut ? ScrapRules.KnockOut : 0f);
             // Riposte doubles this hit's whole gain, knock-out bonus included: 40 damage with a
             // knock-out gives (4 + 15) x 2 = 38.
-            if (_loadouts != null && _loadouts(attacker).Has(ModKind.Riposte) && a.LastAttacker.HasValue && a.LastAttacker.Value.Equals(victim)) gain *= 2f;
+            if (_loadouts != null && _loadouts(attacker).Has(ModKind.Riposte) && a.LastAttacker.HasValue && a.LastAttacker.Value.Equals(victim)) gain *= Mods.RiposteScrap;
 
             a.Damage += damage;
             if (knockedOut) a.KnockOuts++;
@@ -101,7 +101,7 @@ namespace ZaltaRel.Core
             // Scavenger multiplies the placement pay too: 20.6 combat + 10 placement = 30.6, x
             // 1.25 = 38.25, rounded to 38.
             if (_loadouts != null && _loadouts(id).Has(ModKind.Scavenger))
-                total *= 1.25f;
+                total *= Mods.ScavengerFactor;
 
             // Total is rounded while FromCombat is floored, so Total need not equal FromCombat +
             // Placement.
