@@ -110,7 +110,7 @@ namespace ZaltaRel.Core
         public static float Cap(float cap, float paceScale, bool onShoulder, float seconds)
         {
             // At 0.004 a second, recovering from 1 to 2 takes 250 s.
-            if (!onShoulder) return math.min(2f, cap + ShoulderRecover * seconds);
+            if (!onShoulder) return math.min(NoCap, cap + ShoulderRecover * seconds);
             if (paceScale <= 1f) return cap;
             // Never drops below 1.
             return math.max(1f, math.min(cap, paceScale) - ShoulderDrop * seconds);
@@ -118,7 +118,7 @@ namespace ZaltaRel.Core
 
         public static float ChaseAhead(float ahead)
         {
-            return 1f - 0.12f * Clamp01((ahead - Near) / Chase);
+            return 1f - ChaseAheadEase * Clamp01((ahead - Near) / Chase);
         }
 
         public static float PatientAhead(float ahead)
