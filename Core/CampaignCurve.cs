@@ -27,7 +27,7 @@ namespace ZaltaRel.Core
             float t = count <= 1 ? 1f : (float)(number - 1) / (count - 1);
             float level = lo + (hi - lo) * t + ThemeDifficulty.Offset(theme);
             // Clamped after the theme offset is added.
-            return Math.Max(-1f, Math.Min(3f, level));
+            return Math.Max(BotSkill.Min, Math.Min(BotSkill.Max, level));
         }
 
         public static int CupCount => Cups.Length;

@@ -197,7 +197,7 @@ namespace ZaltaRel.Core
             _misses.TryGetValue(eventId, out var m) ? Math.Min(m, 3) : 0;
 
         public float BotLevelFor(CampaignEvent campaignEvent) =>
-            Math.Max(-1f, Math.Min(3f, campaignEvent.BotLevel + FormFor(campaignEvent) - EasingStep * MissesOf(campaignEvent.Id)));
+            Math.Max(BotSkill.Min, Math.Min(BotSkill.Max, campaignEvent.BotLevel + FormFor(campaignEvent) - EasingStep * MissesOf(campaignEvent.Id)));
 
         public float Form { get; private set; }
 
