@@ -55,7 +55,7 @@ namespace ZaltaRel.Core
         /// 60% rounded up; the epsilon keeps exact products from rounding up: 5 events need 3, 4
         /// events (2.4) need 3.
         /// </summary>
-        public int PodiumsToOpenNext => (int)System.Math.Ceiling(Events.Count * 0.6f - 1e-6);
+        public int PodiumsToOpenNext => (int)System.Math.Ceiling(Events.Count * CampaignProgress.OpeningShare - 1e-6);
 
         public CampaignCup(string title, float power, string powerName, int legacyStarsToUnlock, params CampaignEvent[] events)
         {

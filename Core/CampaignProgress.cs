@@ -32,7 +32,7 @@ namespace ZaltaRel.Core
             // Learning cups start the finale bonus at EasingStep, later cups at 0.5; each lost
             // finale takes off EasingStep, floored at 0. With 2 losses in a later cup: 0.5 - 0.3 =
             // 0.2.
-            float raw = (Bosses.CupIndex(campaignEvent?.Cup) < LearningCups ? EasingStep : 0.5f) - EasingStep * FinalesLost(campaignEvent?.Cup);
+            float raw = (Bosses.CupIndex(campaignEvent?.Cup) < LearningCups ? EasingStep : Bosses.FinaleBonus) - EasingStep * FinalesLost(campaignEvent?.Cup);
             return Math.Max(0f, raw);
         }
 
@@ -297,7 +297,7 @@ namespace ZaltaRel.Core
         }
 
         public bool HasLivery(int index) =>
-            !Bosses.IsBossLivery(index) && (UnlockAll || index < 5
+            !Bosses.IsBossLivery(index) && (UnlockAll || index < Campaign.StartingLiveries
                 || Campaign.Unlocks.Any(u => u.Kind == "peinture" && u.Value == index.ToString(CultureInfo.InvariantCulture) && UnlockStars >= u.Stars)
                 || index >= Liveries.All.Length);
 

@@ -150,7 +150,7 @@ namespace ZaltaRel.Core
             return new CampaignEvent(
                 $"semaine-{week}", WeeklyTitle,
                 new TrackSeed(rng.NextUInt(), options, 3),
-                3, WeeklyBotLevel, EventKind.Race, WeeklyCar(week));
+                WeeklyLaps, WeeklyBotLevel, EventKind.Race, WeeklyCar(week));
         }
 
         /// <summary>La voiture impos&#233;e au circuit d'une semaine, la
