@@ -321,29 +321,28 @@ public static class CastleCourse
     /// Vérifie qu'un château commençant à <paramref name="s0"/> tient sur le
     /// parcours ; rend le côté du flanc large et les deux demi-largeurs, ou null.
     /// </summary>
-    private static (int keepSide, float keepHalf, float otherHalf)? Check(TrackLayout layout, float s0, float wall, float reach)
+    private static (int keepSide, float keepHalf, float otherHalf)? Check(TrackLayout layout, float s0, float wall, float clearance)
     {
-        // Here rampUp is the end of the walls and down is the end of the courtyard.
-        var rampUp = s0 + Ramp + wall;
-        var down = rampUp + Ramp + Courtyard;
+        var wallEnd = s0 + Ramp + wall;
+        var exit = wallEnd + Ramp + Courtyard;
         var length = layout.Length;
 
         // Le raccord au relief doit lui aussi tenir avant la fin du tour.
-        var rejoin = RejoinAfter(layout, down);
+        var rejoin = RejoinAfter(layout, exit);
         // The castle and its rejoin must end at least 90 m before the end of the lap.
-        if (down + rejoin > length - 90f) return null;
+        if (exit + rejoin > length - 90f) return null;
 
         // Le profil posé ne dépasse nulle part la pente tolérée.
-        for (var d = s0 - 6f; d <= down + rejoin + 6f; d += 2f)
+        for (var d = s0 - 6f; d <= exit + rejoin + 6f; d += 2f)
             if (math.abs(Profile(layout, d + 2f, s0, wall, rejoin) - Profile(layout, d, s0, wall, rejoin)) > MaxGrade * 2f) return null;
 
         // Tout élément autre qu'un tunnel sur la zone l'empêche.
         foreach (var feature in layout.Features)
-            if (feature.Kind != TrackFeatureKind.Tunnel && Overlaps(feature, length, s0 - 10f, down + rejoin + 10f)) return null;
+            if (feature.Kind != TrackFeatureKind.Tunnel && Overlaps(feature, length, s0 - 10f, exit + rejoin + 10f)) return null;
 
         // L'axe du château et sa normale à droite, tous les 5 m.
         var axis = new List<(float d, float3 point, float3 right)>();
-        for (var d = s0; d <= down; d += 5f)
+        for (var d = s0; d <= exit; d += 5f)
             axis.Add((d, layout.PositionAt(d), math.normalizesafe(math.cross(new float3(0, 1, 0), layout.TangentAt(d)))));
 
         var nearestRight = float.MaxValue;
@@ -353,11 +352,11 @@ public static class CastleCourse
         // l'axe, de chaque côté.
         for (var d = 0f; d < length; d += 5f)
         {
-            var delta = math.abs(d - (s0 + down) * 0.5f);
+            var delta = math.abs(d - (s0 + exit) * 0.5f);
             // Points within half the castle span plus one Ramp of its middle are skipped. The
             // distance is measured both ways around the loop, because those points belong to the
             // castle itself.
-            if (math.min(delta, length - delta) < (down - s0) * 0.5f + Ramp) continue;
+            if (math.min(delta, length - delta) < (exit - s0) * 0.5f + Ramp) continue;
 
             var point = layout.PositionAt(d);
             var nearest = float.MaxValue;
@@ -374,11 +373,11 @@ public static class CastleCourse
 
             // Près de la montée et du plateau, seul l'écart compte ; au-delà,
             // le produit scalaire avec la normale donne le côté.
-            if (nearestPoint.d < rampUp)
+            if (nearestPoint.d < wallEnd)
             {
                 // Track coming back near the climb or the plateau rejects the place outright,
                 // whatever side it lies on.
-                if (nearest < 2f * reach + 8f) return null;
+                if (nearest < 2f * clearance + 8f) return null;
             }
             else if (math.dot(point - nearestPoint.point, nearestPoint.right) >= 0f) nearestRight = math.min(nearestRight, nearest);
             else nearestLeft = math.min(nearestLeft, nearest);
@@ -387,15 +386,15 @@ public static class CastleCourse
         // The keep goes on the side with more room. Ties go to the right.
         var keepSide = nearestRight >= nearestLeft ? 1 : -1;
 
-        // For example, 60 m of room with a reach of 8.5 gives 60 - 8.5 - 6 = 45.5, capped at 40.
-        var keepHalf = math.min(KeepHalfMax, math.max(nearestRight, nearestLeft) - reach - 6f);
-        var otherHalf = math.min(OtherHalfMax, math.min(nearestRight, nearestLeft) - reach - 6f);
+        // For example, 60 m of room with a clearance of 8.5 gives 60 - 8.5 - 6 = 45.5, capped at 40.
+        var keepHalf = math.min(KeepHalfMax, math.max(nearestRight, nearestLeft) - clearance - 6f);
+        var otherHalf = math.min(OtherHalfMax, math.min(nearestRight, nearestLeft) - clearance - 6f);
         if (keepHalf < KeepHalfMin || otherHalf < OtherHalfMin)
             return null;
 
         // Le rayon de chaque virage de la descente et de la cour doit laisser
         // la demi-largeur du côté intérieur.
-        for (var d = rampUp; d < down - 10f; d += 5f)
+        for (var d = wallEnd; d < exit - 10f; d += 5f)
         {
             var a = layout.TangentAt(d);
             var bt = layout.TangentAt(d + 10f);
