@@ -105,9 +105,9 @@ namespace ZaltaRel.Core
         public readonly int Side;
         public readonly float Inner, WallLine, RiseAt;
 
-        public LavaFlow(float start, float end, int side, float inner, float wallLine, float rank)
+        public LavaFlow(float start, float end, int side, float inner, float wallLine, float riseAt)
         {
-            Start = start; End = end; Side = side; Inner = inner; WallLine = wallLine; RiseAt = rank;
+            Start = start; End = end; Side = side; Inner = inner; WallLine = wallLine; RiseAt = riseAt;
         }
 
         /// <summary>Le bord intérieur de la bande k (0..2), du mur vers Inner.</summary>
