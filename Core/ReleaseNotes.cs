@@ -52,7 +52,7 @@ namespace ZaltaRel.Core
         public static List<string> Parse(string markdown)
         {
             var notes = new List<string>();
-            var inested = false;
+            var inRelease = false;
             foreach (var raw in (markdown ?? "").Split('\n'))
             {
                 var line = raw.Trim();
@@ -60,9 +60,9 @@ namespace ZaltaRel.Core
                 // headings do not separate releases.
                 if (line.StartsWith("## "))
                 {
-                    inested = true;
+                    inRelease = true;
                 }
-                else if (inested && line.StartsWith("- ") && line.Length > 2)
+                else if (inRelease && line.StartsWith("- ") && line.Length > 2)
                 {
                     notes.Add(line.Substring(2).Trim());
                 }
