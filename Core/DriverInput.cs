@@ -100,10 +100,10 @@ public static class FriendCodes
         if (string.IsNullOrWhiteSpace(text)) return null;
         var upper = text.ToUpperInvariant();
 
-        var hash = upper.IndexOf("CODE=", StringComparison.Ordinal);
-        if (hash >= 0)
+        var codeAt = upper.IndexOf("CODE=", StringComparison.Ordinal);
+        if (codeAt >= 0)
         {
-            var tail = upper[(hash + "CODE=".Length)..];
+            var tail = upper[(codeAt + "CODE=".Length)..];
             // The token runs to the first character that is not a letter, a digit or a dash, so
             // trailing link parameters are dropped.
             var token = new string(tail.TakeWhile(c => c is >= 'A' and <= 'Z' or >= '0' and <= '9' or '-').ToArray());
