@@ -44,8 +44,8 @@ namespace ZaltaRel.Core
             if (ms >= 10000) return $"{(ms + 500) / 1000} s";
             // Below 10 s, the time is rounded to tenths and printed with a decimal comma: 1234 ms
             // gives 12 tenths and "1,2 s", and 9960 ms gives "10,0 s".
-            var centiemes = (ms + 50) / 100;
-            return $"{centiemes / 10},{centiemes % 10} s";
+            var dixiemes = (ms + 50) / 100;
+            return $"{dixiemes / 10},{dixiemes % 10} s";
         }
 
         public static string Ordinal(int rank) => rank == 1 ? "1er" : $"{rank}e";
