@@ -487,8 +487,8 @@ namespace ZaltaRel.Core
                 var focus = mine || theirs ? player : (e.Target >= 0 ? e.Target : e.Actor);
                 // A finish gets a longer run-up and runs three seconds past
                 // the line.
-                var start = e.Kind == ReplayEventKind.Finish ? 4f : Before;
-                var from = Math.Max(replay.Start, e.Time - start);
+                var runUp = e.Kind == ReplayEventKind.Finish ? 4f : Before;
+                var from = Math.Max(replay.Start, e.Time - runUp);
                 // A finish run-out is not clipped to End, so it may reach past the recording where
                 // PoseAt clamps to the last pose.
                 var to = e.Kind == ReplayEventKind.Finish
