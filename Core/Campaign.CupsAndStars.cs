@@ -419,27 +419,27 @@ namespace ZaltaRel.Core
             {
                 float3 tan = layout.TangentAt(s);
                 // This is the starting guess for the cornering speed. The floor of 1 keeps the
-                // later division step / g finite even when power is 0 or very small.
-                float g = math.max(pace0 * 0.55f, 1f);
+                // later division step / speed finite even when power is 0 or very small.
+                float speed = math.max(pace0 * 0.55f, 1f);
                 // The lookahead distance depends on the speed, and the speed depends on the turn
-                // seen at that distance. Two passes refine g from its initial guess toward a
+                // seen at that distance. Two passes refine speed from its initial guess toward a
                 // consistent value.
                 for (int it = 0; it < 2; it++)
                 {
                     // The lookahead is at least 20 m and grows with speed. It can reach past
                     // layout.Length near the end of a lap.
-                    float3 far = layout.TangentAt(s + 20f + g * 0.6f);
+                    float3 far = layout.TangentAt(s + 20f + speed * 0.6f);
                     // The clamp keeps acos inside its domain, because rounding can push the dot
                     // product of two unit tangents just past ±1 and acos would then return NaN.
                     // The result is the heading change in radians, from 0 to π.
                     float turn = math.acos(math.clamp(math.dot(tan, far), -1f, 1f));
                     // CornerRule.Speed turns the heading change into a speed, using both pace0 and
                     // the fixed reference speed.
-                    g = CornerRule.Speed(turn, pace0, refSpeed);
+                    speed = CornerRule.Speed(turn, pace0, refSpeed);
                 }
                 // Each 5 m step adds its travel time, which is distance divided by the estimated
                 // speed at that point.
-                total += step / g;
+                total += step / speed;
             }
             // One lap's time is scaled by the lap count, then a flat 3 s margin is added. With
             // laps = 0 the par is exactly 3 s.
