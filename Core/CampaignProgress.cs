@@ -32,7 +32,7 @@ namespace ZaltaRel.Core
             // Learning cups start the finale bonus at EasingStep, later cups at 0.5; each lost
             // finale takes off EasingStep, floored at 0. With 2 losses in a later cup: 0.5 - 0.3 =
             // 0.2.
-            float raw = (Bosses.CupIndex(campaignEvent?.Cup) < LearningCups ? EasingStep : 0.5f) - EasingStep * FinalesLost(campaignEvent?.Cup);
+            float raw = (Bosses.CupIndex(campaignEvent?.Cup) < LearningCups ? EasingStep : Bosses.FinaleBonus) - EasingStep * FinalesLost(campaignEvent?.Cup);
             return Math.Max(0f, raw);
         }
 
@@ -197,7 +197,7 @@ namespace ZaltaRel.Core
             _misses.TryGetValue(eventId, out var m) ? Math.Min(m, 3) : 0;
 
         public float BotLevelFor(CampaignEvent campaignEvent) =>
-            Math.Max(-1f, Math.Min(3f, campaignEvent.BotLevel + FormFor(campaignEvent) - EasingStep * MissesOf(campaignEvent.Id)));
+            Math.Max(BotSkill.Min, Math.Min(BotSkill.Max, campaignEvent.BotLevel + FormFor(campaignEvent) - EasingStep * MissesOf(campaignEvent.Id)));
 
         public float Form { get; private set; }
 
@@ -297,7 +297,7 @@ namespace ZaltaRel.Core
         }
 
         public bool HasLivery(int index) =>
-            !Bosses.IsBossLivery(index) && (UnlockAll || index < 5
+            !Bosses.IsBossLivery(index) && (UnlockAll || index < Campaign.StartingLiveries
                 || Campaign.Unlocks.Any(u => u.Kind == "peinture" && u.Value == index.ToString(CultureInfo.InvariantCulture) && UnlockStars >= u.Stars)
                 || index >= Liveries.All.Length);
 
