@@ -328,7 +328,7 @@ namespace ZaltaRel.Weapons
 
                 // The box magnet widens the reach around the car.
                 float radius = _settings.PickupRadius *
-                               (state.Loadout.Has(ModKind.BoxMagnet) ? 1.6f : 1f);
+                               (state.Loadout.Has(ModKind.BoxMagnet) ? Mods.BoxMagnetReach : 1f);
                 // Distances are compared squared, and measured from one unit above the car's
                 // position.
                 float r2 = radius * radius;
@@ -774,7 +774,7 @@ namespace ZaltaRel.Weapons
                     {
                         // The dodge goes on a 30-second cooldown. Once it has triggered, the next
                         // missile that reaches this racer within that window hits as usual.
-                        defender.DodgeCooldown = 30f;
+                        defender.DodgeCooldown = Mods.DodgeCooldown;
                         _removed.Add(projectile);
                         ProjectileRemoved?.Invoke(projectile, false);
                         Dodged?.Invoke(victim.Value.Id);
@@ -886,10 +886,10 @@ namespace ZaltaRel.Weapons
                 amount *= WeaponUpgrades.Damage(source, attackerState.Loadout.Level(source));
                 // Riposte: a comeback for being on the wrong end is worth milking.
                 if (attackerState.Loadout.Has(ModKind.Riposte) && attackerState.LastHitBy.HasValue &&
-                    attackerState.LastHitBy.Value == victim) amount *= 1.2f;
+                    attackerState.LastHitBy.Value == victim) amount *= Mods.RiposteDamage;
             }
             // Armor: the armoured car simply takes less of every hit.
-            if (state.Loadout.Has(ModKind.Armor)) amount *= 0.85f;
+            if (state.Loadout.Has(ModKind.Armor)) amount *= Mods.ArmorFactor;
 
             float before = state.Health;
             var result = state.TakeDamage(amount);
