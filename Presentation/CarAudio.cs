@@ -189,24 +189,24 @@ namespace ZaltaRel.Presentation
 
             // Crissement : glissement latéral excessif par rapport à l'axe du véhicule.
             bool nearGround = state.IsGrounded;
-            bool onRain = state.Surface != SurfaceType.Asphalt;
+            bool offAsphalt = state.Surface != SurfaceType.Asphalt;
             float skidTarget = 0;
             if (nearGround && speed > 4)
             {
                 // The vehicle's local +X axis is projected here. How much of the velocity lies on
                 // that axis drives the skid.
-                var forward = (Vector3)math.mul(state.Rotation, new float3(1, 0, 0));
-                float lateral = Mathf.Abs(Vector3.Dot(velocity, forward));
+                var right = (Vector3)math.mul(state.Rotation, new float3(1, 0, 0));
+                float lateral = Mathf.Abs(Vector3.Dot(velocity, right));
                 skidTarget = Mathf.InverseLerp(_settings.SkidSlipSpeed,
                                                _settings.SkidFullSlipSpeed, lateral);
                 if (state.IsDrifting) skidTarget = Mathf.Max(skidTarget, 0.7f);
                 // Any surface that is not asphalt counts here, not only rain.
-                if (onRain) skidTarget *= 0.35f; // hors asphalte, le crissement s'étouffe
+                if (offAsphalt) skidTarget *= 0.35f; // hors asphalte, le crissement s'étouffe
             }
             Loop(_skid, ref _skidLevel, skidTarget, masterGain * 0.8f, 0.9f + 0.25f * speedRatio, dt);
 
             // Hors asphalte, le sol gronde sous les roues.
-            float dirtTarget = nearGround && onRain ? Mathf.Clamp01(speed / 12f) : 0;
+            float dirtTarget = nearGround && offAsphalt ? Mathf.Clamp01(speed / 12f) : 0;
             Loop(_rumble, ref _rumbleLevel, dirtTarget, masterGain * 0.9f,
                  0.8f + 0.5f * speedRatio, dt);
 
