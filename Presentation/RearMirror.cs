@@ -54,17 +54,17 @@ namespace ZaltaRel.Presentation
                 return;
             }
 
-            Vector3 rearward = Vector3.ProjectOnPlane(_target.forward, Vector3.up).normalized;
+            Vector3 forward = Vector3.ProjectOnPlane(_target.forward, Vector3.up).normalized;
             // With the car pointing straight up or down, the horizontal projection vanishes; world
             // forward is used then.
-            if (rearward.sqrMagnitude < 0.01f)
+            if (forward.sqrMagnitude < 0.01f)
             {
-                rearward = Vector3.forward;
+                forward = Vector3.forward;
             }
 
             transform.SetPositionAndRotation(
-                _target.position + Vector3.up * 1.9f + rearward * 0.4f,
-                Quaternion.LookRotation(-rearward + Vector3.down * 0.12f, Vector3.up));
+                _target.position + Vector3.up * 1.9f + forward * 0.4f,
+                Quaternion.LookRotation(-forward + Vector3.down * 0.12f, Vector3.up));
         }
 
         private void OnDestroy()
