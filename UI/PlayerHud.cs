@@ -205,9 +205,9 @@ namespace ZaltaRel.UI
                 // A mirror needs a real graphics device. With the Null device (e.g. batch mode) it
                 // is skipped.
                 if (SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null
-                    && view.Binding.Vehicle is Component mirrorDrift)
+                    && view.Binding.Vehicle is Component car)
                 {
-                    hud._mirror = RearMirror.Create(view.transform, mirrorDrift.transform, 384, 176);
+                    hud._mirror = RearMirror.Create(view.transform, car.transform, 384, 176);
                     touchControls.SetMirror(hud._mirror.Texture);
                 }
             }
