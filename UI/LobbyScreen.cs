@@ -364,22 +364,22 @@ namespace ZaltaRel.UI
             // In wide mode the band 0.36..0.92 is stretched to 0.03..0.91, so the details fill the
             // card height. For example 0.36 maps to 0.03 and 0.92 to 0.91.
             float Y(float y) => wide ? (y - 0.36f) / (0.92f - 0.36f) * 0.88f + 0.03f : y; // stretch the middle of the original band
-            void Stat(RectTransform rect, float x0, float y0, float x1, float y1) { rect.anchorMin = new Vector2(X(x0), Y(y0)); rect.anchorMax = new Vector2(X(x1), Y(y1)); }
+            void Place(RectTransform rect, float x0, float y0, float x1, float y1) { rect.anchorMin = new Vector2(X(x0), Y(y0)); rect.anchorMax = new Vector2(X(x1), Y(y1)); }
             // Skips work when the mode is unchanged. Wide is nullable, so the first call always
             // lays the card out.
             if (card.Wide == wide && card.Portrait == portrait) return;
             card.Wide = wide;
             card.Portrait = portrait;
 
-            if (card.Preview != null) Stat(card.Preview.rectTransform, 0.03f, 0.66f, 0.97f, 0.92f);
-            Stat(card.CarName.rectTransform, 0.03f, 0.59f, 0.97f, 0.66f);
+            if (card.Preview != null) Place(card.Preview.rectTransform, 0.03f, 0.66f, 0.97f, 0.92f);
+            Place(card.CarName.rectTransform, 0.03f, 0.59f, 0.97f, 0.66f);
             card.CarName.fontSizeMax = wide || portrait ? 36f : 26f;
             for (var i = 0; i < StatNames.Length; i++)
             {
                 // The rows are stacked downward in 0.037 steps from 0.545. Five rows reach down to
                 // 0.397.
                 var y = 0.545f - i * 0.037f;
-                Stat(card.StatRows[i], 0.06f, y, 0.94f, y + 0.035f);
+                Place(card.StatRows[i], 0.06f, y, 0.94f, y + 0.035f);
                 card.StatLabels[i].fontSizeMax = wide || portrait ? 26f : 17f;
             }
             // In wide mode the menu takes the right half of the card. Otherwise it takes the
@@ -463,7 +463,7 @@ namespace ZaltaRel.UI
             var portrait = Orientation.Portrait;
             // When the roster is shown as a right-hand column (set by ShowOnline), the cards stop
             // at 0.69 to leave room for it.
-            var rosterRight = _rosterColumn ? 0.69f : 0.965f;
+            var cardsRight = _rosterColumn ? 0.69f : 0.965f;
             var join = (RectTransform)_joinStrip.transform;
             join.anchorMin = new Vector2(_rosterColumn ? 0.05f : 0.18f, 0.07f);
             join.anchorMax = new Vector2(_rosterColumn ? 0.69f : 0.82f, 0.122f);
@@ -482,9 +482,9 @@ namespace ZaltaRel.UI
                 // Each column is an equal share of the span, minus a 0.015 gap. With two players
                 // and no roster: (0.965 - 0.02) / 2 = 0.4725. The cards then sit at 0.035..0.4925
                 // and 0.5075..0.965.
-                var width = (rosterRight - 0.035f + 0.015f) / Mathf.Max(1, count);
+                var width = (cardsRight - 0.035f + 0.015f) / Mathf.Max(1, count);
                 var left = count <= 1 ? (_rosterColumn ? 0.035f : 0.06f) : 0.035f + index * width;
-                var right = count <= 1 ? (_rosterColumn ? rosterRight : 0.94f) : left + width - 0.015f;
+                var right = count <= 1 ? (_rosterColumn ? cardsRight : 0.94f) : left + width - 0.015f;
                 // In portrait every card gets the full width.
                 if (portrait) { left = 0.04f; right = 0.96f; }
                 // In portrait the bottom edge rises to 0.14 while the roster strip (0.075..0.13)
@@ -730,12 +730,12 @@ namespace ZaltaRel.UI
                 _gameKeyboard = GameKeyboard.Create(_entryPanel.transform.parent, layout.Value);
             }
             if (_gameKeyboard != null) _gameKeyboard.Show(layout != null);
-            var wide = layout != null;
+            var raised = layout != null;
             // With a keyboard up, the entry panel moves to the top of the screen. The second pair
             // of anchors matches the portrait anchors given at creation.
             _entryPanel.GetComponent<OrientedAnchors>().Set(
-                wide ? new Vector2(0.15f, 0.47f) : new Vector2(0.15f, 0.26f), wide ? new Vector2(0.85f, 0.96f) : new Vector2(0.85f, 0.64f),
-                wide ? new Vector2(0.04f, 0.38f) : new Vector2(0.04f, 0.5f), wide ? new Vector2(0.96f, 0.64f) : new Vector2(0.96f, 0.75f));
+                raised ? new Vector2(0.15f, 0.47f) : new Vector2(0.15f, 0.26f), raised ? new Vector2(0.85f, 0.96f) : new Vector2(0.85f, 0.64f),
+                raised ? new Vector2(0.04f, 0.38f) : new Vector2(0.04f, 0.5f), raised ? new Vector2(0.96f, 0.64f) : new Vector2(0.96f, 0.75f));
             // Null when no keyboard was asked for, even if an old one still exists hidden.
             return layout == null ? null : _gameKeyboard;
         }
