@@ -78,8 +78,8 @@ namespace ZaltaRel.UI
 			float3 tangent=_layout.TangentAt(0);
 			// Rotating the tangent a quarter turn gives a start line across the track, 3.6
 			// thicknesses long.
-			Vector2 along=new Vector2(-tangent.z,tangent.x)*(_thickness*1.8f);
-			Segment(vh,at-along,at+along,_thickness*.7f,_startColor);
+			Vector2 across=new Vector2(-tangent.z,tangent.x)*(_thickness*1.8f);
+			Segment(vh,at-across,at+across,_thickness*.7f,_startColor);
 
 			foreach((float3 point,Color markerColor,float markerSize) in _markers)
 			{
