@@ -840,7 +840,7 @@ namespace ZaltaRel.UI
             _workshopPlan = plan;
             _blueprint.SetActive(plan);
             var menu = (RectTransform)Workshop.GameObject.transform;
-            var detail = (RectTransform)_workshopInfo.rectTransform;
+            var detail = _workshopInfo.rectTransform;
             if (Orientation.Portrait)
             {
                 menu.anchorMin = plan ? new Vector2(0.06f, 0.17f) : new Vector2(0.04f, 0.43f);
