@@ -129,8 +129,7 @@ namespace ZaltaRel.Presentation
             _camera.nearClipPlane = view.nearClipPlane;
             _camera.farClipPlane = view.farClipPlane;
             _camera.cullingMask = view.cullingMask;
-            Vector3 pos = view.transform.position;
-            _camera.transform.position = reflection.MultiplyPoint(pos);
+            _camera.transform.position = reflection.MultiplyPoint(view.transform.position);
             _camera.transform.rotation = view.transform.rotation;
             // The view matrix is composed with the reflection so the mirrored image matches the
             // main view pixel for pixel.
