@@ -33,7 +33,7 @@ namespace ZaltaRel.Presentation
             _settings = settings;
 
             // The background camera at depth -100 clears the areas outside the viewports.
-            _background = CameraFactory.CreateBackground("Background Camera", transform, settings.BackgroundColor, -100f);
+            _background = CameraFactory.CreateBackground("Background Camera", transform, settings.BackgroundColor, CameraFactory.BackgroundDepth);
 
             var listener = new GameObject("Audio Listener").AddComponent<ListenerAnchor>();
             listener.transform.SetParent(transform, false);
