@@ -38,7 +38,7 @@ namespace ZaltaRel.UI
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
             // Reference resolution shrinks on phones so elements render larger: 1920x1080 / 1.3
             // gives about 1477x831 canvas units.
-            scaler.referenceResolution = new Vector2(1920f, 1080f) / (UiScale.Phone ? 1.3f : 1f);
+            scaler.referenceResolution = new Vector2(1920f, 1080f) / (UiScale.Phone ? UiScale.TextFactor : 1f);
             // 0.5 weighs width and height equally, so wider or taller screens scale between the
             // two.
             scaler.matchWidthOrHeight = 0.5f;
