@@ -26,17 +26,17 @@ namespace ZaltaRel.Track
             // Scale factor from the params length: 0 gives 0.94 and 255 gives 1.1. lerp does not
             // clamp, so a longer array scales past 1.1.
             float f = lerp(0.94f, 1.1f, seed.Params.Length / 255f);
-            float half = dimensions.HalfFootprint, ra = half + 0.5f;
-            float xo = 165f * f * rng.Range(0.95f, 1.05f), zo = 135f * f * rng.Range(0.95f, 1.05f);
+            float half = dimensions.HalfFootprint, inset = half + 0.5f;
+            float outerX = 165f * f * rng.Range(0.95f, 1.05f), outerZ = 135f * f * rng.Range(0.95f, 1.05f);
 
-            float cx = xo - ra, cz = zo - ra;
-            // P is capped so the inner rectangle keeps 12 m of clearance plus the road footprint
-            // from the outer edge at zo - 2ra.
-            float o = 60f * f, P = min(55f * f, zo - 2f * ra - 12f - 2f * half - 12f);
-            float bz = (-(zo - 2f * ra) - (P + 12f)) * 0.5f;
-            float t = P - 3f - half - 1.5f, W = -t;
-            float R = o - 3f - half - 1.5f;
-            float S = -o + 3f + half + 8f;
+            float cx = outerX - inset, cz = outerZ - inset;
+            // innerZ is capped so the inner rectangle keeps 12 m of clearance plus the road footprint
+            // from the outer edge at outerZ - 2 inset.
+            float innerX = 60f * f, innerZ = min(55f * f, outerZ - 2f * inset - 12f - 2f * half - 12f);
+            float bz = (-(outerZ - 2f * inset) - (innerZ + 12f)) * 0.5f;
+            float t = innerZ - 3f - half - 1.5f, W = -t;
+            float R = innerX - 3f - half - 1.5f;
+            float S = -innerX + 3f + half + 8f;
             float gx = cx - 40f - 30f;
 
             var points = new List<float2>();
@@ -98,9 +98,9 @@ namespace ZaltaRel.Track
             descentStop = descentStart + Ramp;
 
             var plan = new CastlePlan(new float2(rng.Range(-40f, 40f), rng.Range(-40f, 40f)),
-                rng.Range(0f, Mathf.PI * 2f), rng.Chance(0.5f), xo, zo, ra, Height, o, P, 12f,
-                new float2(-o + 9f, W + half + 3f), new float2(R - half - 3f, t - half - 3f),
-                new float2(-o, t), new float2(S, -P),
+                rng.Range(0f, Mathf.PI * 2f), rng.Chance(0.5f), outerX, outerZ, inset, Height, innerX, innerZ, 12f,
+                new float2(-innerX + 9f, W + half + 3f), new float2(R - half - 3f, t - half - 3f),
+                new float2(-innerX, t), new float2(S, -innerZ),
                 rampStart, climbEnd, descentStart, descentStop);
 
             // Heights are added after the plan's transform, so the ramp rise is always along world
