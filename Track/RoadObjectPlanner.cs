@@ -102,18 +102,18 @@ namespace ZaltaRel.Track
                 // A central island splitting the road, with a boost on one side of it.
                 for (int attempt = 0; attempt < 30; attempt++)
                 {
-                    // Despite its name this is the island's length, 60 to 90 units, and s is where
-                    // the island begins.
-                    float start = rng.Range(60f, 90f);
-                    float s     = rng.Range(120f, length - 70f - start);
+                    // This is the island's length, 60 to 90 units, and s is where the island
+                    // begins.
+                    float span = rng.Range(60f, 90f);
+                    float s    = rng.Range(120f, length - 70f - span);
                     // The cleared span runs 30 units before the island and 20 after it, so the
                     // approach and exit stay free as well.
-                    if (!Clear(s - 30f, s + start + 20f, 30f)) continue;
-                    if (Bend(s - 25f, s + start + 15f) > 0.25f) continue;
-                    if (!FlatFooting(s - 20f, s + start)) continue;
+                    if (!Clear(s - 30f, s + span + 20f, 30f)) continue;
+                    if (Bend(s - 25f, s + span + 15f) > 0.25f) continue;
+                    if (!FlatFooting(s - 20f, s + span)) continue;
                     if (layout.PositionAt(s).y > 0.5f) continue;
 
-                    result.Add(new RoadObject(RoadObjectKind.Island, s, s + start,
+                    result.Add(new RoadObject(RoadObjectKind.Island, s, s + span,
                         -IslandHalfWidth, IslandHalfWidth, PuddleEffect.Vertical, 0f, 0f));
 
                     // The boost sits halfway across the lane beside the island, on a side chosen
@@ -121,8 +121,8 @@ namespace ZaltaRel.Track
                     // lateral is ±(1.5 + 4.5 × 0.5) = ±3.75.
                     float lateral = (((int)s & 1) == 0 ? 1f : -1f)
                                   * (IslandHalfWidth + (roadHalf - IslandHalfWidth) * 0.5f);
-                    float rampStart = s + start * 0.35f;
-                    result.Add(new RoadObject(RoadObjectKind.Boost, rampStart, rampStart + 9f,
+                    float boostStart = s + span * 0.35f;
+                    result.Add(new RoadObject(RoadObjectKind.Boost, boostStart, boostStart + 9f,
                         lateral - 2.25f, lateral + 2.25f, PuddleEffect.Vertical, 0f, 0f));
                     // One island at most: the loop stops after the first success.
                     break;
@@ -194,15 +194,15 @@ namespace ZaltaRel.Track
                 {
                     // The puddle's length along the road; the distance range below keeps its end
                     // inside the cutoff that Clear checks.
-                    float length2 = rng.Range(10f, 16f);
-                    float s = rng.Range(120f, length - 70f - length2);
-                    if (!Clear(s, s + length2, 25f)) continue;
+                    float span = rng.Range(10f, 16f);
+                    float s = rng.Range(120f, length - 70f - span);
+                    if (!Clear(s, s + span, 25f)) continue;
 
                     float width = rng.Range(4f, 7f);
                     // The centre is chosen so the puddle keeps at least half a unit from either
                     // edge of the road.
                     float lateral = rng.Range(-roadHalf + width * 0.5f + 0.5f, roadHalf - width * 0.5f - 0.5f);
-                    result.Add(new RoadObject(RoadObjectKind.Puddle, s, s + length2,
+                    result.Add(new RoadObject(RoadObjectKind.Puddle, s, s + span,
                         lateral - width * 0.5f, lateral + width * 0.5f, theme.PuddleEffect, 0f, 0f));
                     wanted--;
                 }
@@ -213,9 +213,9 @@ namespace ZaltaRel.Track
                 int wanted = 2 + rng.NextInt(3);
                 for (int attempt = 0; attempt < 40 && wanted > 0; attempt++)
                 {
-                    float length2 = rng.Range(10f, 16f);
-                    float s = rng.Range(120f, length - 70f - length2);
-                    if (!Clear(s - 10f, s + length2, 25f)) continue;
+                    float span = rng.Range(10f, 16f);
+                    float s = rng.Range(120f, length - 70f - span);
+                    if (!Clear(s - 10f, s + span, 25f)) continue;
 
                     float direction = rng.Chance(0.5f) ? 1f : -1f;
                     float width = rng.Range(3f, 5f);
@@ -223,7 +223,7 @@ namespace ZaltaRel.Track
                     // the middle; min and max put From below To whichever side was picked.
                     float edge = direction * (roadHalf - 0.8f);
                     float other = edge - direction * width;
-                    result.Add(new RoadObject(RoadObjectKind.Obstacle, s, s + length2,
+                    result.Add(new RoadObject(RoadObjectKind.Obstacle, s, s + span,
                         math.min(other, edge), math.max(other, edge), PuddleEffect.Vertical, 0f, 0f));
                     wanted--;
                 }
