@@ -132,10 +132,10 @@ namespace ZaltaRel.Track
             if (rampRoll < RampChance)
             {
                 // Without a theme, Earth gravity is used, which gives an arc of exactly 60.
-                float gravity = theme != null ? theme.Gravity : 9.81f;
+                float gravity = theme != null ? theme.Gravity : TrackTheme.EarthGravity;
 
                 // How far a car flies off the lip; lower gravity carries it further.
-                float arc = 60f * math.min(3f, math.sqrt(9.81f / gravity));
+                float arc = 60f * math.min(3f, math.sqrt(TrackTheme.EarthGravity / gravity));
 
                 int wanted = 1 + rng.NextInt(2);
                 for (int attempt = 0; attempt < 40 && wanted > 0; attempt++)

@@ -115,9 +115,9 @@ namespace ZaltaRel.Track
             go.transform.SetParent(root, false);
             go.transform.position = centre;
 
-            // Must stay equal to RoadObjectPlanner.BumperRadius, which sized the footprint the
+            // RoadObjectPlanner.BumperRadius, which sized the footprint the
             // bumper was cleared for.
-            const float radius = 3.6f;
+            const float radius = RoadObjectPlanner.BumperRadius;
 
             // Chunky base.
             var foot = new MeshBuilder();

@@ -394,7 +394,7 @@ namespace ZaltaRel.Track
             var cumulative = new float[n];
             for (int i = 1; i < n; i++) cumulative[i] = cumulative[i - 1] + math.distance(points[i - 1], points[i]);
             // Closer than this, the two stretches' footprints and open margins would meet.
-            float approach = 2f * (_width * 0.5f + _shoulderWidth + _wallOffset + 6f) + 1f;
+            float approach = 2f * (WallLine + OpenMargin) + 1f;
             float arc = 0f;
             for (int i = 0; i < n; i++)
             {

@@ -305,7 +305,7 @@ namespace ZaltaRel.Track
 
             for (int attempt = 0; attempt < MaxAttempts; attempt++)
             {
-                float angle = rng.Range(0f, 3.1415927f);
+                float angle = rng.Range(0f, math.PI);
                 // The river passes within a quarter of the half-extent of the bounding-box centre,
                 // at any direction in a half turn.
                 float offset = rng.Range(-0.25f, 0.25f) * halfExtent;
@@ -943,10 +943,10 @@ namespace ZaltaRel.Track
                         float t = s / 900f;
                         // The sin² envelope is zero at both arc ends, so the wobble leaves the
                         // tangent joins untouched.
-                        float envelope = math.sin(3.1415927f * t);
+                        float envelope = math.sin(math.PI * t);
                         float wobble = 0f;
                         for (int h = 0; h < 2; h++)
-                            wobble += _amplitudes[lobe][h] * math.sin(_harmonics[lobe][h] * 3.1415927f * t + _phases[lobe][h]);
+                            wobble += _amplitudes[lobe][h] * math.sin(_harmonics[lobe][h] * math.PI * t + _phases[lobe][h]);
                         float r = radius * (1f + amplitudeScale * envelope * envelope * wobble);
                         float angle = from + sweep * t;
                         raw.Add(center + r * new float2(math.cos(angle), math.sin(angle)));
@@ -961,9 +961,9 @@ namespace ZaltaRel.Track
                 Line(risingStart, risingEnd);
                 // marks holds each piece's first raw index, so marks[2] is the start of the
                 // falling line.
-                Arc(rightCentre, _r2, 1.5707964f + _alpha, -(3.1415927f + 2f * _alpha), 1);
+                Arc(rightCentre, _r2, 1.5707964f + _alpha, -(math.PI + 2f * _alpha), 1);
                 Line(fallingStart, fallingEnd);
-                Arc(leftCentre, _r1, 1.5707964f - _alpha, 3.1415927f + 2f * _alpha, 0);
+                Arc(leftCentre, _r1, 1.5707964f - _alpha, math.PI + 2f * _alpha, 0);
 
                 int rawCount = raw.Count;
                 var along = new float[rawCount + 1];

@@ -437,7 +437,7 @@ namespace ZaltaRel.Vehicles
                 return;
             }
             // Past 3 m the proxy snaps to the received state; closer it is moved through the physics.
-            if (Vector3.Distance(_body.position, (Vector3)state.Position) > 3f)
+            if (Vector3.Distance(_body.position, (Vector3)state.Position) > RemoteTeleportDistance)
             {
                 _body.position = state.Position;
                 _body.rotation = state.Rotation;
