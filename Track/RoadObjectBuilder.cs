@@ -36,7 +36,7 @@ namespace ZaltaRel.Track
             var dressings = new MeshBuilder();
 
             var wanderers = new List<(CsRoadObject obj, int index)>();
-            var createdBy = new List<CsRoadObject>();
+            var specials = new List<CsRoadObject>();
             // Seeded from the layout hash, so a given track always scatters the same props.
             // Obstacles and specials draw from this one stream in object order, so adding draws
             // anywhere shifts every later placement.
@@ -71,16 +71,16 @@ namespace ZaltaRel.Track
                         wanderers.Add((o, i));
                         break;
                     default:
-                        createdBy.Add(o);
+                        specials.Add(o);
                         break;
                 }
             }
 
             // Specials run after the loop, so their random draws always come after every
             // obstacle's.
-            if (createdBy.Count > 0)
+            if (specials.Count > 0)
             {
-                RoadSpecials.Build(layout, createdBy, theme, root, trackLayer, wallLayer, rng);
+                RoadSpecials.Build(layout, specials, theme, root, trackLayer, wallLayer, rng);
             }
 
             // Pads and puddles cast no shadows and get no collider; only the ramps mesh gets a
@@ -284,12 +284,12 @@ namespace ZaltaRel.Track
                 // Prop meshes have their pivot at the base, so the box is raised by half its
                 // height.
                 box.center = new Vector3(0f, bounds.y * 0.5f, 0f);
-                var body2 = prop.AddComponent<Rigidbody>();
-                body2.mass = mass;
+                var rigidbody = prop.AddComponent<Rigidbody>();
+                rigidbody.mass = mass;
                 // Light damping lets knocked props settle instead of sliding or spinning forever.
-                body2.linearDamping = 0.3f;
-                body2.angularDamping = 0.5f;
-                body2.interpolation = RigidbodyInterpolation.Interpolate;
+                rigidbody.linearDamping = 0.3f;
+                rigidbody.angularDamping = 0.5f;
+                rigidbody.interpolation = RigidbodyInterpolation.Interpolate;
                 prop.AddComponent<PropHome>();
             }
         }

@@ -31,7 +31,7 @@ namespace ZaltaRel.Track
             // One builder per marble colour, each emitted with the material of the same index.
             var colors   = new[] { new MeshBuilder(), new MeshBuilder(), new MeshBuilder(), new MeshBuilder() };
             var crashes   = new List<RoadObject>();
-            var canvons   = new List<RoadObject>();
+            var steelBalls = new List<RoadObject>();
             bool pinball = theme.RoadSpecial == RoadSpecial.Pinball;
 
             foreach (var obj in objects)
@@ -47,7 +47,7 @@ namespace ZaltaRel.Track
                         break;
 
                     case RoadObjectKind.SteelBall:
-                        canvons.Add(obj);
+                        steelBalls.Add(obj);
                         break;
 
                     case RoadObjectKind.Marbles:
@@ -103,8 +103,8 @@ namespace ZaltaRel.Track
                     materials, theme.Dust,
                     theme.RoadSpecial == RoadSpecial.Bombs ? theme.WeatherMaterial : null);
 
-            if (canvons.Count > 0)
-                BeachBalls.Create(root, layout, canvons, materials[0], wallLayer,
+            if (steelBalls.Count > 0)
+                BeachBalls.Create(root, layout, steelBalls, materials[0], wallLayer,
                                   pinball ? SteelBallRadius : 1.1f);
         }
 
