@@ -306,7 +306,7 @@ namespace ZaltaRel.Track
                 float length = rng.Range(25f, 45f);
                 float center = rng.Range(90f, Layout.Length - 60f - length);
                 int side = rng.Chance(0.5f) ? 1 : -1;
-                float flatKink = rng.Range(0.5f, 4f);
+                float inner = rng.Range(0.5f, 4f);
                 bool clear = true;
                 foreach (var feature in Layout.Features)
                     if (feature.Contains(center, Layout.Length) || feature.Contains(center + length, Layout.Length))
@@ -316,22 +316,22 @@ namespace ZaltaRel.Track
                     var other = LavaFlows[i];
                     if (center < other.End + 60f && (center + length) > other.Start - 60f) clear = false;
                 }
-                if (clear) LavaFlows.Add(new LavaFlow(center, center + length, side, flatKink, near, 0f));
+                if (clear) LavaFlows.Add(new LavaFlow(center, center + length, side, inner, near, 0f));
             }
             // Sorted by start so the rank below climbs in track order, wrapping round from the
             // drawn first flow.
             LavaFlows.Sort((a, b) => a.Start.CompareTo(b.Start));
             // The rank rises from flow to flow, starting at a randomly drawn one.
             int first = rng.NextInt(Mathf.Max(1, LavaFlows.Count));
-            float flatRank = rng.Range(18f, 26f);
+            float riseAt = rng.Range(18f, 26f);
             var ranked = new List<LavaFlow>();
             for (int i = 0; i < LavaFlows.Count; i++)
             {
                 var src = LavaFlows[(first + i) % LavaFlows.Count];
-                // The flat kink drawn above is carried in Inner; only the rank changes here.
-                ranked.Add(new LavaFlow(src.Start, src.End, src.Side, src.Inner, src.WallLine, flatRank));
+                // The inner edge drawn above is carried in Inner; only the rank changes here.
+                ranked.Add(new LavaFlow(src.Start, src.End, src.Side, src.Inner, src.WallLine, riseAt));
                 // Each following flow is 20 to 28 higher than the one before.
-                flatRank += rng.Range(20f, 28f);
+                riseAt += rng.Range(20f, 28f);
             }
             LavaFlows.Clear(); LavaFlows.AddRange(ranked);
 
