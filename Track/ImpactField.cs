@@ -307,7 +307,7 @@ namespace ZaltaRel.Track
         public float Radius { get; private set; } = 1.1f;
         public Func<float> Clock { get; set; }
 
-        private readonly List<(RoadObject ball, ScheduledBody body, float3 left, float3 rightward, float3 tangent)> _balls
+        private readonly List<(RoadObject ball, ScheduledBody body, float3 center, float3 rightward, float3 tangent)> _balls
             = new List<(RoadObject, ScheduledBody, float3, float3, float3)>();
 
         public static BeachBalls Create(Transform root, TrackLayout layout, List<RoadObject> balls,
@@ -331,13 +331,13 @@ namespace ZaltaRel.Track
             };
             foreach (var ball in balls)
             {
-                var go2 = new GameObject("Ballon");
-                go2.transform.SetParent(go.transform, false);
-                RoadObjectBuilder.Part(go2.transform, "Ballon", mesh, material);
-                go2.AddComponent<SphereCollider>().radius = radius;
+                var ballObject = new GameObject("Ballon");
+                ballObject.transform.SetParent(go.transform, false);
+                RoadObjectBuilder.Part(ballObject.transform, "Ballon", mesh, material);
+                ballObject.AddComponent<SphereCollider>().radius = radius;
 
                 // Heavy and damped, so a kart shoves it rather than scattering it.
-                var body = ScheduledBody.Add(go2, steel ? 400 : 8, steel ? 15 : 22, false, physicsMaterial);
+                var body = ScheduledBody.Add(ballObject, steel ? 400 : 8, steel ? 15 : 22, false, physicsMaterial);
                 // A knocked ball stays with the physics and never steers back to its path.
                 body.ReturnsHome = false;
                 body.TurnTime = 0.15f;
@@ -348,7 +348,7 @@ namespace ZaltaRel.Track
                 // Holds the road point at the ball's start, the road's rightward direction and its
                 // tangent; offset is measured along the rightward one.
                 field._balls.Add((ball, body, layout.PositionAt(ball.Start), sideways, on));
-                go2.SetActive(false);
+                ballObject.SetActive(false);
             }
             return field;
         }
