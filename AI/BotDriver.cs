@@ -82,11 +82,11 @@ namespace ZaltaRel.AI
                 ?? _laneOffset * math.lerp(1f, TurnLaneShare, math.saturate(bend / 0.8f));
             if (InsideLane != 0f)
             {
-                // The sign is positive when the road ahead turns left of the current heading and
+                // The sign is positive when the road ahead turns right of the current heading and
                 // zero on a dead straight.
-                float leftness = math.sign(math.dot(math.cross(heading, aheadTangent),
+                float rightness = math.sign(math.dot(math.cross(heading, aheadTangent),
                     new float3(0f, 1f, 0f)));
-                lane += InsideLane * leftness * math.saturate(bend / 0.8f);
+                lane += InsideLane * rightness * math.saturate(bend / 0.8f);
             }
 
             // Turn in at a distance that grows with speed, so a fast vehicle has
@@ -94,19 +94,19 @@ namespace ZaltaRel.AI
             float lookAhead = 7f + speed * 0.55f;
             float driveDistance = d + lookAhead;
             var driveTangent = _layout.TangentAt(driveDistance);
-            var driveLeft = math.normalizesafe(math.cross(new float3(0, 1, 0), driveTangent));
-            var target = _layout.PositionAt(driveDistance) + driveLeft * lane;
+            var driveRight = math.normalizesafe(math.cross(new float3(0, 1, 0), driveTangent));
+            var target = _layout.PositionAt(driveDistance) + driveRight * lane;
 
             var up = new float3(0, 1, 0);
             var flatVelocity = s.Velocity - up * math.dot(s.Velocity, up);
             // Below 5 m/s (25 squared) the velocity direction is unreliable, so the body's forward
             // vector is used instead.
-            var heading2 = math.lengthsq(flatVelocity) > 25f ? math.normalize(flatVelocity) : s.Forward;
+            var travel = math.lengthsq(flatVelocity) > 25f ? math.normalize(flatVelocity) : s.Forward;
             var toTarget = target - s.Position;
             // Dividing by 0.45 means full lock for a target 0.45 rad or more off the direction of
             // travel.
-            float steer = math.clamp(math.atan2(math.dot(math.cross(heading2, toTarget), up),
-                math.dot(heading2, toTarget)) / 0.45f, -1f, 1f);
+            float steer = math.clamp(math.atan2(math.dot(math.cross(travel, toTarget), up),
+                math.dot(travel, toTarget)) / 0.45f, -1f, 1f);
 
             bool accelerate;
             float brake;
@@ -162,7 +162,7 @@ namespace ZaltaRel.AI
                 {
                     // Holding the slip: wind the steering up with the angle instead of pointing at the lane,
                     // and carry the slide with the throttle so it does not die into a spin out.
-                    steer = s.IsDrifting ? DriftSteer(s, d, speed, heading2, up) : _driftDirection * 0.8f;
+                    steer = s.IsDrifting ? DriftSteer(s, d, speed, travel, up) : _driftDirection * 0.8f;
                     // While drifting, throttle is judged against the higher drift limit and
                     // braking is off, so the slide is carried rather than scrubbed.
                     accelerate = speed < driftMaxSpeed;
@@ -222,8 +222,8 @@ namespace ZaltaRel.AI
         {
             float aimDistance = math.max(10f, 6f + speed * 0.45f);
             var aimTangent = _layout.TangentAt(d + aimDistance);
-            var aimLeft = math.normalizesafe(math.cross(up, aimTangent));
-            var aim = _layout.PositionAt(d + aimDistance) + aimLeft * (_laneOffset * DriftLaneShare) - state.Position;
+            var aimRight = math.normalizesafe(math.cross(up, aimTangent));
+            var aim = _layout.PositionAt(d + aimDistance) + aimRight * (_laneOffset * DriftLaneShare) - state.Position;
             aim -= up * math.dot(aim, up);
             float range = math.max(math.length(aim), 1f);
             float toward = math.atan2(math.dot(math.cross(heading, aim), up), math.dot(heading, aim));
