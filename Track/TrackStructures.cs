@@ -27,25 +27,25 @@ namespace ZaltaRel.Track
             // flat tracks are left without this collider.
             if (Elevated(points) || floating)
             {
-                var head = new Strip();
+                var road = new Strip();
                 // Running to i == n closes the loop with a final quad back to point 0.
                 for (int i = 0; i <= n; i++)
                 {
                     int k = i % n;
                     float3 right = Right(points, k);
-                    head.Add(points[k] - right * wallLine, points[k] + right * wallLine, 0f, i * 2f / 8f);
-                    if (i > 0) head.Quad(up: true);
+                    road.Add(points[k] - right * wallLine, points[k] + right * wallLine, 0f, i * 2f / 8f);
+                    if (i > 0) road.Quad(up: true);
                 }
-                Collider(structureRoot, "Sol de roulage", head.ToMesh("Sol de roulage"), trackLayer);
+                Collider(structureRoot, "Sol de roulage", road.ToMesh("Sol de roulage"), trackLayer);
             }
 
-            var features = new List<TrackFeature>();
+            var rivers = new List<TrackFeature>();
             // Each water path is kept once, so rivers and banks are not emitted twice for features
             // sharing the same path.
             foreach (var feature in layout.Features)
                 if (feature.Kind == TrackFeatureKind.Water && feature.Path != null
-                    && !features.Exists(r => r.Path == feature.Path))
-                    features.Add(feature);
+                    && !rivers.Exists(r => r.Path == feature.Path))
+                    rivers.Add(feature);
 
             var raised = new bool[n];
             var span = new bool[n];
@@ -53,7 +53,7 @@ namespace ZaltaRel.Track
             {
                 raised[i] = points[i].y > 0.05f;
                 if (!raised[i]) continue;
-                foreach (var f in features)
+                foreach (var f in rivers)
                     if (DistanceToPath(points[i].xz, f.Path) < f.HalfWidth + wallLine * 0.5f) span[i] = true;
                 // A high point with nothing under it is elevated terrain, never a bridge.
                 if (span[i] || points[i].y < 6f) continue;
@@ -145,8 +145,8 @@ namespace ZaltaRel.Track
                             }
                             else
                             {
-                                var top = points[i] + right * d * (wallLine + TalusSlope * points[i].y + 0.5f);
-                                skirts.Add(new float3(top.x, -0.2f, top.z), p, d, v * 2f / 5f);
+                                var foot = points[i] + right * d * (wallLine + TalusSlope * points[i].y + 0.5f);
+                                skirts.Add(new float3(foot.x, -0.2f, foot.z), p, d, v * 2f / 5f);
                                 skirts.Quad(up: d > 0, doubleSided: true);
                             }
                         }
@@ -204,7 +204,7 @@ namespace ZaltaRel.Track
             if (!piles.IsEmpty) Emit(structureRoot, "Piles", piles.ToMesh("Piles"), wallMat);
             if (!deckLights.IsEmpty) Emit(structureRoot, "Tabliers : lumières",
                 deckLights.ToMesh("Tabliers lumières"), theme.TunnelLight, ShadowCastingMode.Off);
-            foreach (var f in features)
+            foreach (var f in rivers)
             {
                 Emit(structureRoot, "Rivière", PathRibbon(f.Path, -f.HalfWidth, f.HalfWidth, 0.03f, 12f),
                     Pick(theme?.Water, groundFallback), ShadowCastingMode.Off);
@@ -281,14 +281,14 @@ namespace ZaltaRel.Track
                 for (int i = 0; i < samples.Count; i++)
                 {
                     var (p, right) = samples[i];
-                    var top = p + right * (side * wallLine);
-                    wall.Add(top, top + Up * height, side, i * 2f / 4f);
+                    var foot = p + right * (side * wallLine);
+                    wall.Add(foot, foot + Up * height, side, i * 2f / 4f);
                     if (i > 0) wall.Quad(up: side < 0, doubleSided: true);
                     // A band along each lining face, just inside the wall.
                     if (bands != null)
                     {
-                        var wallDir = p + right * side * (wallLine - 0.04f);
-                        bands[side < 0 ? 0 : 1].Add(wallDir + Up * 1.0f, wallDir + Up * 1.25f, side, i * 2f / 4f);
+                        var lining = p + right * side * (wallLine - 0.04f);
+                        bands[side < 0 ? 0 : 1].Add(lining + Up * 1.0f, lining + Up * 1.25f, side, i * 2f / 4f);
                         if (i > 0)
                             bands[side < 0 ? 0 : 1].Quad(up: side < 0, doubleSided: true);
                     }
@@ -374,8 +374,8 @@ namespace ZaltaRel.Track
                 for (int s = 0; s <= OuterSteps; s++)
                 {
                     var w = Opening(s);
-                    float2 c4 = Outer(s);
-                    roofSkin.Add(p + right * w.x + Up * w.y, p + right * c4.x + Up * c4.y, 0f, s / 4f);
+                    float2 outer = Outer(s);
+                    roofSkin.Add(p + right * w.x + Up * w.y, p + right * outer.x + Up * outer.y, 0f, s / 4f);
                     if (s > 0) roofSkin.Quad(up: end == 0, doubleSided: true);
                 }
                 roofSkin.Break();
@@ -512,8 +512,8 @@ namespace ZaltaRel.Track
                 if (index > 0) along += math.distance(path[index - 1], path[index]);
                 // The end points of the path use a one-sided difference because the path, unlike
                 // the track loop, is not closed.
-                float3 along2 = path[math.min(index + 1, path.Count - 1)] - path[math.max(index - 1, 0)];
-                float3 side = math.normalizesafe(math.cross(Up, math.normalizesafe(along2)), new float3(1, 0, 0));
+                float3 tangent = path[math.min(index + 1, path.Count - 1)] - path[math.max(index - 1, 0)];
+                float3 side = math.normalizesafe(math.cross(Up, math.normalizesafe(tangent)), new float3(1, 0, 0));
                 strip.Add(path[index] + side * from + Up * lift, path[index] + side * to + Up * lift, 0f, along / vLength);
                 if (index > 0) strip.Quad(up: true);
             }
