@@ -89,22 +89,22 @@ namespace ZaltaRel.Track
             int target = 1 + rng.NextInt(3), made = 0;
             float[] inset = null, outset = null;
             var taken = new bool[n];
-            foreach (int c0 in candidates)
+            foreach (int crown in candidates)
             {
                 if (made == target) break;
                 // The outside of the corner is opposite the side it turns toward.
-                int side = turn[c0] > 0 ? -1 : 1;          // a left turn's outside is the right wall
+                int side = turn[crown] > 0 ? -1 : 1;       // a left turn's outside is the right wall
                 float want = rng.Range(MinWidth, MaxWidth);
                 const int reach = Plateau + Ramp;
                 // Keeps the whole pocket, plus 70 nodes, off the start of the sample list, so no
                 // pocket straddles the index seam.
-                bool ok = math.min(c0, n - c0) > reach + 70;
+                bool ok = math.min(crown, n - crown) > reach + 70;
 
                 // Every node the pocket reaches must be free, low and away from features, and
                 // the widened line beside it must stay clear of the centreline elsewhere.
                 for (int k = -reach; k <= reach && ok; k++)
                 {
-                    int i = ((c0 + k) % n + n) % n;
+                    int i = ((crown + k) % n + n) % n;
                     float w = Width(k, want);
                     // Only nodes below 0.3 in height take a pocket.
                     ok = !taken[i] && pts[i].y < 0.3f && !NearFeature(i);
@@ -124,12 +124,12 @@ namespace ZaltaRel.Track
                 float[] keep = side < 0 ? inset : outset;
                 for (int k = -reach; k <= reach; k++)
                 {
-                    int i = ((c0 + k) % n + n) % n;
+                    int i = ((crown + k) % n + n) % n;
                     keep[i] = math.max(keep[i], Width(k, want));
                     taken[i] = true;
                 }
                 // Keep the next centre's reach out of this one's.
-                for (int k = -reach - 20; k <= reach + 20; k++) taken[((c0 + k) % n + n) % n] = true;
+                for (int k = -reach - 20; k <= reach + 20; k++) taken[((crown + k) % n + n) % n] = true;
                 made++;
             }
 

@@ -164,9 +164,9 @@ namespace ZaltaRel.Vehicles
             // The 0.01 floor avoids dividing by zero. A radius wider than WideRadius gives a
             // negative value and one tighter than TightRadius gives more than 1; the next line
             // clamps both.
-            float rp = ((1f / System.Math.Max(radius, 0.01f)) - (1f / WideRadius)) / ((1f / TightRadius) - (1f / WideRadius));
-            rp = System.Math.Max(0f, System.Math.Min(1f, rp));
-            return (2f * (float)System.Math.Pow(rp, 1f / RadiusExponent)) - 1f;
+            float blend = ((1f / System.Math.Max(radius, 0.01f)) - (1f / WideRadius)) / ((1f / TightRadius) - (1f / WideRadius));
+            blend = System.Math.Max(0f, System.Math.Min(1f, blend));
+            return (2f * (float)System.Math.Pow(blend, 1f / RadiusExponent)) - 1f;
         }
         public static float EntrySeconds = 0.3f;
         public static readonly float[] LevelCharges = { 0.7f, 1.6f, 2.8f };
