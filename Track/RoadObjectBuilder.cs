@@ -4,7 +4,6 @@ using ZaltaRel.Core;
 using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
-using CsRoadObject = ZaltaRel.Core.RoadObject;
 
 namespace ZaltaRel.Track
 {
@@ -16,7 +15,7 @@ namespace ZaltaRel.Track
     /// </summary>
     public static class RoadObjectBuilder
     {
-        public static Transform Build(TrackLayout layout, IReadOnlyList<CsRoadObject> objects, TrackTheme theme, Transform parent, int trackLayer, int wallLayer)
+        public static Transform Build(TrackLayout layout, IReadOnlyList<RoadObject> objects, TrackTheme theme, Transform parent, int trackLayer, int wallLayer)
         {
             // The root is always created and returned, even when nothing is built, so callers can
             // parent or destroy it uniformly.
@@ -35,8 +34,8 @@ namespace ZaltaRel.Track
             var islandTops = new MeshBuilder();
             var dressings = new MeshBuilder();
 
-            var wanderers = new List<(CsRoadObject obj, int index)>();
-            var specials = new List<CsRoadObject>();
+            var wanderers = new List<(RoadObject obj, int index)>();
+            var specials = new List<RoadObject>();
             // Seeded from the layout hash, so a given track always scatters the same props.
             // Obstacles and specials draw from this one stream in object order, so adding draws
             // anywhere shifts every later placement.
@@ -119,7 +118,7 @@ namespace ZaltaRel.Track
         }
 
         // Panels follow the track, chopped into 1 m chunks; V runs with the travel.
-        internal static void Flat(TrackLayout layout, MeshBuilder builder, CsRoadObject o, float lift, float vLength)
+        internal static void Flat(TrackLayout layout, MeshBuilder builder, RoadObject o, float lift, float vLength)
         {
             // The 0.01 m margin avoids a sliver quad from float drift; the last chunk is shorter.
             // For a run of 0 to 2.5 the chunks are 0–1, 1–2 and 2–2.5.
@@ -136,7 +135,7 @@ namespace ZaltaRel.Track
             }
         }
 
-        private static void Puddle(TrackLayout layout, MeshBuilder builder, CsRoadObject o)
+        private static void Puddle(TrackLayout layout, MeshBuilder builder, RoadObject o)
         {
             const int segments = 18;
             var rim = new float3[segments];
@@ -158,7 +157,7 @@ namespace ZaltaRel.Track
 
         // A wedge rising to 0.9 m over its first 7 m in six steps, then a flat crest to the end,
         // closed by side walls and a back face.
-        private static void Ramp(TrackLayout layout, MeshBuilder builder, CsRoadObject o)
+        private static void Ramp(TrackLayout layout, MeshBuilder builder, RoadObject o)
         {
             // Each step covers 7/6 ≈ 1.17 m of track and rises 0.15 m.
             const int scoops = 6;
@@ -205,7 +204,7 @@ namespace ZaltaRel.Track
 
         // A raised island on the centre line that tapers in over its first and last 4 m; the collider is a
         // row of boxes along it.
-        private static void Island(TrackLayout layout, MeshBuilder sides, MeshBuilder tops, CsRoadObject o, Transform root, int wallLayer)
+        private static void Island(TrackLayout layout, MeshBuilder sides, MeshBuilder tops, RoadObject o, Transform root, int wallLayer)
         {
             const float half = 1.5f;
             // The width ramps linearly from 0 to 1.5 m over 4 m at each end; islands shorter than
@@ -250,7 +249,7 @@ namespace ZaltaRel.Track
         // Each obstacle object gets a cluster of loose physical props in the theme's style: two plus one per
         // three metres of length, scattered over its area at random headings, each with a box collider and a
         // Rigidbody.
-        private static void Obstacles(TrackLayout layout, CsRoadObject o, TrackTheme theme, Transform root, Rng rng)
+        private static void Obstacles(TrackLayout layout, RoadObject o, TrackTheme theme, Transform root, Rng rng)
         {
             var style = theme.ObstacleStyle;
             var materials = theme.ObstacleMaterials;
