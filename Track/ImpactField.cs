@@ -224,9 +224,8 @@ namespace ZaltaRel.Track
                     // Grows from 35% to full size as the rock falls; bombs also throb by 8% at
                     // about three pulses a second.
                     spot.Marker.localScale = Vector3.one * (math.lerp(0.35f, 1, arc) * pulse);
-                    float3 position = math.lerp(spot.From, spot.Center, arc)
+                    spot.Projectile.position = math.lerp(spot.From, spot.Center, arc)
                         + RoadObjectBuilder.Up * (12 * arc * (1 - arc));
-                    spot.Projectile.position = position;
                     spot.Projectile.rotation = Quaternion.Euler(arc * 540, arc * 220, 0);
                 }
 

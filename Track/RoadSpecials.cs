@@ -133,8 +133,7 @@ namespace ZaltaRel.Track
             RoadObjectBuilder.Part(go.transform, "Jupe", skirt.ToMesh("Jupe de bumper"), materials[2]);
 
             // The cap sits on its own pivot.
-            var pivotGo = new GameObject("Chapeau");
-            var pivot   = pivotGo.transform;
+            var pivot = new GameObject("Chapeau").transform;
             pivot.SetParent(go.transform, false);
             // The cap sits on its own pivot 3 units up so RoadBumper can move it without moving
             // the body or the collider.
@@ -156,8 +155,7 @@ namespace ZaltaRel.Track
             col.height = 8f;
             col.center = new Vector3(0f, 2f, 0f);
 
-            var component = go.AddComponent<RoadBumper>();
-            component.Cap = pivot;
+            go.AddComponent<RoadBumper>().Cap = pivot;
         }
 
         static void Flippers(TrackLayout layout, RoadObject o, Material body, Material band, Transform root)

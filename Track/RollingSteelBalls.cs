@@ -38,8 +38,7 @@ namespace ZaltaRel.Track
                 float roll = b.Speed * (0.7f + 0.5f * Mathf.Abs(Mathf.Sin(b.Angle * 3f)));
                 // Converts the rolling distance into an angle on the circuit. The radius is
                 // floored at 1 so a tiny or zero orbit does not spin wildly or divide by zero.
-                float dAngle = roll * dt / math.max(b.Radius, 1f);
-                b.Angle += dAngle;
+                b.Angle += roll * dt / math.max(b.Radius, 1f);
                 // The actual radius breathes ±18% twice per lap, which gives the lopsided circuit.
                 float r = b.Radius * (1f + 0.18f * Mathf.Sin(b.Angle * 2f + b.Wobble));
                 // Lifted by Size so a ball of that radius rests on the centre's height.
