@@ -31,7 +31,7 @@ namespace ZaltaRel.Track
             // One builder per marble colour, each emitted with the material of the same index.
             var colors   = new[] { new MeshBuilder(), new MeshBuilder(), new MeshBuilder(), new MeshBuilder() };
             var crashes   = new List<RoadObject>();
-            var canvons   = new List<RoadObject>();
+            var steelBalls = new List<RoadObject>();
             bool pinball = theme.RoadSpecial == RoadSpecial.Pinball;
 
             foreach (var obj in objects)
@@ -47,7 +47,7 @@ namespace ZaltaRel.Track
                         break;
 
                     case RoadObjectKind.SteelBall:
-                        canvons.Add(obj);
+                        steelBalls.Add(obj);
                         break;
 
                     case RoadObjectKind.Marbles:
@@ -103,8 +103,8 @@ namespace ZaltaRel.Track
                     materials, theme.Dust,
                     theme.RoadSpecial == RoadSpecial.Bombs ? theme.WeatherMaterial : null);
 
-            if (canvons.Count > 0)
-                BeachBalls.Create(root, layout, canvons, materials[0], wallLayer,
+            if (steelBalls.Count > 0)
+                BeachBalls.Create(root, layout, steelBalls, materials[0], wallLayer,
                                   pinball ? SteelBallRadius : 1.1f);
         }
 
@@ -115,9 +115,9 @@ namespace ZaltaRel.Track
             go.transform.SetParent(root, false);
             go.transform.position = centre;
 
-            // Must stay equal to RoadObjectPlanner.BumperRadius, which sized the footprint the
+            // RoadObjectPlanner.BumperRadius, which sized the footprint the
             // bumper was cleared for.
-            const float radius = 3.6f;
+            const float radius = RoadObjectPlanner.BumperRadius;
 
             // Chunky base.
             var foot = new MeshBuilder();
@@ -133,8 +133,7 @@ namespace ZaltaRel.Track
             RoadObjectBuilder.Part(go.transform, "Jupe", skirt.ToMesh("Jupe de bumper"), materials[2]);
 
             // The cap sits on its own pivot.
-            var pivotGo = new GameObject("Chapeau");
-            var pivot   = pivotGo.transform;
+            var pivot = new GameObject("Chapeau").transform;
             pivot.SetParent(go.transform, false);
             // The cap sits on its own pivot 3 units up so RoadBumper can move it without moving
             // the body or the collider.
@@ -156,8 +155,7 @@ namespace ZaltaRel.Track
             col.height = 8f;
             col.center = new Vector3(0f, 2f, 0f);
 
-            var component = go.AddComponent<RoadBumper>();
-            component.Cap = pivot;
+            go.AddComponent<RoadBumper>().Cap = pivot;
         }
 
         static void Flippers(TrackLayout layout, RoadObject o, Material body, Material band, Transform root)
