@@ -318,19 +318,19 @@ namespace ZaltaRel.Track
                 }
                 if (clear) LavaFlows.Add(new LavaFlow(center, center + length, side, inner, near, 0f));
             }
-            // Sorted by start so the rank below climbs in track order, wrapping round from the
+            // Sorted by start so the rise time below climbs in track order, wrapping round from the
             // drawn first flow.
             LavaFlows.Sort((a, b) => a.Start.CompareTo(b.Start));
-            // The rank rises from flow to flow, starting at a randomly drawn one.
+            // The rise time grows from flow to flow, starting at a randomly drawn one.
             int first = rng.NextInt(Mathf.Max(1, LavaFlows.Count));
             float riseAt = rng.Range(18f, 26f);
             var ranked = new List<LavaFlow>();
             for (int i = 0; i < LavaFlows.Count; i++)
             {
                 var src = LavaFlows[(first + i) % LavaFlows.Count];
-                // The inner edge drawn above is carried in Inner; only the rank changes here.
+                // The inner edge drawn above is carried in Inner; only the rise time changes here.
                 ranked.Add(new LavaFlow(src.Start, src.End, src.Side, src.Inner, src.WallLine, riseAt));
-                // Each following flow is 20 to 28 higher than the one before.
+                // Each following flow rises 20 to 28 s later than the one before.
                 riseAt += rng.Range(20f, 28f);
             }
             LavaFlows.Clear(); LavaFlows.AddRange(ranked);
