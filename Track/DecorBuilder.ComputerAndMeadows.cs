@@ -72,7 +72,7 @@ for(int i=0;i<3;i++){var pos=Anywhere(layout,rng,85);if(FreeAt(pos,22)){float ya
 for(int i=0;i<40*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,93.5f);for(int j=rng.NextInt(1,5);j>0;j--){float r=rng.Range(1.6f,4);var p=pos+new float3(rng.Range(-9,9),0,rng.Range(-9,9));
  // The base ring is wider than the capacitor, so the free test uses the ring radius; height is 1.8
  // to 3.2 times the radius.
- if(FreeAt(p,r+LakeChance)){float h=r*rng.Range(1.8f,3.2f);plastic.AddCylinder(p,r+LakeChance,.4f,16);caps[rng.NextInt(caps.Length)].AddCylinder(p+nv*.4f,r,h,16);
+ if(FreeAt(p,r+.3f)){float h=r*rng.Range(1.8f,3.2f);plastic.AddCylinder(p,r+.3f,.4f,16);caps[rng.NextInt(caps.Length)].AddCylinder(p+nv*.4f,r,h,16);
  capTops.AddCylinder(p+nv*(.4f+h),r*.97f,.12f,16);}}}
 for(int i=0;i<55*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,102.00001f);float w=rng.Range(6,16),d=rng.Range(4,10),h=rng.Range(1,1.8f);
  // Clearance radius is half the chip diagonal plus 1.5, so a rotated chip stays clear whatever its
@@ -82,7 +82,7 @@ for(int i=0;i<55*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,102.00001f)
   // Pins run along both long sides, 1.3 apart, stopping short of the chip ends.
   for(int s=-1;s<=1;s+=2)for(float x=-w*.5f+.9f;x<w*.5f-.5f;x+=1.3f)metal.AddBox(pos+math.mul(rot,new float3(x,0,s*(d*.5f+.4f))),
    new float3(.5f,.6f,1),yaw,Unit);
-  if(rng.Chance(LakeChance))for(float x=-w*.5f+.6f;x<w*.5f-LakeChance;x+=TrackWallHeight)fins.AddBox(pos+nv*(.35f+h)+math.mul(rot,new float3(x,0,0)),new float3(LakeChance,1.8f,d*.8f),yaw,Unit);
+  if(rng.Chance(.3f))for(float x=-w*.5f+.6f;x<w*.5f-.3f;x+=TrackWallHeight)fins.AddBox(pos+nv*(.35f+h)+math.mul(rot,new float3(x,0,0)),new float3(.3f,1.8f,d*.8f),yaw,Unit);
  }}
 // Small parts are kept in a band 2 to 45 units beyond clearance, so they hug the track instead of
 // filling the case.

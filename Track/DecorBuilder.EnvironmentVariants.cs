@@ -20,7 +20,7 @@ namespace ZaltaRel.Track
             TrackLayout layout, TrackTheme theme, Transform root, float wallLine)
         {
             //   The tube's radius is just outside the wall line.
-            float tubeRadius = wallLine + LakeChance;
+            float tubeRadius = wallLine + 0.3f;
             // Sections are 4 m apart along the loop, never fewer than 4, so the wrap check (i + 1)
             // % sections always has a neighbour; a 130 m loop gives 32 sections, with the last
             // absorbing the 2 m remainder.
@@ -168,7 +168,7 @@ namespace ZaltaRel.Track
                     {
                         // The arch follows the tube's shape at a slightly larger radius, so it
                         // sits on the outside of the glass.
-                        line.Add(TubePoint(centerA, outA, tubeRadius, math.PI * j / 12f, LakeChance));
+                        line.Add(TubePoint(centerA, outA, tubeRadius, math.PI * j / 12f, 0.3f));
                         width.Add(0.28f);
                     }
 

@@ -421,7 +421,7 @@ namespace ZaltaRel.Track
                 // Spaced on a 14-way division with jitter, whatever the loop bound is.
                 float angle = i * 2f * math.PI / 14f + rng.Range(-0.15f, 0.15f);
                 float3 p = center + new float3(math.cos(angle), 0f, math.sin(angle)) * (reach + Margin * rng.Range(0.95f, 1.3f));
-                float size = rng.Range(60f, AlwaysLakeRoom);
+                float size = rng.Range(60f, 130f);
                 dust.AddEllipsoid(p - up * size * 0.3f,
                                   new float3(size, size * rng.Range(0.35f, 0.6f), size * rng.Range(0.7f, 1f)),
                                   quaternion.RotateY(angle), CityTrafficWhite, 8);
@@ -436,7 +436,7 @@ namespace ZaltaRel.Track
                 craters[3].AddCylinder(wreck + up * 1.6f, 2.4f, 1.8f, 8);                 // descent stage
                 craters[2].AddBlock(wreck + up * 4.2f, new float3(3.2f, 2.4f, 3f),
                                     quaternion.RotateY(rng.Range(0f, 6.3f)));            // ascent module
-                craters[0].AddCone(wreck + up * LakeChance, 1f, 1.3f, 10);
+                craters[0].AddCone(wreck + up * 0.3f, 1f, 1.3f, 10);
                 for (var leg = 0; leg < 4; leg++)
                 {
                     // Legs sit on the diagonals, 45 degrees off the axes, four units out.

@@ -96,14 +96,14 @@ namespace ZaltaRel.Track
             TrackLayout layout, Rng rng, float clearance)
         {
             // Item2 is the lake radius. Only lakes wider than 40m hold the castle, and the plateau
-            // is clamped to 12 to 26m whatever LakeChance scales it to.
+            // is clamped to 12 to 26m whatever 0.3 times the radius gives.
             if (_lake is { } water && water.Item2 > 40f)
             {
                 var (lake, radius) = water;
                 var p = new float3(lake.x, 0, lake.y);
                 // Here the plateau is derived from the radius, for example a 60m radius gives 60 *
-                // LakeChance, clamped into the range [12, 26].
-                return (p, math.clamp(radius * LakeChance, 12, 26), Towards(layout, p));
+                // 0.3, clamped into the range [12, 26].
+                return (p, math.clamp(radius * 0.3f, 12, 26), Towards(layout, p));
             }
             if (NearestFreeSpot(layout, rng, clearance, 38) is { } spot)
                 return (spot, 20, Towards(layout, spot));

@@ -121,11 +121,11 @@ namespace ZaltaRel.Track
             for (float d = 18f; d < layout.Length; d += 36f)
             {
                 if (OnStructure(layout, d)) continue;
-                if (!Clear(d, -(wallLine + 0.8f), LakeChance)) continue;
+                if (!Clear(d, -(wallLine + 0.8f), 0.3f)) continue;
                 float3 right = Right(d);
                 float yaw = Along(d);
                 float3 p = layout.PositionAt(d) - right * (wallLine + 0.8f);
-                barrierLights.AddBox(p, new float3(LakeChance, 11f, LakeChance), yaw);
+                barrierLights.AddBox(p, new float3(0.3f, 11f, 0.3f), yaw);
                 barrierLights.AddBox(p + right * 2f + up * 10.8f, new float3(0.16f, 0.16f, 4f), yaw);
                 floors.AddBox(p + right * 3.9f + up * 10.62f, new float3(0.6f, 0.16f, 1.2f), yaw);
                 // The second arm and head are added only where an opposite run exists at this
@@ -249,7 +249,7 @@ namespace ZaltaRel.Track
                     new float3(0.25f, 4.2f, 4.1f),
                     Across(d), new float2(4f, 4.2f));
                 barrierLights.AddBox(layout.PositionAt(d) + right * (wallLine + FloorHeight),
-                    new float3(LakeChance, 4.4f, LakeChance), Across(d));
+                    new float3(0.3f, 4.4f, 0.3f), Across(d));
                 toll += 4;
                 // Beyond 160 m, each step has a 5% chance of ending the series.
                 if (toll > 160f && rng.Chance(0.05f)) tolling = false;

@@ -86,7 +86,7 @@ namespace ZaltaRel.Track
                 (Slot(theme.DecorSecondary, 8), Slot(theme.DecorSecondary, 8), 0.45f, 26),
                 (Slot(theme.DecorSecondary, 9), Slot(theme.DecorSecondary, 23), 0.5f, 22),
                 (Slot(theme.DecorSecondary, 10), Slot(theme.DecorSecondary, 10), 0.4f, DecorBuilder.CitySkyline),
-                (Slot(theme.DecorSecondary, 11), Slot(theme.DecorSecondary, 11), DecorBuilder.LakeChance, 60)
+                (Slot(theme.DecorSecondary, 11), Slot(theme.DecorSecondary, 11), 0.3f, 60)
             };
             for (int kind = 0; kind < cityBeam; kind++)
             {
@@ -134,8 +134,8 @@ namespace ZaltaRel.Track
                 {
                     Center = lakeCenter
                         + new float3(rng.Range(-0.2f, 0.2f) * span, 0f, rng.Range(-0.2f, 0.2f) * span),
-                    Radii = new float2(span * rng.Range(DecorBuilder.LakeChance, 0.5f),
-                        span * rng.Range(DecorBuilder.LakeChance, 0.5f)),
+                    Radii = new float2(span * rng.Range(0.3f, 0.5f),
+                        span * rng.Range(0.3f, 0.5f)),
                     Yaw = rng.Range(0f, 6.3f),
                     Height = rng.Range(24.5f, 46f),
                     Rise = rng.Range(2f, 5f),
@@ -306,7 +306,7 @@ namespace ZaltaRel.Track
             {
                 var wing = new MeshBuilder();
                 wing.AddEllipsoid(new float3(side * 2.6f, 0f, -0.4f), new float3(2.8f, 0.16f, 1.5f),
-                    quaternion.RotateY(side * DecorBuilder.LakeChance), 10, 5);
+                    quaternion.RotateY(side * 0.3f), 10, 5);
                 Transform flap = DecorBuilder.Piece(manta, side < 0 ? "Aile gauche" : "Aile droite",
                     wing.ToMesh("Aile de raie"), body, new Vector3(side * DecorBuilder.TrackWallHeight, 0f, 0f));
                 life.AddFlap(flap, Vector3.forward, side * 24f, 0.32f, phase);
@@ -331,7 +331,7 @@ namespace ZaltaRel.Track
             DecorBuilder.Piece(turtle, "Carapace", armor.ToMesh("Carapace"), shell);
 
             var head = new MeshBuilder();
-            head.AddEllipsoid(new float3(0f, -0.1f, 0f), new float3(1f, DecorBuilder.LakeChance, 1.3f),
+            head.AddEllipsoid(new float3(0f, -0.1f, 0f), new float3(1f, 0.3f, 1.3f),
                 quaternion.identity, 10, 5);
             head.AddSphere(new float3(0f, 0.05f, 1.75f), new float3(0.38f, 0.32f, 0.45f), 8, 6);
             head.AddEllipsoid(new float3(0.55f, -0.1f, -1.25f), new float3(0.35f, 0.08f, 0.25f),

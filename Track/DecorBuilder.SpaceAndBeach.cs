@@ -310,11 +310,11 @@ namespace ZaltaRel.Track
                 float3 spot = Anywhere(layout, rng, 119);
                 float d = layout.DistanceToCenterline(spot);
                 // The chance of keeping a palm falls from 0.85 at the clearance edge toward
-                // LakeChance once AlwaysLakeRoom past it, since saturate clamps the ratio to 0–1.
+                // 0.3 once 130 past it, since saturate clamps the ratio to 0–1.
                 if (d < clearance
                     || ShoreLine(spot, ref ctx) > -4 // On ne plante pas dans le sable
                     || Blocked(spot, 3)
-                    || rng.NextFloat() > lerp(0.85f, LakeChance, saturate((d - clearance) / AlwaysLakeRoom))
+                    || rng.NextFloat() > lerp(0.85f, 0.3f, saturate((d - clearance) / 130f))
                     )
                 {
                     continue;

@@ -381,7 +381,7 @@ namespace ZaltaRel.Track
                 cranes.AddBox(at + new float3(0, height, 0), new float3(18, 2.5f, 16), yaw, Unit);
                 // The boom reaches 26 units out over the water, with a beacon near its far end 64
                 // units out.
-                cranes.AddBox(at + ashore * 26 + new float3(0, height + 2.5f, 0), new float3(3, 2.4f, CaseCeiling), yaw, Unit);
+                cranes.AddBox(at + ashore * 26 + new float3(0, height + 2.5f, 0), new float3(3, 2.4f, 78), yaw, Unit);
                 cranes.AddBox(at + new float3(0, height + 2.5f, 0), new float3(4, 14, 4), yaw, Unit);
                 beacons.AddBox(at + new float3(0, height + 16.6f, 0), new float3(0.8f, 0.8f, 0.8f), yaw, Unit);
                 beacons.AddBox(at + ashore * 64 + new float3(0, height + 5, 0), new float3(0.8f, 0.8f, 0.8f), yaw, Unit);
