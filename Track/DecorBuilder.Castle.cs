@@ -140,7 +140,7 @@ namespace ZaltaRel.Track
                 float spinR = rng.Range(0f, 2 * Mathf.PI);
                 // Angles step by a sixteenth of a turn from a random start, and the loop ends once
                 // four engines stand.
-                for (int i = 0; i < CityTrafficWhite && siege.Count < 4; i++)
+                for (int i = 0; i < 16 && siege.Count < 4; i++)
                 {
                     float a = spinR + i * 2 * Mathf.PI / 16;
                     float3 dir = new float3(math.cos(a), 0, math.sin(a));
@@ -271,16 +271,16 @@ namespace ZaltaRel.Track
 
             // Horizon: a ring of low hills far beyond the circuit, clouds above the park.
             float city = outer + 127.5f + 60f;
-            for (int i = 0; i < CityBeam; i++)
+            for (int i = 0; i < 18; i++)
             {
                 // Eighteen even steps with a small random shift; hills sink by 12 percent of their
                 // size so they meet the ground without a hard edge.
                 float a = 2 * Mathf.PI * i / 18 + rng.Range(-0.1f, 0.1f);
                 float r = city + rng.Range(0f, 80f), big = rng.Range(70f, 130f);
                 sand.AddSphere(new float3(centre.x + Mathf.Cos(a) * r, -big * 0.12f, centre.z + Mathf.Sin(a) * r),
-                    new float3(big, big * rng.Range(0.25f, 0.38f), big * rng.Range(0.7f, 1f)), CitySkyline, 8);
+                    new float3(big, big * rng.Range(0.25f, 0.38f), big * rng.Range(0.7f, 1f)), 14, 8);
             }
-            for (int i = 0; i < CitySkyline; i++)
+            for (int i = 0; i < 14; i++)
             {
                 float a = rng.Range(0f, 2 * Mathf.PI), r = rng.Range(60f, city);
                 Puffs(clouds, rng, centre + new float3(Mathf.Cos(a) * r, rng.Range(75f, 110f), Mathf.Sin(a) * r), rng.Range(8f, 14f), rng.NextInt(3, 6), 0f);

@@ -152,7 +152,7 @@ namespace ZaltaRel.Track
 
             // A well in the keep's corner.
             var well = plan.World(new float2(keepMax.x - 4f, keepMin.y + 3f));
-            stone.AddCylinder(well, 1.5f, 1f, CitySkyline, new float2(3f, 1f));
+            stone.AddCylinder(well, 1.5f, 1f, 14, new float2(3f, 1f));
             thatch.AddCone(well + Raise(2.8f), 2f, 1.3f, 12);
             for (var sign = -1; sign <= 1; sign += 2)
                 wood.AddBox(well + east * sign * 1.3f, new float3(0.2f, 2.8f, 0.2f), angle, Unit);
@@ -400,7 +400,7 @@ namespace ZaltaRel.Track
             // A well on the keep's side, halfway between the courtyard's start and the exit.
             var hallD = (run.CourtyardStart + run.Exit) * 0.5f;
             var hall = Floor(layout, hallD, keepSide * (wall + 7f));
-            stone.AddCylinder(hall, 1.5f, 1f, CitySkyline, new float2(3f, 1f));
+            stone.AddCylinder(hall, 1.5f, 1f, 14, new float2(3f, 1f));
             for (var side = -1; side <= 1; side += 2)
                 wood.AddBox(hall + side_ * side * 1.3f, new float3(0.2f, 2.8f, 0.2f), angle, Unit);
             thatch.AddCone(hall + Up * 2.8f, 2f, 1.3f, 12);

@@ -54,7 +54,7 @@ namespace ZaltaRel.Track
                                new System.Collections.Generic.List<float> { 0.5f, 0.2f }, 6, 4);
             accents[6].AddSphere(bp + up * 18.4f, new float3(0.6f), 6, 4);
             // slab on the sky beam
-            accents[2].AddEllipsoid(bp + up * 12 + side * 1.5f, new float3(3f, 0.8f, 3f), quaternion.Euler(-0.5f, 0, 0.6f), CitySkyline, 5);
+            accents[2].AddEllipsoid(bp + up * 12 + side * 1.5f, new float3(3f, 0.8f, 3f), quaternion.Euler(-0.5f, 0, 0.6f), 14, 5);
             // Blocks a 36 radius around the base so later decor that checks Blocked keeps clear.
             _blockers.Add((c.xz, 36f));
         }
@@ -100,7 +100,7 @@ namespace ZaltaRel.Track
                 if (!Free(spot, PuffsReach(size, count))) continue;
                 Puffs(cloudBuilder, rng, spot, size, count, 0.35f);
             }
-            for (int i = 0; i < CityTrafficWhite; i++) // one ring of stacked peaks just beyond the track
+            for (int i = 0; i < 16; i++) // one ring of stacked peaks just beyond the track
             {
                 // Angles are spread evenly over sixteen steps around the circle with a little
                 // jitter; the loop count sets how many of those steps get used.
@@ -114,7 +114,7 @@ namespace ZaltaRel.Track
                     Puffs(cloudBuilder, rng, spot + new float3(rng.Range(-4f, 4f), level * size * 0.85f, rng.Range(-4f, 4f)),
                           size * (1f - level * 0.15f), 3, 0.2f);
             }
-            for (int i = 0; i < CityBeam; i++) // high clouds
+            for (int i = 0; i < 18; i++) // high clouds
             {
                 float a = rng.Range(0f, 2f * math.PI);
                 // High clouds skip the Free check; their height of 70 to 120 keeps them above the
@@ -131,7 +131,7 @@ namespace ZaltaRel.Track
                 // The island floats at least 2.5 times its size above ground, so the rock cones
                 // (pointing down up to 2.4 * size) never reach the ground.
                 float3 club = spot + new float3(0f, size * 2.5f + rng.Range(6f, 30f), 0f);
-                islandGrass.AddSphere(club, new float3(size * 1.05f, size * 0.22f, size), CitySkyline, 6);
+                islandGrass.AddSphere(club, new float3(size * 1.05f, size * 0.22f, size), 14, 6);
                 rockBuilder.AddCone(club, size, -size * 1.8f, 10);
                 rockBuilder.AddCone(club + new float3(size * 0.35f, 0f, -size * 0.25f), size * 0.55f, -size * 2.4f, 8);
                 if (rng.Chance(0.35f)) Kiosk(marble, goldBuilder, roofs, club + new float3(0f, size * 0.12f, 0f),
@@ -148,8 +148,8 @@ namespace ZaltaRel.Track
                 float s = rng.Range(0.9f, 1.3f);
                 float3 spot = Anywhere(layout, rng, 85f) + new float3(0f, rng.Range(36f, 85f), 0f);
                 var accent = accents[rng.NextInt(accents.Length)];
-                accent.AddSphere(spot, new float3(5.5f, 6.2f, 5.5f) * s, CitySkyline, 9);
-                accent.AddCone(spot - new float3(0f, 3.5f * s, 0f), 4.4f * s, -4.6f * s, CitySkyline);
+                accent.AddSphere(spot, new float3(5.5f, 6.2f, 5.5f) * s, 14, 9);
+                accent.AddCone(spot - new float3(0f, 3.5f * s, 0f), 4.4f * s, -4.6f * s, 14);
                 // the gondola under the envelope
                 float3 arena = spot - new float3(0f, 11f * s, 0f);
                 float heading = rng.Range(0f, 90f);

@@ -29,9 +29,9 @@ casing.AddPanel(new float3(x0,0,z0),new float3(x0,0,z1),new float3(x0,CaseCeilin
 // in from the left wall.
 for(float fx=x0+40;fx<x1-20;fx+=70)led.AddPanel(new float3(fx-TrackWallHeight,77.7f,z0+25),new float3(fx+TrackWallHeight,77.7f,z0+25),
    new float3(fx+TrackWallHeight,77.7f,z1-25),new float3(fx-TrackWallHeight,77.7f,z1-25),-nv,new float2(1,1));
-for(int s=-1;s<=1;s+=2){float bz=ctr.x+s*half.x*.45f;fans.AddPanel(new float3(bz+25,14,z1-.4f),new float3(bz-25,14,z1-.4f),new float3(bz-25,CityPeriod,z1-.4f),new float3(bz+25,CityPeriod,z1-.4f),
+for(int s=-1;s<=1;s+=2){float bz=ctr.x+s*half.x*.45f;fans.AddPanel(new float3(bz+25,14,z1-.4f),new float3(bz-25,14,z1-.4f),new float3(bz-25,64,z1-.4f),new float3(bz+25,64,z1-.4f),
   new float3(0,0,-1),new float2(1,1));}
-fans.AddPanel(new float3(x0+.4f,14,ctr.z+25),new float3(x0+.4f,14,ctr.z-25),new float3(x0+.4f,CityPeriod,ctr.z-25),new float3(x0+.4f,CityPeriod,ctr.z+25),new float3(1,0,0),new float2(1,1));
+fans.AddPanel(new float3(x0+.4f,14,ctr.z+25),new float3(x0+.4f,14,ctr.z-25),new float3(x0+.4f,64,ctr.z-25),new float3(x0+.4f,64,ctr.z+25),new float3(1,0,0),new float2(1,1));
 var spot=NearestFreeSpot(layout,rng,clearance,30);
 // The CPU footprint is registered as a blocker before any later scatter, so capacitors, chips and
 // slots test against it.
@@ -44,7 +44,7 @@ plastic.AddBox(cpu,new float3(40,TrackWallHeight,40),fa,new float2(4,4));
 chips.AddBox(cpu+nv*TrackWallHeight,new float3(30,1.5f,30),fa,new float2(30,30));
 copper.AddBox(cpu+nv*2.7f,new float3(24,TrackWallHeight,24),fa,Unit);
 for(int i=0;i<4;i++)copper.AddCylinder(At(-7.5f+5*i,3.9f,0),.9f,36,10);
-for(int y=0;y<CityTrafficWhite;y++)fins.AddBox(cpu+nv*(10+y*1.9f),new float3(28,.35f,22),fa,Unit);
+for(int y=0;y<16;y++)fins.AddBox(cpu+nv*(10+y*1.9f),new float3(28,.35f,22),fa,Unit);
 plastic.AddBox(At(0,9,12.5f),new float3(28,30,2.5f),fa,Unit);
 var faceDir=math.mul(rot,new float3(0,0,1));
 fans.AddPanel(At(-13.5f,TubeHeight,13.8f),At(13.5f,TubeHeight,13.8f),
@@ -104,7 +104,7 @@ for(float t=lx;t<layout.Length-60;t+=rng.Range(220,320)){if(OnStructure(layout,t
  // its offset; a bend pulls a sample closer and drops the arch.
  bool straight=true;for(float off=-1.2f;off<=TrackWallHeight&&straight;off+=.2f)straight=layout.DistanceToCenterline(p+side*off*distz)>math.abs(off)*distz-1.5f;
  if(!straight)continue;
- for(int k=0;k<wires.Length;k++)wires[k].AddArch(p+tan*((k-1)*.7f),side,distz+k*.15f,12+k*.4f,.55f,.55f,CitySignLights);
+ for(int k=0;k<wires.Length;k++)wires[k].AddArch(p+tan*((k-1)*.7f),side,distz+k*.15f,12+k*.4f,.55f,.55f,24);
  float fl=math.degrees(math.atan2(tan.x,tan.z));
  for(int s=-1;s<=1;s+=2)plastic.AddBox(p+side*s*(distz-.2f),new float3(2.4f,TrackWallHeight,3),fl,Unit);}
 Emit(root,"Plastique",plastic,theme.DecorPrimary);

@@ -100,7 +100,7 @@ namespace ZaltaRel.Track
             MeshBuilder glass = new MeshBuilder();
             MeshBuilder bands = new MeshBuilder();
             MeshBuilder lights = new MeshBuilder();
-            int around = CityBeam;
+            int around = 18;
             // around + 1 points per ring, so the last panel can use index around and the ring ends
             // exactly at angle PI on the far side.
             float3[] low = new float3[around + 1];
@@ -487,7 +487,7 @@ namespace ZaltaRel.Track
                 wreck.AddBox(chest, new float3(2.2f, 1.2f, 1.4f), turn);
                 wreck.AddBox(chest + up * 1.2f + new float3(0f, 0.6f, 0f),
                     new float3(2.2f, 0.25f, 1.4f), turn + 8f);
-                for (int t = 0; t < CityTrafficWhite; t++)
+                for (int t = 0; t < 16; t++)
                 {
                     treasure.AddSphere(chest + up * 1.15f + new float3(
                         rng.Range(-0.8f, 0.8f), rng.Range(0f, 0.3f), rng.Range(-0.5f, 0.5f)),
@@ -666,7 +666,7 @@ namespace ZaltaRel.Track
             // from the track.
             MeshBuilder shafts = new MeshBuilder();
             float3 lean = math.normalizesafe(new float3(0.35f, 1f, 0.2f), float3.zero);
-            for (int i = 0; i < CitySignLights; i++)
+            for (int i = 0; i < 24; i++)
             {
                 float3 at = Anywhere(layout, rng, 85f);
                 if (layout.DistanceToCenterline(at) < clearance + 12f)

@@ -145,7 +145,7 @@ namespace ZaltaRel.Track
             }
 
             // Toadstools: a stem, a flat cap, spots on top.
-            for (var i = 0; i < CitySkyline; i++)
+            for (var i = 0; i < 14; i++)
             {
                 // The first nine toadstools sit near the road; the rest go anywhere.
                 float3 p = i < 9 ? Near(3f, 30f) : Anywhere(layout, rng, 102.00001f);
@@ -159,7 +159,7 @@ namespace ZaltaRel.Track
                                   new List<float> { 0.45f * s, 0.35f * s }, 10, 2f);
                 float3 eye = p + up * (1.7f * s);
                 colors[5].AddEllipsoid(eye, new float3(1.6f * s, 0.8f * s, 1.6f * s),
-                                       quaternion.identity, CityTrafficWhite, 8);
+                                       quaternion.identity, 16, 8);
                 for (var k = 0; k < 9; k++)
                 {
                     float yaw = rng.Range(0f, 6.3f);
@@ -209,7 +209,7 @@ namespace ZaltaRel.Track
             WoodcutterCabin(layout, rng, clearance, colors);
 
             // Hills all round, beyond the woods.
-            for (var i = 0; i < CityBeam; i++)
+            for (var i = 0; i < 18; i++)
             {
                 // Eighteen evenly spaced hills with jitter; the divisor is fixed at 18 whatever
                 // the loop bound is.
@@ -416,7 +416,7 @@ namespace ZaltaRel.Track
             }
 
             // Ridges all round, beyond the craters.
-            for (var i = 0; i < CitySkyline; i++)
+            for (var i = 0; i < 14; i++)
             {
                 // Spaced on a 14-way division with jitter, whatever the loop bound is.
                 float angle = i * 2f * math.PI / 14f + rng.Range(-0.15f, 0.15f);
@@ -424,7 +424,7 @@ namespace ZaltaRel.Track
                 float size = rng.Range(60f, 130f);
                 dust.AddEllipsoid(p - up * size * 0.3f,
                                   new float3(size, size * rng.Range(0.35f, 0.6f), size * rng.Range(0.7f, 1f)),
-                                  quaternion.RotateY(angle), CityTrafficWhite, 8);
+                                  quaternion.RotateY(angle), 16, 8);
             }
 
             // The base is built before the lander so the lander's spot search sees its blockers.

@@ -201,10 +201,10 @@ namespace ZaltaRel.Track
                                   MeshBuilder flag, float3 foot, float radius, float height)
         {
             float circumference = 2f * math.PI * radius;
-            stone.AddCylinder(foot, radius, height, CitySkyline, new float2(circumference / 4f, height / 4f));
-            stone.AddCylinder(foot + new float3(0, height - 1.4f, 0), radius + 0.5f, 1.4f, CitySkyline,
+            stone.AddCylinder(foot, radius, height, 14, new float2(circumference / 4f, height / 4f));
+            stone.AddCylinder(foot + new float3(0, height - 1.4f, 0), radius + 0.5f, 1.4f, 14,
                               new float2((circumference + 3) / 4f, 0.35f));      // corbel ring
-            slate.AddCone(foot + new float3(0, height, 0), radius + 0.9f, radius * 2.2f + 1f, CitySkyline);
+            slate.AddCone(foot + new float3(0, height, 0), radius + 0.9f, radius * 2.2f + 1f, 14);
             var tip = foot + new float3(0, height + radius * 2.2f + 1f, 0);
             wood.AddCylinder(tip - new float3(0, 0.4f, 0), 0.08f, FloorHeight, 5);
             flag.AddBox(tip + new float3(0.9f, 1.8f, 0), new float3(1.8f, 1, 0.06f), 0, Unit);

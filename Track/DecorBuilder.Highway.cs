@@ -350,7 +350,7 @@ namespace ZaltaRel.Track
                 float3 heading = new float3(math.cos(rng.Range(0f, math.PI)), 0, math.sin(rng.Range(0f, math.PI)));
                 // The small x nudge keeps the vector from being zero before normalize.
                 heading = math.normalize(heading + new float3(0.001f, 0, 0));
-                for (int k = 0; k < CitySkyline; k++)
+                for (int k = 0; k < 14; k++)
                 {
                     float3 p = start + heading * (k * 6f);
                     if (layout.DistanceToCenterline(p) < clearance + 10f) continue;
@@ -367,7 +367,7 @@ namespace ZaltaRel.Track
             // This is half the larger bounding extent plus margins, so hills ring the whole
             // circuit from outside.
             float centerRadius = math.max(max.x - min.x, max.y - min.y) * 0.5f + 127.5f + 60f;
-            for (int k = 0; k < CityTrafficWhite; k++)
+            for (int k = 0; k < 16; k++)
             {
                 // Hills are spread evenly by angle with ±0.1 rad jitter and sunk by 14% of their
                 // size so they read as mounds.
@@ -380,7 +380,7 @@ namespace ZaltaRel.Track
                     mid.y + math.sin(angle) * dist),
                     new float3(size, size * rng.Range(0.22f, 0.34f), size * rng.Range(0.7f, 1f)), 14, 8);
             }
-            for (int k = 0; k < CitySkyline; k++)
+            for (int k = 0; k < 14; k++)
             {
                 float angle = rng.Range(0f, math.PI * 2f);
                 float r = rng.Range(60f, centerRadius);

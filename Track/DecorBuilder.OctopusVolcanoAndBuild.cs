@@ -338,7 +338,7 @@ namespace ZaltaRel.Track
             }
 
             // Ash rises as puffs built from a handful of overlapping spheres.
-            for (var i = 0; i < CityTrafficWhite; i++)
+            for (var i = 0; i < 16; i++)
             {
                 var angle = rng.Range(0f, TAU);
                 var radius = rng.Range(40f, ringR);

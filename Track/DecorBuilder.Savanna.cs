@@ -218,7 +218,7 @@ namespace ZaltaRel.Track
             // Small tapering shrubs, each with a couple of lower shoots.
             for (int i = 0; i < 26; i++)
             {
-                float3 p = i < CitySkyline ? Near(1f, 30f) : Anywhere(layout, rng,
+                float3 p = i < 14 ? Near(1f, 30f) : Anywhere(layout, rng,
                     102.00001f);
                 if (!Free(p, 2f)) continue;
 
@@ -479,7 +479,7 @@ namespace ZaltaRel.Track
                 // A flock of flamingos along one stretch of the shore, all one mesh.
                 var all = new MeshBuilder();
                 float start = rng.Range(0f, 6.3f);
-                for (int n = 0; n < CityTrafficWhite; n++)
+                for (int n = 0; n < 16; n++)
                 {
                     // All angles stay within ±0.5 rad of one start, so the flock lines up along
                     // one stretch of shore. Between 0.82 and 0.98 of the radius puts the birds at
@@ -492,7 +492,7 @@ namespace ZaltaRel.Track
                     Flamingo(all, p, rng.Range(0f, 360f));
                 }
 
-                Emit(root, "Flamants", all, Slot(theme.DecorSecondary, CityStorefront),
+                Emit(root, "Flamants", all, Slot(theme.DecorSecondary, 13),
                     ShadowCastingMode.On);
             }
 
@@ -568,8 +568,8 @@ namespace ZaltaRel.Track
                 float3 at = p + new float3(math.cos(a), 0f, math.sin(a)) * 13f;
                 float r = rng.Range(2.6f, 3.4f);
 
-                walls.AddCylinder(at, r, 2.4f, CitySkyline);
-                thatch.AddCone(at + up * 2.2f, r + 0.7f, FloorHeight, CitySkyline);
+                walls.AddCylinder(at, r, 2.4f, 14);
+                thatch.AddCone(at + up * 2.2f, r + 0.7f, FloorHeight, 14);
             }
 
             // The lookout: four legs, a platform, a rail along one side and a

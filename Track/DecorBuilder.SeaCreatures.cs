@@ -17,9 +17,6 @@ namespace ZaltaRel.Track
         private static void Creatures(TrackLayout layout, TrackTheme theme, Rng rng, Wildlife life,
             float wallLine)
         {
-            const int citySignLights = DecorBuilder.CitySignLights;
-            const int cityBeam = DecorBuilder.CityBeam;
-
             var up = new float3(0f, 1f, 0f);
             Wildlife.Route Path(float height, float size, float radiusFrom, float radiusTo, float speed)
             {
@@ -48,7 +45,7 @@ namespace ZaltaRel.Track
                 // A route that passes near the track while low enough to hit the
                 // gallery is lifted above it.
                 float used = height - route.Rise;
-                for (int i = 0; i < citySignLights; i++)
+                for (int i = 0; i < 24; i++)
                 {
                     // Samples are spaced PI/12 apart along the route, so the number of samples
                     // decides how much of the loop gets checked against the track.
@@ -85,10 +82,10 @@ namespace ZaltaRel.Track
             {
                 (Slot(theme.DecorSecondary, 8), Slot(theme.DecorSecondary, 8), 0.45f, 26),
                 (Slot(theme.DecorSecondary, 9), Slot(theme.DecorSecondary, 23), 0.5f, 22),
-                (Slot(theme.DecorSecondary, 10), Slot(theme.DecorSecondary, 10), 0.4f, DecorBuilder.CitySkyline),
+                (Slot(theme.DecorSecondary, 10), Slot(theme.DecorSecondary, 10), 0.4f, 14),
                 (Slot(theme.DecorSecondary, 11), Slot(theme.DecorSecondary, 11), 0.3f, 60)
             };
-            for (int kind = 0; kind < cityBeam; kind++)
+            for (int kind = 0; kind < 18; kind++)
             {
                 (Material body, Material accent, float size, int count) = cities[kind % cities.Length];
                 // A kind whose body slot yields no material is skipped entirely. No meshes or
@@ -191,7 +188,7 @@ namespace ZaltaRel.Track
                 if (!DecorBuilder.Blocked(spot, 2f))
                 {
                     Transform jellyfish = DecorBuilder.Jellyfish(life, theme, rng,
-                        i % 2 == 0 ? cityBeam : DecorBuilder.CitySkyline + 5);
+                        i % 2 == 0 ? 18 : 19);
                     jellyfish.position = spot;
                     life.AddJelly(jellyfish, rng.Range(0f, 1f));
                 }
@@ -227,7 +224,7 @@ namespace ZaltaRel.Track
         private static Transform Whale(Wildlife life, TrackTheme theme, Rng rng)
         {
             Material body = Slot(theme.DecorSecondary, 12);
-            Material belly = Slot(theme.DecorSecondary, DecorBuilder.CityStorefront);
+            Material belly = Slot(theme.DecorSecondary, 13);
             Transform whale = DecorBuilder.Creature(life, "Baleine");
 
             var flesh = new MeshBuilder();
@@ -242,7 +239,7 @@ namespace ZaltaRel.Track
                 path.Add(new float3(0f, 0f, 13f - i * 2.6f));
                 radii.Add(cross[i]);
             }
-            flesh.AddTube(path, radii, DecorBuilder.CitySkyline, 6f);
+            flesh.AddTube(path, radii, 14, 6f);
             flesh.AddSphere(new float3(1.9f, 0.6f, 9f), new float3(0.25f), 6, 4);
             flesh.AddSphere(new float3(-1.9f, 0.6f, 9f), new float3(0.25f), 6, 4);
             Transform bulk = DecorBuilder.Piece(whale, "Corps", flesh.ToMesh("Baleine"), body, Vector3.zero,
@@ -288,7 +285,7 @@ namespace ZaltaRel.Track
         /// </summary>
         private static Transform Manta(Wildlife life, TrackTheme theme, Rng rng)
         {
-            Material body = Slot(theme.DecorSecondary, DecorBuilder.CitySkyline);
+            Material body = Slot(theme.DecorSecondary, 14);
             Transform manta = DecorBuilder.Creature(life, "Raie manta");
             var disc = new MeshBuilder();
             disc.AddEllipsoid(float3.zero, new float3(1.6f, 0.45f, 2.2f), quaternion.identity, 12, 6);
@@ -322,8 +319,8 @@ namespace ZaltaRel.Track
         /// </summary>
         private static Transform Turtle(Wildlife life, TrackTheme theme, Rng rng)
         {
-            Material shell = Slot(theme.DecorSecondary, DecorBuilder.CityBeacon);
-            Material skin = Slot(theme.DecorSecondary, DecorBuilder.CityTrafficWhite);
+            Material shell = Slot(theme.DecorSecondary, 15);
+            Material skin = Slot(theme.DecorSecondary, 16);
             Transform turtle = DecorBuilder.Creature(life, "Tortue");
 
             var armor = new MeshBuilder();
@@ -360,7 +357,7 @@ namespace ZaltaRel.Track
         /// </summary>
         private static Transform Dolphin(Wildlife life, TrackTheme theme, Rng rng)
         {
-            Material body = Slot(theme.DecorSecondary, DecorBuilder.CityTrafficRed);
+            Material body = Slot(theme.DecorSecondary, 17);
             Transform dolphin = DecorBuilder.Creature(life, "Dauphin");
             var flesh = new MeshBuilder();
             flesh.AddTube(new List<float3>

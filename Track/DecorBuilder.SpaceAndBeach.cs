@@ -371,7 +371,7 @@ namespace ZaltaRel.Track
             {
                 float3 city = ShorePoint(rng.Range(0.1f, 0.9f), rng.Range(0.25f, 0.85f), ref ctx);
                 float r = rng.Range(18f, 45f);
-                islands.AddSphere(city + new float3(0, -r * 0.55f, 0), new float3(r, r * 0.7f, r * rng.Range(0.7f, 1.2f)), CitySkyline, 8);
+                islands.AddSphere(city + new float3(0, -r * 0.55f, 0), new float3(r, r * 0.7f, r * rng.Range(0.7f, 1.2f)), 14, 8);
                 for (int t = 0; t < rng.NextInt(1, 4); t++)
                     Palm(city + new float3(rng.Range(-r, r) * 0.4f, r * 0.1f, rng.Range(-r, r) * 0.4f), rng.Range(1f, 1.5f), ref ctx);
             }

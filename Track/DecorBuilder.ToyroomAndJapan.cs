@@ -116,7 +116,7 @@ namespace ZaltaRel.Track
             {
                 float3 s = Anywhere(layout, rng, 85f);
                 if (!Free(s, 14f)) continue;
-                wood.AddCylinder(s, 9f, 18f, CityTrafficWhite);
+                wood.AddCylinder(s, 9f, 18f, 16);
                 for (int j = 0; j < 7; j++)
                 {
                     float3 at = s + new float3(rng.Range(-5f, 5f), 0, rng.Range(-5f, 5f));
@@ -155,7 +155,7 @@ namespace ZaltaRel.Track
                     // Ballon.
                     float radius = rng.Range(5f, 11f);
                     if (Free(s, radius)) Toy().AddSphere(s + new float3(0, radius, 0),
-                        new float3(radius, radius, radius), CitySkyline, 9);
+                        new float3(radius, radius, radius), 14, 9);
                 }
             }
 
@@ -173,11 +173,11 @@ namespace ZaltaRel.Track
                 float3 side = new float3(out2.z, 0, -out2.x);
                 // Corps et tête.
                 toys.AddSphere(s + new float3(0, 10f * size, 0),
-                    new float3(10f, 11f, 9f) * size, CitySkyline, 9);
+                    new float3(10f, 11f, 9f) * size, 14, 9);
                 // Head centre. Ears, muzzle, nose and eyes are all offset from it, so they scale
                 // together with size.
                 float3 hub = s + new float3(0, 26f * size, 0);
-                toys.AddSphere(hub, new float3(7f, 7f, 7f) * size, CitySkyline, 9);
+                toys.AddSphere(hub, new float3(7f, 7f, 7f) * size, 14, 9);
                 // Oreilles.
                 toys.AddSphere(hub + side * 5.5f * size + new float3(0, 5f * size, 0),
                     new float3(2.5f, 2.5f, 1.4f) * size, 10, 6);
@@ -239,10 +239,10 @@ namespace ZaltaRel.Track
             // The mountain stands 420 beyond the hill ring (reach + Margin), in a random direction
             // from the layout centre.
             float3 fuji = center + new float3(math.cos(fujiYaw), 0, math.sin(fujiYaw)) * (reach + Margin + 420f);
-            stone.AddCone(fuji, 520f, 300f, CitySkyline);
+            stone.AddCone(fuji, 520f, 300f, 14);
             // The snow cap starts at 190 on a 300-high cone, so it covers the top of the stone
             // cone.
-            snow.AddCone(fuji + new float3(0, 190, 0), 200f, 110f, CitySkyline);
+            snow.AddCone(fuji + new float3(0, 190, 0), 200f, 110f, 14);
             for (int i = 0; i < 12; i++)
             {
                 // The 12 hills span the half circle from fujiYaw + π/2 to fujiYaw + 3π/2 (i = 11),
