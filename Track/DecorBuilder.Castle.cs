@@ -56,7 +56,7 @@ namespace ZaltaRel.Track
                 float yaw = math.degrees(math.atan2(tan.x, tan.z));
                 for (int side = -1; side <= 1; side += 2)
                     crenel.AddBox(at + across * side * (wallR + 0.3f) + new float3(0, TrackWallHeight, 0),
-                        new float3(0.5f, 0.6f, TrackWallHeight), yaw, Unit);
+                        new float3(0.5f, 0.6f, 1.2f), yaw, Unit);
             }
 
             // The box around the circuit grown by 85m on every side. It bounds the enclosure and
@@ -185,16 +185,16 @@ namespace ZaltaRel.Track
                     float w = rng.Range(5f, 7f), d = rng.Range(6.5f, 9.5f), wall = rng.Range(4.5f, 6.5f);
                     // The check radius is half the diagonal of the roof's footprint, so the eaves
                     // stay clear as well as the walls.
-                    if (!Clear(at, 0.5f * math.length(new float2(w + 1.4f, d + TrackWallHeight)))) continue;
+                    if (!Clear(at, 0.5f * math.length(new float2(w + 1.4f, d + 1.2f)))) continue;
                     float yaw = rng.Range(0f, 360f);
                     timber.AddBox(at, new float3(w, wall, d), yaw, new float2(4, 4));
-                    (rng.Chance(0.5f) ? thatch : tile).AddRoof(at + new float3(0, wall, 0), new float3(w + 1.4f, w * 0.65f, d + TrackWallHeight), yaw, new float2(3, 3));
+                    (rng.Chance(0.5f) ? thatch : tile).AddRoof(at + new float3(0, wall, 0), new float3(w + 1.4f, w * 0.65f, d + 1.2f), yaw, new float2(3, 3));
                     if (rng.Chance(0.6f))
                     {   // chimney on the roof
                         // The chimney offset is turned by the house's yaw so it stays on the same
                         // roof slope.
                         float3 o2 = at + math.mul(quaternion.RotateY(math.radians(yaw)), new float3(w * 0.22f, 0, d * 0.3f));
-                        stone.AddBox(o2 + new float3(0, wall, 0), new float3(0.8f, w * 0.65f + TrackWallHeight, 0.8f), yaw, Unit);
+                        stone.AddBox(o2 + new float3(0, wall, 0), new float3(0.8f, w * 0.65f + 1.2f, 0.8f), yaw, Unit);
                     }
                 }
                 // Small thatched cones in the gaps between the houses.
@@ -221,7 +221,7 @@ namespace ZaltaRel.Track
                 {
                     // The first four tents fan over one side of the tilt barrier and the last four
                     // over the other, so neither end of the run is blocked.
-                    float ang = math.radians(yaw) + Mathf.PI * (s < 4 ? 0.2f + s * 0.2f : TrackWallHeight + (s - 4) * 0.2f);
+                    float ang = math.radians(yaw) + Mathf.PI * (s < 4 ? 0.2f + s * 0.2f : 1.2f + (s - 4) * 0.2f);
                     float3 at = yard + new float3(math.cos(ang), 0, math.sin(ang)) * 22f;
                     float h = rng.Range(2.8f, 3.8f);
                     var cloth = Banner();
@@ -346,9 +346,9 @@ namespace ZaltaRel.Track
                         trim.AddCylinder(p + across * side * (wallR + TrackWallHeight), 0.18f, 9f, 8);
                     float w2 = 2f * (wallR + TrackWallHeight);
                     ropes.AddBox(p + new float3(0, 8.4f, 0), new float3(w2, 0.07f, 0.07f), yaw, Unit);
-                    // Pennants start TrackWallHeight inside the first pole and stop 0.6m before
+                    // Pennants start 1.2m inside the first pole and stop 0.6m before
                     // the other, 1.5m apart.
-                    for (float d = -w2 * 0.5f + TrackWallHeight; d < w2 * 0.5f - 0.6f; d += 1.5f)
+                    for (float d = -w2 * 0.5f + 1.2f; d < w2 * 0.5f - 0.6f; d += 1.5f)
                         Banner().AddBox(p + across * d + new float3(0, 7.4f, 0), new float3(0.7f, 1f, 0.04f), yaw, Unit);
                 }
             }

@@ -419,8 +419,8 @@ namespace ZaltaRel.Track
                 for (var sign = -1; sign <= 1; sign += 2)
                 {
                     var at = Floor(layout, d, sign * (run.HalfOn(sign) - 1.3f - 0.8f));
-                    wood.AddCylinder(at + Up * FloorHeight, 0.12f, TrackWallHeight, 6);
-                    flames.AddSphere(at + Up * (FloorHeight + TrackWallHeight + 0.25f), new float3(0.3f, 0.5f, 0.3f), segments: 8, rings: 6);
+                    wood.AddCylinder(at + Up * 3.2f, 0.12f, 1.2f, 6);
+                    flames.AddSphere(at + Up * (3.2f + 1.2f + 0.25f), new float3(0.3f, 0.5f, 0.3f), segments: 8, rings: 6);
                 }
 
             return (keepAnchor, keepAnchor + Up * 21f, centrepiece + Up * 28f);
@@ -458,14 +458,14 @@ namespace ZaltaRel.Track
             // plus one column width.
             var lintelWidth = 2f * (wall + 2.6f) + 4.4f;
             var lintelAt = new float3(centre.x, 0, centre.z) + Up * lintel;
-            stone.AddBox(lintelAt, new float3(lintelWidth, FloorHeight, 3.8f), angle, new float2(4f, 4f));
-            Crenellate(stone, lintelAt + Up * FloorHeight, side, forward, lintelWidth, 3.8f);
+            stone.AddBox(lintelAt, new float3(lintelWidth, 3.2f, 3.8f), angle, new float2(4f, 4f));
+            Crenellate(stone, lintelAt + Up * 3.2f, side, forward, lintelWidth, 3.8f);
 
             if (!gate) return;
 
             // Gate posts stand every 1.1m across the track width, hanging 0.9m below the lintel.
             for (var across = -wall + 0.6f; across < wall; across += 1.1f)
-                wood.AddBox(lintelAt + side * across - Up * 0.9f, new float3(0.22f, TrackWallHeight, 0.22f), angle, Unit);
+                wood.AddBox(lintelAt + side * across - Up * 0.9f, new float3(0.22f, 1.2f, 0.22f), angle, Unit);
             wood.AddBox(lintelAt - Up * 0.4f, new float3(2f * wall, 0.25f, 0.25f), angle, Unit);
         }
     }

@@ -370,7 +370,7 @@ namespace ZaltaRel.Track
                 {
                     var go = Emit(root, m == 0 ? "Circulation (phares)" : "Circulation (feux)", selectors[m],
                         theme.DecorSecondary[m == 0 ? CityTrafficWhite : CityTrafficRed]);
-                    if (go != null) NeonAnimator.Scroll(go, TrackWallHeight);
+                    if (go != null) NeonAnimator.Scroll(go, 1.2f);
                 }
             }
 

@@ -210,7 +210,7 @@ namespace ZaltaRel.Track
                 studsRenderer.sharedMaterial = theme.DecorAccents[k < 2 ? 1 : 0];
                 studsRenderer.shadowCastingMode = ShadowCastingMode.Off;
                 // Alternate stations pulse half a period apart.
-                NeonAnimator.Pulse(studs, TrackWallHeight, (k & 1) == 0 ? 0f : Mathf.PI);
+                NeonAnimator.Pulse(studs, 1.2f, (k & 1) == 0 ? 0f : Mathf.PI);
             }
         }
         /// <summary>
@@ -486,10 +486,10 @@ namespace ZaltaRel.Track
             var span = ctx.plan.World(at) + Height(9f);
             ctx.stone.AddBox(span, new float3(width, 3.4f, 6f), yaw, ctx.stoneUv, float2.zero);
             Crenellate(ctx.stone, span + Height(3.4f), across, heading, width, 6f);
-            // Portcullis bars are spaced TrackWallHeight apart across the opening.
-            for (float d = -ctx.gap + 1f; d < ctx.gap; d += TrackWallHeight)
+            // Portcullis bars are spaced 1.2m apart across the opening.
+            for (float d = -ctx.gap + 1f; d < ctx.gap; d += 1.2f)
             {
-                ctx.wood.AddBox(span + across * d - Height(0.9f), new float3(0.22f, TrackWallHeight, 0.22f), yaw, Unit, float2.zero);
+                ctx.wood.AddBox(span + across * d - Height(0.9f), new float3(0.22f, 1.2f, 0.22f), yaw, Unit, float2.zero);
             }
             // The bridge spans the moat plus 3 m. It is centred half its length plus 0.5 m
             // outward, so it starts just off the wall.

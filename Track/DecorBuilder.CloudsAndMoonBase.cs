@@ -185,7 +185,7 @@ namespace ZaltaRel.Track
                 // Samples points across the arch span; each must stay farther from the centreline
                 // than its own offset minus 1.5, so a bend of the road passing under an arch foot
                 // makes the spot be skipped.
-                for (float u = -TrackWallHeight; u <= TrackWallHeight && fits; u += 0.2f)
+                for (float u = -1.2f; u <= 1.2f && fits; u += 0.2f)
                     fits = layout.DistanceToCenterline(c + side * u * pitch) > math.abs(u) * pitch - 1.5f;
                 if (!fits) continue;
                 rainbows.AddArch(c, side, pitch, 15f, 2.8f, 1.4f, 28);
@@ -205,9 +205,9 @@ namespace ZaltaRel.Track
                 // The side flips every 38 units, the same as the loop step, so lamps alternate; a
                 // skipped spot leaves a gap without shifting the pattern.
                 float3 lamp = layout.PositionAt(d) + side * (((int)(d / 38f) % 2) == 0 ? 1f : -1f) * (halfWidth + 2.2f);
-                marble.AddCylinder(lamp, 0.32f, FloorHeight, 8);
-                goldBuilder.AddCylinder(lamp + new float3(0f, FloorHeight, 0f), 0.5f, 0.25f, 8);
-                bulbs.AddSphere(lamp + new float3(0f, FloorHeight + 0.75f, 0f), new float3(0.6f), 10, 7);
+                marble.AddCylinder(lamp, 0.32f, 3.2f, 8);
+                goldBuilder.AddCylinder(lamp + new float3(0f, 3.2f, 0f), 0.5f, 0.25f, 8);
+                bulbs.AddSphere(lamp + new float3(0f, 3.2f + 0.75f, 0f), new float3(0.6f), 10, 7);
             }
             Emit(root, "Nuages", cloudBuilder, theme.DecorPrimary);
             for (int a = 0; a < accents.Length; a++)

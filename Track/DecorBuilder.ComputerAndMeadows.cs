@@ -27,8 +27,8 @@ casing.AddPanel(new float3(x1,0,z1),new float3(x1,0,z0),new float3(x1,CaseCeilin
 casing.AddPanel(new float3(x0,0,z0),new float3(x0,0,z1),new float3(x0,CaseCeiling,z1),new float3(x0,CaseCeiling,z0),new float3(1,0,0),new float2(half.y/4,CaseCeiling/8));
 // Light strips run across the whole case depth at a fixed height, one every 70 units, starting 40
 // in from the left wall.
-for(float fx=x0+40;fx<x1-20;fx+=70)led.AddPanel(new float3(fx-TrackWallHeight,77.7f,z0+25),new float3(fx+TrackWallHeight,77.7f,z0+25),
-   new float3(fx+TrackWallHeight,77.7f,z1-25),new float3(fx-TrackWallHeight,77.7f,z1-25),-nv,new float2(1,1));
+for(float fx=x0+40;fx<x1-20;fx+=70)led.AddPanel(new float3(fx-1.2f,77.7f,z0+25),new float3(fx+1.2f,77.7f,z0+25),
+   new float3(fx+1.2f,77.7f,z1-25),new float3(fx-1.2f,77.7f,z1-25),-nv,new float2(1,1));
 for(int s=-1;s<=1;s+=2){float bz=ctr.x+s*half.x*.45f;fans.AddPanel(new float3(bz+25,14,z1-.4f),new float3(bz-25,14,z1-.4f),new float3(bz-25,64,z1-.4f),new float3(bz+25,64,z1-.4f),
   new float3(0,0,-1),new float2(1,1));}
 fans.AddPanel(new float3(x0+.4f,14,ctr.z+25),new float3(x0+.4f,14,ctr.z-25),new float3(x0+.4f,64,ctr.z-25),new float3(x0+.4f,64,ctr.z+25),new float3(1,0,0),new float2(1,1));
@@ -40,14 +40,14 @@ var rot=quaternion.RotateY(math.radians(fa));
 // Maps a local offset into the CPU's rotated frame, so the parts below turn with the socket's
 // facing.
 float3 At(float x,float y,float z)=>cpu+math.mul(rot,new float3(x,y,z));
-plastic.AddBox(cpu,new float3(40,TrackWallHeight,40),fa,new float2(4,4));
-chips.AddBox(cpu+nv*TrackWallHeight,new float3(30,1.5f,30),fa,new float2(30,30));
-copper.AddBox(cpu+nv*2.7f,new float3(24,TrackWallHeight,24),fa,Unit);
+plastic.AddBox(cpu,new float3(40,1.2f,40),fa,new float2(4,4));
+chips.AddBox(cpu+nv*1.2f,new float3(30,1.5f,30),fa,new float2(30,30));
+copper.AddBox(cpu+nv*2.7f,new float3(24,1.2f,24),fa,Unit);
 for(int i=0;i<4;i++)copper.AddCylinder(At(-7.5f+5*i,3.9f,0),.9f,36,10);
 for(int y=0;y<16;y++)fins.AddBox(cpu+nv*(10+y*1.9f),new float3(28,.35f,22),fa,Unit);
 plastic.AddBox(At(0,9,12.5f),new float3(28,30,2.5f),fa,Unit);
 var faceDir=math.mul(rot,new float3(0,0,1));
-fans.AddPanel(At(-13.5f,TubeHeight,13.8f),At(13.5f,TubeHeight,13.8f),
+fans.AddPanel(At(-13.5f,10.5f,13.8f),At(13.5f,10.5f,13.8f),
  At(13.5f,37.5f,13.8f),At(-13.5f,37.5f,13.8f),faceDir,new float2(1,1));}
 // The GPU is placed after the CPU, so its free-spot search already avoids the CPU blocker.
 spot=NearestFreeSpot(layout,rng,clearance,34);
@@ -82,13 +82,13 @@ for(int i=0;i<55*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,102.00001f)
   // Pins run along both long sides, 1.3 apart, stopping short of the chip ends.
   for(int s=-1;s<=1;s+=2)for(float x=-w*.5f+.9f;x<w*.5f-.5f;x+=1.3f)metal.AddBox(pos+math.mul(rot,new float3(x,0,s*(d*.5f+.4f))),
    new float3(.5f,.6f,1),yaw,Unit);
-  if(rng.Chance(.3f))for(float x=-w*.5f+.6f;x<w*.5f-.3f;x+=TrackWallHeight)fins.AddBox(pos+nv*(.35f+h)+math.mul(rot,new float3(x,0,0)),new float3(.3f,1.8f,d*.8f),yaw,Unit);
+  if(rng.Chance(.3f))for(float x=-w*.5f+.6f;x<w*.5f-.3f;x+=1.2f)fins.AddBox(pos+nv*(.35f+h)+math.mul(rot,new float3(x,0,0)),new float3(.3f,1.8f,d*.8f),yaw,Unit);
  }}
 // Small parts are kept in a band 2 to 45 units beyond clearance, so they hug the track instead of
 // filling the case.
 for(int i=0;i<220*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,40);float d=layout.DistanceToCenterline(pos);
  if(d<clearance+2||d>clearance+45||Blocked(pos,2))continue;float yaw=rng.NextInt(4)*90f;var side=math.mul(quaternion.RotateY(math.radians(yaw)),new float3(1,0,0));
- plastic.AddBox(pos,new float3(2.2f,.8f,TrackWallHeight),yaw,Unit);
+ plastic.AddBox(pos,new float3(2.2f,.8f,1.2f),yaw,Unit);
  for(int s=-1;s<=1;s+=2)metal.AddBox(pos+side*(float)s*1.25f,new float3(.4f,.85f,1.25f),yaw,Unit);}
 // Markers alternate sides of the track and cycle through the LED colour builders.
 int farm=0;float lx=rng.Range(100,Margin);
@@ -102,11 +102,11 @@ for(float t=lx;t<layout.Length-60;t+=rng.Range(220,320)){if(OnStructure(layout,t
  var p=layout.PositionAt(t);var tan=layout.TangentAt(t);var side=math.normalize(math.cross(nv,tan));float distz=trackDist+3;
  // Walks across the track and requires every sample to stay roughly as far from the centerline as
  // its offset; a bend pulls a sample closer and drops the arch.
- bool straight=true;for(float off=-1.2f;off<=TrackWallHeight&&straight;off+=.2f)straight=layout.DistanceToCenterline(p+side*off*distz)>math.abs(off)*distz-1.5f;
+ bool straight=true;for(float off=-1.2f;off<=1.2f&&straight;off+=.2f)straight=layout.DistanceToCenterline(p+side*off*distz)>math.abs(off)*distz-1.5f;
  if(!straight)continue;
  for(int k=0;k<wires.Length;k++)wires[k].AddArch(p+tan*((k-1)*.7f),side,distz+k*.15f,12+k*.4f,.55f,.55f,24);
  float fl=math.degrees(math.atan2(tan.x,tan.z));
- for(int s=-1;s<=1;s+=2)plastic.AddBox(p+side*s*(distz-.2f),new float3(2.4f,TrackWallHeight,3),fl,Unit);}
+ for(int s=-1;s<=1;s+=2)plastic.AddBox(p+side*s*(distz-.2f),new float3(2.4f,1.2f,3),fl,Unit);}
 Emit(root,"Plastique",plastic,theme.DecorPrimary);
 // Accent slots: capacitors take 0-1, memory 2, LEDs 3-5, wires 6-8; secondary slots 0-6 go to the
 // remaining parts.

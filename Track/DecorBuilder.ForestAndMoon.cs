@@ -100,7 +100,7 @@ namespace ZaltaRel.Track
                 else Broadleaf(p, s, new float3(rng.Range(-0.8f, 0.8f), 0f, rng.Range(-0.8f, 0.8f)));
                 // Filler trees block their spot so later decor keeps off them; deep-woods trees
                 // block nothing.
-                _blockers.Add((p.xz, TrackWallHeight));
+                _blockers.Add((p.xz, 1.2f));
             }
 
             // The deep woods: thinner the further they are from the road.
@@ -149,7 +149,7 @@ namespace ZaltaRel.Track
             {
                 // The first nine toadstools sit near the road; the rest go anywhere.
                 float3 p = i < 9 ? Near(3f, 30f) : Anywhere(layout, rng, 102.00001f);
-                float s = rng.Range(TrackWallHeight, 3f);
+                float s = rng.Range(1.2f, 3f);
                 // The free test uses 2.5 times the size while the blocker below records 2 times
                 // it.
                 if (!Free(p, 2.5f * s)) continue;
@@ -164,7 +164,7 @@ namespace ZaltaRel.Track
                 {
                     float yaw = rng.Range(0f, 6.3f);
                     // Each spot sits on the curve of the cap.
-                    float spread = rng.Range(LakeChance, TrackWallHeight) * s;
+                    float spread = rng.Range(0.3f, 1.2f) * s;
                     // Height of an ellipsoid cap of half-height 0.8s and radius 1.6s at horizontal
                     // distance spread, so spots ride the dome; the max keeps the root from going
                     // negative if spread exceeds the radius.
@@ -377,8 +377,8 @@ namespace ZaltaRel.Track
                 float3 p = i < 40 ? Near(4f, 70f) : Anywhere(layout, rng, 153f);
                 float r = i < 40 ? rng.Range(3f, 12f) : rng.Range(8f, 45f);
                 // Beyond the road clearance, the whole crater must be free of earlier blockers,
-                // checked at the rim radius scaled by TrackWallHeight.
-                if (!Free(p, r * TrackWallHeight)) continue;
+                // checked at the rim radius scaled by 1.2.
+                if (!Free(p, r * 1.2f)) continue;
                 var ring = new List<float3>();
                 var faint = new List<float>();
                 // 25 points for 24 segments: the last point repeats the first angle to close the

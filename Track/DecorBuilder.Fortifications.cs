@@ -206,7 +206,7 @@ namespace ZaltaRel.Track
                               new float2((circumference + 3) / 4f, 0.35f));      // corbel ring
             slate.AddCone(foot + new float3(0, height, 0), radius + 0.9f, radius * 2.2f + 1f, 14);
             var tip = foot + new float3(0, height + radius * 2.2f + 1f, 0);
-            wood.AddCylinder(tip - new float3(0, 0.4f, 0), 0.08f, FloorHeight, 5);
+            wood.AddCylinder(tip - new float3(0, 0.4f, 0), 0.08f, 3.2f, 5);
             flag.AddBox(tip + new float3(0.9f, 1.8f, 0), new float3(1.8f, 1, 0.06f), 0, Unit);
         }
 

@@ -248,7 +248,7 @@ namespace ZaltaRel.Track
                 oppositeBarriers.AddBox(layout.PositionAt(d) + right * (wallLine + 3f),
                     new float3(0.25f, 4.2f, 4.1f),
                     Across(d), new float2(4f, 4.2f));
-                barrierLights.AddBox(layout.PositionAt(d) + right * (wallLine + FloorHeight),
+                barrierLights.AddBox(layout.PositionAt(d) + right * (wallLine + 3.2f),
                     new float3(0.3f, 4.4f, 0.3f), Across(d));
                 toll += 4;
                 // Beyond 160 m, each step has a 5% chance of ending the series.

@@ -96,7 +96,7 @@ namespace ZaltaRel.Track
             var armIndex = 0;
             foreach (var side in new[] { -1f, 1f })
             {
-                foreach (var along in new[] { -9f, -3.2f, FloorHeight, 9f })
+                foreach (var along in new[] { -9f, -3.2f, 3.2f, 9f })
                 {
                     // Spreads the four arms of each side along the road, with a little jitter so
                     // the arms are not evenly spaced.
@@ -390,7 +390,7 @@ namespace ZaltaRel.Track
                         var place = new float3((u + v * 0.5f) * 2.1f, 0, v * 1.82f);
                         var distance = length(place.xz);
                         if (distance > radius) continue;
-                        weathered.AddCylinder(at + place, TrackWallHeight,
+                        weathered.AddCylinder(at + place, 1.2f,
                             max(0.6f, spread * (1f - distance / radius * 0.7f) * rng.Range(0.7f, 1.1f)), 6);
                     }
             }
@@ -426,7 +426,7 @@ namespace ZaltaRel.Track
                 if (!Free(at, 8f)) continue;
                 moulteds.AddCylinder(at, 2.2f, 0.5f, 10);
                 for (var k = 0; k < 5; k++)
-                    Puffs(steam, rng, at + up * (1f + k * 5f), 2.2f + k * TrackWallHeight, 2, 0f);
+                    Puffs(steam, rng, at + up * (1f + k * 5f), 2.2f + k * 1.2f, 2, 0f);
             }
 
             // Rock arches over the road, only off structures and where the ground under
@@ -444,9 +444,9 @@ namespace ZaltaRel.Track
                 // Checks points across the span. Each one must lie far enough from the centreline
                 // for its offset, otherwise the road bends under the arch and the legs would land
                 // on it.
-                for (var across = -1.2f; across <= TrackWallHeight && bays; across += 0.2f)
+                for (var across = -1.2f; across <= 1.2f && bays; across += 0.2f)
                     bays = layout.DistanceToCenterline(centre_ + bank * across * span)
-                        > abs(across) * span - TrackWallHeight - 0.3f;
+                        > abs(across) * span - 1.2f - 0.3f;
                 if (!bays) continue;
                 arches.AddArch(centre_, bank, span, 17f,
                     4.5f, 7f, 20);
@@ -497,7 +497,7 @@ namespace ZaltaRel.Track
             // World space keeps the falling drops in place while the parent moves.
             main.simulationSpace = ParticleSystemSimulationSpace.World;
             main.startLifetime = new ParticleSystem.MinMaxCurve(2.5f, 4f);
-            main.startSpeed = new ParticleSystem.MinMaxCurve(scale * 0.7f, scale * TrackWallHeight);
+            main.startSpeed = new ParticleSystem.MinMaxCurve(scale * 0.7f, scale * 1.2f);
             main.gravityModifier = 1f;
             main.startSize = new ParticleSystem.MinMaxCurve(2f, 5f);
             main.startColor = new ParticleSystem.MinMaxGradient(

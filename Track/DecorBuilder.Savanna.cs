@@ -569,7 +569,7 @@ namespace ZaltaRel.Track
                 float r = rng.Range(2.6f, 3.4f);
 
                 walls.AddCylinder(at, r, 2.4f, 14);
-                thatch.AddCone(at + up * 2.2f, r + 0.7f, FloorHeight, 14);
+                thatch.AddCone(at + up * 2.2f, r + 0.7f, 3.2f, 14);
             }
 
             // The lookout: four legs, a platform, a rail along one side and a

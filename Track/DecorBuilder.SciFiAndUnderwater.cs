@@ -89,9 +89,9 @@ namespace ZaltaRel.Track
                     float3 doch = o + new float3(math.cos(a), 0f, math.sin(a)) * halfSize * 3f;
                     shells.AddTube(new List<float3> { doch, o + up * (height * 0.22f) }, new List<float> { 0.5f, 0.35f }, 6, 4f);
                 }
-                // The footprint scales the half-size by FloorHeight, not by the 2× used in the
+                // The footprint scales the half-size by 3.2, not by the 2× used in the
                 // Free check.
-                _blockers.Add((o.xz, halfSize * FloorHeight));
+                _blockers.Add((o.xz, halfSize * 3.2f));
             }
 
             // Au loin, de grandes tours : des fûts bagués de lumière ou des blocs à étages
@@ -186,9 +186,9 @@ namespace ZaltaRel.Track
             {
                 float3 o = Near(15f, 70f);
                 if (!Free(o, 6f)) continue;
-                shells.AddCylinder(o, TrackWallHeight, 6f, 8);
+                shells.AddCylinder(o, 1.2f, 6f, 8);
                 float3 bump = o + up * 7f;
-                shells.AddEllipsoid(bump, new float3(5f, TrackWallHeight, 5f),
+                shells.AddEllipsoid(bump, new float3(5f, 1.2f, 5f),
                     quaternion.Euler(rng.Range(-0.6f, -0.3f), rng.Range(0f, 6.3f), 0f), 16, 6);
                 lights[7].AddSphere(bump + up * 2.2f, new float3(0.4f), 6, 4);
                 _blockers.Add((o.xz, 6f));

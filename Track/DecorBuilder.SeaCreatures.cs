@@ -105,7 +105,7 @@ namespace ZaltaRel.Track
                     float3 offset = new float3(
                         rng.Range(-1f, 1f) * spread, rng.Range(-0.5f, 0.5f) * spread,
                         rng.Range(-1f, 1f) * spread * 1.4f);
-                    Fish(fish, tail, offset, size * rng.Range(0.8f, DecorBuilder.TrackWallHeight),
+                    Fish(fish, tail, offset, size * rng.Range(0.8f, 1.2f),
                         rng.Range(-12f, 12f));
                 }
 
@@ -305,7 +305,7 @@ namespace ZaltaRel.Track
                 wing.AddEllipsoid(new float3(side * 2.6f, 0f, -0.4f), new float3(2.8f, 0.16f, 1.5f),
                     quaternion.RotateY(side * 0.3f), 10, 5);
                 Transform flap = DecorBuilder.Piece(manta, side < 0 ? "Aile gauche" : "Aile droite",
-                    wing.ToMesh("Aile de raie"), body, new Vector3(side * DecorBuilder.TrackWallHeight, 0f, 0f));
+                    wing.ToMesh("Aile de raie"), body, new Vector3(side * 1.2f, 0f, 0f));
                 life.AddFlap(flap, Vector3.forward, side * 24f, 0.32f, phase);
             }
 

@@ -111,8 +111,8 @@ namespace ZaltaRel.Track
             for (int i = 0; i < 48; i += 2) // Étoiles qui brillent dans l'ombre de l'anneau
                 moon[2]
                     .AddSphere(
-                        lerp(ring[i], ring[i + 1], 0.5f) + mul(planetOrientation, up) * FloorHeight,
-                        new float3(TrackWallHeight),
+                        lerp(ring[i], ring[i + 1], 0.5f) + mul(planetOrientation, up) * 3.2f,
+                        new float3(1.2f),
                         6,
                         4
                     );
@@ -231,7 +231,7 @@ namespace ZaltaRel.Track
                     solid
                         .AddEllipsoid(
                             lampPos,
-                            new float3(0.6f, TrackWallHeight, 0.6f),
+                            new float3(0.6f, 1.2f, 0.6f),
                             quaternion.identity,
                             8,
                             5
@@ -343,10 +343,10 @@ namespace ZaltaRel.Track
                 float yaw = rng.Range(0f, 360f);
                 if (rng.Chance(0.35f)) // Paillote
                 {
-                    // The hut's depth is scaled by TrackWallHeight, and the roof overhangs the
+                    // The hut's depth is scaled by 1.2, and the roof overhangs the
                     // walls by 0.8 on every side.
-                    wood.AddBox(decor, new float3(decorSize, 3, decorSize * TrackWallHeight), yaw, new float2(2, 2), float2.zero);
-                    straw.AddRoof(decor + new float3(0, 3, 0), new float3(decorSize + 1.6f, 2.4f, decorSize * TrackWallHeight + 1.6f), yaw, new float2(3, 3));
+                    wood.AddBox(decor, new float3(decorSize, 3, decorSize * 1.2f), yaw, new float2(2, 2), float2.zero);
+                    straw.AddRoof(decor + new float3(0, 3, 0), new float3(decorSize + 1.6f, 2.4f, decorSize * 1.2f + 1.6f), yaw, new float2(3, 3));
                     continue;
                 }
 

@@ -346,11 +346,11 @@ namespace ZaltaRel.Track
                 {
                     // Both pillars stand TrackWallHeight beyond the wall line, one on each side
                     // (s2 = -1 and +1).
-                    red.AddCylinder(base_ + side * (s2 * (edge + TrackWallHeight)), 0.55f, TubeHeight, 10);
+                    red.AddCylinder(base_ + side * (s2 * (edge + TrackWallHeight)), 0.55f, 10.5f, 10);
                     roof.AddCylinder(base_ + side * (s2 * (edge + TrackWallHeight)), 0.7f, 0.9f, 10);
                 }
                 red.AddBox(base_ + new float3(0, 8.6f, 0), new float3(2 * edge + 3.4f, 0.6f, 0.6f), yaw, Unit);
-                red.AddBox(base_ + new float3(0, TubeHeight, 0), new float3(2 * edge + 5.5f, 0.7f, 0.9f), yaw, Unit);
+                red.AddBox(base_ + new float3(0, 10.5f, 0), new float3(2 * edge + 5.5f, 0.7f, 0.9f), yaw, Unit);
                 roof.AddBox(base_ + new float3(0, 11.2f, 0), new float3(2 * edge + 6.2f, 0.4f, 1.1f), yaw, Unit);
             }
 
@@ -365,8 +365,8 @@ namespace ZaltaRel.Track
                 // the start or the step breaks this pattern.
                 float3 p = layout.PositionAt(d) + side * ((d / 45f) % 2f < 1f ? 1f : -1f)
                     * (layout.Width * 0.5f + wallOffset + 2.5f);
-                stone.AddBox(p, new float3(TrackWallHeight, 0.4f, TrackWallHeight), 0, Unit);
-                stone.AddCylinder(p + new float3(0, 0.4f, 0), 0.25f, TrackWallHeight, 6);
+                stone.AddBox(p, new float3(1.2f, 0.4f, 1.2f), 0, Unit);
+                stone.AddCylinder(p + new float3(0, 0.4f, 0), 0.25f, 1.2f, 6);
                 lanterns.AddBox(p + new float3(0, 1.6f, 0), new float3(0.8f, 0.7f, 0.8f), 0, Unit);
                 stone.AddBox(p + new float3(0, 2.3f, 0), new float3(1.5f, 0.35f, 1.5f), 45, Unit);
             }
