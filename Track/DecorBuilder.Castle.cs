@@ -237,7 +237,7 @@ namespace ZaltaRel.Track
             // Windmills: a stone tower under a thatched cap, sails turned to the circuit's centre.
             for (int i = 0; i < 2; i++)
             {
-                float3 at = Anywhere(layout, rng, 102.00001f);
+                float3 at = Anywhere(layout, rng, Margin * 0.6f);
                 if (!Clear(at, 10f)) continue;
                 float3 toward = math.normalizesafe(centre - at, new float3(0, 0, 1));
                 float yaw = math.degrees(math.atan2(toward.x, toward.z));

@@ -74,7 +74,7 @@ for(int i=0;i<40*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,93.5f);for(
  // to 3.2 times the radius.
  if(FreeAt(p,r+.3f)){float h=r*rng.Range(1.8f,3.2f);plastic.AddCylinder(p,r+.3f,.4f,16);caps[rng.NextInt(caps.Length)].AddCylinder(p+nv*.4f,r,h,16);
  capTops.AddCylinder(p+nv*(.4f+h),r*.97f,.12f,16);}}}
-for(int i=0;i<55*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,102.00001f);float w=rng.Range(6,16),d=rng.Range(4,10),h=rng.Range(1,1.8f);
+for(int i=0;i<55*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,Margin*.6f);float w=rng.Range(6,16),d=rng.Range(4,10),h=rng.Range(1,1.8f);
  // Clearance radius is half the chip diagonal plus 1.5, so a rotated chip stays clear whatever its
  // yaw.
  if(FreeAt(pos,.5f*math.length(new float2(w,d))+1.5f)){float yaw=rng.NextInt(4)*90f;var rot=quaternion.RotateY(math.radians(yaw));

@@ -148,7 +148,7 @@ namespace ZaltaRel.Track
             for (var i = 0; i < 14; i++)
             {
                 // The first nine toadstools sit near the road; the rest go anywhere.
-                float3 p = i < 9 ? Near(3f, 30f) : Anywhere(layout, rng, 102.00001f);
+                float3 p = i < 9 ? Near(3f, 30f) : Anywhere(layout, rng, Margin * 0.6f);
                 float s = rng.Range(1.2f, 3f);
                 // The free test uses 2.5 times the size while the blocker below records 2 times
                 // it.

@@ -119,7 +119,7 @@ namespace ZaltaRel.Track
             // sample fails, so callers must handle having no castle.
             for (int i = 0; i < 240; i++)
             {
-                var s = Anywhere(layout, rng, 102.00001f);
+                var s = Anywhere(layout, rng, Margin * 0.6f);
                 float distance = layout.DistanceToCenterline(s);
                 if (distance < near && distance >= clearance + radius + 6 && !Blocked(s, radius))
                 {

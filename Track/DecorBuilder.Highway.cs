@@ -346,7 +346,7 @@ namespace ZaltaRel.Track
             // Alignements d'arbres
             for (int i = 0; i < 4; i++)
             {
-                float3 start = Anywhere(layout, rng, 102.00001f);
+                float3 start = Anywhere(layout, rng, Margin * 0.6f);
                 float3 heading = new float3(math.cos(rng.Range(0f, math.PI)), 0, math.sin(rng.Range(0f, math.PI)));
                 // The small x nudge keeps the vector from being zero before normalize.
                 heading = math.normalize(heading + new float3(0.001f, 0, 0));

@@ -379,7 +379,7 @@ namespace ZaltaRel.Track
             // Basalt columns: hexagonal pillars packed in a honeycomb, tallest at the centre.
             for (var i = 0; i < 22f * theme.DecorDensity; i++)
             {
-                var at = Anywhere(layout, rng, 102.00001f);
+                var at = Anywhere(layout, rng, Margin * 0.6f);
                 var radius = rng.Range(5f, 10f);
                 if (!Free(at, radius + 2f)) continue;
                 var spread = rng.Range(4f, 16f);
@@ -398,7 +398,7 @@ namespace ZaltaRel.Track
             // Obsidian: clusters of needles.
             for (var i = 0; i < 26f * theme.DecorDensity; i++)
             {
-                var at = Anywhere(layout, rng, 102.00001f);
+                var at = Anywhere(layout, rng, Margin * 0.6f);
                 if (!Free(at, 6f)) continue;
                 var count = rng.NextInt(2, 6);
                 for (var k = count; k > 0; k--)

@@ -33,7 +33,7 @@ namespace ZaltaRel.Track
             // the rest anywhere.
             for (int finds = 0; finds < 60 && leads.Count < 5; finds++)
             {
-                float3 at = leads.Count < 2 ? Near(25f, 60f) : Anywhere(layout, rng, 102.00001f);
+                float3 at = leads.Count < 2 ? Near(25f, 60f) : Anywhere(layout, rng, Margin * 0.6f);
                 float size = rng.Range(14f, 30f);
                 float flat = rng.Range(1.2f, 2f);
                 // A lake needs its whole stretched radius, rim blocks included, plus clearance free
@@ -358,7 +358,7 @@ namespace ZaltaRel.Track
             // çà et là un poussin assis à leurs pieds — purement décoratif, personne ne bouge.
             for (int blob = 0; blob < 7; blob++)
             {
-                float3 at = blob < 5 ? AnimalSpot(layout, rng, clearance, 3f, 30f) : Anywhere(layout, rng, 102.00001f);
+                float3 at = blob < 5 ? AnimalSpot(layout, rng, clearance, 3f, 30f) : Anywhere(layout, rng, Margin * 0.6f);
                 if (layout.DistanceToCenterline(at) < clearance + 6f || Blocked(at, 8f)) continue;
                 var backs = new List<Matrix4x4>();
                 // Colony size is 25 plus rng.NextInt(35).
@@ -427,7 +427,7 @@ namespace ZaltaRel.Track
             // Phoques couchés sur la glace, la tête se dresse de temps en temps.
             for (int seal = 0; seal < 10; seal++)
             {
-                float3 at = seal < 6 ? AnimalSpot(layout, rng, clearance, 2f, 30f) : Anywhere(layout, rng, 102.00001f);
+                float3 at = seal < 6 ? AnimalSpot(layout, rng, clearance, 2f, 30f) : Anywhere(layout, rng, Margin * 0.6f);
                 if (layout.DistanceToCenterline(at) < clearance + 3f || Blocked(at, 3f)) continue;
                 var part = new GameObject("Phoque").transform;
                 part.SetParent(life.transform, false);

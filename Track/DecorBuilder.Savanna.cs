@@ -56,7 +56,7 @@ namespace ZaltaRel.Track
                 // The first three come from Near so they end up close to the track. Those are the
                 // ones the lions are placed on.
                 float3 p = kopjes.Count < 3 ? Near(10f, 45f)
-                    : Anywhere(layout, rng, 102.00001f);
+                    : Anywhere(layout, rng, Margin * 0.6f);
 
                 if (!Free(p, 14f)) continue;
 
@@ -135,7 +135,7 @@ namespace ZaltaRel.Track
             for (int i = 0; i < 9; i++)
             {
                 float3 p = i < 4 ? Near(8f, 40f) : Anywhere(layout, rng,
-                    102.00001f);
+                    Margin * 0.6f);
                 if (!Free(p, 6f)) continue;
 
                 float r = rng.Range(1.6f, 2.6f);
@@ -219,7 +219,7 @@ namespace ZaltaRel.Track
             for (int i = 0; i < 26; i++)
             {
                 float3 p = i < 14 ? Near(1f, 30f) : Anywhere(layout, rng,
-                    102.00001f);
+                    Margin * 0.6f);
                 if (!Free(p, 2f)) continue;
 
                 float height = rng.Range(2f, 4.5f);
@@ -387,7 +387,7 @@ namespace ZaltaRel.Track
                 // The first three groups are kept near the track, and the rest may go anywhere.
                 // Each group still needs 8 units of room.
                 float3 to = sheet < 3 ? AnimalSpot(layout, rng, clearance, 3f, 35f)
-                    : Anywhere(layout, rng, 102.00001f);
+                    : Anywhere(layout, rng, Margin * 0.6f);
                 if (layout.DistanceToCenterline(to) < clearance + 8f || Blocked(to, 8f))
                     continue;
 

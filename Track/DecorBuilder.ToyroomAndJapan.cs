@@ -65,7 +65,7 @@ namespace ZaltaRel.Track
             // Piles de briques à tenons multicolores.
             for (int i = 0; i < 60f * theme.DecorDensity; i++)
             {
-                float3 s = Anywhere(layout, rng, 102.00001f);
+                float3 s = Anywhere(layout, rng, Margin * 0.6f);
                 float size = rng.Range(6f, 12f);
                 if (!Free(s, size)) continue;
                 float yaw = rng.Range(0f, 90f);
@@ -95,7 +95,7 @@ namespace ZaltaRel.Track
 
             for (int i = 0; i < 24f * theme.DecorDensity; i++)
             {
-                float3 s = Anywhere(layout, rng, 102.00001f);
+                float3 s = Anywhere(layout, rng, Margin * 0.6f);
                 float length = rng.Range(30f, 50f);
                 if (!Free(s, length * 0.5f)) continue;
                 float yaw = rng.Range(0f, 360f);
@@ -130,7 +130,7 @@ namespace ZaltaRel.Track
             // Escaliers de blocs et ballons.
             for (int i = 0; i < 30f * theme.DecorDensity; i++)
             {
-                float3 s = Anywhere(layout, rng, 102.00001f);
+                float3 s = Anywhere(layout, rng, Margin * 0.6f);
                 if (rng.Chance(0.5f))
                 {
                     if (!Free(s, 18f)) continue;
