@@ -19,13 +19,13 @@ namespace ZaltaRel.Track
         {
             var stoneUv = new float2(4f, 4f);
             // The inner ring's gates open wall + 1.5m either side of their middle.
-            var ctx = new CanalContext { layout = layout, plan = plan, gap = wall + 1.5f, stoneUv = stoneUv,
+            var ctx = new CastleContext { layout = layout, plan = plan, gap = wall + 1.5f, stoneUv = stoneUv,
                 stone = stone, wood = wood, water = water, banks = banks, banner = banner };
             bool OnTrack(float3 p) => Reserved(p, ref ctx);
             float3 Raise(float y) => Height(y);
-            void InnerWall(float2 from, float2 to, float2? gateAt) => WharfEdge(from, to, gateAt, ref ctx);
-            void Gatehouse(float2 at, float2 outward) => WharfGate(at, outward, ref ctx);
-            void MoatRun(float2 from, float2 to, float2 outward, float2? gateAt) => WharfShore(from, to, outward, gateAt, ref ctx);
+            void InnerWall(float2 from, float2 to, float2? gateAt) => CastleInnerWall(from, to, gateAt, ref ctx);
+            void Gatehouse(float2 at, float2 outward) => CastleGatehouse(at, outward, ref ctx);
+            void MoatRun(float2 from, float2 to, float2 outward, float2? gateAt) => CastleMoatRun(from, to, outward, gateAt, ref ctx);
             // Outer walls stand 1.3m above the plan height; the corner blocks over the track use
             // the plan height itself.
             var height = plan.Height + 1.3f;

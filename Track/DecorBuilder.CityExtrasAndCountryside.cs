@@ -347,14 +347,14 @@ namespace ZaltaRel.Track
             renderer.shadowCastingMode = shadows;
             return host;
         }
-        private static float CityGroundZ(float3 p, ref CityGroundContext ctx)
+        private static float PastQuay(float3 p, ref QuayContext ctx)
         {
             // This is the signed distance past the quay line. It is positive on the ground side
             // for each of the four sides.
             return ctx.side switch { 0 => p.z - ctx.quay, 1 => ctx.quay - p.z, 2 => p.x - ctx.quay, _ => ctx.quay - p.x };
         }
 
-        private static float3 CityGroundAt(float u, float v, ref CityGroundContext ctx)
+        private static float3 QuayBandAt(float u, float v, ref QuayContext ctx)
         {
             return ctx.side switch
             {
@@ -428,7 +428,7 @@ namespace ZaltaRel.Track
             return new float3(0f, y, 0f);
         }
 
-        private static bool Reserved(float3 p, ref CanalContext ctx)
+        private static bool Reserved(float3 p, ref CastleContext ctx)
         {
             int seed = -1;
             float nearest = ctx.layout.Project(p, ref seed);
@@ -438,7 +438,7 @@ namespace ZaltaRel.Track
             return near.y > ctx.plan.Height * 0.6f && math.distance(near.xz, p.xz) < ctx.plan.Inset + 2f;
         }
 
-        private static void WharfEdge(float2 from, float2 to, float2? gateAt, ref CanalContext ctx)
+        private static void CastleInnerWall(float2 from, float2 to, float2? gateAt, ref CastleContext ctx)
         {
             float length = math.distance(from, to);
             var along = math.normalize(to - from);
@@ -465,7 +465,7 @@ namespace ZaltaRel.Track
             }
         }
 
-        private static void WharfGate(float2 at, float2 outward, ref CanalContext ctx)
+        private static void CastleGatehouse(float2 at, float2 outward, ref CastleContext ctx)
         {
             var lead = new float2(-outward.y, outward.x);
             var heading = math.normalize(ctx.plan.Direction(outward));
@@ -502,7 +502,7 @@ namespace ZaltaRel.Track
             }
         }
 
-        private static void WharfShore(float2 from, float2 to, float2 outward, float2? gateAt, ref CanalContext ctx)
+        private static void CastleMoatRun(float2 from, float2 to, float2 outward, float2? gateAt, ref CastleContext ctx)
         {
             float length = math.distance(from, to);
             var along = math.normalize(to - from);
@@ -538,7 +538,7 @@ namespace ZaltaRel.Track
         private static float ShoreLine(float3 p, ref ShoreContext ctx)
         {
             // This is the signed distance past the shore line, using the same side convention as
-            // CityGroundZ.
+            // PastQuay.
             return ctx.side switch { 0 => p.z - ctx.shore, 1 => ctx.shore - p.z, 2 => p.x - ctx.shore, _ => ctx.shore - p.x };
         }
 
@@ -615,9 +615,9 @@ namespace ZaltaRel.Track
         }
 
         // What the helpers above read from the method that calls them, passed by ref.
-        private struct CityGroundContext { public int side; public float quay; public float2 lo, hi; }
+        private struct QuayContext { public int side; public float quay; public float2 lo, hi; }
         private struct CitySignContext { public TrackLayout layout; public float3 up; public float wallLine; public System.Collections.Generic.List<(float From, float To)> runs; }
-        private struct CanalContext { public TrackLayout layout; public CastlePlan plan; public float gap; public float2 stoneUv; public MeshBuilder stone, wood, water, banks; public Func<MeshBuilder> banner; }
+        private struct CastleContext { public TrackLayout layout; public CastlePlan plan; public float gap; public float2 stoneUv; public MeshBuilder stone, wood, water, banks; public Func<MeshBuilder> banner; }
         private struct ShoreContext { public int side; public float shore, far; public float2 min, max; public Rng rng; public MeshBuilder trunks, fronds; }
         private struct ToyContext { public TrackLayout layout; public float clearance; public Rng rng; public MeshBuilder[] colors; }
         private struct KitchenContext { public TrackLayout layout; public float clearance; }

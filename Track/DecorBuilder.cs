@@ -351,7 +351,7 @@ namespace ZaltaRel.Track
             var inland = 290f;
             var lo = new float2(min.x - inland, min.y - inland);
             var hi = new float2(max.x + inland, max.y + inland);
-            var ground = new CityGroundContext { side = side, quay = quay, lo = lo, hi = hi };
+            var ground = new QuayContext { side = side, quay = quay, lo = lo, hi = hi };
 
             // Water over the whole coastal band
             var basin = new MeshBuilder();
@@ -432,10 +432,10 @@ namespace ZaltaRel.Track
             Emit(root, "Feux d'obstacle", beacons, Slot(theme.DecorSecondary, 3), ShadowCastingMode.Off);
 
             // Signed distance past the quay line; negative means inland, the more so the deeper.
-            float coastal(float3 v) => CityGroundZ(v, ref ground);
+            float coastal(float3 v) => PastQuay(v, ref ground);
 
             // t runs along the quay and s across the water, from the quay out to the band's edge.
-            float3 coast(float t, float s) => CityGroundAt(t, s, ref ground);
+            float3 coast(float t, float s) => QuayBandAt(t, s, ref ground);
         }
     }
 }
