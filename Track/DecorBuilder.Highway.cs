@@ -12,15 +12,15 @@ namespace ZaltaRel.Track
             Transform root, float clearance, float wallOffset)
         {
             float wallLine = layout.Width * 0.5f + wallOffset;
-            var barriers = new MeshBuilder();
-            var barrierLights = new MeshBuilder();
-            var floors = new MeshBuilder();
+            var concrete = new MeshBuilder();
+            var metal = new MeshBuilder();
+            var lamps = new MeshBuilder();
             var sign = Builders(3);
             var tollCanopy = new MeshBuilder();
             var tollFascia = new MeshBuilder();
             var trailers = Builders(3);
             var tollHuts = new MeshBuilder();
-            var oppositeBarriers = new MeshBuilder();
+            var noiseWalls = new MeshBuilder();
             var trunks = new MeshBuilder();
             var leaves = new MeshBuilder();
             var hills = new MeshBuilder();
@@ -37,14 +37,14 @@ namespace ZaltaRel.Track
             // cross(up, tangent) points to the right of travel: a tangent along +z gives +x.
             // Positive lateral offsets are on that side.
             float3 Right(float d) => math.normalize(math.cross(up, layout.TangentAt(d)));
-            float Across(float d)
+            float Heading(float d)
             {
                 float3 t = layout.TangentAt(d);
                 // This is the heading of the tangent in degrees. A tangent of (0,0,1) gives 0 and
                 // (1,0,0) gives 90.
                 return math.degrees(math.atan2(t.x, t.z));
             }
-            float Along(float d)
+            float CrossHeading(float d)
             {
                 float3 r = Right(d);
                 return math.degrees(math.atan2(r.x, r.z));
@@ -108,9 +108,9 @@ namespace ZaltaRel.Track
                     theme.Road);
                 for (float d = run.From; d < run.To; d += 4f)
                 {
-                    barrierLights.AddBox(
+                    metal.AddBox(
                         layout.PositionAt(d) + Right(d) * (muretInner - 0.6f) + up * 0.45f,
-                        new float3(0.25f, 0.35f, 4.05f), Across(d));
+                        new float3(0.25f, 0.35f, 4.05f), Heading(d));
                 }
             }
 
@@ -123,17 +123,17 @@ namespace ZaltaRel.Track
                 if (OnStructure(layout, d)) continue;
                 if (!Clear(d, -(wallLine + 0.8f), 0.3f)) continue;
                 float3 right = Right(d);
-                float yaw = Along(d);
+                float yaw = CrossHeading(d);
                 float3 p = layout.PositionAt(d) - right * (wallLine + 0.8f);
-                barrierLights.AddBox(p, new float3(0.3f, 11f, 0.3f), yaw);
-                barrierLights.AddBox(p + right * 2f + up * 10.8f, new float3(0.16f, 0.16f, 4f), yaw);
-                floors.AddBox(p + right * 3.9f + up * 10.62f, new float3(0.6f, 0.16f, 1.2f), yaw);
+                metal.AddBox(p, new float3(0.3f, 11f, 0.3f), yaw);
+                metal.AddBox(p + right * 2f + up * 10.8f, new float3(0.16f, 0.16f, 4f), yaw);
+                lamps.AddBox(p + right * 3.9f + up * 10.62f, new float3(0.6f, 0.16f, 1.2f), yaw);
                 // The second arm and head are added only where an opposite run exists at this
                 // distance.
                 if (Opposite(d))
                 {
-                    barrierLights.AddBox(p - right * 2f + up * 10.8f, new float3(0.16f, 0.16f, 4f), yaw);
-                    floors.AddBox(p - right * 3.9f + up * 10.62f, new float3(0.6f, 0.16f, 1.2f), yaw);
+                    metal.AddBox(p - right * 2f + up * 10.8f, new float3(0.16f, 0.16f, 4f), yaw);
+                    lamps.AddBox(p - right * 3.9f + up * 10.62f, new float3(0.6f, 0.16f, 1.2f), yaw);
                 }
                 if (realLights)
                 {
@@ -161,7 +161,7 @@ namespace ZaltaRel.Track
                 float3 p = layout.PositionAt(48f);
                 float3 right = Right(48f);
                 float3 tangent = layout.TangentAt(48f);
-                float yaw = Across(48f);
+                float yaw = Heading(48f);
                 // The feet stand at ±(wallLine + 1.6), so the canopy overhangs each foot by 2.9 m.
                 float span = 2 * wallLine + 9;
                 tollCanopy.AddBox(p + up * 6.6f, new float3(span, 0.9f, 14f), yaw, new float2(4f, 4f));
@@ -169,11 +169,11 @@ namespace ZaltaRel.Track
                 {
                     for (int foot = -1; foot <= 1; foot += 2)
                     {
-                        barriers.AddBox(p + right * side * (wallLine + 1.6f) + tangent * (foot * 5),
+                        concrete.AddBox(p + right * side * (wallLine + 1.6f) + tangent * (foot * 5),
                             new float3(0.9f, 6.6f, 0.9f), yaw, new float2(4f, 4f));
                         if (Clear(48f + foot * 2, side * (wallLine + 4.2f), 1.8f))
                         {
-                            barriers.AddBox(p + right * side * (wallLine + 4.2f) + tangent * (foot * 2),
+                            concrete.AddBox(p + right * side * (wallLine + 4.2f) + tangent * (foot * 2),
                                 new float3(2.2f, 2.6f, 3f), yaw, new float2(4f, 4f));
                         }
                     }
@@ -204,14 +204,14 @@ namespace ZaltaRel.Track
                 var p = layout.PositionAt(found);
                 var right = Right(found);
                 var tangent = layout.TangentAt(found);
-                var yaw = Across(found);
+                var yaw = Heading(found);
                 for (int side = -1; side <= 1; side += 2)
                 {
-                    barrierLights.AddBox(p + right * side * (wallLine + TrackWallHeight),
+                    metal.AddBox(p + right * side * (wallLine + TrackWallHeight),
                         new float3(0.45f, 8.4f, 0.45f), yaw);
                 }
-                barrierLights.AddBox(p + up * 7.8f, new float3(2 * wallLine + 2.8f, 0.6f, 0.45f), yaw);
-                barrierLights.AddBox(p + up * 7.4f - tangent * 0.4f,
+                metal.AddBox(p + up * 7.8f, new float3(2 * wallLine + 2.8f, 0.6f, 0.45f), yaw);
+                metal.AddBox(p + up * 7.4f - tangent * 0.4f,
                     new float3(2 * wallLine + 2.8f, 0.2f, 0.2f), yaw);
                 for (int side = 0; side < 2; side++)
                 {
@@ -245,11 +245,11 @@ namespace ZaltaRel.Track
                     continue;
                 }
                 var right = Right(d);
-                oppositeBarriers.AddBox(layout.PositionAt(d) + right * (wallLine + 3f),
+                noiseWalls.AddBox(layout.PositionAt(d) + right * (wallLine + 3f),
                     new float3(0.25f, 4.2f, 4.1f),
-                    Across(d), new float2(4f, 4.2f));
-                barrierLights.AddBox(layout.PositionAt(d) + right * (wallLine + 3.2f),
-                    new float3(0.3f, 4.4f, 0.3f), Across(d));
+                    Heading(d), new float2(4f, 4.2f));
+                metal.AddBox(layout.PositionAt(d) + right * (wallLine + 3.2f),
+                    new float3(0.3f, 4.4f, 0.3f), Heading(d));
                 toll += 4;
                 // Beyond 160 m, each step has a 5% chance of ending the series.
                 if (toll > 160f && rng.Chance(0.05f)) tolling = false;
@@ -272,22 +272,22 @@ namespace ZaltaRel.Track
                 if (!ok) continue;
                 float3 right = Right(d);
                 float3 tangent = layout.TangentAt(d);
-                float yaw = Across(d);
+                float yaw = Heading(d);
                 float3 position = layout.PositionAt(d) + right * (wallLine + 26);
-                barriers.AddBox(position, new float3(24f, 0.08f, 64f), yaw, new float2(4f, 4f));
+                concrete.AddBox(position, new float3(24f, 0.08f, 64f), yaw, new float2(4f, 4f));
                 for (int j = 0; j < 5; j++)
                 {
                     if (rng.Chance(0.15f)) continue;
                     // Five trailer slots sit 4.4 m apart across the lot, each skipped with a 15%
                     // chance. Each kept trailer gets a hut and a pad 7.6 m ahead of it.
-                    float3 cube = position + right * (-9f + j * 4.4f) + tangent * rng.Range(-14f, -8f);
-                    trailers[rng.NextInt(trailers.Length)].AddBox(cube, new float3(2.5f, 3.8f, 12f), yaw, new float2(4f, 4f));
-                    tollHuts.AddBox(cube + tangent * 7.6f + up * 0.4f, new float3(2.5f, 2.8f, 2.6f), yaw);
-                    barriers.AddBox(cube + tangent * 7.6f, new float3(2.4f, 0.5f, 2.4f), yaw);
+                    float3 trailer = position + right * (-9f + j * 4.4f) + tangent * rng.Range(-14f, -8f);
+                    trailers[rng.NextInt(trailers.Length)].AddBox(trailer, new float3(2.5f, 3.8f, 12f), yaw, new float2(4f, 4f));
+                    tollHuts.AddBox(trailer + tangent * 7.6f + up * 0.4f, new float3(2.5f, 2.8f, 2.6f), yaw);
+                    concrete.AddBox(trailer + tangent * 7.6f, new float3(2.4f, 0.5f, 2.4f), yaw);
                 }
-                float3 sky = position + right * 6f + tangent * 18f;
-                buildings.AddBox(sky, new float3(9f, 3.6f, 14f), yaw, new float2(4f, 4f));
-                barriers.AddBox(sky + up * 3.6f,
+                float3 building = position + right * 6f + tangent * 18f;
+                buildings.AddBox(building, new float3(9f, 3.6f, 14f), yaw, new float2(4f, 4f));
+                concrete.AddBox(building + up * 3.6f,
                     new float3(10.5f, 0.4f, 15.5f), yaw, new float2(4f, 4f));
                 for (int j = 0; j < 6; j++)
                 {
@@ -397,11 +397,11 @@ namespace ZaltaRel.Track
             }
 
             // Global containers (one per material, regardless of count)
-            Emit(root, "Béton", barriers, theme.DecorPrimary, ShadowCastingMode.On);
+            Emit(root, "Béton", concrete, theme.DecorPrimary, ShadowCastingMode.On);
             // Every material's builder is emitted once at the end, so each material becomes a
             // single object.
-            Emit(root, "Métal", barrierLights, Slot(theme.DecorSecondary, 0));
-            Emit(root, "Lampes", floors, theme.DecorLight, ShadowCastingMode.Off);
+            Emit(root, "Métal", metal, Slot(theme.DecorSecondary, 0));
+            Emit(root, "Lampes", lamps, theme.DecorLight, ShadowCastingMode.Off);
             for (int i = 0; i < sign.Length; i++)
             {
                 Emit(root, $"Panneaux {i + 1}", sign[i], Slot(theme.DecorAccents, i));
@@ -413,7 +413,7 @@ namespace ZaltaRel.Track
                 Emit(root, $"Remorques {i + 1}", trailers[i], Slot(theme.DecorAccents, 4 + i));
             }
             Emit(root, "Cabines", tollHuts, Slot(theme.DecorAccents, 6));
-            Emit(root, "Murs anti-bruit", oppositeBarriers, Slot(theme.DecorSecondary, 1));
+            Emit(root, "Murs anti-bruit", noiseWalls, Slot(theme.DecorSecondary, 1));
             Emit(root, "Troncs", trunks, Slot(theme.DecorSecondary, 2));
             Emit(root, "Feuillage", leaves, Slot(theme.DecorSecondary, 3));
             Emit(root, "Collines", hills, Slot(theme.DecorSecondary, 4), ShadowCastingMode.Off);
