@@ -44,7 +44,7 @@ namespace ZaltaRel.Track
                 route.Center = new float3(route.Center.x, 0f, route.Center.z);
                 // A route that passes near the track while low enough to hit the
                 // gallery is lifted above it.
-                float used = height - route.Rise;
+                float lowest = height - route.Rise;
                 for (int i = 0; i < 24; i++)
                 {
                     // Samples are spaced PI/12 apart along the route, so the number of samples
@@ -55,7 +55,7 @@ namespace ZaltaRel.Track
                     // the route's lowest point, height minus rise, is under the gallery top plus
                     // size plus 2. Only when both hold is the route lifted.
                     if (layout.DistanceToCenterline(sample) < wallLine + size + 3f
-                        && used < TubeHeight + size + 2f)
+                        && lowest < TubeHeight + size + 2f)
                     {
                         // The lift puts the lowest point of the rise swing at the gallery
                         // clearance, with up to 6 units of random extra on top. For example, with
@@ -71,14 +71,14 @@ namespace ZaltaRel.Track
 
             float2 boundsMin = default, boundsMax = default;
             layout.Bounds(ref boundsMin, ref boundsMax);
-            var lakeCenter = new float3(
+            var middle = new float3(
                 (boundsMin.x + boundsMax.x) * 0.5f, 0f, (boundsMin.y + boundsMax.y) * 0.5f);
             // Span is the larger side of the bounding box. Whale loop radii and centre jitter both
             // scale from it, so a track 200 units wide and 120 deep gives a span of 200.
             float span = math.max(boundsMax.x - boundsMin.x, boundsMax.y - boundsMin.y);
 
             // Fish schools: body and fin material, fish size and fish count per kind.
-            var cities = new (Material, Material, float size, int count)[]
+            var schools = new (Material, Material, float size, int count)[]
             {
                 (Slot(theme.DecorSecondary, 8), Slot(theme.DecorSecondary, 8), 0.45f, 26),
                 (Slot(theme.DecorSecondary, 9), Slot(theme.DecorSecondary, 23), 0.5f, 22),
@@ -87,7 +87,7 @@ namespace ZaltaRel.Track
             };
             for (int kind = 0; kind < 18; kind++)
             {
-                (Material body, Material accent, float size, int count) = cities[kind % cities.Length];
+                (Material body, Material accent, float size, int count) = schools[kind % schools.Length];
                 // A kind whose body slot yields no material is skipped entirely. No meshes or
                 // objects are made for it.
                 if (body == null)
@@ -109,15 +109,15 @@ namespace ZaltaRel.Track
                         rng.Range(-12f, 12f));
                 }
 
-                Transform large = new GameObject("Banc de poissons").transform;
-                large.SetParent(life.transform, false);
+                Transform school = new GameObject("Banc de poissons").transform;
+                school.SetParent(life.transform, false);
                 Transform swim = new GameObject("Poissons").transform;
-                swim.SetParent(large, false);
+                swim.SetParent(school, false);
                 Piece(swim, "Corps", fish.ToMesh("Poissons"), body, Vector3.zero);
                 Piece(swim, "Nageoires", tail.ToMesh("Nageoires"), accent, Vector3.zero);
                 // The school's spread is passed as its size for gallery clearance, so larger
                 // schools are lifted higher when their route passes near the track.
-                life.AddMover(large, Path(rng.Range(3f, 22f), spread, 18f, 45f, rng.Range(3f, 6f)));
+                life.AddMover(school, Path(rng.Range(3f, 22f), spread, 18f, 45f, rng.Range(3f, 6f)));
                 // Only the inner "Poissons" transform flaps. The outer transform is moved along
                 // the route, so the two motions do not overwrite each other.
                 life.AddFlap(swim, Vector3.up, 7f, rng.Range(0.4f, 0.8f), rng.Range(0f, 1f));
@@ -129,7 +129,7 @@ namespace ZaltaRel.Track
                 Transform whale = DecorBuilder.Whale(life, theme, rng);
                 var seaRun = new Wildlife.Route
                 {
-                    Center = lakeCenter
+                    Center = middle
                         + new float3(rng.Range(-0.2f, 0.2f) * span, 0f, rng.Range(-0.2f, 0.2f) * span),
                     Radii = new float2(span * rng.Range(0.3f, 0.5f),
                         span * rng.Range(0.3f, 0.5f)),
