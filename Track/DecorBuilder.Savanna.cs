@@ -382,19 +382,19 @@ namespace ZaltaRel.Track
             // animals are in it.
             var (zebraBody, muzzle, stripes) = Herd.ZebraMeshes();
 
-            for (int sheet = 0; sheet < 5; sheet++)
+            for (int herd = 0; herd < 5; herd++)
             {
                 // The first three groups are kept near the track, and the rest may go anywhere.
                 // Each group still needs 8 units of room.
-                float3 to = sheet < 3 ? AnimalSpot(layout, rng, clearance, 3f, 35f)
+                float3 spot = herd < 3 ? AnimalSpot(layout, rng, clearance, 3f, 35f)
                     : Anywhere(layout, rng, Margin * 0.6f);
-                if (layout.DistanceToCenterline(to) < clearance + 8f || Blocked(to, 8f))
+                if (layout.DistanceToCenterline(spot) < clearance + 8f || Blocked(spot, 8f))
                     continue;
 
                 var all = new List<Matrix4x4>();
                 for (int z = 0; z < 6 + rng.NextInt(6); z++)
                 {
-                    float3 p = to + new float3(rng.Range(-8f, 8f), 0f, rng.Range(-8f, 8f));
+                    float3 p = spot + new float3(rng.Range(-8f, 8f), 0f, rng.Range(-8f, 8f));
                     bool grazing = rng.Chance(0.6f);
 
                     // The 12° pitch tips a grazing zebra's head toward the ground.
@@ -416,13 +416,13 @@ namespace ZaltaRel.Track
 
                 // The blocker of 10 covers the group's scatter of ±8 on each axis around its
                 // centre.
-                _blockers.Add((to.xz, 10f));
+                _blockers.Add((spot.xz, 10f));
             }
 
             // Gnus in a long column, one mesh for all of them, walked round a
             // wide route well off the track and rocking as they go.
-            var after = Walk(10f, 70f, 120f, 2.2f, 40f);
-            if (after != null)
+            var gnuRoute = Walk(10f, 70f, 120f, 2.2f, 40f);
+            if (gnuRoute != null)
             {
                 var file = new MeshBuilder();
                 for (int i = 0; i < 28; i++)
@@ -442,7 +442,7 @@ namespace ZaltaRel.Track
                 var shoulders = Piece(column, "Colonne", file.ToMesh("Gnous"),
                     Slot(theme.DecorSecondary, 21), Vector3.zero);
 
-                life.AddMover(column, after.Value);
+                life.AddMover(column, gnuRoute.Value);
                 // A single flap on the merged mesh rocks the whole column together.
                 life.AddFlap(shoulders, Vector3.forward, 1.5f, 1.1f, 0f);
             }
@@ -461,15 +461,15 @@ namespace ZaltaRel.Track
 
             // Hippos and flamingos are made only when a lake was recorded, as a centre and a
             // radius.
-            if (_lake is (float2 scene, float water))
+            if (_lake is (float2 lakeCentre, float lakeRadius))
             {
                 // Hippos wallowing in the lake.
                 for (int n = 0; n < 4; n++)
                 {
                     float a = rng.Range(0f, 6.3f);
                     // Between 0.2 and 0.6 of the radius keeps the hippos well inside the water.
-                    float3 p = new float3(scene.x, 0f, scene.y)
-                        + new float3(math.cos(a), 0f, math.sin(a)) * water * rng.Range(0.2f, 0.6f);
+                    float3 p = new float3(lakeCentre.x, 0f, lakeCentre.y)
+                        + new float3(math.cos(a), 0f, math.sin(a)) * lakeRadius * rng.Range(0.2f, 0.6f);
 
                     var beast = Hippo(life, theme, rng);
                     beast.position = p;
@@ -485,9 +485,9 @@ namespace ZaltaRel.Track
                     // one stretch of shore. Between 0.82 and 0.98 of the radius puts the birds at
                     // the water's edge.
                     float a = start + rng.Range(-0.5f, 0.5f);
-                    float3 p = new float3(scene.x, 0f, scene.y)
+                    float3 p = new float3(lakeCentre.x, 0f, lakeCentre.y)
                         + new float3(math.cos(a), 0f, math.sin(a))
-                        * (water * rng.Range(0.82f, 0.98f));
+                        * (lakeRadius * rng.Range(0.82f, 0.98f));
 
                     Flamingo(all, p, rng.Range(0f, 360f));
                 }
@@ -607,7 +607,7 @@ namespace ZaltaRel.Track
             float clearance)
         {
             var body = new MeshBuilder();
-            var glass = new MeshBuilder();
+            var dark = new MeshBuilder();
             var cloth = new MeshBuilder();
             var skin = new MeshBuilder();
             var up = new float3(0f, 1f, 0f);
@@ -649,7 +649,7 @@ namespace ZaltaRel.Track
                 for (int sx = -1; sx <= 1; sx += 2)
                     for (int sz = -1; sz <= 1; sz += 2)
                     {
-                        glass.AddEllipsoid(At(sx * 0.95f, 0.42f, sz * 1.35f),
+                        dark.AddEllipsoid(At(sx * 0.95f, 0.42f, sz * 1.35f),
                             new float3(0.18f, 0.42f, 0.42f), q0, 10, 6);
 
                         // A corner post rises from each corner of the rear deck up to the roof.
@@ -657,7 +657,7 @@ namespace ZaltaRel.Track
                     }
 
                 // A dark bench in the back.
-                glass.AddBox(At(0f, 1f, -0.4f), new float3(1.7f, 0.5f, 2.6f), yaw,
+                dark.AddBox(At(0f, 1f, -0.4f), new float3(1.7f, 0.5f, 2.6f), yaw,
                     new float2(1f, 1f), float2.zero);
 
                 for (int w = 0; w < 2 + rng.NextInt(2); w++)
@@ -669,7 +669,7 @@ namespace ZaltaRel.Track
                     skin.AddSphere(hip + up * 1f, new float3(0.17f), 8, 5);
 
                     // The raised arm.
-                    glass.AddBox(hip + up * 0.85f + math.mul(q0,
+                    dark.AddBox(hip + up * 0.85f + math.mul(q0,
                         new float3(side * 0.3f, 0f, 0f)), new float3(0.2f, 0.14f, 0.12f), yaw,
                         new float2(1f, 1f), float2.zero);
                 }
@@ -680,7 +680,7 @@ namespace ZaltaRel.Track
 
             Emit(root, "Jeeps", body, Slot(theme.DecorSecondary, 15),
                 ShadowCastingMode.On);
-            Emit(root, "Jeeps (sombre)", glass, Slot(theme.DecorSecondary, 16),
+            Emit(root, "Jeeps (sombre)", dark, Slot(theme.DecorSecondary, 16),
                 ShadowCastingMode.On);
             Emit(root, "Passagers", cloth, Slot(theme.DecorSecondary, 17),
                 ShadowCastingMode.On);

@@ -244,9 +244,8 @@ namespace ZaltaRel.Track
                 quaternion.identity, 6, 4);             // bec
             neck.AddSphere(new float3(0f, 1.5f, -0.6f), new float3(0.3f, 0.25f, 0.2f), 8, 5);  // queue
             Piece(animal, "Cou", neck.ToMesh("Cou d'autruche"), skin, Vector3.zero, false);
-            // Unlike Legs, this takes speed / 2.2 as the swing rate itself, and there is no floor
-            // on it. The name stride does not match what the value is used as.
-            float stride = speed / 2.2f;                // de grandes enjambées
+            // Unlike Legs, this takes speed / 2.2 as the swing rate itself, with no floor on it.
+            float hertz = speed / 2.2f;                // de grandes enjambées
             for (int side = -1; side <= 1; side += 2)
             {
                 var leg = new MeshBuilder();
@@ -260,7 +259,7 @@ namespace ZaltaRel.Track
                 var hip = Piece(animal, "Patte", leg.ToMesh("Patte d'autruche"), skin,
                     new Vector3(side * 0.15f, 1.2f, 0f), false);
                 // The two legs are half a cycle apart, so the ostrich alternates them.
-                life.AddFlap(hip, Vector3.right, 32f, stride, side < 0 ? 0f : 0.5f);
+                life.AddFlap(hip, Vector3.right, 32f, hertz, side < 0 ? 0f : 0.5f);
             }
             return animal;
         }
@@ -329,16 +328,16 @@ namespace ZaltaRel.Track
                 body.AddSphere(new float3(side * 0.25f, 0.35f, 1.25f), new float3(0.1f), 6, 4);
             // The body swing also carries the ears and the nostril, since they are its children.
             // The hippo has no legs.
-            var hipPiece = Piece(animal, "Corps", body.ToMesh("Hippopotame"), hide);
+            var bodyPiece = Piece(animal, "Corps", body.ToMesh("Hippopotame"), hide);
             var oreilles = new MeshBuilder();                // petites oreilles rondes
             for (int side = -1; side <= 1; side += 2)
                 oreilles.AddSphere(new float3(side * 0.3f, 0.38f, 1.05f),
                     new float3(0.08f, 0.1f, 0.05f), 6, 4);
             oreilles.AddEllipsoid(new float3(0f, 0.05f, 2.02f), new float3(0.32f, 0.12f, 0.1f),
                 quaternion.identity, 8, 4);                  // narine
-            Piece(hipPiece, "Oreilles", oreilles.ToMesh("Oreilles d'hippopotame"), inside,
+            Piece(bodyPiece, "Oreilles", oreilles.ToMesh("Oreilles d'hippopotame"), inside,
                 Vector3.zero, false);
-            life.AddFlap(hipPiece, Vector3.right, 3f, 0.15f, rng.Range(0f, 1f));
+            life.AddFlap(bodyPiece, Vector3.right, 3f, 0.15f, rng.Range(0f, 1f));
             return animal;
         }
 
