@@ -221,7 +221,7 @@ namespace ZaltaRel.Track
             if (full)
             {
                 float road = layout.Width * 0.5f + wallOffset;
-                int lake = 0;
+                int gates = 0;
                 // Gates start at 160 m and are spaced 300–420 m apart. No gate is placed in the
                 // last 80 m.
                 for (float gate = 160f; gate < layout.Length - 80f; gate += assign.Range(300f, 420f))
@@ -243,13 +243,13 @@ namespace ZaltaRel.Track
                         posts.AddBox(c + sideward * e * (road + 1.3f), new float3(0.5f, 8.6f, 0.5f), yaw);
                     posts.AddBox(c + new float3(0f, 8f, 0f), new float3(2f * road + 3.1f, 0.5f, 0.5f), yaw);
                     // bandeau du portique, sous la poutre
-                    var band = signs[10 + lake % 2];
+                    var band = signs[10 + gates % 2];
                     // Band width follows the road but is capped at 16 m, with height set to a
                     // quarter of the width.
                     float bw = math.min(2f * road, 16f);
                     band.AddBox(c + new float3(0f, 5.3f, 0f) - tan * 0.45f, new float3(bw, bw * 0.25f, 0.1f), yaw,
                         new float2(-bw, bw * 0.25f), new float2(-0.3f, 0f));
-                    lake++;
+                    gates++;
                 }
             }
 
@@ -258,10 +258,10 @@ namespace ZaltaRel.Track
             if (theme.DecorSecondary.Length > CitySkyline)
             {
                 var skyRng = Rng.For(layout.Hash, "skyline");
-                for (float z = originX; z < originX + nx * 16f; z += 44f)
-                for (float x = originZ; x < originZ + nz * 16f; x += 44f)
+                for (float x = originX; x < originX + nx * 16f; x += 44f)
+                for (float z = originZ; z < originZ + nz * 16f; z += 44f)
                 {
-                    float3 p = new float3(z + skyRng.Range(-8f, 8f), 0f, x + skyRng.Range(-8f, 8f));
+                    float3 p = new float3(x + skyRng.Range(-8f, 8f), 0f, z + skyRng.Range(-8f, 8f));
                     float dd = layout.DistanceToCenterline(p);
                     // Skyline panels appear only in a ring 132–192 m from the centreline.
                     if (dd < 72f + 60f || dd > 132f + 60f) continue;
@@ -311,7 +311,7 @@ namespace ZaltaRel.Track
             // traînées de phares et de feux le long des rues du quadrillage
             if (theme.DecorSecondary.Length > CityTrafficRed)
             {
-                var selectors = new[] { new MeshBuilder(), new MeshBuilder() };
+                var trails = new[] { new MeshBuilder(), new MeshBuilder() };
                 var trafficRng = Rng.For(layout.Hash, "circulation");
                 int streets = 0;
                 for (int attempt = 0; attempt < 40 && streets < 8; attempt++)
@@ -352,9 +352,9 @@ namespace ZaltaRel.Track
                                     var lat = right * (side == 0 ? 2.2f : -2.2f); var thick = right * 0.45f;
                                     var p0 = a + lat - thick; var p1 = a + lat + thick;
                                     var p2 = b + lat + thick; var p3 = b + lat - thick;
-                                    if (side == 0) selectors[0].AddPanel(p3, p2, p1, p0, new float3(0, 1, 0),
+                                    if (side == 0) trails[0].AddPanel(p3, p2, p1, p0, new float3(0, 1, 0),
                                         new float2(0, 0), new float2(1, 0), new float2(1, tiles), new float2(0, tiles));
-                                    else selectors[1].AddPanel(p3, p2, p1, p0, new float3(0, 1, 0),
+                                    else trails[1].AddPanel(p3, p2, p1, p0, new float3(0, 1, 0),
                                         new float2(0, tiles), new float2(1, tiles), new float2(1, 0), new float2(0, 0));
                                 }
                                 run = true;
@@ -368,7 +368,7 @@ namespace ZaltaRel.Track
                 }
                 for (int m = 0; m < 2; m++)
                 {
-                    var go = Emit(root, m == 0 ? "Circulation (phares)" : "Circulation (feux)", selectors[m],
+                    var go = Emit(root, m == 0 ? "Circulation (phares)" : "Circulation (feux)", trails[m],
                         theme.DecorSecondary[m == 0 ? CityTrafficWhite : CityTrafficRed]);
                     if (go != null) NeonAnimator.Scroll(go, 1.2f);
                 }
