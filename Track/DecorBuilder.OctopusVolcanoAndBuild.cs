@@ -124,16 +124,16 @@ namespace ZaltaRel.Track
                     // all twelve bone positions are sampled along the path before any bone is placed
                     var first = bones.Count;
                     Transform parent = octopus.transform;
-                    var boneTransform = new List<float3>();
+                    var bonePoints = new List<float3>();
                     // Thirteen samples give twelve bones a position and a next point to face. The
                     // last sample is used only to aim bone 11.
-                    for (var s = 0; s <= 12; s++) boneTransform.Add(Along(path, s / 12f));
+                    for (var s = 0; s <= 12; s++) bonePoints.Add(Along(path, s / 12f));
                     for (var s = 0; s < 12; s++)
                     {
                         var bone = new GameObject($"Os {armIndex}-{s}").transform;
                         bone.SetParent(parent, false);
-                        bone.SetPositionAndRotation(boneTransform[s],
-                            Quaternion.LookRotation(boneTransform[s + 1] - boneTransform[s], Vector3.up));
+                        bone.SetPositionAndRotation(bonePoints[s],
+                            Quaternion.LookRotation(bonePoints[s + 1] - bonePoints[s], Vector3.up));
                         bones.Add(bone);
                         // Bind pose maps a vertex from the arms root's space into this bone's
                         // space, taken at build time when the bone sits on its rest pose; the
@@ -276,9 +276,9 @@ namespace ZaltaRel.Track
             var needles = new MeshBuilder();
             var steam = new MeshBuilder();
             var ash = new MeshBuilder();
-            var moulteds = new MeshBuilder();
-            var weathered = new MeshBuilder();
-            var swell = new MeshBuilder();
+            var burnt = new MeshBuilder();
+            var basalt = new MeshBuilder();
+            var magma = new MeshBuilder();
 
             // Mountains ringing the track, kept back from the road.
             var ringR = size + 127.5f;
@@ -373,7 +373,7 @@ namespace ZaltaRel.Track
                     halo[k] = centre_ + across * (local + 2.5f) + up * 0.03f;
                 }
                 pool.AddFlat(centre_ + up * 0.06f, edge, 6f);
-                moulteds.AddRingStrip(flow, halo, 4f);
+                burnt.AddRingStrip(flow, halo, 4f);
             }
 
             // Basalt columns: hexagonal pillars packed in a honeycomb, tallest at the centre.
@@ -390,7 +390,7 @@ namespace ZaltaRel.Track
                         var place = new float3((u + v * 0.5f) * 2.1f, 0, v * 1.82f);
                         var distance = length(place.xz);
                         if (distance > radius) continue;
-                        weathered.AddCylinder(at + place, 1.2f,
+                        basalt.AddCylinder(at + place, 1.2f,
                             max(0.6f, spread * (1f - distance / radius * 0.7f) * rng.Range(0.7f, 1.1f)), 6);
                     }
             }
@@ -424,7 +424,7 @@ namespace ZaltaRel.Track
             {
                 var at = Anywhere(layout, rng, 85f);
                 if (!Free(at, 8f)) continue;
-                moulteds.AddCylinder(at, 2.2f, 0.5f, 10);
+                burnt.AddCylinder(at, 2.2f, 0.5f, 10);
                 for (var k = 0; k < 5; k++)
                     Puffs(steam, rng, at + up * (1f + k * 5f), 2.2f + k * 1.2f, 2, 0f);
             }
@@ -440,14 +440,14 @@ namespace ZaltaRel.Track
                 var centre_ = layout.PositionAt(along);
                 var bank = normalize(cross(up, layout.TangentAt(along)));
                 var span = halfTrack + 0.6f + 4.5f;
-                var bays = true;
+                var fits = true;
                 // Checks points across the span. Each one must lie far enough from the centreline
                 // for its offset, otherwise the road bends under the arch and the legs would land
                 // on it.
-                for (var across = -1.2f; across <= 1.2f && bays; across += 0.2f)
-                    bays = layout.DistanceToCenterline(centre_ + bank * across * span)
+                for (var across = -1.2f; across <= 1.2f && fits; across += 0.2f)
+                    fits = layout.DistanceToCenterline(centre_ + bank * across * span)
                         > abs(across) * span - 1.2f - 0.3f;
-                if (!bays) continue;
+                if (!fits) continue;
                 arches.AddArch(centre_, bank, span, 17f,
                     4.5f, 7f, 20);
                 for (var side = -1; side <= 1; side += 2)
@@ -463,18 +463,18 @@ namespace ZaltaRel.Track
                 var side = (int)(along / 36f) % 2 == 0 ? 1f : -1f;
                 var at = layout.PositionAt(along) + bank * side * (halfTrack + 2.4f);
                 rocks.AddCylinder(at, 1.1f, 0.5f, 8);
-                swell.AddSphere(at + up * 0.5f, new float3(0.75f, 0.45f, 0.75f), 10, 6);
+                magma.AddSphere(at + up * 0.5f, new float3(0.75f, 0.45f, 0.75f), 10, 6);
             }
 
             Emit(root, "Roche", rocks, rock, ShadowCastingMode.On);
             Emit(root, "Arches de roche", arches, rock, ShadowCastingMode.On);
             Emit(root, "Lave", pool, lava, ShadowCastingMode.Off);
             Emit(root, "Obsidienne", needles, Slot(theme.DecorAccents, 1), ShadowCastingMode.On);
-            Emit(root, "Orgues basaltiques", weathered, Slot(theme.DecorAccents, 2), ShadowCastingMode.On);
+            Emit(root, "Orgues basaltiques", basalt, Slot(theme.DecorAccents, 2), ShadowCastingMode.On);
             Emit(root, "Nuages de cendre", ash, sulfur, ShadowCastingMode.Off);
-            Emit(root, "Roche brûlée", moulteds, metal, ShadowCastingMode.Off);
+            Emit(root, "Roche brûlée", burnt, metal, ShadowCastingMode.Off);
             Emit(root, "Vapeur", steam, Slot(theme.DecorSecondary, 1), ShadowCastingMode.Off);
-            Emit(root, "Magma", swell, theme.DecorLight, ShadowCastingMode.Off);
+            Emit(root, "Magma", magma, theme.DecorLight, ShadowCastingMode.Off);
         }
 
         /// <summary>A particle system spraying lava from the top of the crater.</summary>
