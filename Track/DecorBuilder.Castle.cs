@@ -107,12 +107,12 @@ namespace ZaltaRel.Track
                     island.AddFlat(c.at + new float3(0f, 0.09f, 0f), ring, 6f);
 
                     // The causeway reaches from the island's rim past the lake's shore.
-                    float córP = lk.Item2 + 3f - ringR;
+                    float causeway = lk.Item2 + 3f - ringR;
                     // The box is centred half that length out from the rim, less 1m, and is 2m
                     // longer, so it overlaps the island by about 1m.
-                    trim.AddBox(c.at + c.facing * (ringR + córP * 0.5f - 1f)
+                    trim.AddBox(c.at + c.facing * (ringR + causeway * 0.5f - 1f)
                         + new float3(0f, 0.1f, 0f),
-                        new float3(4f, 0.4f, córP + 2f), yaw, new float2(2f, 2f));
+                        new float3(4f, 0.4f, causeway + 2f), yaw, new float2(2f, 2f));
                 }
                 Fortress(stone, slate, trim, Banner, c.at, c.r, yaw);
                 float3 faceU = math.mul(quaternion.RotateY(math.radians(yaw)), new float3(1, 0, 0));   // local right
@@ -193,8 +193,8 @@ namespace ZaltaRel.Track
                     {   // chimney on the roof
                         // The chimney offset is turned by the house's yaw so it stays on the same
                         // roof slope.
-                        float3 o2 = at + math.mul(quaternion.RotateY(math.radians(yaw)), new float3(w * 0.22f, 0, d * 0.3f));
-                        stone.AddBox(o2 + new float3(0, wall, 0), new float3(0.8f, w * 0.65f + 1.2f, 0.8f), yaw, Unit);
+                        float3 chimney = at + math.mul(quaternion.RotateY(math.radians(yaw)), new float3(w * 0.22f, 0, d * 0.3f));
+                        stone.AddBox(chimney + new float3(0, wall, 0), new float3(0.8f, w * 0.65f + 1.2f, 0.8f), yaw, Unit);
                     }
                 }
                 // Small thatched cones in the gaps between the houses.
@@ -215,7 +215,7 @@ namespace ZaltaRel.Track
                 float yaw = rng.Range(0f, 180f);
                 float3 fwd = new float3(math.sin(math.radians(yaw)), 0, math.cos(math.radians(yaw)));
                 trim.AddBox(yard, new float3(0.3f, 1.3f, 34f), yaw, Unit);           // barrier
-                for (int b2 = -2; b2 <= 2; b2++) trim.AddBox(yard + fwd * b2 * 8f,
+                for (int post = -2; post <= 2; post++) trim.AddBox(yard + fwd * post * 8f,
                     new float3(0.25f, 1.6f, 0.25f), yaw, Unit);
                 for (int s = 0; s < 8; s++)
                 {
@@ -270,19 +270,19 @@ namespace ZaltaRel.Track
             }
 
             // Horizon: a ring of low hills far beyond the circuit, clouds above the park.
-            float city = outer + 127.5f + 60f;
+            float horizon = outer + 127.5f + 60f;
             for (int i = 0; i < 18; i++)
             {
                 // Eighteen even steps with a small random shift; hills sink by 12 percent of their
                 // size so they meet the ground without a hard edge.
                 float a = 2 * Mathf.PI * i / 18 + rng.Range(-0.1f, 0.1f);
-                float r = city + rng.Range(0f, 80f), big = rng.Range(70f, 130f);
+                float r = horizon + rng.Range(0f, 80f), big = rng.Range(70f, 130f);
                 sand.AddSphere(new float3(centre.x + Mathf.Cos(a) * r, -big * 0.12f, centre.z + Mathf.Sin(a) * r),
                     new float3(big, big * rng.Range(0.25f, 0.38f), big * rng.Range(0.7f, 1f)), 14, 8);
             }
             for (int i = 0; i < 14; i++)
             {
-                float a = rng.Range(0f, 2 * Mathf.PI), r = rng.Range(60f, city);
+                float a = rng.Range(0f, 2 * Mathf.PI), r = rng.Range(60f, horizon);
                 Puffs(clouds, rng, centre + new float3(Mathf.Cos(a) * r, rng.Range(75f, 110f), Mathf.Sin(a) * r), rng.Range(8f, 14f), rng.NextInt(3, 6), 0f);
             }
 
@@ -306,7 +306,7 @@ namespace ZaltaRel.Track
                 // Three samples 8m apart keep gates and bunting off bridges and tunnels along
                 // their whole width.
                 if (OnStructure(layout, s) || OnStructure(layout, s - 8f) || OnStructure(layout, s + 8f)) continue;
-                if (layout.Castle is { } yard4 && yard4.Contains(s, 40f)) continue;
+                if (layout.Castle is { } run && run.Contains(s, 40f)) continue;
                 // Any castle plan ends the loop, but the checks above still run first for each
                 // step.
                 if (castle != null) break;
