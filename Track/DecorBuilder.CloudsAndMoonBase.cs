@@ -130,17 +130,17 @@ namespace ZaltaRel.Track
                 if (!Free(spot, size + 3f)) continue;
                 // The island floats at least 2.5 times its size above ground, so the rock cones
                 // (pointing down up to 2.4 * size) never reach the ground.
-                float3 club = spot + new float3(0f, size * 2.5f + rng.Range(6f, 30f), 0f);
-                islandGrass.AddSphere(club, new float3(size * 1.05f, size * 0.22f, size), 14, 6);
-                rockBuilder.AddCone(club, size, -size * 1.8f, 10);
-                rockBuilder.AddCone(club + new float3(size * 0.35f, 0f, -size * 0.25f), size * 0.55f, -size * 2.4f, 8);
-                if (rng.Chance(0.35f)) Kiosk(marble, goldBuilder, roofs, club + new float3(0f, size * 0.12f, 0f),
+                float3 island = spot + new float3(0f, size * 2.5f + rng.Range(6f, 30f), 0f);
+                islandGrass.AddSphere(island, new float3(size * 1.05f, size * 0.22f, size), 14, 6);
+                rockBuilder.AddCone(island, size, -size * 1.8f, 10);
+                rockBuilder.AddCone(island + new float3(size * 0.35f, 0f, -size * 0.25f), size * 0.55f, -size * 2.4f, 8);
+                if (rng.Chance(0.35f)) Kiosk(marble, goldBuilder, roofs, island + new float3(0f, size * 0.12f, 0f),
                                              math.min(1f, size / 11f));
                 else for (int p = 0; p < rng.NextInt(1, 4); p++) // trees: trunk and round crown
                     {
-                        float3 walk = club + new float3(rng.Range(-0.45f, 0.45f) * size, size * 0.15f, rng.Range(-0.45f, 0.45f) * size);
-                        rockBuilder.AddCylinder(walk, 0.35f, 2.4f, 6);
-                        islandGrass.AddSphere(walk + new float3(0f, 3.6f, 0f), new float3(2.2f, 2f, 2.2f), 9, 6);
+                        float3 tree = island + new float3(rng.Range(-0.45f, 0.45f) * size, size * 0.15f, rng.Range(-0.45f, 0.45f) * size);
+                        rockBuilder.AddCylinder(tree, 0.35f, 2.4f, 6);
+                        islandGrass.AddSphere(tree + new float3(0f, 3.6f, 0f), new float3(2.2f, 2f, 2.2f), 9, 6);
                     }
             }
             for (int i = 0; i < 10; i++) // hot-air balloons: envelope and cone in an accent color
@@ -151,16 +151,16 @@ namespace ZaltaRel.Track
                 accent.AddSphere(spot, new float3(5.5f, 6.2f, 5.5f) * s, 14, 9);
                 accent.AddCone(spot - new float3(0f, 3.5f * s, 0f), 4.4f * s, -4.6f * s, 14);
                 // the gondola under the envelope
-                float3 arena = spot - new float3(0f, 11f * s, 0f);
+                float3 gondola = spot - new float3(0f, 11f * s, 0f);
                 float heading = rng.Range(0f, 90f);
-                gondolas.AddBox(arena, new float3(2f, 1.5f, 2f) * s, heading, Unit, default);
+                gondolas.AddBox(gondola, new float3(2f, 1.5f, 2f) * s, heading, Unit, default);
                 quaternion carOrientation = quaternion.RotateY(math.radians(heading));
                 for (int k = 0; k < 4; k++) // four ropes at the corners
                 {
                     // Corner offsets are rotated by the same heading as the basket so the ropes
                     // stay on its corners.
                     float3 off = math.mul(carOrientation, new float3(k < 2 ? -0.85f : 0.85f, 0f, k % 2 == 0 ? -0.85f : 0.85f)) * s;
-                    gondolas.AddBox(arena + off + new float3(0f, 1.5f * s, 0f), new float3(0.06f, 1.6f * s, 0.06f), heading, Unit, default);
+                    gondolas.AddBox(gondola + off + new float3(0f, 1.5f * s, 0f), new float3(0.06f, 1.6f * s, 0.06f), heading, Unit, default);
                 }
             }
             for (int i = 0; i < 8f * theme.DecorDensity; i++) // kiosks on small clouds
