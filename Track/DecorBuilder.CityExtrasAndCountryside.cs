@@ -219,13 +219,13 @@ namespace ZaltaRel.Track
         /// </summary>
         private static void Countryside(TrackLayout layout, TrackTheme theme, Rng rng, Transform root, float clearance)
         {
-            var grove = new MeshBuilder();
+            var trunks = new MeshBuilder();
             // There is always at least one builder. If the theme has no accents, Emit later drops
             // it because its material is null.
-            var heights = new MeshBuilder[Mathf.Max(1, theme.DecorAccents.Length)];
-            for (int i = 0; i < heights.Length; i++)
+            var foliage = new MeshBuilder[Mathf.Max(1, theme.DecorAccents.Length)];
+            for (int i = 0; i < foliage.Length; i++)
             {
-                heights[i] = new MeshBuilder();
+                foliage[i] = new MeshBuilder();
             }
             var mountains = new MeshBuilder[Mathf.Max(1, theme.DecorSecondary.Length)];
             for (int i = 0; i < mountains.Length; i++)
@@ -256,12 +256,12 @@ namespace ZaltaRel.Track
                 {
                     continue;
                 }
-                MeshBuilder canopy = heights[rng.NextInt(heights.Length)];
+                MeshBuilder canopy = foliage[rng.NextInt(foliage.Length)];
                 float scale = rng.Range(0.8f, 1.4f);
                 // About 60% of trees are round-topped and the rest are conical.
                 if (rng.Chance(0.6f))
                 {
-                    grove.AddCylinder(spot, 0.35f * scale, 2.6f * scale, 7);
+                    trunks.AddCylinder(spot, 0.35f * scale, 2.6f * scale, 7);
                     float radius = rng.Range(2.2f, 3.2f) * scale;
                     canopy.AddSphere(
                         spot + new float3(0f, 2.4f * scale + radius * 0.8f, 0f),
@@ -275,7 +275,7 @@ namespace ZaltaRel.Track
                 }
                 else
                 {
-                    grove.AddCylinder(spot, 0.5f * scale, 1.6f * scale, 6);
+                    trunks.AddCylinder(spot, 0.5f * scale, 1.6f * scale, 6);
                     for (int layer = 0; layer < 3; layer++)
                     {
                         canopy.AddCone(
@@ -318,10 +318,10 @@ namespace ZaltaRel.Track
                 }
             }
 
-            Emit(root, "Troncs", grove, theme.DecorPrimary, ShadowCastingMode.On);
-            for (int i = 0; i < heights.Length; i++)
+            Emit(root, "Troncs", trunks, theme.DecorPrimary, ShadowCastingMode.On);
+            for (int i = 0; i < foliage.Length; i++)
             {
-                Emit(root, $"Feuillage {i + 1}", heights[i], i < theme.DecorAccents.Length ? theme.DecorAccents[i] : null, ShadowCastingMode.On);
+                Emit(root, $"Feuillage {i + 1}", foliage[i], i < theme.DecorAccents.Length ? theme.DecorAccents[i] : null, ShadowCastingMode.On);
             }
             for (int i = 0; i < mountains.Length; i++)
             {
