@@ -89,7 +89,7 @@ for(int i=0;i<55*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,Margin*.6f)
 for(int i=0;i<220*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,40);float d=layout.DistanceToCenterline(pos);
  if(d<clearance+2||d>clearance+45||Blocked(pos,2))continue;float yaw=rng.NextInt(4)*90f;var side=math.mul(quaternion.RotateY(math.radians(yaw)),new float3(1,0,0));
  plastic.AddBox(pos,new float3(2.2f,.8f,1.2f),yaw,Unit);
- for(int s=-1;s<=1;s+=2)metal.AddBox(pos+side*(float)s*1.25f,new float3(.4f,.85f,1.25f),yaw,Unit);}
+ for(int s=-1;s<=1;s+=2)metal.AddBox(pos+side*s*1.25f,new float3(.4f,.85f,1.25f),yaw,Unit);}
 // Markers alternate sides of the track and cycle through the LED colour builders.
 int farm=0;float lx=rng.Range(100,Margin);
 // Samples every 28 units along the track, skipping stretches on structures.

@@ -72,7 +72,7 @@ namespace ZaltaRel.Track
         {
             // A draw keyed only on the circuit hash, so the same circuit always gets the same
             // answer; a spot roomier than AlwaysLakeRoom skips the draw.
-            return free > AlwaysLakeRoom || new Rng((ulong)(layout.Hash ^ 500965u)).NextFloat() < LakeChance;
+            return free > AlwaysLakeRoom || new Rng(layout.Hash ^ 500965u).NextFloat() < LakeChance;
         }
 
         /// <summary>Le lac de ce circuit s'il y en a un — sans le construire.</summary>
@@ -122,7 +122,7 @@ namespace ZaltaRel.Track
             float r = math.min(bestFree, 150f) * 0.8f;
             // Shape comes from its own hash-seeded draw, separate from the one that decides
             // whether the lake exists.
-            var rng = new Rng((ulong)(layout.Hash ^ 107749u));
+            var rng = new Rng(layout.Hash ^ 107749u);
             float a0 = rng.Range(0f, 6.3f), p = rng.Range(0f, 6.3f);
             float squash = rng.Range(0.85f, 1f);
             const int seg = 56;

@@ -559,7 +559,7 @@ namespace ZaltaRel.Track
             if (theme.InnerLake && !layout.CastlePlan.HasValue)
                 InnerLake(layout, theme, root, layout.Width * 0.5f + wallOffset);
             if (theme.Meadows)
-                Meadows(layout, theme, Rng.For((ulong)layout.Hash, "pres"), root, clearance);
+                Meadows(layout, theme, Rng.For(layout.Hash, "pres"), root, clearance);
             switch (theme.Decor)
             {
                 case DecorStyle.NeonCity: City(layout, theme, rng, root, clearance, wallOffset); break;
