@@ -91,14 +91,14 @@ for(int i=0;i<220*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,40);float 
  plastic.AddBox(pos,new float3(2.2f,.8f,1.2f),yaw,Unit);
  for(int s=-1;s<=1;s+=2)metal.AddBox(pos+side*s*1.25f,new float3(.4f,.85f,1.25f),yaw,Unit);}
 // Markers alternate sides of the track and cycle through the LED colour builders.
-int farm=0;float lx=rng.Range(100,Margin);
+int marker=0;float firstArch=rng.Range(100,Margin);
 // Samples every 28 units along the track, skipping stretches on structures.
 for(float t=14;t<layout.Length;t+=28){if(OnStructure(layout,t))continue;var p=layout.PositionAt(t);var tan=layout.TangentAt(t);
- var side=math.normalize(math.cross(nv,tan));var at=p+side*(farm%2==0?1:-1)*(trackDist+2);
- plastic.AddBox(at,new float3(1.3f,.4f,1.3f),0,Unit);leds[farm%leds.Length].AddSphere(at+nv*.55f,new float3(.55f,.6f,.55f),10,6);farm++;}
+ var side=math.normalize(math.cross(nv,tan));var at=p+side*(marker%2==0?1:-1)*(trackDist+2);
+ plastic.AddBox(at,new float3(1.3f,.4f,1.3f),0,Unit);leds[marker%leds.Length].AddSphere(at+nv*.55f,new float3(.55f,.6f,.55f),10,6);marker++;}
 // Wire arches need the point and 10 units on either side off structures; spacing between arches is
 // random, 220 to 320.
-for(float t=lx;t<layout.Length-60;t+=rng.Range(220,320)){if(OnStructure(layout,t)||OnStructure(layout,t-10)||OnStructure(layout,t+10))continue;
+for(float t=firstArch;t<layout.Length-60;t+=rng.Range(220,320)){if(OnStructure(layout,t)||OnStructure(layout,t-10)||OnStructure(layout,t+10))continue;
  var p=layout.PositionAt(t);var tan=layout.TangentAt(t);var side=math.normalize(math.cross(nv,tan));float distz=trackDist+3;
  // Walks across the track and requires every sample to stay roughly as far from the centerline as
  // its offset; a bend pulls a sample closer and drops the arch.
@@ -133,9 +133,9 @@ var (body,white,dark)=Herd.MeshesFor(theme.CowStyle);
 for(int i=0;i<2;i++)
 {
 // At most two pastures; stops early once no free spot remains.
-var anywhere=NearestFreeSpot(layout,rng,clearance+4,18);
-if(anywhere==null)break;
-var c=anywhere.Value;
+var pasture=NearestFreeSpot(layout,rng,clearance+4,18);
+if(pasture==null)break;
+var c=pasture.Value;
 var across=math.cross(Towards(layout,c),up);
 var lengthwise=Towards(layout,c);
 var half=new float2(rng.Range(13,18),rng.Range(8,11));
