@@ -431,26 +431,26 @@ namespace ZaltaRel.Track
             MoonBase(layout, theme, rng, root, clearance, craters);
 
             // The lander: descent stage, ascent module, legs, antenna, and a flag beside it.
-            if (NearestFreeSpot(layout, rng, clearance + 8f, 10f) is float3 wreck)
+            if (NearestFreeSpot(layout, rng, clearance + 8f, 10f) is float3 lander)
             {
-                craters[3].AddCylinder(wreck + up * 1.6f, 2.4f, 1.8f, 8);                 // descent stage
-                craters[2].AddBlock(wreck + up * 4.2f, new float3(3.2f, 2.4f, 3f),
+                craters[3].AddCylinder(lander + up * 1.6f, 2.4f, 1.8f, 8);                 // descent stage
+                craters[2].AddBlock(lander + up * 4.2f, new float3(3.2f, 2.4f, 3f),
                                     quaternion.RotateY(rng.Range(0f, 6.3f)));            // ascent module
-                craters[0].AddCone(wreck + up * 0.3f, 1f, 1.3f, 10);
+                craters[0].AddCone(lander + up * 0.3f, 1f, 1.3f, 10);
                 for (var leg = 0; leg < 4; leg++)
                 {
                     // Legs sit on the diagonals, 45 degrees off the axes, four units out.
                     float dy = leg * math.PI / 2f + math.PI / 4;
-                    float3 foot = wreck + new float3(math.cos(dy), 0f, math.sin(dy)) * 4f;
-                    craters[5].AddTube(new List<float3> { foot + up * 0.2f, wreck + up * 2.4f + new float3(math.cos(dy), 0, math.sin(dy)) * 2f },
+                    float3 foot = lander + new float3(math.cos(dy), 0f, math.sin(dy)) * 4f;
+                    craters[5].AddTube(new List<float3> { foot + up * 0.2f, lander + up * 2.4f + new float3(math.cos(dy), 0, math.sin(dy)) * 2f },
                                        new List<float> { 0.12f, 0.1f }, 5, 2f);
                     craters[5].AddCylinder(foot, 0.6f, 0.15f, 8);        // the foot pad
                 }
-                craters[5].AddTube(new List<float3> { wreck + up * 5.4f, wreck + up * 7.5f },
+                craters[5].AddTube(new List<float3> { lander + up * 5.4f, lander + up * 7.5f },
                                    new List<float> { 0.05f, 0.03f }, 4, 1f);         // the antenna
                 // The flag is offset along fixed world axes and blocks nothing of its own.
-                Flag(craters, wreck + new float3(6f, 0f, 2f), up);
-                _blockers.Add((wreck.xz, 8f));
+                Flag(craters, lander + new float3(6f, 0f, 2f), up);
+                _blockers.Add((lander.xz, 8f));
             }
 
             // Small probes: a deck, a solar cell, an avionics box, four legs and a flag.

@@ -36,14 +36,14 @@ namespace ZaltaRel.Track
 
             // Three in four crowns go to the first crown builder and the rest to the third; the
             // second is never picked here.
-            MeshBuilder target2 = rng.Chance(0.75f)
+            MeshBuilder crownBuilder = rng.Chance(0.75f)
                 ? crowns[0]
                 : crowns[2];
             float crown = 4f * scale;
             // The crown sits further along the lean than the trunk top, so the foliage overhangs
             // the way the tree tilts.
             top += lean * 0.75f;
-            target2.AddSphere(
+            crownBuilder.AddSphere(
                 top + up * (crown * 0.5f),
                 new float3(crown, crown * 0.75f, crown),
                 segments: 10, rings: 7);
@@ -53,7 +53,7 @@ namespace ZaltaRel.Track
             for (int i = 0; i < 3; i++)
             {
                 float angle = rng.Range(0f, 6.3f);
-                target2.AddSphere(
+                crownBuilder.AddSphere(
                     top + new float3(math.cos(angle), 0f, math.sin(angle)) * (crown * 0.7f)
                         + up * rng.Range(-0.5f, 1.5f),
                     new float3(crown * 0.6f, crown * 0.5f, crown * 0.6f),

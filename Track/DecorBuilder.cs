@@ -358,7 +358,7 @@ namespace ZaltaRel.Track
             // Opposite corners of the water beyond the quay, out to the band's edge.
             var a = coast(0, 0); var b = coast(1, 1);
             basin.AddBox(new float3((a.x + b.x) * 0.5f, -0.2f, (a.z + b.z) * 0.5f), new float3(b.x - a.x, 0.45f, b.z - a.z), 0, new float2(20, 20));
-            var water2 = theme.Water;
+            var water = theme.Water;
 
             // Gantry cranes along the quay
             var along = side < 2 ? new float3(1, 0, 0) : new float3(0, 0, 1);
@@ -422,7 +422,7 @@ namespace ZaltaRel.Track
             }
 
             TrackLamps(layout, theme, root, wallOffset, posts, lamps, 10, 28);
-            Emit(root, "Bassin", basin, water2, ShadowCastingMode.Off);
+            Emit(root, "Bassin", basin, water, ShadowCastingMode.Off);
             Emit(root, "Entrepôts", warehouses, theme.DecorPrimary);
             for (var i = 0; i < stacks.Length; i++) Emit(root, $"Conteneurs {i + 1}", stacks[i], Slot(theme.DecorAccents, i));
             Emit(root, "Grues", cranes, Slot(theme.DecorSecondary, 0));
