@@ -398,12 +398,12 @@ namespace ZaltaRel.Track
             }
 
             // A well on the keep's side, halfway between the courtyard's start and the exit.
-            var hallD = (run.CourtyardStart + run.Exit) * 0.5f;
-            var hall = Floor(layout, hallD, keepSide * (wall + 7f));
-            stone.AddCylinder(hall, 1.5f, 1f, 14, new float2(3f, 1f));
+            var wellD = (run.CourtyardStart + run.Exit) * 0.5f;
+            var well = Floor(layout, wellD, keepSide * (wall + 7f));
+            stone.AddCylinder(well, 1.5f, 1f, 14, new float2(3f, 1f));
             for (var side = -1; side <= 1; side += 2)
-                wood.AddBox(hall + side_ * side * 1.3f, new float3(0.2f, 2.8f, 0.2f), angle, Unit);
-            thatch.AddCone(hall + Up * 2.8f, 2f, 1.3f, 12);
+                wood.AddBox(well + side_ * side * 1.3f, new float3(0.2f, 2.8f, 0.2f), angle, Unit);
+            thatch.AddCone(well + Up * 2.8f, 2f, 1.3f, 12);
 
             // A few thatched stacks scattered on the keep's side of the courtyard.
             for (var i = 0; i < 4; i++)

@@ -21,13 +21,13 @@ namespace ZaltaRel.Track
             var lights = Builders(8);
             float3 up = new float3(0f, 1f, 0f);
             SkyBodies(layout, theme, rng, root);
-            var towers = new List<float3>();
+            var domes = new List<float3>();
 
             // At most 80 attempts are made to place up to 7 domes, so a crowded layout can end
             // with fewer. The first four are drawn near the track and the rest anywhere.
-            for (int i = 0; i < 80 && towers.Count < 7; i++)
+            for (int i = 0; i < 80 && domes.Count < 7; i++)
             {
-                float3 o = towers.Count < 4 ? Near(20f, 70f) : Anywhere(layout, rng, 119f);
+                float3 o = domes.Count < 4 ? Near(20f, 70f) : Anywhere(layout, rng, 119f);
                 float radius = rng.Range(8f, 16f);
                 // The 2-unit margin matches the blocker radius added below, so a later dome cannot
                 // overlap this one's base ring.
@@ -39,14 +39,14 @@ namespace ZaltaRel.Track
                 lights[2].AddSphere(o + up * (1.6f + radius * 1.1f + 3f), new float3(0.5f), 6, 4);
                 // This stores the dome's top point in placement order. The bridge loop reads only
                 // its x and z, so each bridge links consecutive domes, not nearest neighbours.
-                towers.Add(o + up * radius);
+                domes.Add(o + up * radius);
                 _blockers.Add((o.xz, radius + 2f));
             }
 
             // Des ponts entre des coupoles qui se font face, à la manière des ponts lumineux
-            for (int i = 1; i < towers.Count; i++)
+            for (int i = 1; i < domes.Count; i++)
             {
-                float3 a = towers[i - 1], b = towers[i];
+                float3 a = domes[i - 1], b = domes[i];
                 // The y is pinned to 2.2 so a bridge sits at a fixed deck height whatever the
                 // dome's size.
                 float3 a2 = new float3(a.x, 2.2f, a.z), b2 = new float3(b.x, 2.2f, b.z);
@@ -86,8 +86,8 @@ namespace ZaltaRel.Track
                 for (int k = 0; k < 3; k++)
                 {
                     float a = k * math.PI * 2f / 3f + rng.Range(0f, 1f);
-                    float3 doch = o + new float3(math.cos(a), 0f, math.sin(a)) * halfSize * 3f;
-                    shells.AddTube(new List<float3> { doch, o + up * (height * 0.22f) }, new List<float> { 0.5f, 0.35f }, 6, 4f);
+                    float3 brace = o + new float3(math.cos(a), 0f, math.sin(a)) * halfSize * 3f;
+                    shells.AddTube(new List<float3> { brace, o + up * (height * 0.22f) }, new List<float> { 0.5f, 0.35f }, 6, 4f);
                 }
                 // The footprint scales the half-size by 3.2, not by the 2× used in the
                 // Free check.
@@ -268,27 +268,27 @@ namespace ZaltaRel.Track
         static void LandingPad(TrackLayout layout, TrackTheme theme, Rng rng, Transform root, float clearance)
         {
             // With no free spot found, no pad is built and nothing is blocked.
-            if (NearestFreeSpot(layout, rng, clearance + 10f, 20f) is not float3 petal) return;
+            if (NearestFreeSpot(layout, rng, clearance + 10f, 20f) is not float3 pad) return;
             float3 up = new float3(0f, 1f, 0f);
             var platform = new MeshBuilder();
             var markings = new MeshBuilder();
             var ship = new MeshBuilder();
-            platform.AddCylinder(petal, 18f, 0.8f, 6);
+            platform.AddCylinder(pad, 18f, 0.8f, 6);
             for (int k = 0; k < 12; k++)
             {
                 float a = k * math.PI * 2f / 12f;
-                markings.AddCylinder(petal + new float3(math.cos(a), 0f, math.sin(a)) * 16.5f + up * 0.8f, 0.35f, 0.35f, 6);
+                markings.AddCylinder(pad + new float3(math.cos(a), 0f, math.sin(a)) * 16.5f + up * 0.8f, 0.35f, 0.35f, 6);
             }
-            markings.AddCylinder(petal + up * 0.81f, 6f, 0.04f, 24);
-            platform.AddCylinder(petal + up * 0.85f, 5.6f, 0.06f, 24);
+            markings.AddCylinder(pad + up * 0.81f, 6f, 0.04f, 24);
+            platform.AddCylinder(pad + up * 0.85f, 5.6f, 0.06f, 24);
             // Le vaisseau, sur trois pieds, au centre de la plateforme.
-            float3 foot = petal + up * 4.5f;
+            float3 foot = pad + up * 4.5f;
             ship.AddEllipsoid(foot, new float3(9f, 1.8f, 9f), quaternion.identity, 28, 10);
             ship.AddEllipsoid(foot + up * 1.2f, new float3(4f, 1.6f, 4f), quaternion.identity, 20, 8);
             for (int k = 0; k < 3; k++)
             {
                 float a = k * math.PI * 2f / 3f;
-                float3 at = petal + new float3(math.cos(a), 0f, math.sin(a)) * 6f + up * 0.8f;
+                float3 at = pad + new float3(math.cos(a), 0f, math.sin(a)) * 6f + up * 0.8f;
                 // Each leg runs from a point on a radius of 6 on the pad to a radius of 3 under
                 // the hull, so the legs lean inward.
                 ship.AddTube(new List<float3> { at, foot - up * 0.5f + new float3(math.cos(a), 0f, math.sin(a)) * 3f },
@@ -298,7 +298,7 @@ namespace ZaltaRel.Track
             Emit(root, "Aire d'atterrissage", platform, Slot(theme.DecorAccents, 3), ShadowCastingMode.On);
             Emit(root, "Balises", markings, Slot(theme.DecorAccents, 7), ShadowCastingMode.Off);
             Emit(root, "Vaisseau posé", ship, Slot(theme.DecorSecondary, 3), ShadowCastingMode.On);
-            _blockers.Add((petal.xz, 20f));
+            _blockers.Add((pad.xz, 20f));
         }
 
         /// <summary>Des soucoupes et des navettes qui tournent haut dans le ciel.</summary>
@@ -358,14 +358,14 @@ namespace ZaltaRel.Track
         {
             float halfWidth = layout.Width * 0.5f + wallOffset;
             // The tube's result is passed on to Octopus, so Tube must run before it.
-            bool[] body = Tube(layout, theme, root, halfWidth);
+            bool[] covered = Tube(layout, theme, root, halfWidth);
             Seabed(layout, theme, rng, root, clearance);
             SurfaceAndShafts(layout, theme, rng, root, clearance);
 
             var life = new GameObject("Vie marine").AddComponent<Wildlife>();
             life.transform.SetParent(root, false);
             Creatures(layout, theme, rng, life, halfWidth);
-            Octopus(layout, theme, rng, root, halfWidth, body);
+            Octopus(layout, theme, rng, root, halfWidth, covered);
         }
 
         /// <summary>Un point de la section du tube, à l'angle donné, élargie de grow.</summary>
