@@ -369,11 +369,11 @@ namespace ZaltaRel.Track
             // Collines lointaines avec palmiers
             for (int p = 0; p < 7; p++)
             {
-                float3 city = ShorePoint(rng.Range(0.1f, 0.9f), rng.Range(0.25f, 0.85f), ref ctx);
+                float3 island = ShorePoint(rng.Range(0.1f, 0.9f), rng.Range(0.25f, 0.85f), ref ctx);
                 float r = rng.Range(18f, 45f);
-                islands.AddSphere(city + new float3(0, -r * 0.55f, 0), new float3(r, r * 0.7f, r * rng.Range(0.7f, 1.2f)), 14, 8);
+                islands.AddSphere(island + new float3(0, -r * 0.55f, 0), new float3(r, r * 0.7f, r * rng.Range(0.7f, 1.2f)), 14, 8);
                 for (int t = 0; t < rng.NextInt(1, 4); t++)
-                    Palm(city + new float3(rng.Range(-r, r) * 0.4f, r * 0.1f, rng.Range(-r, r) * 0.4f), rng.Range(1f, 1.5f), ref ctx);
+                    Palm(island + new float3(rng.Range(-r, r) * 0.4f, r * 0.1f, rng.Range(-r, r) * 0.4f), rng.Range(1f, 1.5f), ref ctx);
             }
 
             // Bouées au large
@@ -383,9 +383,9 @@ namespace ZaltaRel.Track
                 // spaced 22 apart, each one pushed 25–40 units out to sea.
                 for (float u = lo - 40; u < hi + 40; u += 22)
                 {
-                    float3 wave = (side < 2 ? new float3(u, 0, shore) : new float3(shore, 0, u))
+                    float3 buoy = (side < 2 ? new float3(u, 0, shore) : new float3(shore, 0, u))
                         + outward * rng.Range(25f, 40f);
-                    buoys.AddSphere(wave, new float3(0.8f, 0.8f, 0.8f), 8, 6);
+                    buoys.AddSphere(buoy, new float3(0.8f, 0.8f, 0.8f), 8, 6);
                 }
             }
 

@@ -115,7 +115,7 @@ namespace ZaltaRel.Track
             // One fewer sign builder than accents because accent 0 is the cactus material;
             // signs[i] later takes accent i + 1.
             var signs = Builders(theme.DecorAccents.Length - 1);
-            var dead = new MeshBuilder();
+            var posts = new MeshBuilder();
 
             float2 min = default, max = default;
             layout.Bounds(ref min, ref max);
@@ -191,8 +191,8 @@ namespace ZaltaRel.Track
                 var outward = normalize(cross(new float3(0, 1, 0), tangent));
                 var at = layout.PositionAt(u) + outward * gantryDirection * (layout.Width * 0.5f + wallOffset + 4);
                 var yaw = degrees(atan2(tangent.x, tangent.z));
-                dead.AddBox(at, new float3(0.28f, 8, 0.28f), yaw, Unit);
-                dead.AddBox(at + new float3(0, 7.2f, 0), new float3(2.4f, 0.16f, 0.16f), yaw + 90, Unit);
+                posts.AddBox(at, new float3(0.28f, 8, 0.28f), yaw, Unit);
+                posts.AddBox(at + new float3(0, 7.2f, 0), new float3(2.4f, 0.16f, 0.16f), yaw + 90, Unit);
             }
 
             // Roadside signs on posts, each on a random side
@@ -208,7 +208,7 @@ namespace ZaltaRel.Track
                 var at = layout.PositionAt(u) + outward * direction * (layout.Width * 0.5f + wallOffset + 9);
                 if (Blocked(at, 4)) continue;
                 var yaw = degrees(atan2(tangent.x, tangent.z));
-                dead.AddBox(at, new float3(0.45f, 8, 0.45f), yaw, Unit);
+                posts.AddBox(at, new float3(0.45f, 8, 0.45f), yaw, Unit);
                 var advertising = signs[rng.NextInt(signs.Length)];
                 advertising.AddBox(at + new float3(0, 7.5f, 0), new float3(0.35f, 2.4f, 5.5f), yaw + 90, Unit);
                 advertising.AddBox(at + outward * direction * 0.3f + new float3(0, 6.6f, 0), new float3(0.25f, 0.5f, 3), yaw + 90, Unit);
@@ -218,7 +218,7 @@ namespace ZaltaRel.Track
             Emit(root, "Cactus", cactus, Slot(theme.DecorAccents, 0));
             // Sign faces cast no shadow; builder i takes accent i + 1 to match the offset above.
             for (var i = 0; i < signs.Length; i++) Emit(root, $"Enseignes {i + 1}", signs[i], Slot(theme.DecorAccents, i + 1), ShadowCastingMode.Off);
-            Emit(root, "Poteaux", dead, Slot(theme.DecorSecondary, 0));
+            Emit(root, "Poteaux", posts, Slot(theme.DecorSecondary, 0));
         }
 
         static void Snow(TrackLayout layout, TrackTheme theme, Rng rng, Transform root, float clearance, float wallOffset)
