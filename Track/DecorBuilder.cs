@@ -115,7 +115,7 @@ namespace ZaltaRel.Track
             // One fewer sign builder than accents because accent 0 is the cactus material;
             // signs[i] later takes accent i + 1.
             var signs = Builders(theme.DecorAccents.Length - 1);
-            var dead = new MeshBuilder();
+            var posts = new MeshBuilder();
 
             float2 min = default, max = default;
             layout.Bounds(ref min, ref max);
@@ -191,8 +191,8 @@ namespace ZaltaRel.Track
                 var outward = normalize(cross(new float3(0, 1, 0), tangent));
                 var at = layout.PositionAt(u) + outward * gantryDirection * (layout.Width * 0.5f + wallOffset + 4);
                 var yaw = degrees(atan2(tangent.x, tangent.z));
-                dead.AddBox(at, new float3(0.28f, 8, 0.28f), yaw, Unit);
-                dead.AddBox(at + new float3(0, 7.2f, 0), new float3(2.4f, 0.16f, 0.16f), yaw + 90, Unit);
+                posts.AddBox(at, new float3(0.28f, 8, 0.28f), yaw, Unit);
+                posts.AddBox(at + new float3(0, 7.2f, 0), new float3(2.4f, 0.16f, 0.16f), yaw + 90, Unit);
             }
 
             // Roadside signs on posts, each on a random side
@@ -208,7 +208,7 @@ namespace ZaltaRel.Track
                 var at = layout.PositionAt(u) + outward * direction * (layout.Width * 0.5f + wallOffset + 9);
                 if (Blocked(at, 4)) continue;
                 var yaw = degrees(atan2(tangent.x, tangent.z));
-                dead.AddBox(at, new float3(0.45f, 8, 0.45f), yaw, Unit);
+                posts.AddBox(at, new float3(0.45f, 8, 0.45f), yaw, Unit);
                 var advertising = signs[rng.NextInt(signs.Length)];
                 advertising.AddBox(at + new float3(0, 7.5f, 0), new float3(0.35f, 2.4f, 5.5f), yaw + 90, Unit);
                 advertising.AddBox(at + outward * direction * 0.3f + new float3(0, 6.6f, 0), new float3(0.25f, 0.5f, 3), yaw + 90, Unit);
@@ -218,7 +218,7 @@ namespace ZaltaRel.Track
             Emit(root, "Cactus", cactus, Slot(theme.DecorAccents, 0));
             // Sign faces cast no shadow; builder i takes accent i + 1 to match the offset above.
             for (var i = 0; i < signs.Length; i++) Emit(root, $"Enseignes {i + 1}", signs[i], Slot(theme.DecorAccents, i + 1), ShadowCastingMode.Off);
-            Emit(root, "Poteaux", dead, Slot(theme.DecorSecondary, 0));
+            Emit(root, "Poteaux", posts, Slot(theme.DecorSecondary, 0));
         }
 
         static void Snow(TrackLayout layout, TrackTheme theme, Rng rng, Transform root, float clearance, float wallOffset)
@@ -351,14 +351,14 @@ namespace ZaltaRel.Track
             var inland = 290f;
             var lo = new float2(min.x - inland, min.y - inland);
             var hi = new float2(max.x + inland, max.y + inland);
-            var ground = new CityGroundContext { side = side, quay = quay, lo = lo, hi = hi };
+            var ground = new QuayContext { side = side, quay = quay, lo = lo, hi = hi };
 
             // Water over the whole coastal band
             var basin = new MeshBuilder();
             // Opposite corners of the water beyond the quay, out to the band's edge.
             var a = coast(0, 0); var b = coast(1, 1);
             basin.AddBox(new float3((a.x + b.x) * 0.5f, -0.2f, (a.z + b.z) * 0.5f), new float3(b.x - a.x, 0.45f, b.z - a.z), 0, new float2(20, 20));
-            var water2 = theme.Water;
+            var water = theme.Water;
 
             // Gantry cranes along the quay
             var along = side < 2 ? new float3(1, 0, 0) : new float3(0, 0, 1);
@@ -381,7 +381,7 @@ namespace ZaltaRel.Track
                 cranes.AddBox(at + new float3(0, height, 0), new float3(18, 2.5f, 16), yaw, Unit);
                 // The boom reaches 26 units out over the water, with a beacon near its far end 64
                 // units out.
-                cranes.AddBox(at + ashore * 26 + new float3(0, height + 2.5f, 0), new float3(3, 2.4f, CaseCeiling), yaw, Unit);
+                cranes.AddBox(at + ashore * 26 + new float3(0, height + 2.5f, 0), new float3(3, 2.4f, 78), yaw, Unit);
                 cranes.AddBox(at + new float3(0, height + 2.5f, 0), new float3(4, 14, 4), yaw, Unit);
                 beacons.AddBox(at + new float3(0, height + 16.6f, 0), new float3(0.8f, 0.8f, 0.8f), yaw, Unit);
                 beacons.AddBox(at + ashore * 64 + new float3(0, height + 5, 0), new float3(0.8f, 0.8f, 0.8f), yaw, Unit);
@@ -422,7 +422,7 @@ namespace ZaltaRel.Track
             }
 
             TrackLamps(layout, theme, root, wallOffset, posts, lamps, 10, 28);
-            Emit(root, "Bassin", basin, water2, ShadowCastingMode.Off);
+            Emit(root, "Bassin", basin, water, ShadowCastingMode.Off);
             Emit(root, "Entrepôts", warehouses, theme.DecorPrimary);
             for (var i = 0; i < stacks.Length; i++) Emit(root, $"Conteneurs {i + 1}", stacks[i], Slot(theme.DecorAccents, i));
             Emit(root, "Grues", cranes, Slot(theme.DecorSecondary, 0));
@@ -432,10 +432,10 @@ namespace ZaltaRel.Track
             Emit(root, "Feux d'obstacle", beacons, Slot(theme.DecorSecondary, 3), ShadowCastingMode.Off);
 
             // Signed distance past the quay line; negative means inland, the more so the deeper.
-            float coastal(float3 v) => CityGroundZ(v, ref ground);
+            float coastal(float3 v) => PastQuay(v, ref ground);
 
             // t runs along the quay and s across the water, from the quay out to the band's edge.
-            float3 coast(float t, float s) => CityGroundAt(t, s, ref ground);
+            float3 coast(float t, float s) => QuayBandAt(t, s, ref ground);
         }
     }
 }

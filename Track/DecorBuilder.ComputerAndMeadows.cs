@@ -27,11 +27,11 @@ casing.AddPanel(new float3(x1,0,z1),new float3(x1,0,z0),new float3(x1,CaseCeilin
 casing.AddPanel(new float3(x0,0,z0),new float3(x0,0,z1),new float3(x0,CaseCeiling,z1),new float3(x0,CaseCeiling,z0),new float3(1,0,0),new float2(half.y/4,CaseCeiling/8));
 // Light strips run across the whole case depth at a fixed height, one every 70 units, starting 40
 // in from the left wall.
-for(float fx=x0+40;fx<x1-20;fx+=70)led.AddPanel(new float3(fx-TrackWallHeight,77.7f,z0+25),new float3(fx+TrackWallHeight,77.7f,z0+25),
-   new float3(fx+TrackWallHeight,77.7f,z1-25),new float3(fx-TrackWallHeight,77.7f,z1-25),-nv,new float2(1,1));
-for(int s=-1;s<=1;s+=2){float bz=ctr.x+s*half.x*.45f;fans.AddPanel(new float3(bz+25,14,z1-.4f),new float3(bz-25,14,z1-.4f),new float3(bz-25,CityPeriod,z1-.4f),new float3(bz+25,CityPeriod,z1-.4f),
+for(float fx=x0+40;fx<x1-20;fx+=70)led.AddPanel(new float3(fx-1.2f,77.7f,z0+25),new float3(fx+1.2f,77.7f,z0+25),
+   new float3(fx+1.2f,77.7f,z1-25),new float3(fx-1.2f,77.7f,z1-25),-nv,new float2(1,1));
+for(int s=-1;s<=1;s+=2){float bz=ctr.x+s*half.x*.45f;fans.AddPanel(new float3(bz+25,14,z1-.4f),new float3(bz-25,14,z1-.4f),new float3(bz-25,64,z1-.4f),new float3(bz+25,64,z1-.4f),
   new float3(0,0,-1),new float2(1,1));}
-fans.AddPanel(new float3(x0+.4f,14,ctr.z+25),new float3(x0+.4f,14,ctr.z-25),new float3(x0+.4f,CityPeriod,ctr.z-25),new float3(x0+.4f,CityPeriod,ctr.z+25),new float3(1,0,0),new float2(1,1));
+fans.AddPanel(new float3(x0+.4f,14,ctr.z+25),new float3(x0+.4f,14,ctr.z-25),new float3(x0+.4f,64,ctr.z-25),new float3(x0+.4f,64,ctr.z+25),new float3(1,0,0),new float2(1,1));
 var spot=NearestFreeSpot(layout,rng,clearance,30);
 // The CPU footprint is registered as a blocker before any later scatter, so capacitors, chips and
 // slots test against it.
@@ -40,14 +40,14 @@ var rot=quaternion.RotateY(math.radians(fa));
 // Maps a local offset into the CPU's rotated frame, so the parts below turn with the socket's
 // facing.
 float3 At(float x,float y,float z)=>cpu+math.mul(rot,new float3(x,y,z));
-plastic.AddBox(cpu,new float3(40,TrackWallHeight,40),fa,new float2(4,4));
-chips.AddBox(cpu+nv*TrackWallHeight,new float3(30,1.5f,30),fa,new float2(30,30));
-copper.AddBox(cpu+nv*2.7f,new float3(24,TrackWallHeight,24),fa,Unit);
+plastic.AddBox(cpu,new float3(40,1.2f,40),fa,new float2(4,4));
+chips.AddBox(cpu+nv*1.2f,new float3(30,1.5f,30),fa,new float2(30,30));
+copper.AddBox(cpu+nv*2.7f,new float3(24,1.2f,24),fa,Unit);
 for(int i=0;i<4;i++)copper.AddCylinder(At(-7.5f+5*i,3.9f,0),.9f,36,10);
-for(int y=0;y<CityTrafficWhite;y++)fins.AddBox(cpu+nv*(10+y*1.9f),new float3(28,.35f,22),fa,Unit);
+for(int y=0;y<16;y++)fins.AddBox(cpu+nv*(10+y*1.9f),new float3(28,.35f,22),fa,Unit);
 plastic.AddBox(At(0,9,12.5f),new float3(28,30,2.5f),fa,Unit);
 var faceDir=math.mul(rot,new float3(0,0,1));
-fans.AddPanel(At(-13.5f,TubeHeight,13.8f),At(13.5f,TubeHeight,13.8f),
+fans.AddPanel(At(-13.5f,10.5f,13.8f),At(13.5f,10.5f,13.8f),
  At(13.5f,37.5f,13.8f),At(-13.5f,37.5f,13.8f),faceDir,new float2(1,1));}
 // The GPU is placed after the CPU, so its free-spot search already avoids the CPU blocker.
 spot=NearestFreeSpot(layout,rng,clearance,34);
@@ -72,9 +72,9 @@ for(int i=0;i<3;i++){var pos=Anywhere(layout,rng,85);if(FreeAt(pos,22)){float ya
 for(int i=0;i<40*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,93.5f);for(int j=rng.NextInt(1,5);j>0;j--){float r=rng.Range(1.6f,4);var p=pos+new float3(rng.Range(-9,9),0,rng.Range(-9,9));
  // The base ring is wider than the capacitor, so the free test uses the ring radius; height is 1.8
  // to 3.2 times the radius.
- if(FreeAt(p,r+LakeChance)){float h=r*rng.Range(1.8f,3.2f);plastic.AddCylinder(p,r+LakeChance,.4f,16);caps[rng.NextInt(caps.Length)].AddCylinder(p+nv*.4f,r,h,16);
+ if(FreeAt(p,r+.3f)){float h=r*rng.Range(1.8f,3.2f);plastic.AddCylinder(p,r+.3f,.4f,16);caps[rng.NextInt(caps.Length)].AddCylinder(p+nv*.4f,r,h,16);
  capTops.AddCylinder(p+nv*(.4f+h),r*.97f,.12f,16);}}}
-for(int i=0;i<55*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,102.00001f);float w=rng.Range(6,16),d=rng.Range(4,10),h=rng.Range(1,1.8f);
+for(int i=0;i<55*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,Margin*.6f);float w=rng.Range(6,16),d=rng.Range(4,10),h=rng.Range(1,1.8f);
  // Clearance radius is half the chip diagonal plus 1.5, so a rotated chip stays clear whatever its
  // yaw.
  if(FreeAt(pos,.5f*math.length(new float2(w,d))+1.5f)){float yaw=rng.NextInt(4)*90f;var rot=quaternion.RotateY(math.radians(yaw));
@@ -82,31 +82,31 @@ for(int i=0;i<55*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,102.00001f)
   // Pins run along both long sides, 1.3 apart, stopping short of the chip ends.
   for(int s=-1;s<=1;s+=2)for(float x=-w*.5f+.9f;x<w*.5f-.5f;x+=1.3f)metal.AddBox(pos+math.mul(rot,new float3(x,0,s*(d*.5f+.4f))),
    new float3(.5f,.6f,1),yaw,Unit);
-  if(rng.Chance(LakeChance))for(float x=-w*.5f+.6f;x<w*.5f-LakeChance;x+=TrackWallHeight)fins.AddBox(pos+nv*(.35f+h)+math.mul(rot,new float3(x,0,0)),new float3(LakeChance,1.8f,d*.8f),yaw,Unit);
+  if(rng.Chance(.3f))for(float x=-w*.5f+.6f;x<w*.5f-.3f;x+=1.2f)fins.AddBox(pos+nv*(.35f+h)+math.mul(rot,new float3(x,0,0)),new float3(.3f,1.8f,d*.8f),yaw,Unit);
  }}
 // Small parts are kept in a band 2 to 45 units beyond clearance, so they hug the track instead of
 // filling the case.
 for(int i=0;i<220*theme.DecorDensity;i++){var pos=Anywhere(layout,rng,40);float d=layout.DistanceToCenterline(pos);
  if(d<clearance+2||d>clearance+45||Blocked(pos,2))continue;float yaw=rng.NextInt(4)*90f;var side=math.mul(quaternion.RotateY(math.radians(yaw)),new float3(1,0,0));
- plastic.AddBox(pos,new float3(2.2f,.8f,TrackWallHeight),yaw,Unit);
- for(int s=-1;s<=1;s+=2)metal.AddBox(pos+side*(float)s*1.25f,new float3(.4f,.85f,1.25f),yaw,Unit);}
+ plastic.AddBox(pos,new float3(2.2f,.8f,1.2f),yaw,Unit);
+ for(int s=-1;s<=1;s+=2)metal.AddBox(pos+side*s*1.25f,new float3(.4f,.85f,1.25f),yaw,Unit);}
 // Markers alternate sides of the track and cycle through the LED colour builders.
-int farm=0;float lx=rng.Range(100,Margin);
+int marker=0;float firstArch=rng.Range(100,Margin);
 // Samples every 28 units along the track, skipping stretches on structures.
 for(float t=14;t<layout.Length;t+=28){if(OnStructure(layout,t))continue;var p=layout.PositionAt(t);var tan=layout.TangentAt(t);
- var side=math.normalize(math.cross(nv,tan));var at=p+side*(farm%2==0?1:-1)*(trackDist+2);
- plastic.AddBox(at,new float3(1.3f,.4f,1.3f),0,Unit);leds[farm%leds.Length].AddSphere(at+nv*.55f,new float3(.55f,.6f,.55f),10,6);farm++;}
+ var side=math.normalize(math.cross(nv,tan));var at=p+side*(marker%2==0?1:-1)*(trackDist+2);
+ plastic.AddBox(at,new float3(1.3f,.4f,1.3f),0,Unit);leds[marker%leds.Length].AddSphere(at+nv*.55f,new float3(.55f,.6f,.55f),10,6);marker++;}
 // Wire arches need the point and 10 units on either side off structures; spacing between arches is
 // random, 220 to 320.
-for(float t=lx;t<layout.Length-60;t+=rng.Range(220,320)){if(OnStructure(layout,t)||OnStructure(layout,t-10)||OnStructure(layout,t+10))continue;
+for(float t=firstArch;t<layout.Length-60;t+=rng.Range(220,320)){if(OnStructure(layout,t)||OnStructure(layout,t-10)||OnStructure(layout,t+10))continue;
  var p=layout.PositionAt(t);var tan=layout.TangentAt(t);var side=math.normalize(math.cross(nv,tan));float distz=trackDist+3;
  // Walks across the track and requires every sample to stay roughly as far from the centerline as
  // its offset; a bend pulls a sample closer and drops the arch.
- bool straight=true;for(float off=-1.2f;off<=TrackWallHeight&&straight;off+=.2f)straight=layout.DistanceToCenterline(p+side*off*distz)>math.abs(off)*distz-1.5f;
+ bool straight=true;for(float off=-1.2f;off<=1.2f&&straight;off+=.2f)straight=layout.DistanceToCenterline(p+side*off*distz)>math.abs(off)*distz-1.5f;
  if(!straight)continue;
- for(int k=0;k<wires.Length;k++)wires[k].AddArch(p+tan*((k-1)*.7f),side,distz+k*.15f,12+k*.4f,.55f,.55f,CitySignLights);
+ for(int k=0;k<wires.Length;k++)wires[k].AddArch(p+tan*((k-1)*.7f),side,distz+k*.15f,12+k*.4f,.55f,.55f,24);
  float fl=math.degrees(math.atan2(tan.x,tan.z));
- for(int s=-1;s<=1;s+=2)plastic.AddBox(p+side*s*(distz-.2f),new float3(2.4f,TrackWallHeight,3),fl,Unit);}
+ for(int s=-1;s<=1;s+=2)plastic.AddBox(p+side*s*(distz-.2f),new float3(2.4f,1.2f,3),fl,Unit);}
 Emit(root,"Plastique",plastic,theme.DecorPrimary);
 // Accent slots: capacitors take 0-1, memory 2, LEDs 3-5, wires 6-8; secondary slots 0-6 go to the
 // remaining parts.
@@ -133,9 +133,9 @@ var (body,white,dark)=Herd.MeshesFor(theme.CowStyle);
 for(int i=0;i<2;i++)
 {
 // At most two pastures; stops early once no free spot remains.
-var anywhere=NearestFreeSpot(layout,rng,clearance+4,18);
-if(anywhere==null)break;
-var c=anywhere.Value;
+var pasture=NearestFreeSpot(layout,rng,clearance+4,18);
+if(pasture==null)break;
+var c=pasture.Value;
 var across=math.cross(Towards(layout,c),up);
 var lengthwise=Towards(layout,c);
 var half=new float2(rng.Range(13,18),rng.Range(8,11));

@@ -210,7 +210,7 @@ namespace ZaltaRel.Track
                 studsRenderer.sharedMaterial = theme.DecorAccents[k < 2 ? 1 : 0];
                 studsRenderer.shadowCastingMode = ShadowCastingMode.Off;
                 // Alternate stations pulse half a period apart.
-                NeonAnimator.Pulse(studs, TrackWallHeight, (k & 1) == 0 ? 0f : Mathf.PI);
+                NeonAnimator.Pulse(studs, 1.2f, (k & 1) == 0 ? 0f : Mathf.PI);
             }
         }
         /// <summary>
@@ -219,13 +219,13 @@ namespace ZaltaRel.Track
         /// </summary>
         private static void Countryside(TrackLayout layout, TrackTheme theme, Rng rng, Transform root, float clearance)
         {
-            var grove = new MeshBuilder();
+            var trunks = new MeshBuilder();
             // There is always at least one builder. If the theme has no accents, Emit later drops
             // it because its material is null.
-            var heights = new MeshBuilder[Mathf.Max(1, theme.DecorAccents.Length)];
-            for (int i = 0; i < heights.Length; i++)
+            var foliage = new MeshBuilder[Mathf.Max(1, theme.DecorAccents.Length)];
+            for (int i = 0; i < foliage.Length; i++)
             {
-                heights[i] = new MeshBuilder();
+                foliage[i] = new MeshBuilder();
             }
             var mountains = new MeshBuilder[Mathf.Max(1, theme.DecorSecondary.Length)];
             for (int i = 0; i < mountains.Length; i++)
@@ -256,12 +256,12 @@ namespace ZaltaRel.Track
                 {
                     continue;
                 }
-                MeshBuilder canopy = heights[rng.NextInt(heights.Length)];
+                MeshBuilder canopy = foliage[rng.NextInt(foliage.Length)];
                 float scale = rng.Range(0.8f, 1.4f);
                 // About 60% of trees are round-topped and the rest are conical.
                 if (rng.Chance(0.6f))
                 {
-                    grove.AddCylinder(spot, 0.35f * scale, 2.6f * scale, 7);
+                    trunks.AddCylinder(spot, 0.35f * scale, 2.6f * scale, 7);
                     float radius = rng.Range(2.2f, 3.2f) * scale;
                     canopy.AddSphere(
                         spot + new float3(0f, 2.4f * scale + radius * 0.8f, 0f),
@@ -275,7 +275,7 @@ namespace ZaltaRel.Track
                 }
                 else
                 {
-                    grove.AddCylinder(spot, 0.5f * scale, 1.6f * scale, 6);
+                    trunks.AddCylinder(spot, 0.5f * scale, 1.6f * scale, 6);
                     for (int layer = 0; layer < 3; layer++)
                     {
                         canopy.AddCone(
@@ -318,10 +318,10 @@ namespace ZaltaRel.Track
                 }
             }
 
-            Emit(root, "Troncs", grove, theme.DecorPrimary, ShadowCastingMode.On);
-            for (int i = 0; i < heights.Length; i++)
+            Emit(root, "Troncs", trunks, theme.DecorPrimary, ShadowCastingMode.On);
+            for (int i = 0; i < foliage.Length; i++)
             {
-                Emit(root, $"Feuillage {i + 1}", heights[i], i < theme.DecorAccents.Length ? theme.DecorAccents[i] : null, ShadowCastingMode.On);
+                Emit(root, $"Feuillage {i + 1}", foliage[i], i < theme.DecorAccents.Length ? theme.DecorAccents[i] : null, ShadowCastingMode.On);
             }
             for (int i = 0; i < mountains.Length; i++)
             {
@@ -347,14 +347,14 @@ namespace ZaltaRel.Track
             renderer.shadowCastingMode = shadows;
             return host;
         }
-        private static float CityGroundZ(float3 p, ref CityGroundContext ctx)
+        private static float PastQuay(float3 p, ref QuayContext ctx)
         {
             // This is the signed distance past the quay line. It is positive on the ground side
             // for each of the four sides.
             return ctx.side switch { 0 => p.z - ctx.quay, 1 => ctx.quay - p.z, 2 => p.x - ctx.quay, _ => ctx.quay - p.x };
         }
 
-        private static float3 CityGroundAt(float u, float v, ref CityGroundContext ctx)
+        private static float3 QuayBandAt(float u, float v, ref QuayContext ctx)
         {
             return ctx.side switch
             {
@@ -428,7 +428,7 @@ namespace ZaltaRel.Track
             return new float3(0f, y, 0f);
         }
 
-        private static bool Reserved(float3 p, ref CanalContext ctx)
+        private static bool Reserved(float3 p, ref CastleContext ctx)
         {
             int seed = -1;
             float nearest = ctx.layout.Project(p, ref seed);
@@ -438,7 +438,7 @@ namespace ZaltaRel.Track
             return near.y > ctx.plan.Height * 0.6f && math.distance(near.xz, p.xz) < ctx.plan.Inset + 2f;
         }
 
-        private static void WharfEdge(float2 from, float2 to, float2? gateAt, ref CanalContext ctx)
+        private static void CastleInnerWall(float2 from, float2 to, float2? gateAt, ref CastleContext ctx)
         {
             float length = math.distance(from, to);
             var along = math.normalize(to - from);
@@ -465,7 +465,7 @@ namespace ZaltaRel.Track
             }
         }
 
-        private static void WharfGate(float2 at, float2 outward, ref CanalContext ctx)
+        private static void CastleGatehouse(float2 at, float2 outward, ref CastleContext ctx)
         {
             var lead = new float2(-outward.y, outward.x);
             var heading = math.normalize(ctx.plan.Direction(outward));
@@ -486,10 +486,10 @@ namespace ZaltaRel.Track
             var span = ctx.plan.World(at) + Height(9f);
             ctx.stone.AddBox(span, new float3(width, 3.4f, 6f), yaw, ctx.stoneUv, float2.zero);
             Crenellate(ctx.stone, span + Height(3.4f), across, heading, width, 6f);
-            // Portcullis bars are spaced TrackWallHeight apart across the opening.
-            for (float d = -ctx.gap + 1f; d < ctx.gap; d += TrackWallHeight)
+            // Portcullis bars are spaced 1.2m apart across the opening.
+            for (float d = -ctx.gap + 1f; d < ctx.gap; d += 1.2f)
             {
-                ctx.wood.AddBox(span + across * d - Height(0.9f), new float3(0.22f, TrackWallHeight, 0.22f), yaw, Unit, float2.zero);
+                ctx.wood.AddBox(span + across * d - Height(0.9f), new float3(0.22f, 1.2f, 0.22f), yaw, Unit, float2.zero);
             }
             // The bridge spans the moat plus 3 m. It is centred half its length plus 0.5 m
             // outward, so it starts just off the wall.
@@ -502,7 +502,7 @@ namespace ZaltaRel.Track
             }
         }
 
-        private static void WharfShore(float2 from, float2 to, float2 outward, float2? gateAt, ref CanalContext ctx)
+        private static void CastleMoatRun(float2 from, float2 to, float2 outward, float2? gateAt, ref CastleContext ctx)
         {
             float length = math.distance(from, to);
             var along = math.normalize(to - from);
@@ -538,7 +538,7 @@ namespace ZaltaRel.Track
         private static float ShoreLine(float3 p, ref ShoreContext ctx)
         {
             // This is the signed distance past the shore line, using the same side convention as
-            // CityGroundZ.
+            // PastQuay.
             return ctx.side switch { 0 => p.z - ctx.shore, 1 => ctx.shore - p.z, 2 => p.x - ctx.shore, _ => ctx.shore - p.x };
         }
 
@@ -615,9 +615,9 @@ namespace ZaltaRel.Track
         }
 
         // What the helpers above read from the method that calls them, passed by ref.
-        private struct CityGroundContext { public int side; public float quay; public float2 lo, hi; }
+        private struct QuayContext { public int side; public float quay; public float2 lo, hi; }
         private struct CitySignContext { public TrackLayout layout; public float3 up; public float wallLine; public System.Collections.Generic.List<(float From, float To)> runs; }
-        private struct CanalContext { public TrackLayout layout; public CastlePlan plan; public float gap; public float2 stoneUv; public MeshBuilder stone, wood, water, banks; public Func<MeshBuilder> banner; }
+        private struct CastleContext { public TrackLayout layout; public CastlePlan plan; public float gap; public float2 stoneUv; public MeshBuilder stone, wood, water, banks; public Func<MeshBuilder> banner; }
         private struct ShoreContext { public int side; public float shore, far; public float2 min, max; public Rng rng; public MeshBuilder trunks, fronds; }
         private struct ToyContext { public TrackLayout layout; public float clearance; public Rng rng; public MeshBuilder[] colors; }
         private struct KitchenContext { public TrackLayout layout; public float clearance; }

@@ -96,7 +96,7 @@ namespace ZaltaRel.Track
             var armIndex = 0;
             foreach (var side in new[] { -1f, 1f })
             {
-                foreach (var along in new[] { -9f, -3.2f, FloorHeight, 9f })
+                foreach (var along in new[] { -9f, -3.2f, 3.2f, 9f })
                 {
                     // Spreads the four arms of each side along the road, with a little jitter so
                     // the arms are not evenly spaced.
@@ -124,16 +124,16 @@ namespace ZaltaRel.Track
                     // all twelve bone positions are sampled along the path before any bone is placed
                     var first = bones.Count;
                     Transform parent = octopus.transform;
-                    var boneTransform = new List<float3>();
+                    var bonePoints = new List<float3>();
                     // Thirteen samples give twelve bones a position and a next point to face. The
                     // last sample is used only to aim bone 11.
-                    for (var s = 0; s <= 12; s++) boneTransform.Add(Along(path, s / 12f));
+                    for (var s = 0; s <= 12; s++) bonePoints.Add(Along(path, s / 12f));
                     for (var s = 0; s < 12; s++)
                     {
                         var bone = new GameObject($"Os {armIndex}-{s}").transform;
                         bone.SetParent(parent, false);
-                        bone.SetPositionAndRotation(boneTransform[s],
-                            Quaternion.LookRotation(boneTransform[s + 1] - boneTransform[s], Vector3.up));
+                        bone.SetPositionAndRotation(bonePoints[s],
+                            Quaternion.LookRotation(bonePoints[s + 1] - bonePoints[s], Vector3.up));
                         bones.Add(bone);
                         // Bind pose maps a vertex from the arms root's space into this bone's
                         // space, taken at build time when the bone sits on its rest pose; the
@@ -276,9 +276,9 @@ namespace ZaltaRel.Track
             var needles = new MeshBuilder();
             var steam = new MeshBuilder();
             var ash = new MeshBuilder();
-            var moulteds = new MeshBuilder();
-            var weathered = new MeshBuilder();
-            var swell = new MeshBuilder();
+            var burnt = new MeshBuilder();
+            var basalt = new MeshBuilder();
+            var magma = new MeshBuilder();
 
             // Mountains ringing the track, kept back from the road.
             var ringR = size + 127.5f;
@@ -338,7 +338,7 @@ namespace ZaltaRel.Track
             }
 
             // Ash rises as puffs built from a handful of overlapping spheres.
-            for (var i = 0; i < CityTrafficWhite; i++)
+            for (var i = 0; i < 16; i++)
             {
                 var angle = rng.Range(0f, TAU);
                 var radius = rng.Range(40f, ringR);
@@ -373,13 +373,13 @@ namespace ZaltaRel.Track
                     halo[k] = centre_ + across * (local + 2.5f) + up * 0.03f;
                 }
                 pool.AddFlat(centre_ + up * 0.06f, edge, 6f);
-                moulteds.AddRingStrip(flow, halo, 4f);
+                burnt.AddRingStrip(flow, halo, 4f);
             }
 
             // Basalt columns: hexagonal pillars packed in a honeycomb, tallest at the centre.
             for (var i = 0; i < 22f * theme.DecorDensity; i++)
             {
-                var at = Anywhere(layout, rng, 102.00001f);
+                var at = Anywhere(layout, rng, Margin * 0.6f);
                 var radius = rng.Range(5f, 10f);
                 if (!Free(at, radius + 2f)) continue;
                 var spread = rng.Range(4f, 16f);
@@ -390,7 +390,7 @@ namespace ZaltaRel.Track
                         var place = new float3((u + v * 0.5f) * 2.1f, 0, v * 1.82f);
                         var distance = length(place.xz);
                         if (distance > radius) continue;
-                        weathered.AddCylinder(at + place, TrackWallHeight,
+                        basalt.AddCylinder(at + place, 1.2f,
                             max(0.6f, spread * (1f - distance / radius * 0.7f) * rng.Range(0.7f, 1.1f)), 6);
                     }
             }
@@ -398,7 +398,7 @@ namespace ZaltaRel.Track
             // Obsidian: clusters of needles.
             for (var i = 0; i < 26f * theme.DecorDensity; i++)
             {
-                var at = Anywhere(layout, rng, 102.00001f);
+                var at = Anywhere(layout, rng, Margin * 0.6f);
                 if (!Free(at, 6f)) continue;
                 var count = rng.NextInt(2, 6);
                 for (var k = count; k > 0; k--)
@@ -424,9 +424,9 @@ namespace ZaltaRel.Track
             {
                 var at = Anywhere(layout, rng, 85f);
                 if (!Free(at, 8f)) continue;
-                moulteds.AddCylinder(at, 2.2f, 0.5f, 10);
+                burnt.AddCylinder(at, 2.2f, 0.5f, 10);
                 for (var k = 0; k < 5; k++)
-                    Puffs(steam, rng, at + up * (1f + k * 5f), 2.2f + k * TrackWallHeight, 2, 0f);
+                    Puffs(steam, rng, at + up * (1f + k * 5f), 2.2f + k * 1.2f, 2, 0f);
             }
 
             // Rock arches over the road, only off structures and where the ground under
@@ -440,14 +440,14 @@ namespace ZaltaRel.Track
                 var centre_ = layout.PositionAt(along);
                 var bank = normalize(cross(up, layout.TangentAt(along)));
                 var span = halfTrack + 0.6f + 4.5f;
-                var bays = true;
+                var fits = true;
                 // Checks points across the span. Each one must lie far enough from the centreline
                 // for its offset, otherwise the road bends under the arch and the legs would land
                 // on it.
-                for (var across = -1.2f; across <= TrackWallHeight && bays; across += 0.2f)
-                    bays = layout.DistanceToCenterline(centre_ + bank * across * span)
-                        > abs(across) * span - TrackWallHeight - 0.3f;
-                if (!bays) continue;
+                for (var across = -1.2f; across <= 1.2f && fits; across += 0.2f)
+                    fits = layout.DistanceToCenterline(centre_ + bank * across * span)
+                        > abs(across) * span - 1.2f - 0.3f;
+                if (!fits) continue;
                 arches.AddArch(centre_, bank, span, 17f,
                     4.5f, 7f, 20);
                 for (var side = -1; side <= 1; side += 2)
@@ -463,18 +463,18 @@ namespace ZaltaRel.Track
                 var side = (int)(along / 36f) % 2 == 0 ? 1f : -1f;
                 var at = layout.PositionAt(along) + bank * side * (halfTrack + 2.4f);
                 rocks.AddCylinder(at, 1.1f, 0.5f, 8);
-                swell.AddSphere(at + up * 0.5f, new float3(0.75f, 0.45f, 0.75f), 10, 6);
+                magma.AddSphere(at + up * 0.5f, new float3(0.75f, 0.45f, 0.75f), 10, 6);
             }
 
             Emit(root, "Roche", rocks, rock, ShadowCastingMode.On);
             Emit(root, "Arches de roche", arches, rock, ShadowCastingMode.On);
             Emit(root, "Lave", pool, lava, ShadowCastingMode.Off);
             Emit(root, "Obsidienne", needles, Slot(theme.DecorAccents, 1), ShadowCastingMode.On);
-            Emit(root, "Orgues basaltiques", weathered, Slot(theme.DecorAccents, 2), ShadowCastingMode.On);
+            Emit(root, "Orgues basaltiques", basalt, Slot(theme.DecorAccents, 2), ShadowCastingMode.On);
             Emit(root, "Nuages de cendre", ash, sulfur, ShadowCastingMode.Off);
-            Emit(root, "Roche brûlée", moulteds, metal, ShadowCastingMode.Off);
+            Emit(root, "Roche brûlée", burnt, metal, ShadowCastingMode.Off);
             Emit(root, "Vapeur", steam, Slot(theme.DecorSecondary, 1), ShadowCastingMode.Off);
-            Emit(root, "Magma", swell, theme.DecorLight, ShadowCastingMode.Off);
+            Emit(root, "Magma", magma, theme.DecorLight, ShadowCastingMode.Off);
         }
 
         /// <summary>A particle system spraying lava from the top of the crater.</summary>
@@ -497,7 +497,7 @@ namespace ZaltaRel.Track
             // World space keeps the falling drops in place while the parent moves.
             main.simulationSpace = ParticleSystemSimulationSpace.World;
             main.startLifetime = new ParticleSystem.MinMaxCurve(2.5f, 4f);
-            main.startSpeed = new ParticleSystem.MinMaxCurve(scale * 0.7f, scale * TrackWallHeight);
+            main.startSpeed = new ParticleSystem.MinMaxCurve(scale * 0.7f, scale * 1.2f);
             main.gravityModifier = 1f;
             main.startSize = new ParticleSystem.MinMaxCurve(2f, 5f);
             main.startColor = new ParticleSystem.MinMaxGradient(
@@ -559,7 +559,7 @@ namespace ZaltaRel.Track
             if (theme.InnerLake && !layout.CastlePlan.HasValue)
                 InnerLake(layout, theme, root, layout.Width * 0.5f + wallOffset);
             if (theme.Meadows)
-                Meadows(layout, theme, Rng.For((ulong)layout.Hash, "pres"), root, clearance);
+                Meadows(layout, theme, Rng.For(layout.Hash, "pres"), root, clearance);
             switch (theme.Decor)
             {
                 case DecorStyle.NeonCity: City(layout, theme, rng, root, clearance, wallOffset); break;

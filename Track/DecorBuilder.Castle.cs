@@ -56,7 +56,7 @@ namespace ZaltaRel.Track
                 float yaw = math.degrees(math.atan2(tan.x, tan.z));
                 for (int side = -1; side <= 1; side += 2)
                     crenel.AddBox(at + across * side * (wallR + 0.3f) + new float3(0, TrackWallHeight, 0),
-                        new float3(0.5f, 0.6f, TrackWallHeight), yaw, Unit);
+                        new float3(0.5f, 0.6f, 1.2f), yaw, Unit);
             }
 
             // The box around the circuit grown by 85m on every side. It bounds the enclosure and
@@ -107,12 +107,12 @@ namespace ZaltaRel.Track
                     island.AddFlat(c.at + new float3(0f, 0.09f, 0f), ring, 6f);
 
                     // The causeway reaches from the island's rim past the lake's shore.
-                    float córP = lk.Item2 + 3f - ringR;
+                    float causeway = lk.Item2 + 3f - ringR;
                     // The box is centred half that length out from the rim, less 1m, and is 2m
                     // longer, so it overlaps the island by about 1m.
-                    trim.AddBox(c.at + c.facing * (ringR + córP * 0.5f - 1f)
+                    trim.AddBox(c.at + c.facing * (ringR + causeway * 0.5f - 1f)
                         + new float3(0f, 0.1f, 0f),
-                        new float3(4f, 0.4f, córP + 2f), yaw, new float2(2f, 2f));
+                        new float3(4f, 0.4f, causeway + 2f), yaw, new float2(2f, 2f));
                 }
                 Fortress(stone, slate, trim, Banner, c.at, c.r, yaw);
                 float3 faceU = math.mul(quaternion.RotateY(math.radians(yaw)), new float3(1, 0, 0));   // local right
@@ -140,7 +140,7 @@ namespace ZaltaRel.Track
                 float spinR = rng.Range(0f, 2 * Mathf.PI);
                 // Angles step by a sixteenth of a turn from a random start, and the loop ends once
                 // four engines stand.
-                for (int i = 0; i < CityTrafficWhite && siege.Count < 4; i++)
+                for (int i = 0; i < 16 && siege.Count < 4; i++)
                 {
                     float a = spinR + i * 2 * Mathf.PI / 16;
                     float3 dir = new float3(math.cos(a), 0, math.sin(a));
@@ -185,16 +185,16 @@ namespace ZaltaRel.Track
                     float w = rng.Range(5f, 7f), d = rng.Range(6.5f, 9.5f), wall = rng.Range(4.5f, 6.5f);
                     // The check radius is half the diagonal of the roof's footprint, so the eaves
                     // stay clear as well as the walls.
-                    if (!Clear(at, 0.5f * math.length(new float2(w + 1.4f, d + TrackWallHeight)))) continue;
+                    if (!Clear(at, 0.5f * math.length(new float2(w + 1.4f, d + 1.2f)))) continue;
                     float yaw = rng.Range(0f, 360f);
                     timber.AddBox(at, new float3(w, wall, d), yaw, new float2(4, 4));
-                    (rng.Chance(0.5f) ? thatch : tile).AddRoof(at + new float3(0, wall, 0), new float3(w + 1.4f, w * 0.65f, d + TrackWallHeight), yaw, new float2(3, 3));
+                    (rng.Chance(0.5f) ? thatch : tile).AddRoof(at + new float3(0, wall, 0), new float3(w + 1.4f, w * 0.65f, d + 1.2f), yaw, new float2(3, 3));
                     if (rng.Chance(0.6f))
                     {   // chimney on the roof
                         // The chimney offset is turned by the house's yaw so it stays on the same
                         // roof slope.
-                        float3 o2 = at + math.mul(quaternion.RotateY(math.radians(yaw)), new float3(w * 0.22f, 0, d * 0.3f));
-                        stone.AddBox(o2 + new float3(0, wall, 0), new float3(0.8f, w * 0.65f + TrackWallHeight, 0.8f), yaw, Unit);
+                        float3 chimney = at + math.mul(quaternion.RotateY(math.radians(yaw)), new float3(w * 0.22f, 0, d * 0.3f));
+                        stone.AddBox(chimney + new float3(0, wall, 0), new float3(0.8f, w * 0.65f + 1.2f, 0.8f), yaw, Unit);
                     }
                 }
                 // Small thatched cones in the gaps between the houses.
@@ -215,13 +215,13 @@ namespace ZaltaRel.Track
                 float yaw = rng.Range(0f, 180f);
                 float3 fwd = new float3(math.sin(math.radians(yaw)), 0, math.cos(math.radians(yaw)));
                 trim.AddBox(yard, new float3(0.3f, 1.3f, 34f), yaw, Unit);           // barrier
-                for (int b2 = -2; b2 <= 2; b2++) trim.AddBox(yard + fwd * b2 * 8f,
+                for (int post = -2; post <= 2; post++) trim.AddBox(yard + fwd * post * 8f,
                     new float3(0.25f, 1.6f, 0.25f), yaw, Unit);
                 for (int s = 0; s < 8; s++)
                 {
                     // The first four tents fan over one side of the tilt barrier and the last four
                     // over the other, so neither end of the run is blocked.
-                    float ang = math.radians(yaw) + Mathf.PI * (s < 4 ? 0.2f + s * 0.2f : TrackWallHeight + (s - 4) * 0.2f);
+                    float ang = math.radians(yaw) + Mathf.PI * (s < 4 ? 0.2f + s * 0.2f : 1.2f + (s - 4) * 0.2f);
                     float3 at = yard + new float3(math.cos(ang), 0, math.sin(ang)) * 22f;
                     float h = rng.Range(2.8f, 3.8f);
                     var cloth = Banner();
@@ -237,7 +237,7 @@ namespace ZaltaRel.Track
             // Windmills: a stone tower under a thatched cap, sails turned to the circuit's centre.
             for (int i = 0; i < 2; i++)
             {
-                float3 at = Anywhere(layout, rng, 102.00001f);
+                float3 at = Anywhere(layout, rng, Margin * 0.6f);
                 if (!Clear(at, 10f)) continue;
                 float3 toward = math.normalizesafe(centre - at, new float3(0, 0, 1));
                 float yaw = math.degrees(math.atan2(toward.x, toward.z));
@@ -270,19 +270,19 @@ namespace ZaltaRel.Track
             }
 
             // Horizon: a ring of low hills far beyond the circuit, clouds above the park.
-            float city = outer + 127.5f + 60f;
-            for (int i = 0; i < CityBeam; i++)
+            float horizon = outer + 127.5f + 60f;
+            for (int i = 0; i < 18; i++)
             {
                 // Eighteen even steps with a small random shift; hills sink by 12 percent of their
                 // size so they meet the ground without a hard edge.
                 float a = 2 * Mathf.PI * i / 18 + rng.Range(-0.1f, 0.1f);
-                float r = city + rng.Range(0f, 80f), big = rng.Range(70f, 130f);
+                float r = horizon + rng.Range(0f, 80f), big = rng.Range(70f, 130f);
                 sand.AddSphere(new float3(centre.x + Mathf.Cos(a) * r, -big * 0.12f, centre.z + Mathf.Sin(a) * r),
-                    new float3(big, big * rng.Range(0.25f, 0.38f), big * rng.Range(0.7f, 1f)), CitySkyline, 8);
+                    new float3(big, big * rng.Range(0.25f, 0.38f), big * rng.Range(0.7f, 1f)), 14, 8);
             }
-            for (int i = 0; i < CitySkyline; i++)
+            for (int i = 0; i < 14; i++)
             {
-                float a = rng.Range(0f, 2 * Mathf.PI), r = rng.Range(60f, city);
+                float a = rng.Range(0f, 2 * Mathf.PI), r = rng.Range(60f, horizon);
                 Puffs(clouds, rng, centre + new float3(Mathf.Cos(a) * r, rng.Range(75f, 110f), Mathf.Sin(a) * r), rng.Range(8f, 14f), rng.NextInt(3, 6), 0f);
             }
 
@@ -306,7 +306,7 @@ namespace ZaltaRel.Track
                 // Three samples 8m apart keep gates and bunting off bridges and tunnels along
                 // their whole width.
                 if (OnStructure(layout, s) || OnStructure(layout, s - 8f) || OnStructure(layout, s + 8f)) continue;
-                if (layout.Castle is { } yard4 && yard4.Contains(s, 40f)) continue;
+                if (layout.Castle is { } run && run.Contains(s, 40f)) continue;
                 // Any castle plan ends the loop, but the checks above still run first for each
                 // step.
                 if (castle != null) break;
@@ -346,9 +346,9 @@ namespace ZaltaRel.Track
                         trim.AddCylinder(p + across * side * (wallR + TrackWallHeight), 0.18f, 9f, 8);
                     float w2 = 2f * (wallR + TrackWallHeight);
                     ropes.AddBox(p + new float3(0, 8.4f, 0), new float3(w2, 0.07f, 0.07f), yaw, Unit);
-                    // Pennants start TrackWallHeight inside the first pole and stop 0.6m before
+                    // Pennants start 1.2m inside the first pole and stop 0.6m before
                     // the other, 1.5m apart.
-                    for (float d = -w2 * 0.5f + TrackWallHeight; d < w2 * 0.5f - 0.6f; d += 1.5f)
+                    for (float d = -w2 * 0.5f + 1.2f; d < w2 * 0.5f - 0.6f; d += 1.5f)
                         Banner().AddBox(p + across * d + new float3(0, 7.4f, 0), new float3(0.7f, 1f, 0.04f), yaw, Unit);
                 }
             }

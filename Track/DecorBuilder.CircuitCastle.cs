@@ -19,13 +19,13 @@ namespace ZaltaRel.Track
         {
             var stoneUv = new float2(4f, 4f);
             // The inner ring's gates open wall + 1.5m either side of their middle.
-            var ctx = new CanalContext { layout = layout, plan = plan, gap = wall + 1.5f, stoneUv = stoneUv,
+            var ctx = new CastleContext { layout = layout, plan = plan, gap = wall + 1.5f, stoneUv = stoneUv,
                 stone = stone, wood = wood, water = water, banks = banks, banner = banner };
             bool OnTrack(float3 p) => Reserved(p, ref ctx);
             float3 Raise(float y) => Height(y);
-            void InnerWall(float2 from, float2 to, float2? gateAt) => WharfEdge(from, to, gateAt, ref ctx);
-            void Gatehouse(float2 at, float2 outward) => WharfGate(at, outward, ref ctx);
-            void MoatRun(float2 from, float2 to, float2 outward, float2? gateAt) => WharfShore(from, to, outward, gateAt, ref ctx);
+            void InnerWall(float2 from, float2 to, float2? gateAt) => CastleInnerWall(from, to, gateAt, ref ctx);
+            void Gatehouse(float2 at, float2 outward) => CastleGatehouse(at, outward, ref ctx);
+            void MoatRun(float2 from, float2 to, float2 outward, float2? gateAt) => CastleMoatRun(from, to, outward, gateAt, ref ctx);
             // Outer walls stand 1.3m above the plan height; the corner blocks over the track use
             // the plan height itself.
             var height = plan.Height + 1.3f;
@@ -152,7 +152,7 @@ namespace ZaltaRel.Track
 
             // A well in the keep's corner.
             var well = plan.World(new float2(keepMax.x - 4f, keepMin.y + 3f));
-            stone.AddCylinder(well, 1.5f, 1f, CitySkyline, new float2(3f, 1f));
+            stone.AddCylinder(well, 1.5f, 1f, 14, new float2(3f, 1f));
             thatch.AddCone(well + Raise(2.8f), 2f, 1.3f, 12);
             for (var sign = -1; sign <= 1; sign += 2)
                 wood.AddBox(well + east * sign * 1.3f, new float3(0.2f, 2.8f, 0.2f), angle, Unit);
@@ -398,12 +398,12 @@ namespace ZaltaRel.Track
             }
 
             // A well on the keep's side, halfway between the courtyard's start and the exit.
-            var hallD = (run.CourtyardStart + run.Exit) * 0.5f;
-            var hall = Floor(layout, hallD, keepSide * (wall + 7f));
-            stone.AddCylinder(hall, 1.5f, 1f, CitySkyline, new float2(3f, 1f));
+            var wellD = (run.CourtyardStart + run.Exit) * 0.5f;
+            var well = Floor(layout, wellD, keepSide * (wall + 7f));
+            stone.AddCylinder(well, 1.5f, 1f, 14, new float2(3f, 1f));
             for (var side = -1; side <= 1; side += 2)
-                wood.AddBox(hall + side_ * side * 1.3f, new float3(0.2f, 2.8f, 0.2f), angle, Unit);
-            thatch.AddCone(hall + Up * 2.8f, 2f, 1.3f, 12);
+                wood.AddBox(well + side_ * side * 1.3f, new float3(0.2f, 2.8f, 0.2f), angle, Unit);
+            thatch.AddCone(well + Up * 2.8f, 2f, 1.3f, 12);
 
             // A few thatched stacks scattered on the keep's side of the courtyard.
             for (var i = 0; i < 4; i++)
@@ -419,8 +419,8 @@ namespace ZaltaRel.Track
                 for (var sign = -1; sign <= 1; sign += 2)
                 {
                     var at = Floor(layout, d, sign * (run.HalfOn(sign) - 1.3f - 0.8f));
-                    wood.AddCylinder(at + Up * FloorHeight, 0.12f, TrackWallHeight, 6);
-                    flames.AddSphere(at + Up * (FloorHeight + TrackWallHeight + 0.25f), new float3(0.3f, 0.5f, 0.3f), segments: 8, rings: 6);
+                    wood.AddCylinder(at + Up * 3.2f, 0.12f, 1.2f, 6);
+                    flames.AddSphere(at + Up * (3.2f + 1.2f + 0.25f), new float3(0.3f, 0.5f, 0.3f), segments: 8, rings: 6);
                 }
 
             return (keepAnchor, keepAnchor + Up * 21f, centrepiece + Up * 28f);
@@ -458,14 +458,14 @@ namespace ZaltaRel.Track
             // plus one column width.
             var lintelWidth = 2f * (wall + 2.6f) + 4.4f;
             var lintelAt = new float3(centre.x, 0, centre.z) + Up * lintel;
-            stone.AddBox(lintelAt, new float3(lintelWidth, FloorHeight, 3.8f), angle, new float2(4f, 4f));
-            Crenellate(stone, lintelAt + Up * FloorHeight, side, forward, lintelWidth, 3.8f);
+            stone.AddBox(lintelAt, new float3(lintelWidth, 3.2f, 3.8f), angle, new float2(4f, 4f));
+            Crenellate(stone, lintelAt + Up * 3.2f, side, forward, lintelWidth, 3.8f);
 
             if (!gate) return;
 
             // Gate posts stand every 1.1m across the track width, hanging 0.9m below the lintel.
             for (var across = -wall + 0.6f; across < wall; across += 1.1f)
-                wood.AddBox(lintelAt + side * across - Up * 0.9f, new float3(0.22f, TrackWallHeight, 0.22f), angle, Unit);
+                wood.AddBox(lintelAt + side * across - Up * 0.9f, new float3(0.22f, 1.2f, 0.22f), angle, Unit);
             wood.AddBox(lintelAt - Up * 0.4f, new float3(2f * wall, 0.25f, 0.25f), angle, Unit);
         }
     }

@@ -17,9 +17,6 @@ namespace ZaltaRel.Track
         private static void Creatures(TrackLayout layout, TrackTheme theme, Rng rng, Wildlife life,
             float wallLine)
         {
-            const int citySignLights = DecorBuilder.CitySignLights;
-            const int cityBeam = DecorBuilder.CityBeam;
-
             var up = new float3(0f, 1f, 0f);
             Wildlife.Route Path(float height, float size, float radiusFrom, float radiusTo, float speed)
             {
@@ -47,8 +44,8 @@ namespace ZaltaRel.Track
                 route.Center = new float3(route.Center.x, 0f, route.Center.z);
                 // A route that passes near the track while low enough to hit the
                 // gallery is lifted above it.
-                float used = height - route.Rise;
-                for (int i = 0; i < citySignLights; i++)
+                float lowest = height - route.Rise;
+                for (int i = 0; i < 24; i++)
                 {
                     // Samples are spaced PI/12 apart along the route, so the number of samples
                     // decides how much of the loop gets checked against the track.
@@ -58,7 +55,7 @@ namespace ZaltaRel.Track
                     // the route's lowest point, height minus rise, is under the gallery top plus
                     // size plus 2. Only when both hold is the route lifted.
                     if (layout.DistanceToCenterline(sample) < wallLine + size + 3f
-                        && used < TubeHeight + size + 2f)
+                        && lowest < TubeHeight + size + 2f)
                     {
                         // The lift puts the lowest point of the rise swing at the gallery
                         // clearance, with up to 6 units of random extra on top. For example, with
@@ -74,23 +71,23 @@ namespace ZaltaRel.Track
 
             float2 boundsMin = default, boundsMax = default;
             layout.Bounds(ref boundsMin, ref boundsMax);
-            var lakeCenter = new float3(
+            var middle = new float3(
                 (boundsMin.x + boundsMax.x) * 0.5f, 0f, (boundsMin.y + boundsMax.y) * 0.5f);
             // Span is the larger side of the bounding box. Whale loop radii and centre jitter both
             // scale from it, so a track 200 units wide and 120 deep gives a span of 200.
             float span = math.max(boundsMax.x - boundsMin.x, boundsMax.y - boundsMin.y);
 
             // Fish schools: body and fin material, fish size and fish count per kind.
-            var cities = new (Material, Material, float size, int count)[]
+            var schools = new (Material, Material, float size, int count)[]
             {
                 (Slot(theme.DecorSecondary, 8), Slot(theme.DecorSecondary, 8), 0.45f, 26),
                 (Slot(theme.DecorSecondary, 9), Slot(theme.DecorSecondary, 23), 0.5f, 22),
-                (Slot(theme.DecorSecondary, 10), Slot(theme.DecorSecondary, 10), 0.4f, DecorBuilder.CitySkyline),
-                (Slot(theme.DecorSecondary, 11), Slot(theme.DecorSecondary, 11), DecorBuilder.LakeChance, 60)
+                (Slot(theme.DecorSecondary, 10), Slot(theme.DecorSecondary, 10), 0.4f, 14),
+                (Slot(theme.DecorSecondary, 11), Slot(theme.DecorSecondary, 11), 0.3f, 60)
             };
-            for (int kind = 0; kind < cityBeam; kind++)
+            for (int kind = 0; kind < 18; kind++)
             {
-                (Material body, Material accent, float size, int count) = cities[kind % cities.Length];
+                (Material body, Material accent, float size, int count) = schools[kind % schools.Length];
                 // A kind whose body slot yields no material is skipped entirely. No meshes or
                 // objects are made for it.
                 if (body == null)
@@ -108,19 +105,19 @@ namespace ZaltaRel.Track
                     float3 offset = new float3(
                         rng.Range(-1f, 1f) * spread, rng.Range(-0.5f, 0.5f) * spread,
                         rng.Range(-1f, 1f) * spread * 1.4f);
-                    Fish(fish, tail, offset, size * rng.Range(0.8f, DecorBuilder.TrackWallHeight),
+                    Fish(fish, tail, offset, size * rng.Range(0.8f, 1.2f),
                         rng.Range(-12f, 12f));
                 }
 
-                Transform large = new GameObject("Banc de poissons").transform;
-                large.SetParent(life.transform, false);
+                Transform school = new GameObject("Banc de poissons").transform;
+                school.SetParent(life.transform, false);
                 Transform swim = new GameObject("Poissons").transform;
-                swim.SetParent(large, false);
+                swim.SetParent(school, false);
                 Piece(swim, "Corps", fish.ToMesh("Poissons"), body, Vector3.zero);
                 Piece(swim, "Nageoires", tail.ToMesh("Nageoires"), accent, Vector3.zero);
                 // The school's spread is passed as its size for gallery clearance, so larger
                 // schools are lifted higher when their route passes near the track.
-                life.AddMover(large, Path(rng.Range(3f, 22f), spread, 18f, 45f, rng.Range(3f, 6f)));
+                life.AddMover(school, Path(rng.Range(3f, 22f), spread, 18f, 45f, rng.Range(3f, 6f)));
                 // Only the inner "Poissons" transform flaps. The outer transform is moved along
                 // the route, so the two motions do not overwrite each other.
                 life.AddFlap(swim, Vector3.up, 7f, rng.Range(0.4f, 0.8f), rng.Range(0f, 1f));
@@ -132,10 +129,10 @@ namespace ZaltaRel.Track
                 Transform whale = DecorBuilder.Whale(life, theme, rng);
                 var seaRun = new Wildlife.Route
                 {
-                    Center = lakeCenter
+                    Center = middle
                         + new float3(rng.Range(-0.2f, 0.2f) * span, 0f, rng.Range(-0.2f, 0.2f) * span),
-                    Radii = new float2(span * rng.Range(DecorBuilder.LakeChance, 0.5f),
-                        span * rng.Range(DecorBuilder.LakeChance, 0.5f)),
+                    Radii = new float2(span * rng.Range(0.3f, 0.5f),
+                        span * rng.Range(0.3f, 0.5f)),
                     Yaw = rng.Range(0f, 6.3f),
                     Height = rng.Range(24.5f, 46f),
                     Rise = rng.Range(2f, 5f),
@@ -191,7 +188,7 @@ namespace ZaltaRel.Track
                 if (!DecorBuilder.Blocked(spot, 2f))
                 {
                     Transform jellyfish = DecorBuilder.Jellyfish(life, theme, rng,
-                        i % 2 == 0 ? cityBeam : DecorBuilder.CitySkyline + 5);
+                        i % 2 == 0 ? 18 : 19);
                     jellyfish.position = spot;
                     life.AddJelly(jellyfish, rng.Range(0f, 1f));
                 }
@@ -227,7 +224,7 @@ namespace ZaltaRel.Track
         private static Transform Whale(Wildlife life, TrackTheme theme, Rng rng)
         {
             Material body = Slot(theme.DecorSecondary, 12);
-            Material belly = Slot(theme.DecorSecondary, DecorBuilder.CityStorefront);
+            Material belly = Slot(theme.DecorSecondary, 13);
             Transform whale = DecorBuilder.Creature(life, "Baleine");
 
             var flesh = new MeshBuilder();
@@ -242,7 +239,7 @@ namespace ZaltaRel.Track
                 path.Add(new float3(0f, 0f, 13f - i * 2.6f));
                 radii.Add(cross[i]);
             }
-            flesh.AddTube(path, radii, DecorBuilder.CitySkyline, 6f);
+            flesh.AddTube(path, radii, 14, 6f);
             flesh.AddSphere(new float3(1.9f, 0.6f, 9f), new float3(0.25f), 6, 4);
             flesh.AddSphere(new float3(-1.9f, 0.6f, 9f), new float3(0.25f), 6, 4);
             Transform bulk = DecorBuilder.Piece(whale, "Corps", flesh.ToMesh("Baleine"), body, Vector3.zero,
@@ -288,7 +285,7 @@ namespace ZaltaRel.Track
         /// </summary>
         private static Transform Manta(Wildlife life, TrackTheme theme, Rng rng)
         {
-            Material body = Slot(theme.DecorSecondary, DecorBuilder.CitySkyline);
+            Material body = Slot(theme.DecorSecondary, 14);
             Transform manta = DecorBuilder.Creature(life, "Raie manta");
             var disc = new MeshBuilder();
             disc.AddEllipsoid(float3.zero, new float3(1.6f, 0.45f, 2.2f), quaternion.identity, 12, 6);
@@ -306,9 +303,9 @@ namespace ZaltaRel.Track
             {
                 var wing = new MeshBuilder();
                 wing.AddEllipsoid(new float3(side * 2.6f, 0f, -0.4f), new float3(2.8f, 0.16f, 1.5f),
-                    quaternion.RotateY(side * DecorBuilder.LakeChance), 10, 5);
+                    quaternion.RotateY(side * 0.3f), 10, 5);
                 Transform flap = DecorBuilder.Piece(manta, side < 0 ? "Aile gauche" : "Aile droite",
-                    wing.ToMesh("Aile de raie"), body, new Vector3(side * DecorBuilder.TrackWallHeight, 0f, 0f));
+                    wing.ToMesh("Aile de raie"), body, new Vector3(side * 1.2f, 0f, 0f));
                 life.AddFlap(flap, Vector3.forward, side * 24f, 0.32f, phase);
             }
 
@@ -322,8 +319,8 @@ namespace ZaltaRel.Track
         /// </summary>
         private static Transform Turtle(Wildlife life, TrackTheme theme, Rng rng)
         {
-            Material shell = Slot(theme.DecorSecondary, DecorBuilder.CityBeacon);
-            Material skin = Slot(theme.DecorSecondary, DecorBuilder.CityTrafficWhite);
+            Material shell = Slot(theme.DecorSecondary, 15);
+            Material skin = Slot(theme.DecorSecondary, 16);
             Transform turtle = DecorBuilder.Creature(life, "Tortue");
 
             var armor = new MeshBuilder();
@@ -331,7 +328,7 @@ namespace ZaltaRel.Track
             DecorBuilder.Piece(turtle, "Carapace", armor.ToMesh("Carapace"), shell);
 
             var head = new MeshBuilder();
-            head.AddEllipsoid(new float3(0f, -0.1f, 0f), new float3(1f, DecorBuilder.LakeChance, 1.3f),
+            head.AddEllipsoid(new float3(0f, -0.1f, 0f), new float3(1f, 0.3f, 1.3f),
                 quaternion.identity, 10, 5);
             head.AddSphere(new float3(0f, 0.05f, 1.75f), new float3(0.38f, 0.32f, 0.45f), 8, 6);
             head.AddEllipsoid(new float3(0.55f, -0.1f, -1.25f), new float3(0.35f, 0.08f, 0.25f),
@@ -360,7 +357,7 @@ namespace ZaltaRel.Track
         /// </summary>
         private static Transform Dolphin(Wildlife life, TrackTheme theme, Rng rng)
         {
-            Material body = Slot(theme.DecorSecondary, DecorBuilder.CityTrafficRed);
+            Material body = Slot(theme.DecorSecondary, 17);
             Transform dolphin = DecorBuilder.Creature(life, "Dauphin");
             var flesh = new MeshBuilder();
             flesh.AddTube(new List<float3>

@@ -111,8 +111,8 @@ namespace ZaltaRel.Track
             for (int i = 0; i < 48; i += 2) // Étoiles qui brillent dans l'ombre de l'anneau
                 moon[2]
                     .AddSphere(
-                        lerp(ring[i], ring[i + 1], 0.5f) + mul(planetOrientation, up) * FloorHeight,
-                        new float3(TrackWallHeight),
+                        lerp(ring[i], ring[i + 1], 0.5f) + mul(planetOrientation, up) * 3.2f,
+                        new float3(1.2f),
                         6,
                         4
                     );
@@ -231,7 +231,7 @@ namespace ZaltaRel.Track
                     solid
                         .AddEllipsoid(
                             lampPos,
-                            new float3(0.6f, TrackWallHeight, 0.6f),
+                            new float3(0.6f, 1.2f, 0.6f),
                             quaternion.identity,
                             8,
                             5
@@ -310,11 +310,11 @@ namespace ZaltaRel.Track
                 float3 spot = Anywhere(layout, rng, 119);
                 float d = layout.DistanceToCenterline(spot);
                 // The chance of keeping a palm falls from 0.85 at the clearance edge toward
-                // LakeChance once AlwaysLakeRoom past it, since saturate clamps the ratio to 0–1.
+                // 0.3 once 130 past it, since saturate clamps the ratio to 0–1.
                 if (d < clearance
                     || ShoreLine(spot, ref ctx) > -4 // On ne plante pas dans le sable
                     || Blocked(spot, 3)
-                    || rng.NextFloat() > lerp(0.85f, LakeChance, saturate((d - clearance) / AlwaysLakeRoom))
+                    || rng.NextFloat() > lerp(0.85f, 0.3f, saturate((d - clearance) / 130f))
                     )
                 {
                     continue;
@@ -343,10 +343,10 @@ namespace ZaltaRel.Track
                 float yaw = rng.Range(0f, 360f);
                 if (rng.Chance(0.35f)) // Paillote
                 {
-                    // The hut's depth is scaled by TrackWallHeight, and the roof overhangs the
+                    // The hut's depth is scaled by 1.2, and the roof overhangs the
                     // walls by 0.8 on every side.
-                    wood.AddBox(decor, new float3(decorSize, 3, decorSize * TrackWallHeight), yaw, new float2(2, 2), float2.zero);
-                    straw.AddRoof(decor + new float3(0, 3, 0), new float3(decorSize + 1.6f, 2.4f, decorSize * TrackWallHeight + 1.6f), yaw, new float2(3, 3));
+                    wood.AddBox(decor, new float3(decorSize, 3, decorSize * 1.2f), yaw, new float2(2, 2), float2.zero);
+                    straw.AddRoof(decor + new float3(0, 3, 0), new float3(decorSize + 1.6f, 2.4f, decorSize * 1.2f + 1.6f), yaw, new float2(3, 3));
                     continue;
                 }
 
@@ -369,11 +369,11 @@ namespace ZaltaRel.Track
             // Collines lointaines avec palmiers
             for (int p = 0; p < 7; p++)
             {
-                float3 city = ShorePoint(rng.Range(0.1f, 0.9f), rng.Range(0.25f, 0.85f), ref ctx);
+                float3 island = ShorePoint(rng.Range(0.1f, 0.9f), rng.Range(0.25f, 0.85f), ref ctx);
                 float r = rng.Range(18f, 45f);
-                islands.AddSphere(city + new float3(0, -r * 0.55f, 0), new float3(r, r * 0.7f, r * rng.Range(0.7f, 1.2f)), CitySkyline, 8);
+                islands.AddSphere(island + new float3(0, -r * 0.55f, 0), new float3(r, r * 0.7f, r * rng.Range(0.7f, 1.2f)), 14, 8);
                 for (int t = 0; t < rng.NextInt(1, 4); t++)
-                    Palm(city + new float3(rng.Range(-r, r) * 0.4f, r * 0.1f, rng.Range(-r, r) * 0.4f), rng.Range(1f, 1.5f), ref ctx);
+                    Palm(island + new float3(rng.Range(-r, r) * 0.4f, r * 0.1f, rng.Range(-r, r) * 0.4f), rng.Range(1f, 1.5f), ref ctx);
             }
 
             // Bouées au large
@@ -383,9 +383,9 @@ namespace ZaltaRel.Track
                 // spaced 22 apart, each one pushed 25–40 units out to sea.
                 for (float u = lo - 40; u < hi + 40; u += 22)
                 {
-                    float3 wave = (side < 2 ? new float3(u, 0, shore) : new float3(shore, 0, u))
+                    float3 buoy = (side < 2 ? new float3(u, 0, shore) : new float3(shore, 0, u))
                         + outward * rng.Range(25f, 40f);
-                    buoys.AddSphere(wave, new float3(0.8f, 0.8f, 0.8f), 8, 6);
+                    buoys.AddSphere(buoy, new float3(0.8f, 0.8f, 0.8f), 8, 6);
                 }
             }
 

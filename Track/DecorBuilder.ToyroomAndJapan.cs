@@ -65,7 +65,7 @@ namespace ZaltaRel.Track
             // Piles de briques à tenons multicolores.
             for (int i = 0; i < 60f * theme.DecorDensity; i++)
             {
-                float3 s = Anywhere(layout, rng, 102.00001f);
+                float3 s = Anywhere(layout, rng, Margin * 0.6f);
                 float size = rng.Range(6f, 12f);
                 if (!Free(s, size)) continue;
                 float yaw = rng.Range(0f, 90f);
@@ -95,7 +95,7 @@ namespace ZaltaRel.Track
 
             for (int i = 0; i < 24f * theme.DecorDensity; i++)
             {
-                float3 s = Anywhere(layout, rng, 102.00001f);
+                float3 s = Anywhere(layout, rng, Margin * 0.6f);
                 float length = rng.Range(30f, 50f);
                 if (!Free(s, length * 0.5f)) continue;
                 float yaw = rng.Range(0f, 360f);
@@ -116,7 +116,7 @@ namespace ZaltaRel.Track
             {
                 float3 s = Anywhere(layout, rng, 85f);
                 if (!Free(s, 14f)) continue;
-                wood.AddCylinder(s, 9f, 18f, CityTrafficWhite);
+                wood.AddCylinder(s, 9f, 18f, 16);
                 for (int j = 0; j < 7; j++)
                 {
                     float3 at = s + new float3(rng.Range(-5f, 5f), 0, rng.Range(-5f, 5f));
@@ -130,7 +130,7 @@ namespace ZaltaRel.Track
             // Escaliers de blocs et ballons.
             for (int i = 0; i < 30f * theme.DecorDensity; i++)
             {
-                float3 s = Anywhere(layout, rng, 102.00001f);
+                float3 s = Anywhere(layout, rng, Margin * 0.6f);
                 if (rng.Chance(0.5f))
                 {
                     if (!Free(s, 18f)) continue;
@@ -155,7 +155,7 @@ namespace ZaltaRel.Track
                     // Ballon.
                     float radius = rng.Range(5f, 11f);
                     if (Free(s, radius)) Toy().AddSphere(s + new float3(0, radius, 0),
-                        new float3(radius, radius, radius), CitySkyline, 9);
+                        new float3(radius, radius, radius), 14, 9);
                 }
             }
 
@@ -173,11 +173,11 @@ namespace ZaltaRel.Track
                 float3 side = new float3(out2.z, 0, -out2.x);
                 // Corps et tête.
                 toys.AddSphere(s + new float3(0, 10f * size, 0),
-                    new float3(10f, 11f, 9f) * size, CitySkyline, 9);
+                    new float3(10f, 11f, 9f) * size, 14, 9);
                 // Head centre. Ears, muzzle, nose and eyes are all offset from it, so they scale
                 // together with size.
                 float3 hub = s + new float3(0, 26f * size, 0);
-                toys.AddSphere(hub, new float3(7f, 7f, 7f) * size, CitySkyline, 9);
+                toys.AddSphere(hub, new float3(7f, 7f, 7f) * size, 14, 9);
                 // Oreilles.
                 toys.AddSphere(hub + side * 5.5f * size + new float3(0, 5f * size, 0),
                     new float3(2.5f, 2.5f, 1.4f) * size, 10, 6);
@@ -239,10 +239,10 @@ namespace ZaltaRel.Track
             // The mountain stands 420 beyond the hill ring (reach + Margin), in a random direction
             // from the layout centre.
             float3 fuji = center + new float3(math.cos(fujiYaw), 0, math.sin(fujiYaw)) * (reach + Margin + 420f);
-            stone.AddCone(fuji, 520f, 300f, CitySkyline);
+            stone.AddCone(fuji, 520f, 300f, 14);
             // The snow cap starts at 190 on a 300-high cone, so it covers the top of the stone
             // cone.
-            snow.AddCone(fuji + new float3(0, 190, 0), 200f, 110f, CitySkyline);
+            snow.AddCone(fuji + new float3(0, 190, 0), 200f, 110f, 14);
             for (int i = 0; i < 12; i++)
             {
                 // The 12 hills span the half circle from fujiYaw + π/2 to fujiYaw + 3π/2 (i = 11),
@@ -346,11 +346,11 @@ namespace ZaltaRel.Track
                 {
                     // Both pillars stand TrackWallHeight beyond the wall line, one on each side
                     // (s2 = -1 and +1).
-                    red.AddCylinder(base_ + side * (s2 * (edge + TrackWallHeight)), 0.55f, TubeHeight, 10);
+                    red.AddCylinder(base_ + side * (s2 * (edge + TrackWallHeight)), 0.55f, 10.5f, 10);
                     roof.AddCylinder(base_ + side * (s2 * (edge + TrackWallHeight)), 0.7f, 0.9f, 10);
                 }
                 red.AddBox(base_ + new float3(0, 8.6f, 0), new float3(2 * edge + 3.4f, 0.6f, 0.6f), yaw, Unit);
-                red.AddBox(base_ + new float3(0, TubeHeight, 0), new float3(2 * edge + 5.5f, 0.7f, 0.9f), yaw, Unit);
+                red.AddBox(base_ + new float3(0, 10.5f, 0), new float3(2 * edge + 5.5f, 0.7f, 0.9f), yaw, Unit);
                 roof.AddBox(base_ + new float3(0, 11.2f, 0), new float3(2 * edge + 6.2f, 0.4f, 1.1f), yaw, Unit);
             }
 
@@ -365,8 +365,8 @@ namespace ZaltaRel.Track
                 // the start or the step breaks this pattern.
                 float3 p = layout.PositionAt(d) + side * ((d / 45f) % 2f < 1f ? 1f : -1f)
                     * (layout.Width * 0.5f + wallOffset + 2.5f);
-                stone.AddBox(p, new float3(TrackWallHeight, 0.4f, TrackWallHeight), 0, Unit);
-                stone.AddCylinder(p + new float3(0, 0.4f, 0), 0.25f, TrackWallHeight, 6);
+                stone.AddBox(p, new float3(1.2f, 0.4f, 1.2f), 0, Unit);
+                stone.AddCylinder(p + new float3(0, 0.4f, 0), 0.25f, 1.2f, 6);
                 lanterns.AddBox(p + new float3(0, 1.6f, 0), new float3(0.8f, 0.7f, 0.8f), 0, Unit);
                 stone.AddBox(p + new float3(0, 2.3f, 0), new float3(1.5f, 0.35f, 1.5f), 45, Unit);
             }

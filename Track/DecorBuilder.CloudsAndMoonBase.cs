@@ -54,7 +54,7 @@ namespace ZaltaRel.Track
                                new System.Collections.Generic.List<float> { 0.5f, 0.2f }, 6, 4);
             accents[6].AddSphere(bp + up * 18.4f, new float3(0.6f), 6, 4);
             // slab on the sky beam
-            accents[2].AddEllipsoid(bp + up * 12 + side * 1.5f, new float3(3f, 0.8f, 3f), quaternion.Euler(-0.5f, 0, 0.6f), CitySkyline, 5);
+            accents[2].AddEllipsoid(bp + up * 12 + side * 1.5f, new float3(3f, 0.8f, 3f), quaternion.Euler(-0.5f, 0, 0.6f), 14, 5);
             // Blocks a 36 radius around the base so later decor that checks Blocked keeps clear.
             _blockers.Add((c.xz, 36f));
         }
@@ -100,7 +100,7 @@ namespace ZaltaRel.Track
                 if (!Free(spot, PuffsReach(size, count))) continue;
                 Puffs(cloudBuilder, rng, spot, size, count, 0.35f);
             }
-            for (int i = 0; i < CityTrafficWhite; i++) // one ring of stacked peaks just beyond the track
+            for (int i = 0; i < 16; i++) // one ring of stacked peaks just beyond the track
             {
                 // Angles are spread evenly over sixteen steps around the circle with a little
                 // jitter; the loop count sets how many of those steps get used.
@@ -114,7 +114,7 @@ namespace ZaltaRel.Track
                     Puffs(cloudBuilder, rng, spot + new float3(rng.Range(-4f, 4f), level * size * 0.85f, rng.Range(-4f, 4f)),
                           size * (1f - level * 0.15f), 3, 0.2f);
             }
-            for (int i = 0; i < CityBeam; i++) // high clouds
+            for (int i = 0; i < 18; i++) // high clouds
             {
                 float a = rng.Range(0f, 2f * math.PI);
                 // High clouds skip the Free check; their height of 70 to 120 keeps them above the
@@ -130,17 +130,17 @@ namespace ZaltaRel.Track
                 if (!Free(spot, size + 3f)) continue;
                 // The island floats at least 2.5 times its size above ground, so the rock cones
                 // (pointing down up to 2.4 * size) never reach the ground.
-                float3 club = spot + new float3(0f, size * 2.5f + rng.Range(6f, 30f), 0f);
-                islandGrass.AddSphere(club, new float3(size * 1.05f, size * 0.22f, size), CitySkyline, 6);
-                rockBuilder.AddCone(club, size, -size * 1.8f, 10);
-                rockBuilder.AddCone(club + new float3(size * 0.35f, 0f, -size * 0.25f), size * 0.55f, -size * 2.4f, 8);
-                if (rng.Chance(0.35f)) Kiosk(marble, goldBuilder, roofs, club + new float3(0f, size * 0.12f, 0f),
+                float3 island = spot + new float3(0f, size * 2.5f + rng.Range(6f, 30f), 0f);
+                islandGrass.AddSphere(island, new float3(size * 1.05f, size * 0.22f, size), 14, 6);
+                rockBuilder.AddCone(island, size, -size * 1.8f, 10);
+                rockBuilder.AddCone(island + new float3(size * 0.35f, 0f, -size * 0.25f), size * 0.55f, -size * 2.4f, 8);
+                if (rng.Chance(0.35f)) Kiosk(marble, goldBuilder, roofs, island + new float3(0f, size * 0.12f, 0f),
                                              math.min(1f, size / 11f));
                 else for (int p = 0; p < rng.NextInt(1, 4); p++) // trees: trunk and round crown
                     {
-                        float3 walk = club + new float3(rng.Range(-0.45f, 0.45f) * size, size * 0.15f, rng.Range(-0.45f, 0.45f) * size);
-                        rockBuilder.AddCylinder(walk, 0.35f, 2.4f, 6);
-                        islandGrass.AddSphere(walk + new float3(0f, 3.6f, 0f), new float3(2.2f, 2f, 2.2f), 9, 6);
+                        float3 tree = island + new float3(rng.Range(-0.45f, 0.45f) * size, size * 0.15f, rng.Range(-0.45f, 0.45f) * size);
+                        rockBuilder.AddCylinder(tree, 0.35f, 2.4f, 6);
+                        islandGrass.AddSphere(tree + new float3(0f, 3.6f, 0f), new float3(2.2f, 2f, 2.2f), 9, 6);
                     }
             }
             for (int i = 0; i < 10; i++) // hot-air balloons: envelope and cone in an accent color
@@ -148,19 +148,19 @@ namespace ZaltaRel.Track
                 float s = rng.Range(0.9f, 1.3f);
                 float3 spot = Anywhere(layout, rng, 85f) + new float3(0f, rng.Range(36f, 85f), 0f);
                 var accent = accents[rng.NextInt(accents.Length)];
-                accent.AddSphere(spot, new float3(5.5f, 6.2f, 5.5f) * s, CitySkyline, 9);
-                accent.AddCone(spot - new float3(0f, 3.5f * s, 0f), 4.4f * s, -4.6f * s, CitySkyline);
+                accent.AddSphere(spot, new float3(5.5f, 6.2f, 5.5f) * s, 14, 9);
+                accent.AddCone(spot - new float3(0f, 3.5f * s, 0f), 4.4f * s, -4.6f * s, 14);
                 // the gondola under the envelope
-                float3 arena = spot - new float3(0f, 11f * s, 0f);
+                float3 gondola = spot - new float3(0f, 11f * s, 0f);
                 float heading = rng.Range(0f, 90f);
-                gondolas.AddBox(arena, new float3(2f, 1.5f, 2f) * s, heading, Unit, default);
+                gondolas.AddBox(gondola, new float3(2f, 1.5f, 2f) * s, heading, Unit, default);
                 quaternion carOrientation = quaternion.RotateY(math.radians(heading));
                 for (int k = 0; k < 4; k++) // four ropes at the corners
                 {
                     // Corner offsets are rotated by the same heading as the basket so the ropes
                     // stay on its corners.
                     float3 off = math.mul(carOrientation, new float3(k < 2 ? -0.85f : 0.85f, 0f, k % 2 == 0 ? -0.85f : 0.85f)) * s;
-                    gondolas.AddBox(arena + off + new float3(0f, 1.5f * s, 0f), new float3(0.06f, 1.6f * s, 0.06f), heading, Unit, default);
+                    gondolas.AddBox(gondola + off + new float3(0f, 1.5f * s, 0f), new float3(0.06f, 1.6f * s, 0.06f), heading, Unit, default);
                 }
             }
             for (int i = 0; i < 8f * theme.DecorDensity; i++) // kiosks on small clouds
@@ -185,7 +185,7 @@ namespace ZaltaRel.Track
                 // Samples points across the arch span; each must stay farther from the centreline
                 // than its own offset minus 1.5, so a bend of the road passing under an arch foot
                 // makes the spot be skipped.
-                for (float u = -TrackWallHeight; u <= TrackWallHeight && fits; u += 0.2f)
+                for (float u = -1.2f; u <= 1.2f && fits; u += 0.2f)
                     fits = layout.DistanceToCenterline(c + side * u * pitch) > math.abs(u) * pitch - 1.5f;
                 if (!fits) continue;
                 rainbows.AddArch(c, side, pitch, 15f, 2.8f, 1.4f, 28);
@@ -205,9 +205,9 @@ namespace ZaltaRel.Track
                 // The side flips every 38 units, the same as the loop step, so lamps alternate; a
                 // skipped spot leaves a gap without shifting the pattern.
                 float3 lamp = layout.PositionAt(d) + side * (((int)(d / 38f) % 2) == 0 ? 1f : -1f) * (halfWidth + 2.2f);
-                marble.AddCylinder(lamp, 0.32f, FloorHeight, 8);
-                goldBuilder.AddCylinder(lamp + new float3(0f, FloorHeight, 0f), 0.5f, 0.25f, 8);
-                bulbs.AddSphere(lamp + new float3(0f, FloorHeight + 0.75f, 0f), new float3(0.6f), 10, 7);
+                marble.AddCylinder(lamp, 0.32f, 3.2f, 8);
+                goldBuilder.AddCylinder(lamp + new float3(0f, 3.2f, 0f), 0.5f, 0.25f, 8);
+                bulbs.AddSphere(lamp + new float3(0f, 3.2f + 0.75f, 0f), new float3(0.6f), 10, 7);
             }
             Emit(root, "Nuages", cloudBuilder, theme.DecorPrimary);
             for (int a = 0; a < accents.Length; a++)

@@ -96,14 +96,14 @@ namespace ZaltaRel.Track
             TrackLayout layout, Rng rng, float clearance)
         {
             // Item2 is the lake radius. Only lakes wider than 40m hold the castle, and the plateau
-            // is clamped to 12 to 26m whatever LakeChance scales it to.
+            // is clamped to 12 to 26m whatever 0.3 times the radius gives.
             if (_lake is { } water && water.Item2 > 40f)
             {
                 var (lake, radius) = water;
                 var p = new float3(lake.x, 0, lake.y);
                 // Here the plateau is derived from the radius, for example a 60m radius gives 60 *
-                // LakeChance, clamped into the range [12, 26].
-                return (p, math.clamp(radius * LakeChance, 12, 26), Towards(layout, p));
+                // 0.3, clamped into the range [12, 26].
+                return (p, math.clamp(radius * 0.3f, 12, 26), Towards(layout, p));
             }
             if (NearestFreeSpot(layout, rng, clearance, 38) is { } spot)
                 return (spot, 20, Towards(layout, spot));
@@ -119,7 +119,7 @@ namespace ZaltaRel.Track
             // sample fails, so callers must handle having no castle.
             for (int i = 0; i < 240; i++)
             {
-                var s = Anywhere(layout, rng, 102.00001f);
+                var s = Anywhere(layout, rng, Margin * 0.6f);
                 float distance = layout.DistanceToCenterline(s);
                 if (distance < near && distance >= clearance + radius + 6 && !Blocked(s, radius))
                 {
@@ -201,12 +201,12 @@ namespace ZaltaRel.Track
                                   MeshBuilder flag, float3 foot, float radius, float height)
         {
             float circumference = 2f * math.PI * radius;
-            stone.AddCylinder(foot, radius, height, CitySkyline, new float2(circumference / 4f, height / 4f));
-            stone.AddCylinder(foot + new float3(0, height - 1.4f, 0), radius + 0.5f, 1.4f, CitySkyline,
+            stone.AddCylinder(foot, radius, height, 14, new float2(circumference / 4f, height / 4f));
+            stone.AddCylinder(foot + new float3(0, height - 1.4f, 0), radius + 0.5f, 1.4f, 14,
                               new float2((circumference + 3) / 4f, 0.35f));      // corbel ring
-            slate.AddCone(foot + new float3(0, height, 0), radius + 0.9f, radius * 2.2f + 1f, CitySkyline);
+            slate.AddCone(foot + new float3(0, height, 0), radius + 0.9f, radius * 2.2f + 1f, 14);
             var tip = foot + new float3(0, height + radius * 2.2f + 1f, 0);
-            wood.AddCylinder(tip - new float3(0, 0.4f, 0), 0.08f, FloorHeight, 5);
+            wood.AddCylinder(tip - new float3(0, 0.4f, 0), 0.08f, 3.2f, 5);
             flag.AddBox(tip + new float3(0.9f, 1.8f, 0), new float3(1.8f, 1, 0.06f), 0, Unit);
         }
 

@@ -100,7 +100,7 @@ namespace ZaltaRel.Track
                 else Broadleaf(p, s, new float3(rng.Range(-0.8f, 0.8f), 0f, rng.Range(-0.8f, 0.8f)));
                 // Filler trees block their spot so later decor keeps off them; deep-woods trees
                 // block nothing.
-                _blockers.Add((p.xz, TrackWallHeight));
+                _blockers.Add((p.xz, 1.2f));
             }
 
             // The deep woods: thinner the further they are from the road.
@@ -145,11 +145,11 @@ namespace ZaltaRel.Track
             }
 
             // Toadstools: a stem, a flat cap, spots on top.
-            for (var i = 0; i < CitySkyline; i++)
+            for (var i = 0; i < 14; i++)
             {
                 // The first nine toadstools sit near the road; the rest go anywhere.
-                float3 p = i < 9 ? Near(3f, 30f) : Anywhere(layout, rng, 102.00001f);
-                float s = rng.Range(TrackWallHeight, 3f);
+                float3 p = i < 9 ? Near(3f, 30f) : Anywhere(layout, rng, Margin * 0.6f);
+                float s = rng.Range(1.2f, 3f);
                 // The free test uses 2.5 times the size while the blocker below records 2 times
                 // it.
                 if (!Free(p, 2.5f * s)) continue;
@@ -159,12 +159,12 @@ namespace ZaltaRel.Track
                                   new List<float> { 0.45f * s, 0.35f * s }, 10, 2f);
                 float3 eye = p + up * (1.7f * s);
                 colors[5].AddEllipsoid(eye, new float3(1.6f * s, 0.8f * s, 1.6f * s),
-                                       quaternion.identity, CityTrafficWhite, 8);
+                                       quaternion.identity, 16, 8);
                 for (var k = 0; k < 9; k++)
                 {
                     float yaw = rng.Range(0f, 6.3f);
                     // Each spot sits on the curve of the cap.
-                    float spread = rng.Range(LakeChance, TrackWallHeight) * s;
+                    float spread = rng.Range(0.3f, 1.2f) * s;
                     // Height of an ellipsoid cap of half-height 0.8s and radius 1.6s at horizontal
                     // distance spread, so spots ride the dome; the max keeps the root from going
                     // negative if spread exceeds the radius.
@@ -209,7 +209,7 @@ namespace ZaltaRel.Track
             WoodcutterCabin(layout, rng, clearance, colors);
 
             // Hills all round, beyond the woods.
-            for (var i = 0; i < CityBeam; i++)
+            for (var i = 0; i < 18; i++)
             {
                 // Eighteen evenly spaced hills with jitter; the divisor is fixed at 18 whatever
                 // the loop bound is.
@@ -377,8 +377,8 @@ namespace ZaltaRel.Track
                 float3 p = i < 40 ? Near(4f, 70f) : Anywhere(layout, rng, 153f);
                 float r = i < 40 ? rng.Range(3f, 12f) : rng.Range(8f, 45f);
                 // Beyond the road clearance, the whole crater must be free of earlier blockers,
-                // checked at the rim radius scaled by TrackWallHeight.
-                if (!Free(p, r * TrackWallHeight)) continue;
+                // checked at the rim radius scaled by 1.2.
+                if (!Free(p, r * 1.2f)) continue;
                 var ring = new List<float3>();
                 var faint = new List<float>();
                 // 25 points for 24 segments: the last point repeats the first angle to close the
@@ -416,41 +416,41 @@ namespace ZaltaRel.Track
             }
 
             // Ridges all round, beyond the craters.
-            for (var i = 0; i < CitySkyline; i++)
+            for (var i = 0; i < 14; i++)
             {
                 // Spaced on a 14-way division with jitter, whatever the loop bound is.
                 float angle = i * 2f * math.PI / 14f + rng.Range(-0.15f, 0.15f);
                 float3 p = center + new float3(math.cos(angle), 0f, math.sin(angle)) * (reach + Margin * rng.Range(0.95f, 1.3f));
-                float size = rng.Range(60f, AlwaysLakeRoom);
+                float size = rng.Range(60f, 130f);
                 dust.AddEllipsoid(p - up * size * 0.3f,
                                   new float3(size, size * rng.Range(0.35f, 0.6f), size * rng.Range(0.7f, 1f)),
-                                  quaternion.RotateY(angle), CityTrafficWhite, 8);
+                                  quaternion.RotateY(angle), 16, 8);
             }
 
             // The base is built before the lander so the lander's spot search sees its blockers.
             MoonBase(layout, theme, rng, root, clearance, craters);
 
             // The lander: descent stage, ascent module, legs, antenna, and a flag beside it.
-            if (NearestFreeSpot(layout, rng, clearance + 8f, 10f) is float3 wreck)
+            if (NearestFreeSpot(layout, rng, clearance + 8f, 10f) is float3 lander)
             {
-                craters[3].AddCylinder(wreck + up * 1.6f, 2.4f, 1.8f, 8);                 // descent stage
-                craters[2].AddBlock(wreck + up * 4.2f, new float3(3.2f, 2.4f, 3f),
+                craters[3].AddCylinder(lander + up * 1.6f, 2.4f, 1.8f, 8);                 // descent stage
+                craters[2].AddBlock(lander + up * 4.2f, new float3(3.2f, 2.4f, 3f),
                                     quaternion.RotateY(rng.Range(0f, 6.3f)));            // ascent module
-                craters[0].AddCone(wreck + up * LakeChance, 1f, 1.3f, 10);
+                craters[0].AddCone(lander + up * 0.3f, 1f, 1.3f, 10);
                 for (var leg = 0; leg < 4; leg++)
                 {
                     // Legs sit on the diagonals, 45 degrees off the axes, four units out.
                     float dy = leg * math.PI / 2f + math.PI / 4;
-                    float3 foot = wreck + new float3(math.cos(dy), 0f, math.sin(dy)) * 4f;
-                    craters[5].AddTube(new List<float3> { foot + up * 0.2f, wreck + up * 2.4f + new float3(math.cos(dy), 0, math.sin(dy)) * 2f },
+                    float3 foot = lander + new float3(math.cos(dy), 0f, math.sin(dy)) * 4f;
+                    craters[5].AddTube(new List<float3> { foot + up * 0.2f, lander + up * 2.4f + new float3(math.cos(dy), 0, math.sin(dy)) * 2f },
                                        new List<float> { 0.12f, 0.1f }, 5, 2f);
                     craters[5].AddCylinder(foot, 0.6f, 0.15f, 8);        // the foot pad
                 }
-                craters[5].AddTube(new List<float3> { wreck + up * 5.4f, wreck + up * 7.5f },
+                craters[5].AddTube(new List<float3> { lander + up * 5.4f, lander + up * 7.5f },
                                    new List<float> { 0.05f, 0.03f }, 4, 1f);         // the antenna
                 // The flag is offset along fixed world axes and blocks nothing of its own.
-                Flag(craters, wreck + new float3(6f, 0f, 2f), up);
-                _blockers.Add((wreck.xz, 8f));
+                Flag(craters, lander + new float3(6f, 0f, 2f), up);
+                _blockers.Add((lander.xz, 8f));
             }
 
             // Small probes: a deck, a solar cell, an avionics box, four legs and a flag.
