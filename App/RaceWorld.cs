@@ -100,7 +100,7 @@ namespace ZaltaRel.App
                     player.Participant.Loadout = context.Arsenal.CurrentLoadout();
                 }
                 world.Director.BotLoadout = context.BotLoadout();
-                context.ApplyClass(VehicleClasses.OfTheme(setup.Seed.Params.Theme));
+                context.ApplyClass(raceClass);
                 world.Director.LocalStartPlace = context.StartPlace();
                 var eventCar = context.CurrentEvent?.Car;
                 // The event car is only forced when the config knows it, so an unknown id leaves
