@@ -115,8 +115,7 @@ namespace ZaltaRel.Track
             go.transform.SetParent(root, false);
             go.transform.position = centre;
 
-            // RoadObjectPlanner.BumperRadius, which sized the footprint the
-            // bumper was cleared for.
+            // The planner cleared the road for a bumper of this radius.
             const float radius = RoadObjectPlanner.BumperRadius;
 
             // Chunky base.
