@@ -200,7 +200,6 @@ namespace ZaltaRel.Presentation
                 skidTarget = Mathf.InverseLerp(_settings.SkidSlipSpeed,
                                                _settings.SkidFullSlipSpeed, lateral);
                 if (state.IsDrifting) skidTarget = Mathf.Max(skidTarget, 0.7f);
-                // Any surface that is not asphalt counts here, not only rain.
                 if (offAsphalt) skidTarget *= 0.35f; // hors asphalte, le crissement s'étouffe
             }
             Loop(_skid, ref _skidLevel, skidTarget, masterGain * 0.8f, 0.9f + 0.25f * speedRatio, dt);
