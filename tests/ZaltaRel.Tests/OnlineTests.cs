@@ -129,6 +129,7 @@ namespace ZaltaRel.Tests
             {
                 var friend = Player("Ami " + i);
                 Wait<string>(done => friend.AddFriend(code, done));
+                Until(() => !friend.Busy);
             }
             var alice = Player("Alice");
             foreach (var request in Refresh(alice).demandes)
